@@ -1,0 +1,592 @@
+using Microsoft.UI;
+using Microsoft.UI.Composition;
+using Microsoft.UI.Text;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Automation;
+using Microsoft.UI.Xaml.Automation.Peers;
+using Microsoft.UI.Xaml.Automation.Provider;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Controls.Primitives;
+using Microsoft.UI.Xaml.Input;
+using Microsoft.UI.Xaml.Media;
+using Microsoft.UI.Xaml.Media.Animation;
+using Microsoft.UI.Xaml.Media.Imaging;
+using Microsoft.UI.Windowing;
+using Windows.ApplicationModel.DataTransfer;
+using Windows.Data.Pdf;
+using Windows.Graphics;
+using Windows.Graphics.Imaging;
+using Windows.Storage;
+using Windows.Storage.Streams;
+using Microsoft.Web.WebView2.Core;
+using System.Diagnostics;
+using System.Globalization;
+using System.Net.Http.Headers;
+using System.Runtime.InteropServices;
+using System.Runtime.InteropServices.WindowsRuntime;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+namespace Relay.Settings;
+
+public partial class MainWindow : Window
+{
+    private async Task VerifySceneAppPickerPreviewAsync(string directory)
+    {
+        if (!preview || engine is not null) throw new InvalidOperationException(
+            "Scene app picker preview must be isolated.");
+        var running = new SortedDictionary<string, JsonObject>(StringComparer.OrdinalIgnoreCase);
+        var relaySettings = Environment.ProcessId;
+        foreach (var process in Process.GetProcesses())
+            using (process) try
+            {
+                if (process.Id == relaySettings) continue;
+                if (process.MainWindowHandle == nint.Zero || process.MainWindowTitle.Length == 0)
+                    continue;
+                var path = process.MainModule?.FileName ?? "";
+                var executable = AppIdentity(path);
+                if (executable is "" or "applicationframehost.exe" or "textinputhost.exe"
+                    or "relay.settings.exe") continue;
+                var description = FileVersionInfo.GetVersionInfo(path).FileDescription?.Trim();
+                if (description?.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) == true)
+                    description = description[..^4];
+                var name = string.IsNullOrEmpty(description)
+                    ? Path.GetFileNameWithoutExtension(path) : description;
+                running.TryAdd(name + "\0" + executable, new() {
+                    ["executable"] = executable, ["name"] = name, ["path"] = path });
+            }
+            catch (Exception) { }
+        if (running.Count == 0) throw new InvalidOperationException(
+            "No running app with a window to preview.");
+        state["apps"] = new JsonArray(running.Values.Take(8).ToArray<JsonNode>());
+        await File.WriteAllTextAsync(Path.Combine(directory, "scene-app-picker-apps.json"),
+            state["apps"]!.ToJsonString(new() { WriteIndented = true,
+                Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
+        state["scenes"]!["list"] = new JsonArray(PreviewScene("aichat", "claude.exe"),
+            PreviewScene("slack", "feishu.exe"));
+        var expectedTags = running.Values.Take(8).Count(static app =>
+            Text(app, "executable", "") is "claude.exe" or "feishu.exe");
+        foreach (var dark in new[] { true, false })
+        {
+            Grid surface = null;
+            Windows.UI.Color accent = default;
+            List<Image> RenderedLogos() => PreviewDescendants<Image>(surface)
+                .Where(static image => image.Source is not null).ToList();
+            List<TextBlock> GenericGlyphs() => PreviewDescendants<TextBlock>(surface)
+                .Where(static text => text.Name == "ScenePickerPlaceholderGlyph").ToList();
+            bool Accented(TextBlock text) =>
+                text.Foreground is SolidColorBrush brush && brush.Color == accent;
+            ((FrameworkElement)Root).RequestedTheme = dark
+                ? ElementTheme.Dark : ElementTheme.Light;
+            Render();
+            await Task.Delay(300);
+            var pending = AddSceneAppAsync("todo", PreviewSceneCommand);
+            var attempt = 0;
+            while (attempt < 40 && activeComfortSheet?.IsLoaded != true)
+            {
+                await Task.Delay(25);
+                attempt++;
+            }
+            if (activeComfortSheet?.IsLoaded != true)
+                throw new InvalidOperationException("Add app sheet did not open.");
+            surface = (Grid)activeComfortSheet.Content!;
+            attempt = 0;
+            while (attempt < 60 && RenderedLogos().Count + GenericGlyphs().Count
+                   < Math.Min(running.Count, 8))
+            {
+                await Task.Delay(100);
+                attempt++;
+            }
+            await Task.Delay(200);
+            surface.UpdateLayout();
+            await SaveSheetPreviewAsync(surface, directory,
+                "scene-app-picker-" + (dark ? "dark" : "light"));
+            var loaded = GenericGlyphs();
+            if (loaded.Count > 0)
+            {
+                string failures;
+                lock (appLogoFailures) failures = string.Join("; ",
+                    appLogoFailures.Select(failure => failure.Key + " -> " + failure.Value));
+                throw new InvalidOperationException(
+                    $"{loaded.Count} running app(s) fell back to the generic glyph. {failures}");
+            }
+            accent = ((SolidColorBrush)ThemeBrush("RelayAccentBrush")).Color;
+            var accented = PreviewDescendants<TextBlock>(surface).Where(Accented).ToList();
+            if (accented.Count != expectedTags)
+                throw new InvalidOperationException(
+                    $"Expected {expectedTags} scene tags in theme accent, found {accented.Count}.");
+            ((IInvokeProvider)new ButtonAutomationPeer(
+                (Button)PreviewElement(surface, "ComfortSheetCancel"))
+                .GetPattern(PatternInterface.Invoke)).Invoke();
+            await pending;
+        }
+        await File.WriteAllTextAsync(Path.Combine(directory,
+            "scene-app-picker-checks.log"), "PASS scene app picker preview\n");
+    }
+
+    private static IEnumerable<T> PreviewDescendants<T>(DependencyObject element)
+        where T : DependencyObject
+    {
+        if (element is T match) yield return match;
+        var count = VisualTreeHelper.GetChildrenCount(element);
+        for (var index = 0; index < count; index++)
+            foreach (var descendant in PreviewDescendants<T>(
+                VisualTreeHelper.GetChild(element, index))) yield return descendant;
+    }
+
+    private static async Task SaveSheetPreviewAsync(FrameworkElement surface,
+        string directory, string name)
+    {
+        surface.UpdateLayout();
+        var size = new Windows.Foundation.Size(surface.ActualWidth, surface.ActualHeight);
+        var target = new RenderTargetBitmap();
+        await target.RenderAsync(surface, (int)Math.Ceiling(size.Width),
+            (int)Math.Ceiling(size.Height));
+        var pixels = await target.GetPixelsAsync();
+        var folder = await StorageFolder.GetFolderFromPathAsync(directory);
+        var file = await folder.CreateFileAsync(name + ".png", CreationCollisionOption.ReplaceExisting);
+        using var stream = await file.OpenAsync(FileAccessMode.ReadWrite);
+        var encoder = await BitmapEncoder.CreateAsync(
+            BitmapEncoder.PngEncoderId, stream);
+        encoder.SetPixelData(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Ignore,
+            (uint)target.PixelWidth, (uint)target.PixelHeight, 96, 96,
+            pixels.ToArray());
+        await encoder.FlushAsync();
+    }
+
+    /// <summary>Opens a comfort sheet: a centered surface with a title, an optional
+    /// subtitle, the body and its actions. Returns true when the user confirms.</summary>
+    private async Task<bool> ComfortSheetAsync(string title, string subtitle, UIElement body,
+        string action, Button primary, Func<Task<bool>> submit = null,
+        Func<bool> canSubmit = null, double width = 520d, double height = double.NaN)
+    {
+        activeComfortSheet?.Hide();
+        activeComfortSheet = null;
+        var cancel = DirectoryEscapeButton(L10n.T("common.cancel"));
+        cancel.Name = "ComfortSheetCancel";
+        var surface = new Grid
+        {
+            Name = "ComfortSheetSurface", Width = width, MinWidth = width, MaxWidth = width,
+            MaxHeight = double.IsNaN(height) ? 660 : height,
+            RowSpacing = 12, Background = ThemeBrush("LayerFillBrush") as Brush,
+            BorderBrush = ThemeBrush("DividerStrokeBrush") as Brush, BorderThickness = new Thickness(1),
+            CornerRadius = new CornerRadius(10), Padding = new Thickness(24, 22, 24, 22),
+            RowDefinitions =
+            {
+                new RowDefinition { Height = GridLength.Auto },
+                new RowDefinition { Height = GridLength.Auto },
+                new RowDefinition { Height = new GridLength(1, GridUnitType.Star) },
+                new RowDefinition { Height = GridLength.Auto },
+            },
+        };
+        var titleText = new TextBlock
+        {
+            Text = title, FontSize = 24, TextWrapping = TextWrapping.Wrap,
+            Foreground = ThemeBrush("TextFillColorPrimaryBrush") as Brush,
+        };
+        titleText.FontFamily = new FontFamily("Segoe UI Variable Display");
+        titleText.FontWeight = FontWeights.SemiBold;
+        AutomationProperties.SetHeadingLevel(titleText, AutomationHeadingLevel.Level1);
+        Grid.SetRow(titleText, 0);
+        surface.Children.Add(titleText);
+        if (!string.IsNullOrEmpty(subtitle))
+        {
+            var subtitleText = new TextBlock
+            {
+                Text = subtitle, FontSize = 12.5, TextWrapping = TextWrapping.Wrap,
+                Foreground = ThemeBrush("TextFillColorSecondaryBrush") as Brush,
+            };
+            subtitleText.MaxWidth = width - 48;
+            Grid.SetRow(subtitleText, 1);
+            surface.Children.Add(subtitleText);
+        }
+        var bodyHost = new Border { Child = body, VerticalAlignment = VerticalAlignment.Stretch };
+        Grid.SetRow(bodyHost, 2);
+        surface.Children.Add(bodyHost);
+        var actions = new StackPanel
+        {
+            Orientation = Orientation.Horizontal, Spacing = 10,
+            HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom,
+        };
+        actions.Children.Add(cancel);
+        actions.Children.Add(primary);
+        Grid.SetRow(actions, 3);
+        surface.Children.Add(actions);
+        var viewport = Content as FrameworkElement;
+        var dialog = new ContentDialog
+        {
+            Content = surface, XamlRoot = Content.XamlRoot,
+            RequestedTheme = viewport?.ActualTheme ?? ElementTheme.Default,
+            Resources =
+            {
+                ["ContentDialogMaxWidth"] = Math.Max(width + 48, viewport?.ActualWidth ?? 0),
+                ["ContentDialogMaxHeight"] = viewport?.ActualHeight > 0
+                    ? viewport.ActualHeight : double.PositiveInfinity,
+            },
+        };
+        activeComfortSheet = dialog;
+        var confirmed = false;
+        void Apply() => primary.IsEnabled = canSubmit?.Invoke() ?? true;
+        cancel.Click += (_, _) => dialog.Hide();
+        primary.Click += async (_, _) =>
+        {
+            if (submit is not null)
+            {
+                primary.IsEnabled = false;
+                try
+                {
+                    if (!await submit())
+                    {
+                        Apply();
+                        return;
+                    }
+                }
+                catch (Exception error)
+                {
+                    Snack(error.Message);
+                    Apply();
+                    return;
+                }
+            }
+            confirmed = true;
+            dialog.Hide();
+        };
+        if (canSubmit is not null)
+        {
+            HookInput(dialog, Apply);
+            Apply();
+        }
+        await dialog.ShowAsync();
+        if (ReferenceEquals(activeComfortSheet, dialog))
+            activeComfortSheet = null;
+        return confirmed;
+    }
+
+    private void QStandPairingSection()
+    {
+        var status = QBle?["stand_pairing"];
+        var connected = QBleReady;
+        var supported = Text(status, "support", "") == "supported";
+        var phase = Count(status, "phase");
+        var error = Count(status, "error");
+        var pending = Flag(status, "pending");
+        var active = Flag(status, "active");
+        var busy = Flag(state, "busy") || Flag(QBle, "capturing")
+            || Flag(QBle, "streaming") || Flag(QBle, "firmware_busy");
+        var bound = false;
+        var peerConnected = false;
+        if (QBle?["accessories"] is JsonArray accessories)
+            foreach (var accessory in accessories)
+            {
+                if (Count(accessory, "remote_type") != 2 || !Flag(accessory, "bound")) continue;
+                bound = true;
+                peerConnected = Flag(accessory, "connected");
+            }
+
+        var core = Text(QBle, "paired_address", "");
+        var session = Text(status, "session", "");
+        var unknown = Flag(status, "unknown");
+        var recovering = Flag(status, "recovering");
+        var content = new List<UIElement>();
+        string stateKey;
+        if (!connected) stateKey = "offline";
+        else if (Text(status, "support", "") == "unsupported") stateKey = "unsupported";
+        else if (recovering) stateKey = "recovering";
+        else if (Flag(status, "cancelling")) stateKey = "cancelling";
+        else if (Flag(status, "starting")) stateKey = "starting";
+        else if (unknown) stateKey = "unknown";
+        else if (!supported) stateKey = "checking";
+        else stateKey = phase switch
+        {
+            1 => "searching",
+            2 => "candidates",
+            3 => "connecting",
+            4 => "verifying",
+            5 => "committing",
+            6 => error == 0 ? "completed" : "failed",
+            7 => "timeout",
+            8 => "cancelled",
+            9 => "failed",
+            _ => peerConnected ? "connected" : bound ? "disconnected" : "unpaired",
+        };
+        var statusLabel = Label(L10n.T("win.q.stand." + stateKey), 12);
+        statusLabel.Name = "QStandPairingStatus";
+        content.Add(statusLabel);
+        if (active && !recovering && Count(status, "remaining_seconds") > 0)
+            content.Add(Label(L10n.F("win.q.stand.remaining",
+                Count(status, "remaining_seconds")), 11.5, true));
+        if (connected && supported && error > 0 && error <= 11)
+            content.Add(QRecorderNotice(L10n.T("win.q.stand.error." + error), true));
+        var open = Button(L10n.T(bound ? "win.q.stand.replace" : "win.q.stand.add"),
+            PairStandAsync);
+        open.Name = "QStandPairingOpen";
+        open.IsEnabled = connected && !busy && Flag(status, "can_start");
+        content.Add(QRecorderActions(open));
+        if ((bound && !peerConnected) || recovering)
+        {
+            var reconnect = Button(L10n.T("win.q.stand.reconnect"), ReconnectStandAsync);
+            reconnect.Name = "QStandPairingReconnect";
+            reconnect.IsEnabled = connected && !busy && Flag(status, "can_reconnect");
+            content.Add(QRecorderActions(reconnect));
+        }
+        if (connected && phase == 2 && !unknown && !recovering
+            && status?["candidates"] is JsonArray candidates)
+            foreach (var candidate in candidates)
+            {
+                var id = Count(candidate, "id");
+                var address = Text(candidate, "address", "");
+                var tail = address.Length >= 4 ? address[^4..] : address;
+                var select = Button(L10n.F("win.q.stand.candidate", tail),
+                    () => SelectStandCandidateAsync(id));
+                select.Name = "QStandPairingCandidate" + id;
+                select.IsEnabled = !busy && !pending && Flag(candidate, "pairable");
+                content.Add(QRecorderActions(select));
+            }
+        if (connected && supported && !recovering && (active
+            || (unknown && session != "0" && session.Length > 0)))
+        {
+            var cancel = Button(L10n.T("win.q.stand.cancel"), CancelPairingAsync);
+            cancel.Name = "QStandPairingCancel";
+            cancel.IsEnabled = !pending;
+            content.Add(QRecorderActions(cancel));
+        }
+        if (connected && unknown && !pending)
+            content.Add(QRecorderActions(Button(L10n.T("win.q.stand.check"),
+                RefreshPairingStatusAsync)));
+        if (connected && supported && !peerConnected)
+            content.Add(Label(L10n.T("win.q.stand.instructions"), 11.5, true));
+        if (active || phase == 7 || phase == 9)
+            content.Add(new Expander
+            {
+                Header = L10n.T("win.q.stand.recoveryTitle"),
+                Content = Label(L10n.T("win.q.stand.recoveryInstructions"), 11.5, true),
+                HorizontalAlignment = HorizontalAlignment.Stretch,
+            });
+        Section(L10n.T("win.q.v4.remote.stand"), [.. content]);
+    }
+
+    private async Task VerifyStandPairingPreviewAsync(string directory)
+    {
+        if (!preview || engine is not null)
+            throw new InvalidOperationException("Pairing preview must be isolated.");
+        var original = state.DeepClone().AsObject();
+        var checks = 0;
+        void Check(bool passed, string check)
+        {
+            if (!passed) throw new InvalidOperationException("Pairing preview failed: " + check);
+            checks++;
+        }
+        void ApplyCase(JsonObject scenario)
+        {
+            state["selected"] = "devices";
+            state["q_ble"] = scenario;
+            state["notice"] = "";
+            Render();
+            Root.UpdateLayout();
+        }
+        bool Enabled(string name) => PreviewDescendants<Button>(Page)
+            .Any(button => button.Name == name && button.IsEnabled);
+        string StatusText() => PreviewDescendants<TextBlock>(Page)
+            .FirstOrDefault(text => text.Name == "QStandPairingStatus")?.Text ?? "";
+        JsonObject Variant(int phase, bool paired, bool connected)
+        {
+            var ble = original["q_ble"]!.DeepClone().AsObject();
+            ble["connected"] = true;
+            ble["capturing"] = false;
+            ble["streaming"] = false;
+            ble["firmware_busy"] = false;
+            ble["stand_pairing"] = new JsonObject
+            {
+                ["support"] = "supported",
+                ["authority"] = true,
+                ["selected"] = true,
+                ["can_start"] = !(phase is >= 1 and <= 5),
+                ["can_reconnect"] = paired,
+                ["session"] = "7",
+                ["phase"] = phase,
+                ["error"] = 0,
+                ["selected_id"] = 0,
+                ["candidate_count"] = 2,
+                ["pending"] = false,
+                ["starting"] = false,
+                ["cancelling"] = false,
+                ["unknown"] = false,
+                ["recovering"] = false,
+                ["active"] = phase is >= 1 and <= 5,
+                ["remaining_seconds"] = 60,
+                ["candidates"] = new JsonArray(
+                    new JsonObject
+                    {
+                        ["id"] = 1,
+                        ["address"] = "XXXXXXXXXXF11",
+                        ["pairable"] = true,
+                        ["connected"] = false
+                    },
+                    new JsonObject
+                    {
+                        ["id"] = 2,
+                        ["address"] = "XXXXXXXXXXF12",
+                        ["pairable"] = true,
+                        ["connected"] = false
+                    }),
+            };
+            ble["accessories"] = new JsonArray(new JsonObject
+            {
+                ["id"] = 2,
+                ["name"] = "Paired Stand",
+                ["current"] = true,
+                ["remote_type"] = 2,
+                ["bound"] = paired,
+                ["connected"] = connected,
+                ["battery"] = 88,
+                ["firmware"] = "5115108",
+                ["latest"] = "",
+                ["serial"] = "ffffffffffff",
+                ["instruction"] = "",
+                ["update_ready"] = true,
+                ["updatable"] = true,
+                ["slot"] = 2,
+                ["gatt_role"] = "client",
+            });
+            return ble;
+        }
+        try
+        {
+            state["busy"] = false;
+            foreach (var language in new[] { "zh-Hans", "en", "ja" })
+            {
+                L10n.SetLanguage(language);
+                ApplyCase(Variant(0, false, false));
+                Check(Enabled("QStandPairingOpen"), "ready can add " + language);
+                Check(!StatusText().StartsWith("win.q.", StringComparison.Ordinal),
+                    "status localized " + language);
+
+                ApplyCase(Variant(0, true, false));
+                Check(Enabled("QStandPairingReconnect"),
+                    "offline bound stand can reconnect");
+                Check(((Button)PreviewElement(Page, "QStandPairingOpen")).Content?.ToString()
+                    == L10n.T("win.q.stand.replace"), "bound stand uses replace label");
+
+                var unsupported = Variant(0, false, false);
+                unsupported["stand_pairing"]!["support"] = "unsupported";
+                unsupported["stand_pairing"]!["can_start"] = false;
+                ApplyCase(unsupported);
+                Check(!Enabled("QStandPairingOpen")
+                    && StatusText() == L10n.T("win.q.stand.unsupported"),
+                    "older firmware needs update");
+
+                var offline = Variant(0, false, false);
+                offline["link"] = "off";
+                ApplyCase(offline);
+                Check(!Enabled("QStandPairingOpen"), "offline cannot mutate");
+
+                var ota = Variant(0, false, false);
+                ota["firmware_busy"] = true;
+                ApplyCase(ota);
+                Check(!Enabled("QStandPairingOpen"), "OTA disables pairing");
+
+                ApplyCase(Variant(2, false, false));
+                Check(Enabled("QStandPairingCandidate1")
+                    && Enabled("QStandPairingCandidate2"),
+                    "multiple candidates are selectable");
+                Check(!Enabled("QStandPairingOpen")
+                    && Enabled("QStandPairingCancel"),
+                    "active window can cancel");
+
+                var rejected = Variant(2, false, false);
+                rejected["stand_pairing"]!["candidates"]![0]!["pairable"] = false;
+                ApplyCase(rejected);
+                Check(!Enabled("QStandPairingCandidate1"),
+                    "unauthorized candidate stays disabled");
+
+                var unknown = Variant(3, false, false);
+                unknown["stand_pairing"]!["unknown"] = true;
+                ApplyCase(unknown);
+                Check(StatusText() == L10n.T("win.q.stand.unknown"),
+                    "lost result never shows success");
+
+                var recovery = Variant(9, true, false);
+                recovery["stand_pairing"]!["recovering"] = true;
+                recovery["stand_pairing"]!["can_start"] = false;
+                ApplyCase(recovery);
+                Check(!Enabled("QStandPairingOpen")
+                    && Enabled("QStandPairingReconnect"),
+                    "unknown commit only offers recovery");
+
+                ApplyCase(Variant(6, true, true));
+                Check(StatusText() == L10n.T("win.q.stand.completed"),
+                    "confirmed pairing shows completed");
+                var completedError = Variant(6, true, true);
+                completedError["stand_pairing"]!["error"] = 3;
+                ApplyCase(completedError);
+                Check(StatusText() != L10n.T("win.q.stand.completed"),
+                    "rejected action cannot show completion");
+            }
+            await SaveLaunchPreviewAsync(directory, "stand-pairing-completed");
+            await File.WriteAllTextAsync(Path.Combine(directory,
+                "stand-pairing-checks.log"), $"PASS {checks} stand pairing UI checks\n");
+        }
+        finally
+        {
+            state = original;
+        }
+    }
+
+    private async Task RefreshAccountStatusAsync(bool force = false)
+    {
+        if (preview || engine is null
+            || selected != "account" && (!onboardingActive || onboardingStep != OnboardingStep.Ending)
+            || Flag(state, "busy") || !Flag(state["account"], "logged_in")
+            || Flag(state["account"], "loading"))
+            return;
+        var identity = Text(state["account"], "id", "");
+        if (!force && identity == accountRefreshIdentity
+            && DateTimeOffset.UtcNow - accountRefreshedAt < TimeSpan.FromMinutes(1))
+            return;
+        accountRefreshIdentity = identity;
+        accountRefreshedAt = DateTimeOffset.UtcNow;
+        await CommandAsync("account_refresh", null, null, null);
+    }
+
+    private Button AccountNameEditButton()
+    {
+        var button = IconButton("\uE70F", L10n.T("auth.profile.editName"), EditAccountNameAsync);
+        button.IsEnabled = (engine is not null || preview) && !Flag(state, "busy")
+            && !Flag(state["account"], "loading");
+        return button;
+    }
+
+    private async Task EditAccountNameAsync()
+    {
+        var field = Field(new TextBox
+        {
+            Text = Text(state["account"], "name", ""),
+            PlaceholderText = L10n.T("auth.profile.nameField"),
+            MaxLength = 200,
+        });
+        var primary = DirectoryPrimaryButton(L10n.T("common.save"), () => Task.CompletedTask);
+        primary.IsEnabled = !string.IsNullOrWhiteSpace(field.Text);
+        field.TextChanged += (_, _) => primary.IsEnabled = !string.IsNullOrWhiteSpace(field.Text);
+        field.Loaded += (_, _) => field.Focus(FocusState.Programmatic);
+        if (!await ComfortSheetAsync(L10n.T("auth.profile.editName"), "", field,
+            L10n.T("common.save"), primary, width: 420d) || preview)
+            return;
+        await CommandAsync("account_name", "name", JsonValue.Create(field.Text.Trim()), null);
+    }
+
+    private static string AccountDate(JsonNode status, params string[] keys)
+    {
+        var seconds = keys.Select(key => Count(status, key)).DefaultIfEmpty(0L).Max();
+        if (seconds <= 0) return "—";
+        try
+        {
+            return DateTimeOffset.FromUnixTimeSeconds(seconds).ToLocalTime()
+                .ToString(L10n.T("win.settings.account.dateFormat"), CultureInfo.InvariantCulture);
+        }
+        catch (ArgumentOutOfRangeException)
+        {
+            return "—";
+        }
+    }
+}

@@ -1,0 +1,451 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.Json.Nodes;
+using System.Threading.Tasks;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Automation;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Markup;
+using Microsoft.UI.Xaml.Media;
+using Microsoft.UI.Xaml.Media.Imaging;
+using Windows.System;
+
+namespace Relay.Settings;
+
+public partial class MainWindow : Window, IComponentConnector
+{
+    private FrameworkElement HomeKeycap(string id)
+    {
+        var dark = comfortTheme == "Dark";
+        Border Cap(string legend) => new()
+        {
+            Child = new Grid { Children =
+            {
+                new TextBlock
+                {
+                    Text = legend,
+                    FontSize = 10,
+                    FontWeight = Microsoft.UI.Text.FontWeights.Medium,
+                    FontFamily = (Microsoft.UI.Xaml.Media.FontFamily)Application.Current.Resources["RelayReadingFont"],
+                    Foreground = new SolidColorBrush(Microsoft.UI.Colors.Black),
+                    HorizontalAlignment = HorizontalAlignment.Left,
+                    VerticalAlignment = VerticalAlignment.Bottom,
+                    IsTextSelectionEnabled = false
+                }
+            } },
+            Height = 36,
+            Width = legend.Contains("+") ? 88 : legend is "Caps" or "Scroll" ? 54 : 36,
+            Padding = new Thickness(5, 4, 5, 5),
+            CornerRadius = new CornerRadius(4.695652173913044),
+            Background = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 255, 240, 0)),
+            BorderBrush = new SolidColorBrush(Microsoft.UI.Colors.Black),
+            BorderThickness = new Thickness(dark ? 0 : 0.75),
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        FrameworkElement capElement;
+        if (id.StartsWith("ctrl_"))
+        {
+            var word = id[5..] switch { "win" => "Win", "shift" => "Shift", var other => other.ToUpperInvariant() };
+            var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 5, VerticalAlignment = VerticalAlignment.Center, Children = { Cap("Ctrl") } };
+            var plus = Label("+", 12, true); plus.VerticalAlignment = VerticalAlignment.Center;
+            row.Children.Add(plus);
+            row.Children.Add(Cap(word));
+            capElement = row;
+        }
+        else
+        {
+            capElement = id switch
+            {
+                DefaultTriggerKey or "left_alt" => Cap("Alt"),
+                "left_ctrl" or "right_ctrl" => Cap("Ctrl"),
+                "right_shift" => Cap("Shift"),
+                "caps_lock" => Cap("Caps"),
+                "scroll_lock" => Cap("Scroll"),
+                "f12" => Cap("F12"),
+                _ => Cap(KeyFace(id).face)
+            };
+        }
+        capElement.Name = "HomeTriggerKeycap";
+        ToolTipService.SetToolTip(capElement, KeyFace(id).description);
+        AutomationProperties.SetName(capElement, KeyFace(id).description);
+        return capElement;
+    }
+
+    private Border HomePromotionCard(JsonNode home, out Grid artwork, bool accountPage = false)
+    {
+        artwork = new Grid { Height = accountPage ? 120 : 160, Background = ThemeBrush("RelayBlueBrush") };
+        artwork.Children.Add(new Image
+        {
+            Source = new BitmapImage(new Uri(accountPage ? "ms-appx:///Assets/HomePromoEarlySupporterHero.jpg" : "ms-appx:///Assets/HomePromoEarlySupporter.jpg")),
+            Stretch = Microsoft.UI.Xaml.Media.Stretch.UniformToFill,
+            HorizontalAlignment = HorizontalAlignment.Stretch,
+            VerticalAlignment = VerticalAlignment.Stretch
+        });
+        var eyebrow = Label(L10n.T("promotion.eyebrow"), 10);
+        eyebrow.Foreground = new SolidColorBrush(Microsoft.UI.Colors.Black);
+        var badge = new Border
+        {
+            Child = eyebrow,
+            Padding = new Thickness(4),
+            CornerRadius = new CornerRadius(4),
+            Background = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 244, 253, 84)),
+            Margin = new Thickness(15, 13, 0, 0),
+            HorizontalAlignment = HorizontalAlignment.Left,
+            VerticalAlignment = VerticalAlignment.Top
+        };
+        Canvas.SetZIndex(badge, 1);
+        artwork.Children.Add(badge);
+        var close = IconButton("\uE711", L10n.T("common.close"), async () =>
+        {
+            homePromotionDismissed = true;
+            try { if (engine != null) await state.SaveConfig(engine); } catch (Exception ex) { ShowError(ex); }
+            Render(); SetStatus(L10n.T("home.status.promoRemoved"));
+        });
+        close.Width = 22; close.Height = 22; close.MinWidth = 22; close.MinHeight = 22;
+        close.Padding = new Thickness(0);
+        close.CornerRadius = new CornerRadius(11);
+        close.Foreground = new SolidColorBrush(Microsoft.UI.Colors.White);
+        close.Background = new SolidColorBrush(Windows.UI.Color.FromArgb(90, 0, 0, 0));
+        close.HorizontalAlignment = HorizontalAlignment.Right;
+        close.VerticalAlignment = VerticalAlignment.Top;
+        close.Margin = new Thickness(0, 13, 13, 0);
+        close.Opacity = 0;
+        close.IsHitTestVisible = false;
+        Canvas.SetZIndex(close, 2);
+        if (!accountPage) artwork.Children.Add(close);
+        var title = Label(L10n.T("promotion.cardTitle"), 20, false);
+        title.FontFamily = (Microsoft.UI.Xaml.Media.FontFamily)Application.Current.Resources["RelayDisplayFont"];
+        title.FontWeight = Microsoft.UI.Text.FontWeights.Medium;
+        title.MaxLines = 1;
+        title.TextTrimming = TextTrimming.CharacterEllipsis;
+        ToolTipService.SetToolTip(title, title.Text);
+        var caption = Label(L10n.T("promotion.caption"), 12, false);
+        caption.FontFamily = (Microsoft.UI.Xaml.Media.FontFamily)Application.Current.Resources["RelayBodyFont"];
+        caption.Opacity = .75;
+        caption.MaxLines = 3;
+        var copy = new StackPanel { Spacing = 8, Margin = new Thickness(20, 0, 20, 0), Children = { title, caption } };
+        var action = BrandFillButton(L10n.T("promotion.actionShort").ToUpperInvariant(), () => Launcher.LaunchUriAsync(new Uri("https://promo.example/promotion/earlySupporter?ref=pathfinder&placement=home_card")).AsTask());
+        action.Margin = new Thickness(20, 0, 20, 0);
+        var card = HomeSurface(new StackPanel { Spacing = 20, Children = { artwork, copy, action } }, new Thickness(0, 0, 0, 20));
+        card.Visibility = !accountPage && homePromotionDismissed ? Visibility.Collapsed : Visibility.Visible;
+        card.PointerEntered += (_, _) => close.Opacity = 1;
+        card.PointerExited += (_, _) => close.Opacity = 0;
+        close.GotFocus += (_, _) => close.Opacity = 1;
+        return card;
+    }
+
+    private static Button BrandFillButton(string text, Func<Task> click)
+    {
+        var label = new TextBlock
+        {
+            Text = text,
+            FontSize = 12,
+            FontWeight = Microsoft.UI.Text.FontWeights.Medium,
+            Foreground = new SolidColorBrush(Microsoft.UI.Colors.White),
+            HorizontalAlignment = HorizontalAlignment.Center,
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        var button = new Button
+        {
+            Content = label,
+            Background = ThemeBrush("RelayBlueBrush"),
+            Foreground = new SolidColorBrush(Microsoft.UI.Colors.White),
+            BorderThickness = new Thickness(0),
+            CornerRadius = new CornerRadius(4),
+            Height = 32,
+            Padding = new Thickness(0),
+            HorizontalAlignment = HorizontalAlignment.Stretch,
+            HorizontalContentAlignment = HorizontalAlignment.Center
+        };
+        var textBrush = new SolidColorBrush(Microsoft.UI.Colors.White);
+        button.Resources["ButtonForeground"] = textBrush; button.Resources["ButtonForegroundPointerOver"] = textBrush;
+        button.Resources["ButtonForegroundPressed"] = textBrush; button.Resources["ButtonForegroundDisabled"] = textBrush;
+        button.Resources["ButtonBackgroundPointerOver"] = ThemeBrush("RelayBlueBrush");
+        button.Resources["ButtonBackgroundPressed"] = ThemeBrush("RelayBlueBrush");
+        button.Click += async (_, _) => await click();
+        return button;
+    }
+
+    private async Task ExportHomePreviewAsync(string directory)
+    {
+        if (!preview || engine != null) throw new InvalidOperationException("Home preview must be isolated.");
+        await VerifyHomeSharePreviewAsync(directory);
+        state["version"] = typeof(MainWindow).Assembly.GetName().Version!.ToString(3);
+        selected = "home";
+        foreach (var (name, width, dark, triggerKey) in new[]
+        {
+            ("home", 1120, false, DefaultTriggerKey),
+            ("home-dark", 1120, true, DefaultTriggerKey),
+            ("home-ctrl-win", 1120, false, "ctrl_win"),
+            ("home-right-ctrl", 1120, false, "right_ctrl"),
+            ("home-narrow", 720, false, DefaultTriggerKey),
+            ("home-narrow-chord", 720, false, "ctrl_f24")
+        })
+        {
+            Config["trigger_key"] = triggerKey;
+            Root.RequestedTheme = dark ? ElementTheme.Dark : ElementTheme.Light;
+            var scale = Root.XamlRoot.RasterizationScale;
+            AppWindow.ResizeClient(new((int)(width * scale), (int)(800 * scale)));
+            Render();
+            await Task.Delay(350);
+            PageScroll.ChangeView(null, 0, null, true);
+            await Task.Delay(150);
+            await SaveLaunchPreviewAsync(directory, name);
+        }
+        historySearch = true;
+        Root.RequestedTheme = ElementTheme.Light;
+        var widePointScale = Root.XamlRoot.RasterizationScale;
+        AppWindow.ResizeClient(new((int)(1120 * widePointScale), (int)(800 * widePointScale)));
+        Render();
+        await Task.Delay(350); PageScroll.ChangeView(null, 0, null, true); await Task.Delay(150);
+        await SaveLaunchPreviewAsync(directory, "home-history-search");
+        historySearch = false;
+    }
+
+    private static string? RecordedHotkey(IReadOnlySet<string> keys)
+    {
+        if (keys.Count == 1)
+        {
+            var single = keys.First();
+            if (AllKeys.Any(key => key.value == single && !single.StartsWith("ctrl_"))) return single;
+        }
+        bool Ctrl(string key) => key is "left_ctrl" or "right_ctrl";
+        if (!keys.Any(Ctrl)) return null;
+        if (keys.Contains("win") && CanonicalChordPermutation(["win"])) return "ctrl_win";
+        if (keys.Any(key => key is "left_shift" or "right_shift") && CanonicalChordPermutation(["left_shift", "right_shift"])) return "ctrl_shift";
+        var nonModifier = keys.Where(key => key.StartsWith("key_") || key == "f12").ToArray();
+        if (nonModifier.Length == 1 && CanonicalChordPermutation([nonModifier[0]])) return "ctrl_" + (nonModifier[0] == "f12" ? "f12" : nonModifier[0][4..]);
+        if (keys.Contains(DefaultTriggerKey) && keys.SetEquals(["left_ctrl", DefaultTriggerKey])) return DefaultTriggerKey;
+        return null;
+    }
+
+    private static string? CaptureKey(Microsoft.UI.Xaml.Input.KeyRoutedEventArgs args)
+    {
+        var undecoratedKey = args.Key switch
+        {
+            Windows.System.VirtualKey.Control => Windows.System.VirtualKey.RightControl,
+            Windows.System.VirtualKey.Menu => Windows.System.VirtualKey.RightMenu,
+            Windows.System.VirtualKey.Shift => Windows.System.VirtualKey.RightShift,
+            _ => default
+        };
+        var rightSideDown = undecoratedKey != default &&
+            (Microsoft.UI.Input.InputKeyboardSource.GetKeyStateForCurrentThread(undecoratedKey) & Windows.UI.Core.CoreVirtualKeyStates.Down) != 0;
+        if (TriggerKeyFor(args.Key, args.KeyStatus, rightSideDown) is { } trigger) return trigger;
+        if (args.Key is Windows.System.VirtualKey.LeftWindows or Windows.System.VirtualKey.RightWindows) return "win";
+        if (args.Key is Windows.System.VirtualKey.Shift or Windows.System.VirtualKey.LeftShift) return "left_shift";
+        if (args.Key is >= Windows.System.VirtualKey.A and <= Windows.System.VirtualKey.Z or >= Windows.System.VirtualKey.F1 and <= Windows.System.VirtualKey.F24) return "key_" + args.Key.ToString().ToLowerInvariant();
+        return "unsupported_" + args.Key;
+    }
+
+    private async Task ShowCustomHotkeyAsync()
+    {
+        var old = Config["chord_hotkey"]?.GetValue<string>();
+        var timeout = (int)Config.Int("chord_hotkey_timeout_ms", 1_500);
+        Config["chord_hotkey"] = TriggerCaptureProtocol.CaptureSentinel;
+        Config["chord_hotkey_timeout_ms"] = TriggerCaptureProtocol.TimeoutMilliseconds;
+        await state.SaveConfig(engine!);
+        SetStatus(L10n.T("hotkeys.status.recordingShort"));
+        var recorded = new HashSet<string>(StringComparer.Ordinal);
+
+        double controlWidth = 0;
+        foreach (var item in Root.XamlRoot.ContentIslandEnvironment.AppWindowId.Value == 0
+            ? Array.Empty<FrameworkElement>() : WindowContentRoot().Descendants().OfType<FrameworkElement>())
+            if (item.Name == "HomeTriggerPanel") controlWidth = Math.Max(item.ActualWidth, item.MinWidth) - 16;
+        var box = new TextBox
+        {
+            IsReadOnly = true,
+            AcceptsReturn = true,
+            TextWrapping = TextWrapping.Wrap,
+            MinHeight = 140,
+            Width = controlWidth > 0 ? controlWidth : 400,
+            Margin = new Thickness(0, 10, 0, 16),
+            FontFamily = (Microsoft.UI.Xaml.Media.FontFamily)Application.Current.Resources["RelayCodeFont"],
+            Text = L10n.T("hotkeys.capture"),
+            MaxHeight = 320
+        };
+        ContentDialog? settingsDialog = null;
+        var keepRecorded = false;
+        void Retire(bool keepValue)
+        {
+            if (box.XamlRoot != null && box.XamlRoot != settingsDialog?.XamlRoot) box.Resources.Clear();
+            recorded.Clear();
+            keepRecorded = keepValue;
+        }
+        box.KeyDown += (_, args) =>
+        {
+            string? key;
+            try { key = CaptureKey(args); } catch (NotSupportedException ex) { ShowError(ex); return; }
+            if (key is null) return;
+            args.Handled = true;
+            recorded.Add(key);
+            box.Text = DisplayTriggerKey(key);
+            PageScroll.ChangeView(null, null, null, true);
+            if (recorded.Contains(DefaultTriggerKey) || RecordedHotkey(recorded) is not null) box.DispatcherQueue.TryEnqueue(() => settingsDialog?.Hide());
+            else if (box.Text != L10n.T("hotkeys.unsupported")) box.Text = L10n.T("hotkeys.captureCount", RecordedHotkey(recorded) ?? "...", box.Text);
+            else box.Text = L10n.T("hotkeys.unsupportedCapture");
+        };
+        box.KeyUp += (_, args) =>
+        {
+            try
+            {
+                if (recorded.Remove(CaptureKey(args)!) && recorded.Count == 0)
+                    box.DispatcherQueue.TryEnqueue(() => settingsDialog?.Hide());
+            }
+            catch (NotSupportedException) { }
+        };
+        var finish = new TaskCompletionSource();
+        settingsDialog = new ContentDialog
+        {
+            Title = L10n.T("hotkeys.addLine"),
+            Content = new StackPanel
+            {
+                HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment.Stretch,
+                Children = { Page("home.trigger.help", false), box }
+            },
+            CloseButtonText = L10n.T("common.close"),
+            XamlRoot = Root.XamlRoot,
+            Resources = { ["ContentDialogMaxWidth"] = 620d }
+        };
+        settingsDialog.CloseButtonClick += (dialog, _) => Retire(false);
+        settingsDialog.Closed += async (_, _) =>
+        {
+            Retire(false);
+            try
+            {
+                var current = Config["chord_hotkey"]?.GetValue<string>();
+                if (!keepRecorded)
+                {
+                    if (current is null or TriggerCaptureProtocol.CaptureSentinel) Config["chord_hotkey"] = old ?? "";
+                    Config["chord_hotkey_timeout_ms"] = timeout;
+                    await state.SaveConfig(engine!);
+                }
+                SetStatus(L10n.T("status.settingsSaved")); finish.TrySetResult();
+            }
+            catch (Exception ex) { finish.TrySetException(ex); }
+        };
+        var shown = settingsDialog.ShowAsync();
+        await finish.Task;
+        await shown;
+    }
+
+    private static string RelaySymbolGlyph(string symbol, string fallback = "\uE945") => symbol switch
+    {
+        "house" => "\uE80F",
+        "brain" => "\uE950",
+        "viewfinder" => "\uE7B3",
+        "person" or "person.crop.circle" or "person.badge.key" => "\uE77B",
+        "person.2" or "person.crop.circle.badge.plus" => "\uE716",
+        "slider.horizontal.3" => "\uE713",
+        "info.circle" => "\uE946",
+        "message" => "\uE8F2",
+        "bubble.left.and.bubble.right" => "\uE8BD",
+        "envelope" => "\uE715",
+        "phone" => "\uE717",
+        "calendar" => "\uE787",
+        "clock" => "\uE823",
+        "checklist" => "\uE9D5",
+        "text.quote" or "note.text" => "\uE70B",
+        "arrow.turn.down.right" => "\uE72A",
+        "doc.text" => "\uE8A5",
+        "book.closed" or "character.book.closed" => "\uE82D",
+        "folder" => "\uE8B7",
+        "shippingbox" => "\uE7B8",
+        "tag" => "\uE8EC",
+        "tablecells" or "square.grid.2x2" => "\uE80A",
+        "terminal" => "\uE756",
+        "chevron.left.forwardslash.chevron.right" => "\uE943",
+        "keyboard" => "\uE765",
+        "app.badge" => "\uE8A7",
+        "globe" => "\uE774",
+        "link" => "\uE71B",
+        "magnifyingglass" => "\uE721",
+        "mappin.and.ellipse" => "\uE707",
+        "play.rectangle" => "\uE714",
+        "creditcard" => "\uE8C7",
+        "star.fill" or "star" => "\uE734",
+        "sparkles" or "wand.and.stars" => "\uE945",
+        _ => fallback
+    };
+
+    private static FontIcon RelaySymbolIcon(string symbol, double size = 16) => new()
+    {
+        Glyph = RelaySymbolGlyph(symbol), FontSize = size
+    };
+
+    private static string MemoryFactSymbol(string category) => category switch
+    {
+        "address" => "mappin.and.ellipse",
+        "email" => "envelope",
+        "phone" => "phone",
+        "contact" => "person",
+        "account" => "person.badge.key",
+        "projectCode" => "shippingbox",
+        "term" => "character.book.closed",
+        "alias" => "arrow.turn.down.right",
+        "template" => "text.quote",
+        _ => "tag"
+    };
+
+    private static FrameworkElement AppLogo(string identifier, double size = 18)
+    {
+        var theme = comfortTheme;
+        var cacheKey = AppLogoCacheKey(identifier, theme);
+        var host = new Grid { Width = size, Height = size };
+        var initial = RelaySymbolIcon("app.badge", Math.Max(11, size - 4));
+        initial.Foreground = ThemeBrush("RelaySecondaryTextBrush");
+        initial.HorizontalAlignment = HorizontalAlignment.Center;
+        initial.VerticalAlignment = VerticalAlignment.Center;
+        var image = new Image { Width = Math.Max(10, size - 4), Height = Math.Max(10, size - 4), Stretch = Microsoft.UI.Xaml.Media.Stretch.Uniform, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Opacity = 0 };
+        var imageSurface = new Border { Width = size, Height = size, CornerRadius = new CornerRadius(Math.Max(3, size * .22)), Background = ThemeBrush("RelayCardBrush"), Child = image, Visibility = Visibility.Collapsed };
+        host.Children.Add(initial); host.Children.Add(imageSurface);
+
+        if (appLogoCache.TryGetValue(cacheKey, out var cachedLogo))
+        {
+            image.Source = cachedLogo; image.Opacity = 1; imageSurface.Visibility = Visibility.Visible; initial.Visibility = Visibility.Collapsed;
+            return host;
+        }
+
+        if (BundledAppLogo(identifier) is { } bundledAsset)
+        {
+            image.Source = BundledAppLogoSource(bundledAsset);
+            image.Opacity = 1;
+            imageSurface.Visibility = Visibility.Visible;
+            initial.Visibility = Visibility.Collapsed;
+        }
+        _ = LoadAppLogoAsync(image, imageSurface, initial, identifier, theme);
+        return host;
+    }
+
+    private static string AppLogoCacheKey(string identifier, string theme) => theme + ":" + identifier;
+
+    private static ImageSource BundledAppLogoSource(string asset)
+    {
+        var uri = new Uri("ms-appx:///Assets/AppIcons/" + asset);
+        return asset.EndsWith(".svg", StringComparison.OrdinalIgnoreCase)
+            ? new SvgImageSource(uri)
+            : new BitmapImage(uri);
+    }
+
+    private static async Task LoadAppLogoAsync(Image image, FrameworkElement imageSurface, FrameworkElement fallback, string identifier, string theme)
+    {
+        try
+        {
+            if (await AppLogoResolver.ImageUriAsync(identifier, image.ActualWidth, image.ActualHeight,
+                fileExists: path => File.Exists(path)) is not { } uri) return;
+            ImageSource source = uri.AbsoluteUri.EndsWith(".svg", StringComparison.OrdinalIgnoreCase)
+                ? new SvgImageSource(uri)
+                : new BitmapImage(uri);
+            appLogoCache[AppLogoCacheKey(identifier, theme)] = source;
+            if (comfortTheme != theme) return;
+            image.Source = source;
+            image.Opacity = 1;
+            imageSurface.Visibility = Visibility.Visible;
+            fallback.Visibility = Visibility.Collapsed;
+        }
+        catch
+        {
+        }
+    }
+}

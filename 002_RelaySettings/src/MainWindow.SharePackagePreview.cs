@@ -1,0 +1,5 @@
+namespace Relay.Settings;
+
+public partial class MainWindow
+{
+}
