@@ -30,7 +30,7 @@ sealed class InstallerWindow : Window
     string target;
     readonly string initialTarget;
     readonly bool preview;
-    static string T(string key) { return L.T(key); }
+    static string T(string key) { return Localizer.Translate(key); }
 
     internal InstallerWindow(bool previewMode)
     {

@@ -15,7 +15,7 @@ using System.Windows.Controls;
 using System.Windows.Forms;
 using System.Windows.Shell;
 
-static class L
+static class Localizer
 {
     static readonly Lazy<Dictionary<string, object>> Strings = new Lazy<Dictionary<string, object>>(Load);
 
@@ -30,7 +30,7 @@ static class L
         }
     }
 
-    internal static string T(string key)
+    internal static string Translate(string key)
     {
         var locale = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
         locale = locale == "zh" ? "zh-Hans" : locale == "ja" ? "ja" : "en";
