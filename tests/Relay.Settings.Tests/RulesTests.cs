@@ -70,4 +70,18 @@ public class RulesTests
         Assert.Equal("b a", L10n.Format("%2$@ %1$@", "a", "b"));
         Assert.Null(L10n.Format("%2$@", "a"));
     }
+
+    [Fact]
+    public void L10nFallsBackToEnglishThenTheKey()
+    {
+        L10n.SetLanguage("ja-JP");
+        try
+        {
+            Assert.Equal("Relayをインストール", L10n.T("win.installer.install"));
+            Assert.Equal("Relay Setup", L10n.T("win.installer.title"));
+            Assert.Equal("no.such.key", L10n.T("no.such.key"));
+            Assert.Null(L10n.TryGet("no.such.key"));
+        }
+        finally { L10n.SetLanguage("en"); }
+    }
 }
