@@ -274,23 +274,6 @@ public sealed partial class MainWindow {
         AppWindow.Move(new PointInt32(work.X + (work.Width - actual.Width) / 2, work.Y + (work.Height - actual.Height) / 2));
     }
 
-    private static Grid Row(string title, string caption, FrameworkElement control) {
-        var row = new Grid { MinHeight = 48, ColumnSpacing = 14, Padding = new(0, 12, 0, 12) };
-        row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(200) });
-        row.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-        row.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-        var text = Stack(Label(title, 13.5));
-        text.Spacing = 4;
-        if (!string.IsNullOrWhiteSpace(caption)) text.Children.Add(Label(caption, 11.5, soft: true));
-        text.VerticalAlignment = VerticalAlignment.Center;
-        row.Children.Add(text);
-        control.VerticalAlignment = VerticalAlignment.Center;
-        Grid.SetColumn(control, 1);
-        row.Children.Add(control);
-        return row;
-    }
-
     private UIElement Picker(string key, string title, string caption, params Choice[] choices) {
         var picker = new RelayPicker(ThemeBrush) { MaxWidth = 200 };
         picker.SetOptions(choices);

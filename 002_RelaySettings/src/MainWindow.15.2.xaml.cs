@@ -199,8 +199,6 @@ public partial class MainWindow
         }
     };
 
-    string HomeLabel(string key, string fallback) => Text(state["home"]?["labels"], key, fallback);
-
     internal static string EntryKey((System.Text.Json.Nodes.JsonNode Entry, bool Observed) entry)
         => (entry.Observed ? "observed:" : "") + Text(entry.Entry, "id", "");
 
@@ -267,9 +265,6 @@ public partial class MainWindow
 
     double[] WaveOpacities() => waveDots.Children.Select(child => child.Opacity).ToArray();
 
-    internal static void InvokeStoryButton(Button button) 
-        => ((Microsoft.UI.Xaml.Automation.Provider.IInvokeProvider)new Microsoft.UI.Xaml.Automation.Peers.ButtonAutomationPeer(button).GetPattern(Microsoft.UI.Xaml.Automation.Peers.PatternInterface.Invoke)).Invoke();
-
     internal static bool IsWithin(DependencyObject element, DependencyObject parent)
     {
         for (; element is not null; element = ((Microsoft.UI.Xaml.Media.VisualTreeHelper.GetParent(element)))) if (element == parent) return true;
@@ -282,22 +277,9 @@ public partial class MainWindow
         checks++;
     }
 
-    internal static void InvokePortraitButton(Button button)
-        => ((Microsoft.UI.Xaml.Automation.Provider.IInvokeProvider)new Microsoft.UI.Xaml.Automation.Peers.ButtonAutomationPeer(button).GetPattern(Microsoft.UI.Xaml.Automation.Peers.PatternInterface.Invoke)).Invoke();
-
     static void CheckPortrait(bool ok, string message, ref int checks)
     {
         if (!ok) throw new InvalidOperationException("Portrait preview: " + message);
         checks++;
     }
-
-    internal static System.Text.Json.Nodes.JsonObject PortraitState(string stage = "blank") => new()
-    {
-        ["stage"] = stage,
-        ["stage_word"] = "其实",
-        ["unlocked"] = false,
-        ["generating"] = false,
-        ["failure"] = "",
-        ["account_generation"] = 1L
-    };
 }

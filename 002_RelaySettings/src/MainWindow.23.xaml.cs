@@ -225,8 +225,6 @@ public partial class MainWindow : Window
 
     Task ReloadAccountStatusAsync() => RefreshAccountStatusAsync(true);
 
-    Task OpenAccountPageAsync() => OpenAccountWebsiteAsync("account");
-
     Task OpenRedeemPageAsync() => OpenAccountWebsiteAsync("redeem");
 
     Task OpenSupportPageAsync() => OpenAccountWebsiteAsync("support");

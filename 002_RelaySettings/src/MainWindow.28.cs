@@ -12,7 +12,6 @@ namespace Relay.Settings;
 public partial class MainWindow : Window
 {
     private const double AccountCardSpacing = 24;
-    private string peopleQuery = "";
     private JsonObject state = new();
     private string peopleSelected = "";
     private string sceneSelected = "";

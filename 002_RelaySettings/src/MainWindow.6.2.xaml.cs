@@ -22,7 +22,6 @@ namespace Relay.Settings;
 
 public partial class MainWindow : Window
 {
-    enum OnboardingStep{FirstWords,Reply,Persona,Edit,Partner,Eyes}
 
     private static bool IsSupportedPlaybookPlay(JsonNode play){
         return play!=null&&Text(play,"id","") is not ("customSkill" or "codingAgent")&&Text(play,"destination","")!="skills"&&Text(play,"category","")!="actions";

@@ -84,12 +84,6 @@ public partial class MainWindow : Window
         string executable=AppIdentity(identifier);
         return InstalledApps.All.FirstOrDefault(item=>item.Executable==executable && !ClaimedByAnother(item,null))?.ExecutablePath ?? RunningExecutable([executable]);
     }
-    static bool IsSceneAppInstalled(string identifier)
-    {
-        SceneApp? sceneApp=SceneAppFor(identifier);
-        if (sceneApp is null) return ResolveAppIconSource(identifier) is not null;
-        return InstalledSceneApp(sceneApp) is not null || RunningExecutable(sceneApp.Executables) is not null;
-    }
 
     static string RunningAppName(string executable,string path,string fallback)
     {

@@ -303,24 +303,6 @@ public partial class MainWindow
 
     Task RetryPortrait(JsonNode generation) => SendPortraitAction(generation, "portrait_retry");
 
-    async Task CopyPortraitAsync(JsonObject version, Button copy)
-    {
-        try
-        {
-            DataPackage package = new();
-            package.SetText(PortraitText(version));
-            Clipboard.SetContent(package);
-            copy.Content = L10n.T("common.copied");
-            await Task.Delay(2000);
-            copy.Content = L10n.T("home.portrait.copy");
-        }
-        catch
-        {
-            Notice.Title = L10n.T("win.settings.share.copyFailed");
-            Notice.IsOpen = true;
-        }
-    }
-
     sealed class SmokeChecks
     {
         public int Checks;
@@ -376,9 +358,6 @@ public partial class MainWindow
 
     static bool MarksOnlyCurrentRow(Button row, Button current) =>
         ((Grid)row.Content).Children.OfType<FontIcon>().Single().Visibility == (row == current ? Visibility.Visible : Visibility.Collapsed);
-
-    static bool ShowsReleaseNote(IEnumerable<string> shown, ReleaseNote item) =>
-        shown.Contains(item.Title) && shown.Contains(item.Body);
 
     static Task WaitForClosedAsync(Window window)
     {

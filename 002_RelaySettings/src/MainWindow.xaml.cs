@@ -31,25 +31,10 @@ public partial class MainWindow : Window
 
     private Microsoft.UI.Xaml.Controls.ProgressBar? aboutUpdateProgress;
 
-    private const double AccountCardSpacing = 24;
-
-    private static readonly string[] SyncCategories = { "direct", "comfort" };
-
-    private static string comfortTheme = "warm-ritual";
-
-    private readonly Dictionary<string, Microsoft.UI.Xaml.Controls.Button> sidebarButtons = new();
-
     private const string BrainPathData =
         "M 12,4 C 10,0 5,2 5,5 C 1,5 1,11 4,12 C 1,15 4,19 7,18 C 7,22 12,22 12,18 L 12,4 M 12,4 C 14,0 19,2 19,5 C 23,5 23,11 20,12 C 23,15 20,19 17,18 C 17,22 12,22 12,18 M 5,5 C 5,8 8,7 8,10 M 4,12 C 7,11 8,13 7,15 M 19,5 C 19,8 16,7 16,10 M 20,12 C 17,11 16,13 17,15";
 
     private static readonly Lazy<string> RelayQSidebarPath = new(() => BuildRelayQSidebarPath());
-
-    #endregion
-
-
-    #region Relay-Q pairing dialog
-
-    private readonly System.Collections.Generic.HashSet<QCorePairingContext> qCorePairingPresented = new();
     private ContentDialog? qCorePairingDialog;
     private QCorePairingContext? qCorePairingDialogContext;
     private bool qCorePairingDialogInvalidated;
@@ -62,7 +47,6 @@ public partial class MainWindow : Window
     #region Diagnostic export
 
     private bool diagnosticExportRunning;
-    private string? diagnosticExportStatus;
     private bool diagnosticExportFailed;
     private Microsoft.UI.Xaml.Controls.Button? diagnosticExportButton;
     private Microsoft.UI.Xaml.Controls.TextBlock? diagnosticExportLabel;
@@ -71,29 +55,10 @@ public partial class MainWindow : Window
     #endregion
 
 
-    #region People list
-
-    private string? peopleSelected;
-    private string peopleQuery = "";
-
-    #endregion
-
-
     #region People preference drafts
 
     private (string Person, string Value)? peoplePreferenceSaveReceipt;
     private (string Person, string Value)? peopleNotesDraft;
-
-    #endregion
-
-
-    #region Provider presets
-
-    private static readonly (string Label, string Value)[] UrlPresets = {
-        (L10n.T("win.settings.preset.gateway"), "https://gateway.example/asr/vllm/v1"),
-        (L10n.T("win.settings.preset.openai"), "https://api.openai.com/v1"),
-        (L10n.T("win.settings.preset.custom"), ""),
-    };
 
     #endregion
 
@@ -113,15 +78,7 @@ public partial class MainWindow : Window
     private string qManualNotes = "";
     private bool qManualNotesExpanded;
 
-    #endregion
-
-
-    #region History paint cache and home promotion
-
-    private static readonly Dictionary<UiColor, ImageBrush> historyFadeCache = new();
-
     private bool homePromotionDismissed;
-    private string? homePromotionScope;
 
     #endregion
 
@@ -132,13 +89,6 @@ public partial class MainWindow : Window
     private HotkeyRecorder? customHotkeyRecorder;
     private Action? paintCustomHotkey;
     private bool customHotkeyOpen;
-
-    #endregion
-
-
-    #region Cached application icons
-
-    private static readonly Dictionary<string, ImageSource> appLogoCache = new();
     private static readonly Dictionary<string, string> appLogoFailures = new();
     private static bool appLogoBundledOnly;
     private static readonly SemaphoreSlim executableIconGate = new(1, 1);
@@ -149,23 +99,9 @@ public partial class MainWindow : Window
     #region Lab custom label preview state
 
     private bool labTopLayoutPreview;
-    private static readonly JsonNode? bundledLabLabels;
     private Grid? labDictionaryPreviewOverlay;
     private Grid? labInsightsPreviewOverlay;
     private Grid? labPreviewOverlay;
-    private readonly List<JsonObject> previewOnboardingProbes = new();
-
-    #endregion
-
-
-    #region Logo placement options
-
-    private static readonly (string Value, string Label)[] LogoPlacementOptions = {
-        ("both", L10n.T("win.settings.logoPlacement.both")),
-        ("titlebarOffset", L10n.T("win.settings.logoPlacement.titlebarOffset")),
-        ("domain", L10n.T("win.settings.logoPlacement.background")),
-        ("none", L10n.T("win.settings.logoPlacement.none")),
-    };
 
     #endregion
 
@@ -190,7 +126,6 @@ public partial class MainWindow : Window
 
     private OnboardingStep onboardingStep;
     private bool onboardingActive;
-    private string? onboardingReplayAccount;
     private bool onboardingDemo;
     private bool keyboardOnlyPreview;
     private bool keyChosen;
@@ -201,8 +136,6 @@ public partial class MainWindow : Window
     private bool keyTestPassed;
     private bool probeWired;
     private bool keyHeld;
-    private readonly Microsoft.UI.Xaml.DispatcherTimer probeTimer;
-    private readonly float[] levels;
     private Microsoft.UI.Xaml.Controls.StackPanel? waveDots;
     private bool captureListening;
     private bool microphoneCaptured;
@@ -211,10 +144,8 @@ public partial class MainWindow : Window
     private bool probeInFlight;
     private long captureStartedAt;
     private long lastWaveFrame;
-    private string? captureHint;
     private Microsoft.UI.Xaml.Controls.TextBlock? captureHintLabel;
     private Microsoft.UI.Xaml.Controls.TextBlock? qReplyHintLabel;
-    private readonly Microsoft.UI.Xaml.DispatcherTimer haloTimer;
     private ScaleTransform? haloTransform;
     private FrameworkElement? halo;
     private Microsoft.UI.Xaml.Shapes.Ellipse? haloCore;
@@ -223,7 +154,6 @@ public partial class MainWindow : Window
     private float liveLevel;
     private const string DefaultTriggerKey = "right_alt";
     private string? pendingSingleKey;
-    private readonly HashSet<VirtualKey> onboardingPressedKeys = new();
     private bool refreshingOnboardingMicrophones;
 
     #endregion
@@ -232,8 +162,6 @@ public partial class MainWindow : Window
     #region Account profile
 
     private bool profileEditing;
-    private string? profileDraftName;
-    private string? profileDraftOccupation;
 
     #endregion
 
@@ -248,13 +176,6 @@ public partial class MainWindow : Window
 
     private string qEligibilityAccount = "";
     private long qEligibilityUntil;
-
-    #endregion
-
-
-    #region Transcript-backed onboarding
-
-    private static readonly JsonObject OnboardingContract = LoadOnboardingContract();
 
     #endregion
 
@@ -275,41 +196,20 @@ public partial class MainWindow : Window
     private string qFirmwareTarget = "";
     private Microsoft.UI.Xaml.Controls.ProgressBar? qFirmwareBar;
     private Microsoft.UI.Xaml.Controls.TextBlock? qFirmwarePercentage;
-
-    private JsonObject? storyContext;
-    private readonly Dictionary<OnboardingStep, JsonObject> storyResults = new();
-    private readonly HashSet<OnboardingStep> storyCompleted = new();
-    private readonly HashSet<OnboardingStep> storyFocused = new();
-    private readonly Dictionary<OnboardingStep, int> storyTurns = new();
-    private readonly Dictionary<OnboardingStep, int> storyFailures = new();
-    private readonly Dictionary<OnboardingStep, string> storyLines = new();
-    private readonly List<string> storyHistory = new();
     private bool storyCarryPending;
     private long storyCarrySeenTurn;
-    private long storyEpoch;
     private long storySeenTurn;
     private bool storyBusy;
-    private readonly System.Collections.Generic.List<float> storyLevelHistory = new();
-    private float[]? storyFrozenEnvelope;
-    private static readonly float[] StoryFallbackEnvelope = new float[19];
-    private readonly Microsoft.UI.Xaml.DispatcherTimer storyThinkingTimer;
     private bool storyThinkingWired;
     private bool storyStillWorking;
     private long storyThinkingSince;
     private const double StoryStillWorkingAfter = 8.0;
-    private string storyHint = "";
-    private string storyError = "";
-    private string? storySelection;
-    private string storyDraft = "";
     private Microsoft.UI.Xaml.Controls.TextBlock? storyStatusLabel;
     private Microsoft.UI.Xaml.Controls.TextBox? storyEditor;
     private Microsoft.UI.Xaml.Controls.TextBox? storyComposer;
     private int storySelectionStart;
     private int storySelectionLength;
-    private string? storyEditSource;
     private bool storyEditAutoSelectPending;
-    private static readonly SolidColorBrush StoryComposerBusyInk =
-        new(UiColor.FromArgb(0xFF, 0x64, 0x74, 0x8B));
     private MainWindow.PlaybookSession? activePlaybook;
     private MainWindow.QView qView = MainWindow.QView.Live;
 
@@ -364,8 +264,6 @@ public partial class MainWindow : Window
     private const int HomeShareBackgroundWidth = 1080;
     private const int HomeShareBackgroundHeight = 1350;
 
-    private static readonly Lazy<byte[]> HomeShareBackgroundPixels = new(LoadHomeShareBackgroundPixels);
-
     #endregion
 
 
@@ -381,8 +279,6 @@ public partial class MainWindow : Window
     private readonly DispatcherTimer timer;
     private readonly Dictionary<string, RelayPicker> pickers = new();
     private readonly Dictionary<string, ToggleSwitch> toggles = new();
-
-    private JsonObject state = new();
     private string selected = "general";
     private string lastPageData = "";
 
@@ -405,8 +301,6 @@ public partial class MainWindow : Window
     private const double ProductHeight = 760;
     private const double OnboardingWidth = 1100;
     private const double OnboardingHeight = 760;
-
-    private string? sceneSelected;
     private bool refreshingDevices;
     private int historyOrigin;
     private string? historyQuery;

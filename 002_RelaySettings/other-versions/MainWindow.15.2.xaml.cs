@@ -1,0 +1,24 @@
+// Member copies from src/MainWindow.15.2.xaml.cs that lose to their twins in the build; kept here unchanged, outside the build.
+namespace Relay.Settings;
+
+partial class MainWindow
+{
+
+    string HomeLabel(string key, string fallback) => Text(state["home"]?["labels"], key, fallback);
+
+    internal static void InvokeStoryButton(Button button) 
+        => ((Microsoft.UI.Xaml.Automation.Provider.IInvokeProvider)new Microsoft.UI.Xaml.Automation.Peers.ButtonAutomationPeer(button).GetPattern(Microsoft.UI.Xaml.Automation.Peers.PatternInterface.Invoke)).Invoke();
+
+    internal static void InvokePortraitButton(Button button)
+        => ((Microsoft.UI.Xaml.Automation.Provider.IInvokeProvider)new Microsoft.UI.Xaml.Automation.Peers.ButtonAutomationPeer(button).GetPattern(Microsoft.UI.Xaml.Automation.Peers.PatternInterface.Invoke)).Invoke();
+
+    internal static System.Text.Json.Nodes.JsonObject PortraitState(string stage = "blank") => new()
+    {
+        ["stage"] = stage,
+        ["stage_word"] = "其实",
+        ["unlocked"] = false,
+        ["generating"] = false,
+        ["failure"] = "",
+        ["account_generation"] = 1L
+    };
+}

@@ -1,0 +1,17 @@
+// Member copies from src/MainWindow.7.xaml.cs that lose to their twins in the build; kept here unchanged, outside the build.
+namespace Relay.Settings;
+
+partial class MainWindow
+{
+    private bool NeedsOnboarding => Text(state, "app_state", "") == "needs_onboarding";
+
+    private JsonNode? QBle => ((state?["q_settings"] as JsonObject)?["ble"] as JsonNode);
+    private bool QRecorderAvailable => Flag(QBle, "available", true);
+    private string QBleLink => Text(QBle, "connection_state", "unknown");
+    private bool QBlePaired => Flag(QBle, "paired");
+    private bool QBleReady => Flag(QBle, "ready");
+    private string QInstalledVersion => Text(QBle, "installed_device_version", "unknown");
+    private bool QRepairBoot => Flag(QBle, "repair_boot");
+    private bool QDeveloper => Flag(state?["developer"], "enabled");
+    private bool QFirmwareOngoing => Flag(QBle, "firmware_updating");
+}

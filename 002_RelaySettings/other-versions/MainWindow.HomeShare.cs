@@ -1,0 +1,27 @@
+// Member copies from src/MainWindow.HomeShare.cs that lose to their twins in the build; kept here unchanged, outside the build.
+namespace Relay.Settings;
+
+partial class MainWindow
+{
+
+    async Task CopyPortraitAsync(JsonObject version, Button copy)
+    {
+        try
+        {
+            DataPackage package = new();
+            package.SetText(PortraitText(version));
+            Clipboard.SetContent(package);
+            copy.Content = L10n.T("common.copied");
+            await Task.Delay(2000);
+            copy.Content = L10n.T("home.portrait.copy");
+        }
+        catch
+        {
+            Notice.Title = L10n.T("win.settings.share.copyFailed");
+            Notice.IsOpen = true;
+        }
+    }
+
+    static bool ShowsReleaseNote(IEnumerable<string> shown, ReleaseNote item) =>
+        shown.Contains(item.Title) && shown.Contains(item.Body);
+}
