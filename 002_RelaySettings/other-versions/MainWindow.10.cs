@@ -1,4 +1,4 @@
-// Member copies from src/MainWindow.10.cs that lose to their twins in the build; kept here unchanged, outside the build.
+// Code moved out of the build from src/MainWindow.10.cs, kept here unchanged; the README says why.
 namespace Relay.Settings;
 
 partial class MainWindow

@@ -1,4 +1,4 @@
-// Member copies from src/MainWindow.16.xaml.cs that lose to their twins in the build; kept here unchanged, outside the build.
+// Code moved out of the build from src/MainWindow.16.xaml.cs, kept here unchanged; the README says why.
 namespace Relay.Settings;
 
 partial class MainWindow
@@ -132,4 +132,42 @@ partial class MainWindow
 
         private void OwnerSizeChanged(object sender, SizeChangedEventArgs args) => Resize();
     }
+}
+
+partial class MainWindow
+{
+
+    /// <summary>
+    /// A false value throws with the reason after a fixed prefix; each passing check increments
+    /// b.checks.
+    /// </summary>
+    private void StandPairingCheck(bool value, string reason, ref ib b)
+    {
+        if (!value)
+            throw new InvalidOperationException("Stand pairing UI: " + reason);
+        b.checks++;
+    }
+
+    /// <summary>
+    /// Clearing Page first means only the freshly built section is present, so later PreviewElement
+    /// lookups find the new elements for this device.
+    /// </summary>
+    private void RenderStandPairing(JsonObject device, ref ib b)
+    {
+        state["relayQ"] = device;
+        Page.Children.Clear();
+        QStandPairingSection();
+    }
+
+    private bool StandPairingButtonEnabled(string name, ref ib b)
+    {
+        // Yields false when the named element is missing or is not a Button.
+        return PreviewElement(Page, name) is Button button && button.IsEnabled;
+    }
+
+    /// <summary>
+    /// Throws if QStandPairingStatus is absent, because the cast gives null and reading Text then
+    /// fails.
+    /// </summary>
+    private string StandPairingStatus(ref ib b) => ((TextBlock)PreviewElement(Page, "QStandPairingStatus")).Text;
 }

@@ -35,7 +35,7 @@ using BitmapTransform = Windows.Graphics.Imaging.BitmapTransform;
 using BitmapTypedValue = Windows.Graphics.Imaging.BitmapTypedValue;
 using ColorManagementMode = Windows.Graphics.Imaging.ColorManagementMode;
 using ExifOrientationMode = Windows.Graphics.Imaging.ExifOrientationMode;
-using InterpolationMode = Windows.Graphics.Imaging.InterpolationMode;
+using InterpolationMode = Windows.Graphics.Imaging.BitmapInterpolationMode;
 using PixelDataProvider = Windows.Graphics.Imaging.PixelDataProvider;
 using ImageStream = Windows.Storage.Streams.InMemoryRandomAccessStream;
 namespace Relay.Settings

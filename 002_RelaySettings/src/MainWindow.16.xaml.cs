@@ -81,40 +81,6 @@ public sealed partial class MainWindow : Window
         }
     };
 
-    /// <summary>
-    /// A false value throws with the reason after a fixed prefix; each passing check increments
-    /// b.checks.
-    /// </summary>
-    private void StandPairingCheck(bool value, string reason, ref ib b)
-    {
-        if (!value)
-            throw new InvalidOperationException("Stand pairing UI: " + reason);
-        b.checks++;
-    }
-
-    /// <summary>
-    /// Clearing Page first means only the freshly built section is present, so later PreviewElement
-    /// lookups find the new elements for this device.
-    /// </summary>
-    private void RenderStandPairing(JsonObject device, ref ib b)
-    {
-        state["relayQ"] = device;
-        Page.Children.Clear();
-        QStandPairingSection();
-    }
-
-    private bool StandPairingButtonEnabled(string name, ref ib b)
-    {
-        // Yields false when the named element is missing or is not a Button.
-        return PreviewElement(Page, name) is Button button && button.IsEnabled;
-    }
-
-    /// <summary>
-    /// Throws if QStandPairingStatus is absent, because the cast gives null and reading Text then
-    /// fails.
-    /// </summary>
-    private string StandPairingStatus(ref ib b) => ((TextBlock)PreviewElement(Page, "QStandPairingStatus")).Text;
-
     private void OnLabPreviewKeyDown(object sender, KeyRoutedEventArgs key)
     {
         // Escape acts only while the top-layout preview is on and lab is not already selected. The

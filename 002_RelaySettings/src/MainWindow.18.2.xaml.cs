@@ -24,47 +24,6 @@ using WinRT.Interop;
 namespace Relay.Settings;
 
 public partial class MainWindow : Window {
-    private sealed class ComfortSheetSubmitProbe {
-        public Button primary;
-        public int calls;
-        public TaskCompletionSource<bool> completion;
-        public bool valid;
-        public fd owner;
-        public Func<Task<bool>> submitHandler;
-        public Func<bool> canSubmitHandler;
-        public ComfortSheetSubmitProbe() {
-        }
-        internal async Task OpenSheetAsync() {
-            await owner.ara.aqj.ComfortSheetAsync("提交状态", "", new TextBox(), "提交", primary,
-                submitHandler ??= SubmitAsync, canSubmitHandler ??= CanSubmit, 520, double.NaN);
-        }
-
-        internal Task<bool> SubmitAsync() {
-            calls++;
-            return completion.Task;
-        }
-
-        internal bool CanSubmit() {
-            return valid;
-        }
-
-        internal async Task VerifyAsync(Grid surface) {
-            MainWindow.rt(primary);
-            await Task.Delay(30);
-            owner.ard(
-                calls == 1 &&
-                !primary.IsEnabled &&
-                !((ScrollViewer)PreviewElement(surface, "ComfortSheetScroll")).IsEnabled,
-                "in-flight request disables form and submission");
-            valid = false;
-            completion.SetResult(false);
-            await Task.Delay(50);
-            owner.ard(
-                owner.ara.aqj.activeComfortSheet != null &&
-                !primary.IsEnabled,
-                "failed submit stays open and revalidates");
-        }
-    }
 
     private sealed class QStandCommands {
         public MainWindow window;

@@ -23,7 +23,6 @@ using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Windows.ApplicationModel.DynamicDependency;
-using Relay.Settings.Properties;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Graphics;
 using Windows.Media.Capture;

@@ -31,7 +31,7 @@ using global::Windows.ApplicationModel.DataTransfer;
 using Windows.Media.Capture;
 using Windows.Security.Authentication.Web;
 using WinRT.Interop;
-using ColorHelper = Windows.UI.ColorHelper;
+using ColorHelper = Microsoft.UI.ColorHelper;
 using IOPath = System.IO.Path;
 using File = System.IO.File;
 using FileMode = System.IO.FileMode;
@@ -181,7 +181,7 @@ public sealed partial class MainWindow : Window
         }
     }
     private async void QCorePairingOpening(
-        ContentDialog sender, ContentDialogOpeningEventArgs args,
+        ContentDialog sender, ContentDialogOpenedEventArgs args,
         QCorePairingContext expected)
     {
         bool opened = false;

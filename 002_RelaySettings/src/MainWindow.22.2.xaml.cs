@@ -23,7 +23,6 @@ using Windows.Storage;
 using Windows.Storage.FileProperties;
 using Windows.System;
 using Windows.UI;
-using Relay.Settings.Bridge;
 using Composition = Microsoft.UI.Composition;
 
 namespace Relay.Settings;

@@ -41,7 +41,6 @@ using ComboBox = Microsoft.UI.Xaml.Controls.ComboBox;
 using ComboBoxItem = Microsoft.UI.Xaml.Controls.ComboBoxItem;
 using HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment;
 using Image = Microsoft.UI.Xaml.Controls.Image;
-using SlashCommand = Relay.Settings.RelayAppServices.SlashCommand;
 using TextAlignment = Microsoft.UI.Xaml.TextAlignment;
 using Visibility = Microsoft.UI.Xaml.Visibility;
 using HorizontalTextAlignment = Microsoft.UI.Xaml.HorizontalAlignment;

@@ -35,7 +35,6 @@ using Windows.Graphics;
 using Windows.Storage;
 using Windows.Storage.Pickers;
 using Windows.System;
-using Relay.Settings.Fld;
 using WinRT.Interop;
 using System.Net.Sockets;
 using Path = System.IO.Path;

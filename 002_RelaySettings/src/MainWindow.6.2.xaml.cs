@@ -16,7 +16,6 @@ using Microsoft.UI.Xaml.Shapes;
 using Microsoft.Win32;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.System;
-using static Relay.Settings.SettingsModels;
 
 namespace Relay.Settings;
 

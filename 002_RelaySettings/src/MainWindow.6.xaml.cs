@@ -40,7 +40,7 @@ public partial class MainWindow : Window
         Edit,
         Partner,
         Access,
-        Done,
+        Ending,
     }
 
     enum QWelcome { None, Ask, Pair, Test, Keyboard }

@@ -6,6 +6,7 @@ using Microsoft.UI.Xaml.Media;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Windows.System;
+using Controls = Microsoft.UI.Xaml.Controls;
 
 namespace Relay.Settings;
 

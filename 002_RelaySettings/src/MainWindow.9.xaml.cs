@@ -21,7 +21,6 @@ using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
-using Relay.Windows;
 using Windows.Foundation;
 using Windows.Media.Core;
 using Windows.Media.Playback;

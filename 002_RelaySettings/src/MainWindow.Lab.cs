@@ -20,7 +20,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Windows.System;
 using WinRT.Interop;
-using Relay.Localization;
 
 namespace Relay.Settings;
 

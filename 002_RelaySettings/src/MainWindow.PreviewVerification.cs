@@ -19,7 +19,6 @@ using Microsoft.UI.Xaml.Automation.Peers;
 using Microsoft.UI.Xaml.Automation.Provider;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
-using Settings.Generated;
 using AutomationProperties = Microsoft.UI.Xaml.Automation.AutomationProperties;
 
 namespace Relay.Settings;

@@ -17,7 +17,6 @@ using Windows.UI;
 using Windows.UI.Core;
 using WinRT;
 using Path = System.IO.Path;
-using Grip = Relay.Settings.Q.QIllustration.GripPose;
 #pragma warning disable CS0612, CS0618
 
 namespace Relay.Settings;

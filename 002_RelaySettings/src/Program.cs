@@ -8,13 +8,6 @@ using System.Text.Json;
 using System.IO.Pipes;
 using Windows.Storage;
 using Windows.Storage.Streams;
-using Windows.Win32;
-using Windows.Win32.Foundation;
-using Windows.Win32.Graphics.Dwm;
-using Relay.Share;
-using Relay.Share.Speech;
-using Relay.Share.Mirroring;
-using Relay.Share.Sheets;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Text;
 using Microsoft.UI.Windowing;
@@ -27,7 +20,6 @@ using Windows.UI;
 using WinRT;
 using WebViewControl = Microsoft.UI.Xaml.Controls.WebView2;
 using WebViewVisibility = Microsoft.UI.Xaml.Visibility;
-using WhisperRecognizer = Relay.Share.Speech.SpeechRecognizer;
 
 namespace Relay.Settings;
 
