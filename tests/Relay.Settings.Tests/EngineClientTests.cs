@@ -1,6 +1,7 @@
 using System.IO.Pipes;
 using System.Text;
 using System.Text.Json.Nodes;
+using Relay.Engine;
 using Relay.Settings;
 using Xunit;
 
@@ -46,5 +47,21 @@ public class EngineClientTests
             () => new EngineClient(name).RequestAsync(new JsonObject { ["action"] = "state" }));
         Assert.Equal(L10n.T(key), error.Message);
         await served;
+    }
+
+    [Fact]
+    public async Task DesktopSessionReadsTheStateAndSavesThroughTheEngine()
+    {
+        var name = "relay-test-" + Guid.NewGuid().ToString("N");
+        using var stop = new CancellationTokenSource();
+        var serving = new EngineStandIn().ServeAsync(name, stop.Token);
+        var engine = new EngineClient(name);
+        var state = await engine.RequestAsync(new JsonObject { ["action"] = "state", ["home_visible"] = true });
+        Assert.True((bool)state["ok"]!);
+        Assert.NotEqual("dark", (string?)state["config"]!["appearance"]);
+        var saved = await engine.RequestAsync(new JsonObject { ["action"] = "save", ["key"] = "appearance", ["value"] = "dark" });
+        Assert.Equal("dark", (string?)saved["config"]!["appearance"]);
+        stop.Cancel();
+        await serving;
     }
 }
