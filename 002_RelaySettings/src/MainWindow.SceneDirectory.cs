@@ -2,12 +2,104 @@ using System.Text.Json.Nodes;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
-using Microsoft.UI.Xaml.Media;
 
 namespace Relay.Settings;
 
-public sealed partial class MainWindow
+public partial class MainWindow
 {
+    private static string SceneSymbol(JsonNode scene)
+    {
+        var icon = Text(scene, "icon");
+        if (icon.Length > 0) return icon;
+        return Text(scene, "id") switch
+        {
+            "aichat" => "sparkles",
+            "coding" or "vibe-coding" or "code" => "chevron.left.forwardslash.chevron.right",
+            "terminal" => "terminal",
+            "wechat" or "chat" => "message",
+            "slack" => "bubble.left.and.bubble.right",
+            "mail" or "email" => "envelope",
+            "document" or "workDoc" or "writing" => "doc.text",
+            "notes" => "note.text",
+            "numbers" => "tablecells",
+            "keynote" => "play.rectangle",
+            "social" => "person.2",
+            "search" or "browser" => "magnifyingglass",
+            "calendar" => "calendar",
+            "todo" => "checklist",
+            _ => "sparkles"
+        };
+    }
+
+    private static string SceneGlyph(JsonNode scene) => RelaySymbolGlyph(SceneSymbol(scene), "\uE945");
+
+    private static string SceneDisplayName(JsonNode scene)
+    {
+        var id = Text(scene, "id");
+        if (Flag(scene, "custom") || id.StartsWith("custom-", StringComparison.Ordinal)) return Text(scene, "name");
+        var key = id switch
+        {
+            "vibe-coding" => "scene.v2.vibeCoding.name",
+            "terminal" => "scene.v2.terminal.name",
+            _ => "scene.preset." + id + ".name"
+        };
+        return L10n.TryGet(key) ?? Text(scene, "name");
+    }
+
+    private void RenderSceneDirectory()
+    {
+        var scenes = state["scenes"];
+        var addScene = DirectoryIconButton("\uE710", L("addScene.help", L10n.T("settings.scenes.addScene.help")), () =>
+        {
+            sceneSelected = "";
+            ShowSceneDetail(true);
+            return Task.CompletedTask;
+        });
+        if (labTopLayoutPreview)
+        {
+            var header = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12 };
+            header.Children.Add(CategorySwitch("scenes"));
+            header.Children.Add(addScene);
+            Header(L10n.T("Scene"), "", header);
+        }
+        else
+        {
+            Header(L10n.T("Scene"), "", CategorySwitch("scenes"));
+        }
+        var items = scenes?["list"] as JsonArray ?? new JsonArray();
+        if (items.All(item => Text(item, "id") != sceneSelected)) sceneSelected = items.Count > 0 ? Text(items[0], "id") : "";
+        var listHeader = new Grid { Height = 44, Margin = new Thickness(12, 0, 12, 0) };
+        listHeader.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        listHeader.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        if (!labTopLayoutPreview)
+        {
+            var title = DirectoryTitle(L10n.T("Scene"), 14);
+            title.VerticalAlignment = VerticalAlignment.Center;
+            listHeader.Children.Add(title);
+        }
+        if (!labTopLayoutPreview)
+        {
+            Grid.SetColumn(addScene, 1);
+            listHeader.Children.Add(addScene);
+        }
+        var list = new StackPanel { Spacing = 2 };
+        foreach (var scene in items)
+        {
+            var id = Text(scene, "id");
+            list.Children.Add(DirectoryEntry(SceneDisplayName(scene), "", id == sceneSelected, () =>
+            {
+                sceneSelected = id;
+                ShowSceneDetail(false);
+            }, SceneGlyph(scene)));
+        }
+        if (items.Count == 0) list.Children.Add(DirectoryEmpty(RelaySymbolGlyph("app.badge", "\uE945"), L10n.T("win.settings.scenes.empty.title"), L10n.T("win.settings.scenes.empty.hint")));
+        var selectedScene = items.FirstOrDefault(x => Text(x, "id") == sceneSelected);
+        UIElement detail = selectedScene == null
+            ? DirectoryEmpty(RelaySymbolGlyph("app.badge", "\uE945"), L("noSelection.title", L10n.T("settings.scenes.noSelection.title")), L("noSelection.detail", L10n.T("settings.scenes.noSelection.detail")))
+            : SceneDirectoryDetail(selectedScene, L);
+        Page.Children.Add(DirectorySurface(DirectoryColumn(listHeader, list, !labTopLayoutPreview), detail, false));
+    }
+
     // MARK: - Per-scene detail panel (Windows port of SceneDirectoryView's detail view)
 
     UIElement SceneDirectoryDetail(JsonNode scene, Func<string, string, string> L)
