@@ -21,4 +21,13 @@ partial class MainWindow
         ["failure"] = "",
         ["account_generation"] = 1L
     };
+
+    async Task ExportPreviewAsync(string directory)
+    {
+        var account = state["account"];
+        var email = Text(account, "email", "");
+        var preview = await PTApi.ExportAsync(email, Text(account, "prompt_template", null), Text(account, "apply_template", null), directory, false);
+        var path = Text(PObject(preview)?["path"], "path");
+        Toast(string.IsNullOrWhiteSpace(path) ? TextError(preview, L10n.T("backup.export.failed")) : string.Format(L10n.T("backup.export.savedOne"), Path.GetFileName(path)));
+    }
 }

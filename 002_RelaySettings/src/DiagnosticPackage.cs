@@ -1,4 +1,6 @@
 using System.Globalization;
+using System.IO.Compression;
+using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 
@@ -13,6 +15,91 @@ internal static class DiagnosticPackage
         "session pid tick_ms unix_ms elapsed_ms latency_ms ready_ms tail_ms http_status status code samples bytes frames duration_ms voiced_ms windows gain max_probability active recording auth_busy updating history_retry success ok available removed cancelled timed_out retryable committed tail_valid http_ok transport_error readable native_text ai_target scene_matched_by partner_signals runtime_id_parts field_chars selection_start selection_end text_chars chars output_chars input_chars total_ms capture_ms vision_ms asr_ms pipeline_ms injection_ms delivered confirmed eligible current_focus streaming fallback prepared complete matched for_replace clipped count width height".Split(' '));
     private static readonly HashSet<string> TraceTokens = new(
         "action key method reason source trigger capture control app lane stage_detail finish_reason".Split(' '));
+
+    // The ZIP the diagnostics export saves, built from the engine's diagnostics_snapshot and this
+    // app's own exception log (null when there is none). Only named fields leave the machine:
+    // summary.json picks plain settings and states, trace.jsonl keeps the TraceNumbers and
+    // TraceTokens fields of each trace event, engine-issues.txt keeps only the error summaries of
+    // failing log lines, ble.log carries BLE lines without device identities, addresses, paths or
+    // credentials, and settings-exceptions.txt the exception types and stack frames.
+    public static byte[] Build(JsonObject snapshot, string? settingsLog)
+    {
+        var summary = new JsonObject
+        {
+            ["captured_at"] = Timestamp(snapshot["captured_ms"]),
+            ["pid"] = Number(snapshot["pid"]),
+            ["session"] = Number(snapshot["session"]),
+            ["engine"] = Pick(snapshot, "version ok busy app_state"),
+            ["last_error"] = ErrorSummary(Text(snapshot, "error")),
+            ["config"] = Pick(snapshot["config"],
+                "trigger_key trigger_mode pipeline_mode scheduling fast_effort appearance live_transcript_preview trigger_cue duck_media launch_at_login vision_enabled memory_enabled chat_partner_enabled message_split lab_relay_q lab_ble_accessory lab_data_sync"),
+            ["account"] = Pick(snapshot["account"], "logged_in internal authorizing restoring_session"),
+            ["relay_q"] = Pick(snapshot["relayQ"],
+                "available paired ready connection_state battery firmware_version firmware_phase firmware_state firmware_error"),
+            ["ble"] = Pick(snapshot["ble"], "link scanning streaming battery packets lost gaps"),
+        };
+        var trace = new StringBuilder();
+        foreach (var item in snapshot["trace"] as JsonArray ?? [])
+            trace.Append(TraceEvent(item).ToJsonString()).Append('\n');
+        var issues = new StringBuilder();
+        foreach (var entry in snapshot["log"] as JsonArray ?? [])
+            if (IsIssue(Text(entry, "text")))
+                issues.Append(Timestamp(entry?["unix_ms"])).Append(' ').Append(ErrorSummary(Text(entry, "text"))).Append('\n');
+        var identities = Identities(snapshot);
+        var ble = new StringBuilder();
+        foreach (var entry in snapshot["ble_log"] as JsonArray ?? [])
+            ble.Append(Timestamp(entry?["unix_ms"])).Append(' ').Append(RedactBle(Text(entry, "text"), identities)).Append('\n');
+        using var buffer = new MemoryStream();
+        using (var zip = new ZipArchive(buffer, ZipArchiveMode.Create, leaveOpen: true))
+        {
+            Add(zip, "summary.json", summary.ToJsonString(Pretty));
+            Add(zip, "trace.jsonl", trace.ToString());
+            Add(zip, "engine-issues.txt", issues.ToString());
+            Add(zip, "ble.log", ble.ToString());
+            Add(zip, "settings-exceptions.txt", CrashSummary(settingsLog ?? ""));
+        }
+        return buffer.ToArray();
+    }
+
+    private static void Add(ZipArchive zip, string name, string text)
+    {
+        using var writer = new StreamWriter(zip.CreateEntry(name).Open(), new UTF8Encoding(false));
+        writer.Write(text);
+    }
+
+    // A trace event keeps the numbers and yes/no values of its TraceNumbers fields and the tokens
+    // of its TraceTokens fields; every other field is dropped.
+    private static JsonObject TraceEvent(JsonNode? item)
+    {
+        var kept = new JsonObject();
+        if (item is not JsonObject fields) return kept;
+        foreach (var (key, value) in fields)
+        {
+            if (value is not JsonValue scalar) continue;
+            if (TraceTokens.Contains(key) && scalar.TryGetValue<string>(out var text)) kept[key] = Token(text);
+            else if (TraceNumbers.Contains(key) && (scalar.TryGetValue<bool>(out _) || scalar.TryGetValue<double>(out _)))
+                kept[key] = scalar.DeepClone();
+        }
+        return kept;
+    }
+
+    // Names and addresses of the paired and listed recorders, which BLE lines must not carry.
+    // Shorter than three characters, a name would blank out ordinary words instead.
+    private static string[] Identities(JsonObject snapshot)
+    {
+        var identities = new List<string>();
+        foreach (var section in new[] { snapshot["relayQ"], snapshot["ble"] })
+        {
+            identities.Add(Text(section, "paired_address"));
+            identities.Add(Text(section, "paired_name"));
+            foreach (var device in section?["devices"] as JsonArray ?? [])
+            {
+                identities.Add(Text(device, "address"));
+                identities.Add(Text(device, "name"));
+            }
+        }
+        return identities.Where(identity => identity.Length >= 3).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+    }
 
     public static void SaveAtomically(string destination, byte[] contents)
     {

@@ -14,12 +14,12 @@ internal sealed class EngineClient
         pipe = endpoint;
     }
 
-    public async Task<JsonObject> RequestAsync(JsonObject request)
+    public async Task<JsonObject> RequestAsync(JsonObject request, int timeoutMs = 8000)
     {
         await serial.WaitAsync();
         try
         {
-            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(8));
+            using var timeout = new CancellationTokenSource(TimeSpan.FromMilliseconds(timeoutMs));
             using var client = new NamedPipeClientStream(
                 ".", pipe, PipeDirection.InOut, PipeOptions.Asynchronous);
             await client.ConnectAsync(timeout.Token);
@@ -42,4 +42,16 @@ internal sealed class EngineClient
             serial.Release();
         }
     }
+
+    // A bare command that may take longer than a state request, such as export_diagnostic_logs.
+    public Task<JsonObject> CommandAsync(string action, int timeoutMs) =>
+        RequestAsync(new JsonObject { ["action"] = action }, timeoutMs);
+
+    // The account website pages the Settings app opens, by route; any other route is refused.
+    private static readonly string[] WebsiteRoutes = ["account", "pricing/", "contact/", "redeem", "support"];
+
+    public static string SupportedWebsiteUri(string route) =>
+        WebsiteRoutes.Contains(route)
+            ? "https://accounts.example/" + route
+            : throw new ArgumentOutOfRangeException(nameof(route), route, "Unsupported website route");
 }

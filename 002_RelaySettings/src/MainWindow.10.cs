@@ -9,7 +9,7 @@ using System.Text.Json.Nodes;
 using Windows.Graphics;
 
 public sealed partial class MainWindow {
-    private void Header(string title, string caption, FrameworkElement? accessory = null) {
+    private void Header(string title, string caption = "", FrameworkElement? accessory = null) {
         var titleText = PageTitle(title);
         if (labTopLayoutPreview && selected == "scenes") titleText.VerticalAlignment = VerticalAlignment.Top;
         if (accessory is null) Page.Children.Add(titleText);
@@ -237,7 +237,7 @@ public sealed partial class MainWindow {
             case "lab": Lab(); break;
             case "recorder": Recorder(); break;
             case "relayQ": QRecorder(); SetQFirmwareShell(QFirmwareFocused); break;
-            case "memory": Memory(); break;
+            case "memory": LegacyMemory(); break;
             case "sync": General(); break;
             case "scenes": Scenes(); break;
             case "people": People(); break;
@@ -310,8 +310,8 @@ public sealed partial class MainWindow {
         });
     }
 
-    private async Task SendAsync(JsonObject request) {
-        if (engine is null || closed) return;
+    private async Task<JsonObject?> SendAsync(JsonObject request) {
+        if (engine is null || closed) return null;
         try {
             Notice.IsOpen = false;
             var response = await engine.RequestAsync(request);
@@ -332,11 +332,13 @@ public sealed partial class MainWindow {
             }
             Apply(response);
             if (!preservedSpotlight) Render();
+            return response;
         }
         catch (Exception) {
             Notice.Title = L10n.T("win.settings.notice.saveFailed");
             Notice.IsOpen = true;
             Hydrate();
+            return null;
         }
     }
 

@@ -63,8 +63,8 @@ public partial class MainWindow : Window
         await File.WriteAllTextAsync(Path.Combine(directory, "scene-app-picker-apps.json"),
             state["apps"]!.ToJsonString(new() { WriteIndented = true,
                 Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
-        state["scenes"]!["list"] = new JsonArray(PreviewScene("aichat", "claude.exe"),
-            PreviewScene("slack", "feishu.exe"));
+        state["scenes"]!["list"] = new JsonArray(TestPlay("aichat", "claude.exe"),
+            TestPlay("slack", "feishu.exe"));
         var expectedTags = running.Values.Take(8).Count(static app =>
             Text(app, "executable", "") is "claude.exe" or "feishu.exe");
         foreach (var dark in new[] { true, false })
@@ -81,7 +81,7 @@ public partial class MainWindow : Window
                 ? ElementTheme.Dark : ElementTheme.Light;
             Render();
             await Task.Delay(300);
-            var pending = AddSceneAppAsync("todo", PreviewSceneCommand);
+            var pending = AddSceneAppAsync("todo", FallbackLabel);
             var attempt = 0;
             while (attempt < 40 && activeComfortSheet?.IsLoaded != true)
             {

@@ -191,7 +191,7 @@ namespace Relay.Settings
             feedbackAction.Children.Add(feedbackSent);
             feedbackAction.Children.Add(Button(L10n.T("account.feedback.action"),
                 () => OpenAccountWebsiteAsync("contact/")));
-            var supportLink = Button(L10n.T("account.feedback.supportLink"), () => OpenAccountSupportAsync());
+            var supportLink = Button(L10n.T("account.feedback.supportLink"), () => OpenSupportPageAsync());
             supportLink.Background = null;
             supportLink.BorderThickness = new Thickness(0);
             supportLink.Padding = new Thickness(0);

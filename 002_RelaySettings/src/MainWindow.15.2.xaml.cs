@@ -82,14 +82,8 @@ public partial class MainWindow
 
     static readonly Dictionary<Windows.UI.Color, Microsoft.UI.Xaml.Media.ImageBrush> historyFadeCache = [];
 
-    async Task ExportPreviewAsync(string directory)
-    {
-        var account = state["account"];
-        var email = Text(account, "email", "");
-        var preview = await PTApi.ExportAsync(email, Text(account, "prompt_template", null), Text(account, "apply_template", null), directory, false);
-        var path = Text(PObject(preview)?["path"], "path");
-        Toast(string.IsNullOrWhiteSpace(path) ? TextError(preview, L10n.T("backup.export.failed")) : string.Format(L10n.T("backup.export.savedOne"), Path.GetFileName(path)));
-    }
+    // The --preview DIR self-checks: work (MainWindow.25.xaml.cs) runs the one its flags name.
+    Task ExportPreviewAsync(string directory) => work(directory);
 
     static readonly Dictionary<string, string> appIconSourceCache = new(StringComparer.OrdinalIgnoreCase);
     static readonly Dictionary<string, Microsoft.UI.Xaml.Media.ImageSource> appLogoCache = new(StringComparer.OrdinalIgnoreCase);

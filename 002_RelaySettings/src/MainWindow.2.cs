@@ -4,8 +4,8 @@
  * Confirmed input goes out as a JSON action through SendAsync, and the code then reads the shared
  * state right after the await, relying on its lists being refreshed by then. The add actions echo
  * no id, so each create path snapshots the list's ids before sending and selects the first id that
- * appears afterwards, then calls Render. Feedback goes to Backend.FeedbackAsync instead, and on
- * failure it shows the returned error inside the sheet.
+ * appears afterwards, then calls Render. Feedback goes out as send_feedback too, and on failure it
+ * shows the returned error inside the sheet.
  */
 using System.Diagnostics.CodeAnalysis;
 using System.IO.Compression;
@@ -55,7 +55,7 @@ public partial class MainWindow : Window {
         // unavailable text when there is none, and returns false. The trailing lambda repeats the
         // enable rule.
         return await ComfortSheetAsync(L10n.T("account.feedback.title"), L10n.T("account.feedback.caption"), content, L10n.T("account.feedback.send"), primary, async () => {
-            JsonObject? result = await Backend.FeedbackAsync(title.Text.Trim(), detail.Text.Trim());
+            JsonObject? result = await SendAsync(new JsonObject { ["action"] = "send_feedback", ["subject"] = title.Text.Trim(), ["body"] = detail.Text.Trim() });
             if (result?["ok"]?.GetValue<bool>() == true) { return true; }
             error.Text = result?["error"]?.GetValue<string>() ?? L10n.T("state.unavailable.body");
             error.Visibility = Visibility.Visible;

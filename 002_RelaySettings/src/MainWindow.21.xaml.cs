@@ -46,7 +46,7 @@ public sealed partial class MainWindow : Window
             ((QBle?["sync_local_pending"]?.GetValue<int>() ?? -1) > 0
                 ? L10n.Platformize(L10n.T("win.q.v4.unpair.confirm.message")) + "\n"
                 : ((QBle?["sync_local_pending"]?.GetValue<int>() ?? -1) < 0 && Count(QBle, "pending") > 0 ? L10n.T("win.q.repair.confirm.pending") + "\n" : "")) + L10n.T("win.q.platform.v4.bondNote"),
-            L10n.T("settings.relayQ.unpair.confirm.action"), () => address == Text(QBle, "paired_address", "") ? CommandAsync("q_unpair", addr: address) : Task.CompletedTask);
+            L10n.T("settings.relayQ.unpair.confirm.action"), () => address == Text(QBle, "paired_address", "") ? CommandAsync("q_unpair", id: address) : Task.CompletedTask);
         Task OpenDeveloperAsync()
         {
             ShowQView(QView.Developer);
@@ -55,7 +55,7 @@ public sealed partial class MainWindow : Window
     }
     private async Task ForgetAfterCodexPurgeAsync(string consentId)
     {
-        Task ConfirmPurgeAsync() => CommandAsync("q_purge_confirm", addr: consentId);
+        Task ConfirmPurgeAsync() => CommandAsync("q_purge_confirm", id: consentId);
     }
     private async Task RunFirmwareUpdateAsync(string offer, StackPanel body, QUpdateScreen screen, string target)
     {

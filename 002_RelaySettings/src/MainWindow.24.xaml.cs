@@ -49,7 +49,7 @@ namespace Relay.Settings
             try
             {
                 JsonObject snapshot = await engine.RequestAsync(new JsonObject { ["action"] = "diagnostics_snapshot" });
-                byte[] zip = await Task.Run(() => RelayDiagnostics.BuildArchiveBytes(snapshot));
+                byte[] zip = await Task.Run(() => BuildDiagnosticPackage(snapshot));
                 // The window may have closed during the awaits, so the picker is skipped; finally
                 // still clears the running flag.
                 if (closed) return;
@@ -71,7 +71,7 @@ namespace Relay.Settings
                     diagnosticExportStatus = "";
                     return;
                 }
-                await Task.Run(() => RelayDiagnostics.WriteArchiveAtomically(file.Path, zip));
+                await Task.Run(() => SaveDiagnosticPackage(file, zip));
                 diagnosticExportStatus = L10n.T("diag.export.success");
                 // Reveal errors are caught here so a file already written is reported as saved,
                 // not as failed.

@@ -23,7 +23,7 @@ namespace Relay.Settings
         {
             try
             {
-                string? path = await Task.Run(() => ResolveAppExecutable(identifier));
+                string? path = await Task.Run(() => ResolveAppIconSource(identifier!));
                 if (!string.IsNullOrWhiteSpace(path))
                 {
                     string? packaged = ResolvePackagedAppLogo(path, theme);

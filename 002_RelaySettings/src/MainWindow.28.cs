@@ -126,7 +126,7 @@ public partial class MainWindow : Window
             L10n.T("account.feedback.send"),
             primary,
             SubmitAsync,
-            () => FeedbackStatus(state["feedback"]).Length > 0,
+            () => title.Text.Trim().Length > 0 && detail.Text.Trim().Length > 0,
             560,
             400);
     }

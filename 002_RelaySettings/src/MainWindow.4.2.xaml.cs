@@ -311,25 +311,4 @@ public partial class MainWindow : Window, IComponentConnector
         await finish.Task;
         await shown;
     }
-
-    private static async Task LoadAppLogoAsync(Image image, FrameworkElement imageSurface, FrameworkElement fallback, string identifier, string theme)
-    {
-        try
-        {
-            if (await AppLogoResolver.ImageUriAsync(identifier, image.ActualWidth, image.ActualHeight,
-                fileExists: path => File.Exists(path)) is not { } uri) return;
-            ImageSource source = uri.AbsoluteUri.EndsWith(".svg", StringComparison.OrdinalIgnoreCase)
-                ? new SvgImageSource(uri)
-                : new BitmapImage(uri);
-            appLogoCache[AppLogoCacheKey(identifier, theme)] = source;
-            if (comfortTheme != theme) return;
-            image.Source = source;
-            image.Opacity = 1;
-            imageSurface.Visibility = Visibility.Visible;
-            fallback.Visibility = Visibility.Collapsed;
-        }
-        catch
-        {
-        }
-    }
 }

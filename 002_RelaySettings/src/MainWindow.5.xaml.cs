@@ -162,7 +162,7 @@ public partial class MainWindow : Window, Microsoft.UI.Xaml.Markup.IComponentCon
     private static async Task LoadAppLogoAsync(Image image, Border imageSurface, FrameworkElement fallback, string identifier, string theme)
     {
         var cacheKey = AppLogoCacheKey(identifier, theme);
-        var executable = NativeExecutablePath(await Task.Run(() => Command("app_executable", identifier)));
+        var executable = NativeExecutablePath(await Task.Run(() => ResolveAppIconSource(identifier)));
         if (string.IsNullOrWhiteSpace(executable)) return;
         var isPackagedApplication = IsRunningAsPackagedApplication();
         string? packagedLogo;

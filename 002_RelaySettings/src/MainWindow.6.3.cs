@@ -241,7 +241,7 @@ public partial class MainWindow : Window
             checks++;
         }
 
-        void Click(string name) => WindowsApp.Invoke(PreviewElement(Root, name)!, "Click");
+        void Click(string name) => InvokeFeatureButton((Button)PreviewElement(Root, name)!);
 
         async Task SettleAsync()
         {

@@ -120,7 +120,7 @@ public partial class MainWindow
                     if(current==id){ var request=new JsonObject{["habit_id"]=id,["cancel"]=true}; await PostAction("history_transcribe",request); return; }
                     // asr is captured by reference and is assigned before any click can happen, so
                     // here it normally refers to this button.
-                    if(historyAsrPopupId!=id || asr==null){ historyAsrPopupId=asr==null ? null : id; await Render(); return; }
+                    if(historyAsrPopupId!=id || asr==null){ historyAsrPopupId=asr==null ? null : id; Render(); return; }
                     ShowHistoryTranscript(asr,id,cachedTranscript,L); return;
                 }
                 if(current==id) return; var payload=new JsonObject{["habit_id"]=id}; await PostAction("history_transcribe",payload);
@@ -261,7 +261,7 @@ public partial class MainWindow
             // Toggling the shared set and re-rendering rebuilds the row with the new MaxLines
             // state.
             if(expanded) historyExpanded.Remove(id); else historyExpanded.Add(id);
-            await Render();
+            Render();
         }),true);
         return rowGrid;
     }

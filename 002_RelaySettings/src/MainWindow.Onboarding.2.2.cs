@@ -309,7 +309,7 @@ public partial class MainWindow
         cancel.Padding = new Thickness(0, 8, 0, 8);
         cancel.Foreground = White(158);
         cancel.FontSize = 13;
-        var save = Button(L10n.T("common.save"), SaveProfileFieldsAsync);
+        var save = Button(L10n.T("common.save"), SaveProfile);
         save.Name = "OnboardingSaveProfile";
         save.HorizontalAlignment = HorizontalAlignment.Right;
         StyleLightButton(save, 32);

@@ -7,6 +7,11 @@ namespace Relay.Settings;
 
 public partial class MainWindow
 {
+    // Cleared by each scene detail build, set once its chip strip has been filled (LoadSceneBindings).
+    private bool sceneBindingsLoaded;
+    // The WeChat scene's message-split switch, which Split (MainWindow.20.2.cs) reads.
+    private ToggleSwitch splitToggle = null!;
+
     private static string SceneSymbol(JsonNode scene)
     {
         var icon = Text(scene, "icon");
@@ -49,12 +54,9 @@ public partial class MainWindow
     private void RenderSceneDirectory()
     {
         var scenes = state["scenes"];
-        var addScene = DirectoryIconButton("\uE710", L("addScene.help", L10n.T("settings.scenes.addScene.help")), () =>
-        {
-            sceneSelected = "";
-            ShowSceneDetail(true);
-            return Task.CompletedTask;
-        });
+        var section = new bf { scenes = scenes, window = this };
+        Func<string, string, string> L = section.Label;
+        var addScene = DirectoryIconButton("\uE710", L("addScene.help", L10n.T("settings.scenes.addScene.help")), section.CreateSceneAsync);
         if (labTopLayoutPreview)
         {
             var header = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12 };
@@ -89,7 +91,7 @@ public partial class MainWindow
             list.Children.Add(DirectoryEntry(SceneDisplayName(scene), "", id == sceneSelected, () =>
             {
                 sceneSelected = id;
-                ShowSceneDetail(false);
+                Render();
             }, SceneGlyph(scene)));
         }
         if (items.Count == 0) list.Children.Add(DirectoryEmpty(RelaySymbolGlyph("app.badge", "\uE945"), L10n.T("win.settings.scenes.empty.title"), L10n.T("win.settings.scenes.empty.hint")));
@@ -127,7 +129,7 @@ public partial class MainWindow
         var menu = DirectoryIconButton("\uE712", L10n.T("win.settings.scenes.options"), () => Task.CompletedTask); // More
         var flyout = new MenuFlyout();
         var disable = new MenuFlyoutItem { Text = L10n.T("win.settings.scenes.disable.menu") };
-        disable.Click += void (_, _) => _ = SetSceneEnabledAsync(Text(scene, "id"), false);
+        disable.Click += (_, _) => RemoveScene(scene, id);
         flyout.Items.Add(disable);
         menu.Flyout = flyout;
         Grid.SetColumn(menu, 2);
@@ -149,10 +151,9 @@ public partial class MainWindow
             AcceptsReturn = true, TextWrapping = TextWrapping.Wrap,
             MinHeight = 96, FontSize = 13, HorizontalAlignment = HorizontalAlignment.Stretch,
         };
-        var saveInstructions = DirectoryPrimaryButton(L10n.T("common.save"), () => SaveInstructionsAsync());
+        var saveInstructions = DirectoryPrimaryButton(L10n.T("common.save"), () => SaveSceneInstructionsAsync(id, instructions));
         saveInstructions.Visibility = Visibility.Collapsed;
-        instructions.TextChanged += void (_, _) =>
-            saveInstructions.Visibility = Text(instructions.Text) != Text(scene, "instructions") ? Visibility.Visible : Visibility.Collapsed;
+        instructions.TextChanged += (_, _) => SyncSaveInstructions(scene, instructions, saveInstructions);
         container.Children.Add(DirectoryCard(L("instructions.title", L10n.T("settings.scenes.instructions.title")), L("instructions.caption", L10n.T("settings.scenes.instructions.caption")), instructions, DirectoryActions(saveInstructions)));
 
         // ── Applies where (directory surface bindings) ──
@@ -169,17 +170,17 @@ public partial class MainWindow
             VerticalScrollMode = ScrollMode.Disabled,
             VerticalScrollBarVisibility = ScrollBarVisibility.Disabled,
         };
-        chips.AddHandler(UIElement.PointerWheelChangedEvent, new PointerEventHandler(OnChipWheel), true);
+        chips.AddHandler(UIElement.PointerWheelChangedEvent, new PointerEventHandler((_, e) => ScrollChips(chipScroll, e)), true);
         bindings.Children.Add(chipScroll);
         var emptyBindings = Label(L("appliesWhere.empty", L10n.T("settings.scenes.appliesWhere.empty")), 12, true);
         emptyBindings.Visibility = Visibility.Collapsed;
         bindings.Children.Add(emptyBindings);
-        // Once the chip strip has loaded, restore its pan and the empty-state visibility.
-        var bindingsLoaded = false;
-        chipScroll.Loaded += (_, _) => { bindingsLoaded = true; ApplyChipPan(); ApplyBindingEmpty(); };
+        // Once the chip strip has loaded, fill it with the bound apps that are installed and the URLs.
+        sceneBindingsLoaded = false;
+        chipScroll.Loaded += (_, _) => LoadSceneBindings(id, apps, urls, chips, chipScroll, emptyBindings);
         var actions = DirectoryActions(
-            Button("+ " + L("addApp.action", L10n.T("settings.scenes.addApp.action")), () => ChooseKindAsync(true)),
-            Button("+ " + L("addUrl.action", L10n.T("settings.scenes.addUrl.action")), () => ChooseKindAsync(false)));
+            Button("+ " + L("addApp.action", L10n.T("settings.scenes.addApp.action")), () => AddSceneAppAsync(id, L)),
+            Button("+ " + L("addUrl.action", L10n.T("settings.scenes.addUrl.action")), () => AddSceneUrlAsync(id, L)));
         actions.HorizontalAlignment = HorizontalAlignment.Left;
         bindings.Children.Add(actions);
         container.Children.Add(DirectoryCard(L("appliesWhere.title", L10n.T("settings.scenes.appliesWhere.title")), "", bindings));
@@ -189,13 +190,7 @@ public partial class MainWindow
             OnContent = "", OffContent = "", IsOn = Flag(scene, "visual"),
             IsEnabled = Flag(Config, "vision_enabled"), HorizontalAlignment = HorizontalAlignment.Right,
         };
-        visual.Toggled += void (_, _) =>
-        {
-            if (suppressOptionChanges) return;
-            ScheduleSave(); // before SyncLoadedConfig (UpdateActive re-renders from Config)
-            Set(scene, "visual", visual.IsOn);
-            SyncLoadedConfig();
-        };
+        visual.Toggled += (_, _) => ToggleSceneVisual(scene, id, visual);
         container.Children.Add(DirectoryCard("", "", DirectorySettingRow(
             L("visualContext.title", L10n.T("settings.scenes.visualContext.title")),
             L("visualContext.caption", L10n.T("settings.scenes.visualContext.caption")), visual)));
@@ -203,15 +198,9 @@ public partial class MainWindow
         // ── WeChat only: message-split toggle + its send-key subsection ──
         if (id == "wechat")
         {
-            var splitToggle = new ToggleSwitch { OnContent = "", OffContent = "",
+            splitToggle = new ToggleSwitch { OnContent = "", OffContent = "",
                 IsOn = Flag(Config, "message_split"), HorizontalAlignment = HorizontalAlignment.Right };
-            splitToggle.Toggled += void (_, _) =>
-            {
-                if (suppressOptionChanges) return;
-                ScheduleSave(); // before SyncLoadedConfig (UpdateActive re-renders, disposing this toggle)
-                Set(Config, "message_split", splitToggle.IsOn);
-                SyncLoadedConfig();
-            };
+            splitToggle.Toggled += Split;
             toggles["message_split"] = splitToggle;
             var splitStack = Stack(DirectorySettingRow(L("messageSplit.title", L10n.T("settings.scenes.messageSplit.title")),
                 L("messageSplit.caption", L10n.T("settings.scenes.messageSplit.caption")), splitToggle));
@@ -222,7 +211,10 @@ public partial class MainWindow
                     new Choice("enter", L10n.T("win.settings.scenes.sendKey.enter")),
                     new Choice("ctrl_enter", L10n.T("win.settings.scenes.sendKey.ctrlEnter")),
                 ]);
-                sendKey.SelectionChanged += OptionChanged;
+                sendKey.SelectionChanged += async (_, _) =>
+                {
+                    if (!hydrating && sendKey.Selected is { } choice) await CommandAsync("save", "message_send_key", JsonValue.Create(choice.Id));
+                };
                 pickers["message_send_key"] = sendKey;
                 splitStack.Children.Add(new Border { Height = 1, Background = ThemeBrush("RelayDividerBrush"), Margin = new Thickness(0, 4, 0, 4) });
                 splitStack.Children.Add(DirectorySettingRow(L("sendKey.title", L10n.T("settings.scenes.sendKey.title")), "", sendKey));
@@ -234,7 +226,7 @@ public partial class MainWindow
         // ── Remove (custom scenes only — presets can't be deleted). ──
         if (custom)
         {
-            var remove = Button(L("remove.action", L10n.T("settings.scenes.remove.action")), () => RemoveSceneAsync());
+            var remove = Button(L("remove.action", L10n.T("settings.scenes.remove.action")), () => ConfirmRemoveSceneAsync(scene, id, L));
             remove.Foreground = ThemeBrush("RelayDangerBrush");
             container.Children.Add(DirectoryActions(remove));
         }

@@ -250,7 +250,7 @@ public partial class MainWindow : Window
     private string? qStageBackdrop;
     private int qStageIdleVisit;
 
-    private static readonly Lazy<SceneApp[]> sceneApps = new(DiscoverSceneApps);
+    private static readonly Lazy<SceneApp[]> sceneApps;
     private static readonly Lazy<Dictionary<string, SceneApp>> sceneAppByIdentity;
     private static readonly Lazy<HashSet<string>> claimedPackages;
 
@@ -395,7 +395,7 @@ public partial class MainWindow : Window
             Microsoft.UI.Xaml.Controls.TextBlock title = Label(L10n.T("win.settings.account.signIn.title"), 20, false);
             Microsoft.UI.Xaml.Controls.Button signIn = Button(
                 L10n.T(Flag(state, "busy") ? "win.settings.account.restoring" : "win.settings.account.signIn.title"),
-                () => StartSignIn());
+                () => SignInAsync());
             signIn.Background = ThemeBrush("RelayBlueBrush");
             signIn.Foreground = new SolidColorBrush(Colors.White);
             signIn.HorizontalAlignment = HorizontalAlignment.Left;
@@ -413,9 +413,9 @@ public partial class MainWindow : Window
         else
         {
             Microsoft.UI.Xaml.Controls.Button? copy = null;
-            copy = Button(L10n.T("auth.profile.copyUserId"), () => CopyAccountUserId(account, copy));
+            copy = Button(L10n.T("auth.profile.copyUserId"), () => CopyUserIdAsync(account, copy!));
             copy.IsEnabled = !string.IsNullOrWhiteSpace(Text(account, "id", ""));
-            Microsoft.UI.Xaml.Controls.Button openWeb = Button(L10n.T("account.web.open"), () => OpenAccountWeb(account));
+            Microsoft.UI.Xaml.Controls.Button openWeb = Button(L10n.T("account.web.open"), () => OpenAccountPageAsync());
             Grid rows = new Grid();
             FrameworkElement[] entries =
             {
@@ -457,7 +457,7 @@ public partial class MainWindow : Window
         }
 
         AddAccountPlanAndSupport();
-        Microsoft.UI.Xaml.Controls.Button signOut = Button(L10n.T("auth.signOut.action"), () => SignOut());
+        Microsoft.UI.Xaml.Controls.Button signOut = Button(L10n.T("auth.signOut.action"), () => ConfirmSignOutAsync());
         signOut.Foreground = ThemeBrush("RelayDangerBrush");
         Page.Children.Add(Card(AccountDetailRow(L10n.T("auth.signOut.title"), null, signOut)));
     }
