@@ -167,8 +167,8 @@ public partial class MainWindow
         Page.Children.Add(DirectorySurface(DirectoryColumn(listHeader, Stack(search, rows)), detail, true));
     }
 
-    // Saves an observed person as a contact (people_promote with the notes) and selects it; returns
-    // the new contact's id, or "" when the engine added none.
+    // Saves an observed person as a contact (people_promote with the notes) and selects it for the
+    // next render; returns the new contact's id, or "" when the engine added none.
     private async Task<string> PromoteObservedPersonAsync(string id, string notes)
     {
         var known = (state["people"]?["list"] as JsonArray ?? []).Select(person => Text(person, "id")).ToHashSet();
@@ -177,10 +177,7 @@ public partial class MainWindow
             ? (reply["people"]?["list"] as JsonArray)?.FirstOrDefault(person => !known.Contains(Text(person, "id")))
             : null;
         if (created is null) return "";
-        peopleSelected = Text(created, "id");
-        peopleNotesDraft = null;
-        Render();
-        return peopleSelected;
+        return peopleSelected = Text(created, "id");
     }
 
     // The section scope of the people page: the window and its automatic-recognition switch.
