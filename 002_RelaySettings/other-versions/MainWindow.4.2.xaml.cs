@@ -120,3 +120,97 @@ partial class MainWindow
             : new BitmapImage(uri);
     }
 }
+
+partial class MainWindow
+{
+    private async Task ShowCustomHotkeyAsync()
+    {
+        var old = Config["chord_hotkey"]?.GetValue<string>();
+        var timeout = (int)Config.Int("chord_hotkey_timeout_ms", 1_500);
+        Config["chord_hotkey"] = TriggerCaptureProtocol.CaptureSentinel;
+        Config["chord_hotkey_timeout_ms"] = TriggerCaptureProtocol.TimeoutMilliseconds;
+        await state.SaveConfig(engine!);
+        SetStatus(L10n.T("hotkeys.status.recordingShort"));
+        var recorded = new HashSet<string>(StringComparer.Ordinal);
+
+        double controlWidth = 0;
+        foreach (var item in Root.XamlRoot.ContentIslandEnvironment.AppWindowId.Value == 0
+            ? Array.Empty<FrameworkElement>() : WindowContentRoot().Descendants().OfType<FrameworkElement>())
+            if (item.Name == "HomeTriggerPanel") controlWidth = Math.Max(item.ActualWidth, item.MinWidth) - 16;
+        var box = new TextBox
+        {
+            IsReadOnly = true,
+            AcceptsReturn = true,
+            TextWrapping = TextWrapping.Wrap,
+            MinHeight = 140,
+            Width = controlWidth > 0 ? controlWidth : 400,
+            Margin = new Thickness(0, 10, 0, 16),
+            FontFamily = (Microsoft.UI.Xaml.Media.FontFamily)Application.Current.Resources["RelayCodeFont"],
+            Text = L10n.T("hotkeys.capture"),
+            MaxHeight = 320
+        };
+        ContentDialog? settingsDialog = null;
+        var keepRecorded = false;
+        void Retire(bool keepValue)
+        {
+            if (box.XamlRoot != null && box.XamlRoot != settingsDialog?.XamlRoot) box.Resources.Clear();
+            recorded.Clear();
+            keepRecorded = keepValue;
+        }
+        box.KeyDown += (_, args) =>
+        {
+            string? key;
+            try { key = CaptureKey(args); } catch (NotSupportedException ex) { ShowError(ex); return; }
+            if (key is null) return;
+            args.Handled = true;
+            recorded.Add(key);
+            box.Text = DisplayTriggerKey(key);
+            PageScroll.ChangeView(null, null, null, true);
+            if (recorded.Contains(DefaultTriggerKey) || RecordedHotkey(recorded) is not null) box.DispatcherQueue.TryEnqueue(() => settingsDialog?.Hide());
+            else if (box.Text != L10n.T("hotkeys.unsupported")) box.Text = L10n.T("hotkeys.captureCount", RecordedHotkey(recorded) ?? "...", box.Text);
+            else box.Text = L10n.T("hotkeys.unsupportedCapture");
+        };
+        box.KeyUp += (_, args) =>
+        {
+            try
+            {
+                if (recorded.Remove(CaptureKey(args)!) && recorded.Count == 0)
+                    box.DispatcherQueue.TryEnqueue(() => settingsDialog?.Hide());
+            }
+            catch (NotSupportedException) { }
+        };
+        var finish = new TaskCompletionSource();
+        settingsDialog = new ContentDialog
+        {
+            Title = L10n.T("hotkeys.addLine"),
+            Content = new StackPanel
+            {
+                HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment.Stretch,
+                Children = { Page("home.trigger.help", false), box }
+            },
+            CloseButtonText = L10n.T("common.close"),
+            XamlRoot = Root.XamlRoot,
+            Resources = { ["ContentDialogMaxWidth"] = 620d }
+        };
+        settingsDialog.CloseButtonClick += (dialog, _) => Retire(false);
+        settingsDialog.Closed += async (_, _) =>
+        {
+            Retire(false);
+            try
+            {
+                var current = Config["chord_hotkey"]?.GetValue<string>();
+                if (!keepRecorded)
+                {
+                    if (current is null or TriggerCaptureProtocol.CaptureSentinel) Config["chord_hotkey"] = old ?? "";
+                    Config["chord_hotkey_timeout_ms"] = timeout;
+                    await state.SaveConfig(engine!);
+                }
+                SetStatus(L10n.T("status.settingsSaved")); finish.TrySetResult();
+            }
+            catch (Exception ex) { finish.TrySetException(ex); }
+        };
+        var shown = settingsDialog.ShowAsync();
+        await finish.Task;
+        await shown;
+    }
+}

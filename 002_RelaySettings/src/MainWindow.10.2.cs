@@ -34,7 +34,7 @@ public partial class MainWindow
         var scene=new StackPanel{Name="OnboardingStoryStage",MaxWidth=538,Spacing=onboardingStep==OnboardingStep.Partner?18:12,Margin=new Thickness(34,0,44,0),VerticalAlignment=VerticalAlignment.Center};
         if(IsStoryVoice){
             waveDots=new StackPanel{Name="OnboardingStoryWave",Orientation=Orientation.Horizontal,Spacing=2,Height=40,HorizontalAlignment=HorizontalAlignment.Center,Opacity=captureListening||storyBusy?1:0};
-            for(int i=0;i<6;i++)waveDots.Children.Add(new Path{Width=6,Height=8,Fill=White(255),VerticalAlignment=VerticalAlignment.Center});
+            for(int i=0;i<6;i++)waveDots.Children.Add(new Microsoft.UI.Xaml.Shapes.Path{Width=6,Height=8,Fill=White(255),VerticalAlignment=VerticalAlignment.Center});
             scene.Children.Add(waveDots);
             if(storyBusy)DrawFrozenWave(StoryThinkingElapsed);else DrawWave();
         }
@@ -70,9 +70,9 @@ public partial class MainWindow
             }
         }else if(onboardingStep==OnboardingStep.Edit){
             var email=new StackPanel{Spacing=0};
-            email.Children.Add(Field(Onb("email.to",""),StoryContact));
+            AddStoryRow(email,Onb("email.to",""),StoryContact);
             var subject=Ctx("email_subject",Onb("write.email.subject",""));
-            email.Children.Add(Field(Onb("email.subject",""),subject.StartsWith("Re:",StringComparison.OrdinalIgnoreCase)?subject:"Re: "+subject));
+            AddStoryRow(email,Onb("email.subject",""),subject.StartsWith("Re:",StringComparison.OrdinalIgnoreCase)?subject:"Re: "+subject);
             string rewritten=Text(StoryResult,"rewritten","");
             if(string.IsNullOrWhiteSpace(rewritten))rewritten=StorySeed;
             storyEditor=new TextBox{Name="OnboardingEmailSelection",IsReadOnly=true,AcceptsReturn=true,TextWrapping=TextWrapping.Wrap,MinHeight=88,MaxHeight=260,FontSize=12.5,BorderThickness=new Thickness(0),Background=new SolidColorBrush(Microsoft.UI.Colors.Transparent),Padding=new Thickness(12,14,12,10),Text=rewritten};
@@ -82,7 +82,7 @@ public partial class MainWindow
             if(storySelection.Length==0)storySelection=rewritten;
             var editor=storyEditor;
             editor.IsEnabled=!storyBusy&&!captureListening;
-            editor.Loaded+=(_,_)=>StoryEditorLoaded(editor);
+            editor.Loaded+=(_,_)=>SelectStoryEditorOnLoad(editor);
             email.Children.Add(editor);
             email.Children.Add(new Border{HorizontalAlignment=HorizontalAlignment.Right,Margin=new Thickness(12,0,12,10),CornerRadius=new CornerRadius(16),Padding=new Thickness(13,5,13,5),Background=White(20),Child=StoryText(Onb("email.send",""),11,230)});
             var surface=StoryWindow(L10n.T("win.onboarding.email.windowTitle"),email,true,false);surface.Name="OnboardingEmailSurface";

@@ -38,7 +38,7 @@ public partial class MainWindow : Window
         var refresh = new MenuFlyoutItem { Text = L10n.T("win.settings.general.microphone.refresh") };
         refresh.Click += async (_, _) => await RefreshMicrophonePickerAsync(microphone);
         var systemSettings = new MenuFlyoutItem { Text = L10n.T("win.settings.general.microphone.systemSettings") };
-        systemSettings.Click += OpenMicrophoneSettings;
+        systemSettings.Click += async (_, _) => await OpenMicrophonePrivacyAsync();
         menu.Items.Add(refresh);
         menu.Items.Add(systemSettings);
         microphone.ContextFlyout = menu;
@@ -160,20 +160,20 @@ public partial class MainWindow : Window
 
     private void Home()
     {
-        var view = new HomeView { Owner = this };
+        var view = new HomePageScope { window = this };
         LoadHomePreferences();
-        view.Home = state["home"];
-        string banner = Text(view.Home, "banner", "");
+        view.home = state["home"];
+        string banner = Text(view.home, "banner", "");
         string triggerKey = Text(Config, "trigger_key", DefaultTriggerKey);
         bool toggle = Text(Config, "trigger_mode", "") == "toggle";
-        string before = toggle ? view.Copy("greeting.toggleBefore", "") : view.Copy("greeting.holdKey.before", "");
+        string before = toggle ? view.Label("greeting.toggleBefore", "") : view.Label("greeting.holdKey.before", "");
         if (triggerKey.StartsWith("right_") || triggerKey.StartsWith("left_"))
         {
             before = before + (L10n.Language == "en" ? " " : "") + L10n.T("win.settings.hotkey.side." + (triggerKey.StartsWith("right_") ? "right" : "left"));
         }
-        string after = toggle ? view.Copy("greeting.toggleAfter", "") : view.Copy("greeting.holdKey.after", "");
+        string after = toggle ? view.Label("greeting.toggleAfter", "") : view.Label("greeting.holdKey.after", "");
 
-        view.Title = Label(banner.Length > 0 ? banner : L10n.T("win.settings.home.bannerFallback"), 28, false);
+        view.title = Label(banner.Length > 0 ? banner : L10n.T("win.settings.home.bannerFallback"), 28, false);
 
         var instruction = new StackPanel { Name = "HomeTalkInstruction", Orientation = Orientation.Horizontal, Spacing = 7 };
         TextBlock beforeLabel = Label(before, 16, true);
@@ -185,28 +185,28 @@ public partial class MainWindow : Window
         instruction.Children.Add(afterLabel);
 
         var hero = new StackPanel { Name = "HomeHero", Spacing = 12 };
-        hero.Children.Add(view.Title);
+        hero.Children.Add(view.title);
         hero.Children.Add(instruction);
         Page.Children.Add(hero);
 
-        view.Left = new StackPanel { Spacing = 12 };
-        view.Rail = new StackPanel { Name = "HomeRail", Spacing = 12 };
-        view.Dashboard = new Grid { Name = "HomeDashboard", ColumnSpacing = 14, VerticalAlignment = VerticalAlignment.Top };
-        view.Dashboard.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        view.Dashboard.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(272) });
-        view.Dashboard.Children.Add(view.Left);
-        Grid.SetColumn(view.Rail, 1);
-        view.Dashboard.Children.Add(view.Rail);
+        view.left = new StackPanel { Spacing = 12 };
+        view.rail = new StackPanel { Name = "HomeRail", Spacing = 12 };
+        view.dashboard = new Grid { Name = "HomeDashboard", ColumnSpacing = 14, VerticalAlignment = VerticalAlignment.Top };
+        view.dashboard.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        view.dashboard.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(272) });
+        view.dashboard.Children.Add(view.left);
+        Grid.SetColumn(view.rail, 1);
+        view.dashboard.Children.Add(view.rail);
 
-        view.Say = SayCard(view.Home, view.Copy);
-        view.History = BuildHistoryCard(view.Copy);
-        view.Promotion = HomePromotionCard(view.Home, out view.Artwork, false);
-        view.Insights = InsightsCard(view.Copy);
-        view.Portrait = PortraitCard();
-        view.WideLayout = null;
-        view.Arrange(Page.ActualWidth > 0 ? Page.ActualWidth : 764);
-        view.Dashboard.SizeChanged += view.OnDashboardSizeChanged;
-        Page.Children.Add(view.Dashboard);
+        view.say = SayCard(view.home, view.Label);
+        view.history = BuildHistoryCard(view.Label);
+        view.promotion = HomePromotionCard(view.home, out view.artwork, false);
+        view.insights = InsightsCard(view.Label);
+        view.portrait = PortraitCard();
+        view.wideLayout = null;
+        view.ApplyLayout(Page.ActualWidth > 0 ? Page.ActualWidth : 764);
+        view.dashboard.SizeChanged += view.OnSizeChanged;
+        Page.Children.Add(view.dashboard);
     }
 
     private Border SayCard(JsonNode home, Func<string, string, string> L)

@@ -52,7 +52,7 @@ public partial class MainWindow
         // Every backend-supplied label goes through this helper, which reads from the snapshot's
         // labels object. The fallback defaults to an empty string.
         string Backend(string key, string fallback = "") => Text(labels, key, fallback);
-        Header(L10n.T("MEMORY"));
+        Header(L10n.T("MEMORY"), "");
         Page.Children.Add(CategoryPrivacyRow("memory"));
         var readout = Readout(memory, Backend);
         var memoryRows = new List<UIElement> { Toggle("memory_enabled", Backend("autoLearn.title"),

@@ -46,7 +46,7 @@ public partial class MainWindow : Window,
     {
     }
 
-    private sealed class MemoryTokenPanel : Panel
+    private class MemoryTokenPanel : Panel
     {
         protected override Size MeasureOverride(Size size)
         {

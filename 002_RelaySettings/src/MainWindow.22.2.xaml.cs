@@ -35,7 +35,7 @@ public partial class MainWindow : Window
     {
         try
         {
-            var executable = await Task.Run(() => ApplicationExecutablePath(identifier));
+            var executable = await Task.Run(() => ResolveAppIconSource(identifier));
             if (!string.IsNullOrWhiteSpace(executable))
             {
                 var packagedLogo = ResolvePackagedAppLogo(executable, theme);

@@ -34,7 +34,7 @@ namespace Relay.Settings;
 
 public sealed partial class MainWindow : Window
 {
-    private async Task EditCustomHotkeyAsync()
+    private async Task ShowCustomHotkeyAsync()
     {
         // Blocks a second hotkey dialog, and never starts one after the window has closed.
         if (customHotkeyOpen || closed)
@@ -97,15 +97,16 @@ public sealed partial class MainWindow : Window
                     IsPrimaryButtonEnabled = false,
                 };
 
-                Action paint = () => PaintCustomHotkey(recorder, capture, advice, dialog);
+                HotkeyCapture hotkey = new HotkeyCapture { capture = capture, recorder = recorder, advice = advice, dialog = dialog };
+                Action paint = hotkey.Refresh;
                 paintCustomHotkey = paint;
-                capture.Click += (_, _) => OnCustomHotkeyCaptureClick(recorder, capture, advice, dialog);
+                capture.Click += hotkey.Reset_Click;
                 // Passing true for handledEventsToo lets these handlers see key events even after
                 // the button has marked them handled.
-                capture.AddHandler(UIElement.PreviewKeyDownEvent, new Input.KeyEventHandler((_, e) => OnCustomHotkeyKeyDown(recorder, capture, advice, dialog, e)), true);
-                capture.AddHandler(UIElement.KeyUpEvent, new Input.KeyEventHandler((_, e) => OnCustomHotkeyKeyUp(recorder, capture, advice, dialog, e)), true);
-                capture.LostFocus += (_, _) => OnCustomHotkeyCaptureLostFocus(recorder, capture, advice, dialog);
-                dialog.Opened += (_, _) => OnCustomHotkeyDialogOpened(recorder, capture, advice, dialog);
+                capture.AddHandler(UIElement.PreviewKeyDownEvent, new Input.KeyEventHandler(hotkey.Capture_KeyDown), true);
+                capture.AddHandler(UIElement.KeyUpEvent, new Input.KeyEventHandler(hotkey.Capture_KeyUp), true);
+                capture.LostFocus += hotkey.Capture_LostFocus;
+                dialog.Opened += hotkey.Dialog_Opened;
                 // Paints once before showing, because Save starts disabled and the capture button
                 // starts empty.
                 paint();
@@ -212,7 +213,7 @@ public sealed partial class MainWindow : Window
                 {
                     throw new InvalidOperationException("Playbook inspection requires isolated preview mode.");
                 }
-                session.Dialog.Opened += (_, _) => OnPlaybookInspectionOpened(session, inspect);
+                session.Dialog.Opened += (_, _) => RunPlaybookInspection(session, inspect);
             }
 
             await session.Dialog.ShowAsync();

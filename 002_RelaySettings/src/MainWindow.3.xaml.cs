@@ -1,7 +1,7 @@
 /*
  * Builds parts of the settings window in code, reading the shared JSON `state` tree, whose
  * "category_sync" node holds a "local" object and a "conflicts" array for each category. Sync
- * controls send user actions to CategoryCommand or UpdateCategorySync, and disable, purge and
+ * controls send user actions to CategoryCommand or WireCategoryToggle, and disable, purge and
  * conflict choices pass through ConfirmAsync first. Every colour lookup goes through ThemeBrush,
  * which reads the shared `comfortTheme`, so UpdateComfortTheme must run before sidebar or title
  * bar colours are applied. BuildSidebar creates the buttons once and stores them in
@@ -77,9 +77,8 @@ public partial class MainWindow : Microsoft.UI.Xaml.Window
         // IsOn is set in the initializer, before the Toggled handler is attached, so building the
         // switch never triggers an update.
         var toggle = new ToggleSwitch { Name = "CategorySyncToggle_" + category, IsOn = enabled, OnContent = "", OffContent = "" };
-        // Toggles raised while LoadingCategorySwitches is set are dropped. Any other toggle starts
-        // UpdateCategorySync without awaiting it, so the handler returns at once.
-        toggle.Toggled += (_, _) => { if (LoadingCategorySwitches) return; _ = UpdateCategorySync(category, toggle.IsOn, null, ""); };
+        // Toggles raised while hydrating are dropped; switching on enables sync, switching off asks first.
+        WireCategoryToggle(category, toggle, enabled);
         AutomationProperties.SetName(toggle, CategoryTitle(category) + " · " + L10n.T("settings.categorySync.label"));
         AutomationProperties.SetHelpText(toggle, status);
         // The Viewbox shrinks the standard toggle into a 28×26 box so it fits beside the label.

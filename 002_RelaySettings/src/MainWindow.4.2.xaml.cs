@@ -64,12 +64,12 @@ public partial class MainWindow : Window, IComponentConnector
                 "caps_lock" => Cap("Caps"),
                 "scroll_lock" => Cap("Scroll"),
                 "f12" => Cap("F12"),
-                _ => Cap(KeyFace(id).face)
+                _ => Cap(KeyFace(id).Item1)
             };
         }
         capElement.Name = "HomeTriggerKeycap";
-        ToolTipService.SetToolTip(capElement, KeyFace(id).description);
-        AutomationProperties.SetName(capElement, KeyFace(id).description);
+        ToolTipService.SetToolTip(capElement, KeyFace(id).Item2);
+        AutomationProperties.SetName(capElement, KeyFace(id).Item2);
         return capElement;
     }
 
@@ -97,12 +97,7 @@ public partial class MainWindow : Window, IComponentConnector
         };
         Canvas.SetZIndex(badge, 1);
         artwork.Children.Add(badge);
-        var close = IconButton("\uE711", L10n.T("common.close"), async () =>
-        {
-            homePromotionDismissed = true;
-            try { if (engine != null) await state.SaveConfig(engine); } catch (Exception ex) { ShowError(ex); }
-            Render(); SetStatus(L10n.T("home.status.promoRemoved"));
-        });
+        var close = IconButton("\uE711", L10n.T("common.close"), () => { DismissHomePromotion(); return Task.CompletedTask; });
         close.Width = 22; close.Height = 22; close.MinWidth = 22; close.MinHeight = 22;
         close.Padding = new Thickness(0);
         close.CornerRadius = new CornerRadius(11);
@@ -209,9 +204,11 @@ public partial class MainWindow : Window, IComponentConnector
         if (keys.Count == 1)
         {
             var single = keys.First();
-            if (AllKeys.Any(key => key.value == single && !single.StartsWith("ctrl_"))) return single;
+            if (AllKeys.Any(key => key.Item1 == single && !single.StartsWith("ctrl_"))) return single;
         }
         bool Ctrl(string key) => key is "left_ctrl" or "right_ctrl";
+        // A chord holds Ctrl (either side, in any order) and otherwise only the allowed keys.
+        bool CanonicalChordPermutation(string[] allowed) => keys.All(key => Ctrl(key) || allowed.Contains(key));
         if (!keys.Any(Ctrl)) return null;
         if (keys.Contains("win") && CanonicalChordPermutation(["win"])) return "ctrl_win";
         if (keys.Any(key => key is "left_shift" or "right_shift") && CanonicalChordPermutation(["left_shift", "right_shift"])) return "ctrl_shift";
@@ -219,97 +216,6 @@ public partial class MainWindow : Window, IComponentConnector
         if (nonModifier.Length == 1 && CanonicalChordPermutation([nonModifier[0]])) return "ctrl_" + (nonModifier[0] == "f12" ? "f12" : nonModifier[0][4..]);
         if (keys.Contains(DefaultTriggerKey) && keys.SetEquals(["left_ctrl", DefaultTriggerKey])) return DefaultTriggerKey;
         return null;
-    }
-
-    private async Task ShowCustomHotkeyAsync()
-    {
-        var old = Config["chord_hotkey"]?.GetValue<string>();
-        var timeout = (int)Config.Int("chord_hotkey_timeout_ms", 1_500);
-        Config["chord_hotkey"] = TriggerCaptureProtocol.CaptureSentinel;
-        Config["chord_hotkey_timeout_ms"] = TriggerCaptureProtocol.TimeoutMilliseconds;
-        await state.SaveConfig(engine!);
-        SetStatus(L10n.T("hotkeys.status.recordingShort"));
-        var recorded = new HashSet<string>(StringComparer.Ordinal);
-
-        double controlWidth = 0;
-        foreach (var item in Root.XamlRoot.ContentIslandEnvironment.AppWindowId.Value == 0
-            ? Array.Empty<FrameworkElement>() : WindowContentRoot().Descendants().OfType<FrameworkElement>())
-            if (item.Name == "HomeTriggerPanel") controlWidth = Math.Max(item.ActualWidth, item.MinWidth) - 16;
-        var box = new TextBox
-        {
-            IsReadOnly = true,
-            AcceptsReturn = true,
-            TextWrapping = TextWrapping.Wrap,
-            MinHeight = 140,
-            Width = controlWidth > 0 ? controlWidth : 400,
-            Margin = new Thickness(0, 10, 0, 16),
-            FontFamily = (Microsoft.UI.Xaml.Media.FontFamily)Application.Current.Resources["RelayCodeFont"],
-            Text = L10n.T("hotkeys.capture"),
-            MaxHeight = 320
-        };
-        ContentDialog? settingsDialog = null;
-        var keepRecorded = false;
-        void Retire(bool keepValue)
-        {
-            if (box.XamlRoot != null && box.XamlRoot != settingsDialog?.XamlRoot) box.Resources.Clear();
-            recorded.Clear();
-            keepRecorded = keepValue;
-        }
-        box.KeyDown += (_, args) =>
-        {
-            string? key;
-            try { key = CaptureKey(args); } catch (NotSupportedException ex) { ShowError(ex); return; }
-            if (key is null) return;
-            args.Handled = true;
-            recorded.Add(key);
-            box.Text = DisplayTriggerKey(key);
-            PageScroll.ChangeView(null, null, null, true);
-            if (recorded.Contains(DefaultTriggerKey) || RecordedHotkey(recorded) is not null) box.DispatcherQueue.TryEnqueue(() => settingsDialog?.Hide());
-            else if (box.Text != L10n.T("hotkeys.unsupported")) box.Text = L10n.T("hotkeys.captureCount", RecordedHotkey(recorded) ?? "...", box.Text);
-            else box.Text = L10n.T("hotkeys.unsupportedCapture");
-        };
-        box.KeyUp += (_, args) =>
-        {
-            try
-            {
-                if (recorded.Remove(CaptureKey(args)!) && recorded.Count == 0)
-                    box.DispatcherQueue.TryEnqueue(() => settingsDialog?.Hide());
-            }
-            catch (NotSupportedException) { }
-        };
-        var finish = new TaskCompletionSource();
-        settingsDialog = new ContentDialog
-        {
-            Title = L10n.T("hotkeys.addLine"),
-            Content = new StackPanel
-            {
-                HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment.Stretch,
-                Children = { Page("home.trigger.help", false), box }
-            },
-            CloseButtonText = L10n.T("common.close"),
-            XamlRoot = Root.XamlRoot,
-            Resources = { ["ContentDialogMaxWidth"] = 620d }
-        };
-        settingsDialog.CloseButtonClick += (dialog, _) => Retire(false);
-        settingsDialog.Closed += async (_, _) =>
-        {
-            Retire(false);
-            try
-            {
-                var current = Config["chord_hotkey"]?.GetValue<string>();
-                if (!keepRecorded)
-                {
-                    if (current is null or TriggerCaptureProtocol.CaptureSentinel) Config["chord_hotkey"] = old ?? "";
-                    Config["chord_hotkey_timeout_ms"] = timeout;
-                    await state.SaveConfig(engine!);
-                }
-                SetStatus(L10n.T("status.settingsSaved")); finish.TrySetResult();
-            }
-            catch (Exception ex) { finish.TrySetException(ex); }
-        };
-        var shown = settingsDialog.ShowAsync();
-        await finish.Task;
-        await shown;
     }
 
     private static async Task LoadAppLogoAsync(Image image, FrameworkElement imageSurface, FrameworkElement fallback, string identifier, string theme)

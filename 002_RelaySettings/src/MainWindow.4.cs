@@ -40,7 +40,7 @@ public partial class MainWindow : Window
         Grid row = new() { ColumnSpacing = 8 };
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        row.Children.Add(MemoryCardTitle(title));
+        row.Children.Add(DirectoryTitle(title, 16));
         if (action != null)
         {
             action.VerticalAlignment = VerticalAlignment.Center;
@@ -392,7 +392,7 @@ public partial class MainWindow : Window
         Button read = Button(QT("win.q.offlineLog.read"), async () =>
         {
             deviceLogFeedback = "";
-            await CommandAsync("q_offline_log_start", address: address);
+            await CommandAsync("q_offline_log_start", id: address);
         });
         read.IsEnabled = Flag(log, "can_start") && !preparingDeviceLog && !uploading;
         WrappingPanel actions = new();
@@ -400,7 +400,7 @@ public partial class MainWindow : Window
         if (reading)
         {
             actions.Children.Add(Button(QT("common.cancel"), () =>
-                CommandAsync("q_offline_log_cancel", address: address)));
+                CommandAsync("q_offline_log_cancel", id: address)));
         }
         if (phase == "ready" && file.Length > 0)
         {

@@ -79,8 +79,9 @@ namespace Relay.Settings
                 }
                 var model = new TextBox { Name = "LabFastModel", Text = Text(Config, "fast_model", ""), PlaceholderText = "qwen/qwen3.8-27b", MinWidth = 0, MaxWidth = 280, FontSize = 13.5, IsEnabled = !Flag(state, "busy") };
                 var modelAccount = Text(state["account"], "id", "");
-                model.LostFocus += (_, _) => SaveConfig("fast_model", model.Text.Trim(), modelAccount);
-                model.KeyDown += (_, e) => { if (e.Key == VirtualKey.Enter) SaveConfig("fast_model", model.Text.Trim(), modelAccount); };
+                var editor = new FastModelEditor { model = model, modelAccount = modelAccount, owner = this };
+                model.LostFocus += editor.Save_Click;
+                model.KeyDown += editor.Model_KeyDown;
                 pipeline.Add(Row(LabText("settings.lab.fastLaneModel.title"), "", model));
                 pipeline.Add(LabCaption("settings.lab.fastLaneModel.caption"));
                 if (!geminiFastLane)
@@ -167,15 +168,7 @@ namespace Relay.Settings
             });
             labDictionaryPreviewOverlay = overlay;
             Root.Children.Add(overlay);
-            browser.Loaded += async (_, _) =>
-            {
-                try
-                {
-                    await browser.EnsureCoreWebView2Async();
-                    browser.CoreWebView2.NavigateToString(LabDictionaryPreviewPage());
-                }
-                catch { CloseLabDictionaryPreview(); }
-            };
+            browser.Loaded += new LabDictionaryPreview { browser = browser, owner = this, overlay = overlay }.Browser_Loaded;
         }
 
         void CloseLabInsightsPreview()
@@ -209,15 +202,7 @@ namespace Relay.Settings
             });
             labInsightsPreviewOverlay = overlay;
             Root.Children.Add(overlay);
-            browser.Loaded += async (_, _) =>
-            {
-                try
-                {
-                    await browser.EnsureCoreWebView2Async();
-                    browser.CoreWebView2.NavigateToString(LabInsightsPreviewPage());
-                }
-                catch { CloseLabInsightsPreview(); }
-            };
+            browser.Loaded += new LabInsightsPreview { browser = browser, owner = this, overlay = overlay }.Browser_Loaded;
         }
 
         void CloseLabPreview()
@@ -270,18 +255,10 @@ namespace Relay.Settings
             Grid.SetRow(surface, 1);
             grid.Children.Add(surface);
             grid.Children.Add(choices);
-            void UpdateSurface()
-            {
-                surface.Child = choices.Selected?.Value switch
-                {
-                    "connecting" => AccountBoard(LabPreviewAccountBoard(null, "connecting", new[] { "Refereeing PRs", "Stacking babies" }), false, "LabAuthPreview"),
-                    "unreachable" => LabPreviewUnreachableBoard(),
-                    _ => LoginBoard(null, "Sign in with your Relay device code.")
-                };
-            }
-            choices.SelectionChanged += (_, _) => UpdateSurface();
+            var preview = new AuthPreview { choices = choices, owner = this, surface = surface };
+            choices.SelectionChanged += preview.Choices_SelectionChanged;
             choices.Selected = choices.Options.First();
-            UpdateSurface();
+            preview.Render();
         }
     }
 }

@@ -103,7 +103,7 @@ public partial class MainWindow : Window
         editLabel.FontWeight = FontWeights.Medium;
         edit.Children.Add(editLabel);
         content.Children.Add(edit);
-        var button = Button("", async () => { profileDraftName = ""; profileDraftOccupation = ""; profileEditing = true; Render(); await NotifyStoryChangeAsync(); });
+        var button = Button("", EditProfileDetails);
         button.Name = "OnboardingEditProfile";
         AutomationProperties.SetName(button, L10n.T("common.edit"));
         button.Content = surface;

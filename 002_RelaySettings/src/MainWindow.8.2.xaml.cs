@@ -58,21 +58,7 @@ public partial class MainWindow
                 footer.Children.Add(date);
             }
             Button copy = null;
-            async Task CopyPortrait()
-            {
-                await StateDocument.WriteClipboardAsync(Text(version, "title"), (version["paragraphs"] as JsonArray)?.Select(paragraph => paragraph?.GetValue<string>() ?? "") ?? []);
-                // Only the pressed card flashes: the preview and the Home
-                // card can be on screen at once and must not mirror each
-                // other's state. The async method keeps the reference, so
-                // a copy captured early in a page teardown can still
-                // restore the label afterwards.
-                if (copy is null || copy != copyPointer) return;
-                copy.Content = L10n.T("home.portrait.copied");
-                await Task.Delay(DesignTokens.CopyFlashMs);
-                if (copy is null || copy != copyPointer) return;
-                copy.Content = L10n.T("home.portrait.copy");
-            }
-            copy = Button(L10n.T("home.portrait.copy"), CopyPortrait);
+            copy = Button(L10n.T("home.portrait.copy"), () => CopyPortraitAsync(version, copy));
             copy.Name = "PortraitCopy";
             copy.FontSize = 11;
             copy.FontFamily = (FontFamily)Application.Current.Resources["RelayBodyMediumFont"];
@@ -126,14 +112,7 @@ public partial class MainWindow
                         Render();
                         return;
                     }
-                    var result = await engine.RequestAsync(new JsonObject
-                    {
-                        ["action"] = "run_job",
-                        ["job"] = "portrait_distill",
-                    });
-                    if (Text(result, "status") == "error") { await ShowError(result); return; }
-                    await LoadState();
-                    if (selected == "home") NavigateTo("about");
+                    await RetryPortraitAsync(generation);
                 }
                 var retry = Button(L10n.T("win.portrait.retry"), RetryPortrait);
                 // Tagged so the isolated UI gate can tell a healthy Home

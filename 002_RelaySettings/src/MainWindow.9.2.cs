@@ -58,7 +58,7 @@ public partial class MainWindow
         micPanel.Children.Add(micHeading);
         micPanel.Children.Add(StoryText(L10n.T("win.onboarding.access.mic.caption"), 12.5, 180));
         Button openMic = StoryQuietButton(L10n.T("win.onboarding.access.mic.openSettings") + "  ↗", async () =>
-            await OpenMicrophoneSettingsAsync());
+            await OpenMicrophonePrivacyAsync());
         openMic.Name = "OnboardingAccessMicSettings";
         openMic.HorizontalAlignment = HorizontalAlignment.Left;
         micPanel.Children.Add(openMic);
@@ -88,7 +88,7 @@ public partial class MainWindow
             VerticalAlignment = VerticalAlignment.Center,
         };
         AutomationProperties.SetName(toggle, L10n.T("settings.context.ambientVision.title"));
-        toggle.Toggled += (_, _) => visionPanel.Opacity = toggle.IsOn ? 1 : 0.72;
+        toggle.Toggled += (_, _) => { visionPanel.Opacity = toggle.IsOn ? 1 : 0.72; SaveVisionToggle(toggle); };
         Grid.SetColumn(toggle, 1);
         visionHeading.Children.Add(toggle);
         visionPanel.Children.Add(visionHeading);

@@ -288,7 +288,7 @@ public partial class MainWindow
         overlay.KeyDown += Keys;
         overlay.SizeChanged += (_, args) => Fit(args.NewSize.Width, args.NewSize.Height);
         overlay.Loaded += (_, _) => copy.Focus(FocusState.Programmatic);
-        Fit(MainContent.ActualWidth, MainContent.ActualHeight);
+        Fit(Root.ActualWidth, Root.ActualHeight);
         homeShareOverlay = overlay;
         return overlay;
     }

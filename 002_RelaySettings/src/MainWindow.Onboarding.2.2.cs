@@ -299,8 +299,8 @@ public partial class MainWindow
     {
         var fields = new StackPanel { Spacing = 8 };
         // Name and About fields; edits stay in the draft values until Save.
-        Field("profile.field.name", "OnboardingProfileName", profileDraftName, 80, text => profileDraftName = text);
-        Field("profile.field.about", "OnboardingProfileOccupation", profileDraftOccupation, 1500, text => profileDraftOccupation = text);
+        ProfileField(fields, "profile.field.name", "OnboardingProfileName", profileDraftName, 80, text => profileDraftName = text);
+        ProfileField(fields, "profile.field.about", "OnboardingProfileOccupation", profileDraftOccupation, 1500, text => profileDraftOccupation = text);
         // Cancel on the left, Save on the right.
         var actions = new Grid();
         var cancel = StoryQuietButton(L10n.T("common.cancel"), () => { profileEditing = false; Render(); return Task.CompletedTask; });
