@@ -3,67 +3,6 @@ namespace Relay.Settings;
 
 partial class MainWindow
 {
-    /// <summary>Q mirrors the phone app's root pages.</summary>
-    private void QRecorder()
-    {
-        if (!QRecorderAvailable) return;
-        if (QRepairBoot)
-        {
-            if (qView is QView.Developer or QView.Diagnostics) ChangeQView(QView.Home);
-            QRepairPage();
-            return;
-        }
-        if (QFirmwareOngoing && !qFirmwareDismissed && qView is not (QView.DeveloperFirmware or QView.DeveloperFirmwareHistory))
-            ChangeQView(QView.Firmware);
-        // Once the native updater reports a finished stage, a fresh update may
-        // raise the prompt again without reopening the settings window.
-        if (!QFirmwareOngoing) qFirmwareDismissed = false;
-        if (qView == QView.Firmware)
-        {
-            if (Count(QBle, "firmware_phase") != 9 || (!qFirmwareFollowed && !qFirmwareSubmitted))
-                QFirmwareSection();
-            else
-                ChangeQView(QView.Home);
-            return;
-        }
-        if (qView == QView.Developer)
-        {
-            if (QDeveloper && QBlePaired) QDeveloperPage();
-            else ChangeQView(QView.Home);
-            return;
-        }
-        if (!QBlePaired || qView != QView.Home)
-        {
-            QSettingsGuide();
-            return;
-        }
-        Page.Margin = new Thickness(36, 4, 36, 16);
-        Page.Spacing = 22;
-        Page.Children.Add(QResidentCard());
-        // BLE pairing, configuration recovery, usage, and firmware stay in this
-        // page; firmware history remains at its existing nested destination.
-        foreach (var row in QCorePairingRecoveryRows()) Page.Children.Add(row);
-        Section(L10n.T("settings.relayQ.section.usage"), QUsageRows().ToArray());
-        Section(QT("settings.relayQ.section.firmware"), QResidentFirmwareRow(), QFirmwareHistoryButton());
-        QHelpSection();
-        var address = Text(QBle, "paired_address");
-        var clear = Button(L10n.T("settings.relayQ.unpair.row.action"), async () =>
-            await CommandAsync(Api.Q.Forget, "address", JsonValue.Create(address)));
-        clear.Foreground = ThemeBrush("RelayDangerBrush");
-        clear.IsEnabled = !Flag(state, "busy") && !QFirmwareOngoing;
-        clear.Background = null;
-        clear.BorderThickness = new Thickness(0);
-        clear.HorizontalAlignment = HorizontalAlignment.Left;
-        clear.Padding = new Thickness(2, 8, 8, 8);
-        var clearLabels = Stack(
-            Label(QT("settings.relayQ.unpair.row.action")),
-            Label(QT("settings.relayQ.unpair.row.caption"), 12, dim: true));
-        ((TextBlock)clearLabels.Children[0]).Foreground = ThemeBrush("RelayDangerBrush");
-        clear.Content = clearLabels;
-        Page.Children.Add(clear);
-        if (QDeveloper) Page.Children.Add(QDisclosure(QT("settings.relayQ.section.developer"), QDeveloperPage, isBack: false));
-    }
-
     private void QSessionsSection()
     {
         var device = Text(state["account"], "id") + "|" + Text(QBle, "paired_address");

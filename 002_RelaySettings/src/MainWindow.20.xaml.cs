@@ -26,10 +26,6 @@ public partial class MainWindow : Window
         }
         await tap();
     };
-    private static string DeviceLogArchive(string raw, JsonNode log)
-    {
-        return OfflineDeviceLogArchive.Build(raw, Count(log, "length"), checked((uint)log["crc32"]!.GetValue<long>()), Text(log, "app_version", ""), Text(log, "core_version", ""), Text(log, "system_build", ""));
-    }
     private static bool CategoryStatusIs(string status, string key) => status == L10n.T("settings.categorySync." + key);
     private void WireCategoryToggle(string category, ToggleSwitch toggle, bool enabled) => toggle.Toggled += async (_, _) =>
     {
