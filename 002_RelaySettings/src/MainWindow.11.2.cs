@@ -147,8 +147,8 @@ public sealed partial class MainWindow : Window
     private void Recorder()
     {
         if (!RecorderAvailable) return;
-        Header(L10n.T("settings.bleAccessory.page.title"));
-        var intro = Label(L10n.Platformize(L10n.T("settings.bleAccessory.intro.caption")), 11.5, wrap: true);
+        Header(L10n.T("settings.bleAccessory.page.title"), "");
+        var intro = Label(L10n.Platformize(L10n.T("settings.bleAccessory.intro.caption")), 11.5, true);
         intro.Margin = new Thickness(0, 0, 90, 0);
         intro.LineHeight = 16;
         Page.Children.Add(intro);
@@ -194,13 +194,13 @@ public sealed partial class MainWindow : Window
         var devices = Ble?["devices"] as JsonArray ?? [];
         if (devices.Count == 0)
         {
-            rows.Add(Label(L10n.T("settings.bleAccessory.pair.empty"), 11.5, wrap: true));
+            rows.Add(Label(L10n.T("settings.bleAccessory.pair.empty"), 11.5, true));
             return rows;
         }
         foreach (var device in devices)
         {
             var address = Text(device!, "address");
-            var connect = Button(L10n.T("settings.bleAccessory.pair.connect"), () => CommandAsync("ble_pair", address: address));
+            var connect = Button(L10n.T("settings.bleAccessory.pair.connect"), () => CommandAsync("ble_pair", id: address));
             connect.IsEnabled = !busy;
             var name = Text(device!, "name");
             rows.Add(Row(name.Length > 0 ? name : L10n.T("settings.bleAccessory.unknownDevice"), address + " · " + Count(device!, "rssi") + " dBm", connect));
@@ -211,11 +211,11 @@ public sealed partial class MainWindow : Window
     private List<UIElement> DiagnosticsRows()
     {
         var rows = new List<UIElement>();
-        rows.Add(Label(L10n.F("settings.bleAccessory.stats.caption", Count(Ble, "packets"), Count(Ble, "gaps"), Count(Ble, "lost")), 11.5, wrap: true));
+        rows.Add(Label(L10n.F("settings.bleAccessory.stats.caption", Count(Ble, "packets"), Count(Ble, "gaps"), Count(Ble, "lost")), 11.5, true));
         var events = Ble?["log"] as JsonArray ?? [];
         if (events.Count == 0)
         {
-            rows.Add(Label(L10n.T("settings.bleAccessory.log.empty"), 11.5, wrap: true));
+            rows.Add(Label(L10n.T("settings.bleAccessory.log.empty"), 11.5, true));
         }
         else
         {
@@ -224,7 +224,7 @@ public sealed partial class MainWindow : Window
             var lines = new StackPanel { Spacing = 2 };
             foreach (var entry in events.Reverse().Take(120))
             {
-                var line = Label(BleTimestamp(Count(entry!, "at")) + "  " + Text(entry!, "text"), 11.5, wrap: true);
+                var line = Label(BleTimestamp(Count(entry!, "at")) + "  " + Text(entry!, "text"), 11.5, true);
                 line.TextWrapping = TextWrapping.NoWrap;
                 line.TextTrimming = TextTrimming.CharacterEllipsis;
                 lines.Children.Add(line);

@@ -69,25 +69,25 @@ public partial class MainWindow {
         if (active && !recovering && Count(phase, "remaining_seconds") > 0)
             rows.Add(Label(L10n.F("win.q.stand.remaining", Count(phase, "remaining_seconds")), 11.5, true));
         if (ready && supported && error > 0 && error <= 11) rows.Add(QRecorderNotice(L10n.T("win.q.stand.error." + error), true));
-        Button open = Button(L10n.T(bound ? "win.q.stand.replace" : "win.q.stand.add"), async () => await SendQBle("begin-stand-pairing:" + core + ":" + session));
+        Button open = Button(L10n.T(bound ? "win.q.stand.replace" : "win.q.stand.add"), () => OpenStandAsync(core));
         open.Name = "QStandPairingOpen"; open.IsEnabled = ready && !busy && Flag(phase, "can_start");
         rows.Add(QRecorderActions(open));
         if ((bound && !connected) || recovering) { Button reconnect = Button(L10n.T("win.q.stand.reconnect"),
-            async () => await SendQBle("reconnect-stand")); reconnect.Name = "QStandPairingReconnect"; reconnect.IsEnabled = ready && !busy && Flag(phase, "can_reconnect"); rows.Add(QRecorderActions(reconnect));}
+            () => ReconnectStandAsync(core)); reconnect.Name = "QStandPairingReconnect"; reconnect.IsEnabled = ready && !busy && Flag(phase, "can_reconnect"); rows.Add(QRecorderActions(reconnect));}
         if (ready && value == 2 && !unknown && !recovering && phase?["candidates"] is JsonArray candidates) foreach (JsonNode? candidate in candidates) {
             string address = Text(candidate, "address", ""), last = address.Length >= 4 ? address.Substring(address.Length - 4) : address; long id = Count(candidate, "id");
-            Button choose = Button(L10n.F("win.q.stand.candidate", last), async () => await SendQBle("select-stand-pairing:" + core + ":" + session + ":" + id));
+            Button choose = Button(L10n.F("win.q.stand.candidate", last), () => SelectStandAsync(core, session, id));
             choose.Name = "QStandPairingCandidate" + id; choose.IsEnabled = !busy && !pending && Flag(candidate, "pairable");
             rows.Add(QRecorderActions(choose));
         }
         if (ready && supported && !recovering) {
             bool canCancel = active || (unknown && session != "0" && session.Length > 0);
             if (canCancel) {
-                 Button cancel = Button(L10n.T("win.q.stand.cancel"), async () => await SendQBle("cancel-stand-pairing:" + core + ":" + session));
+                 Button cancel = Button(L10n.T("win.q.stand.cancel"), () => CancelStandAsync(core, session));
                  cancel.Name = "QStandPairingCancel"; cancel.IsEnabled = !pending; rows.Add(QRecorderActions(cancel));
             }
         }
-        if (ready && unknown && !pending) rows.Add(QRecorderActions(Button(L10n.T("win.q.stand.check"), async () => await SendQBle("inspect-stand-pairing"))));
+        if (ready && unknown && !pending) rows.Add(QRecorderActions(Button(L10n.T("win.q.stand.check"), () => QueryStandAsync(core))));
         if (ready && supported && !connected)
             rows.Add(Label(L10n.T("win.q.stand.instructions"), 11.5, true));
         if (active || value == 7 || value == 9) rows.Add(new Expander { Header = L10n.T("win.q.stand.recoveryTitle"),

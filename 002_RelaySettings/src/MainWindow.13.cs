@@ -28,7 +28,7 @@ namespace Relay.Settings;
 
 public partial class MainWindow : Window
 {
-    internal static JsonObject FirmwarePreviewStatus(int phase = 0,
+    internal static JsonObject UpdatePayload(int phase = 0,
         int systemState = 0,
         bool connected = true,
         bool busy = false,

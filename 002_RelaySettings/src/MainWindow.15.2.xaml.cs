@@ -211,7 +211,7 @@ public partial class MainWindow
     internal static void InvokeFeatureButton(Button button)
         => ((Microsoft.UI.Xaml.Automation.Provider.IInvokeProvider)new Microsoft.UI.Xaml.Automation.Peers.ButtonAutomationPeer(button).GetPattern(Microsoft.UI.Xaml.Automation.Peers.PatternInterface.Invoke)).Invoke();
 
-    internal static System.Text.Json.Nodes.JsonObject FirmwareState(int phase = 0, int deviceState = 0, bool connected = true, bool busy = false, int error = 0) => new()
+    internal static System.Text.Json.Nodes.JsonObject QFirmwareState(int phase = 0, int deviceState = 0, bool connected = true, bool busy = false, int error = 0) => new()
     {
         ["link"] = connected ? "connected" : "off",
         ["readiness"] = connected ? "ready" : "idle",

@@ -21,6 +21,7 @@ using Microsoft.Win32;
 using Microsoft.UI.Xaml.Shapes;
 using System.IO.Pipes;
 using WinRT.Interop;
+using Path = System.IO.Path;
 
 namespace Relay.Settings;
 

@@ -40,97 +40,9 @@ namespace Relay.Settings;
 
 public sealed partial class MainWindow : Window
 {
-    private async Task CleanForgetEvidenceAsync(string address)
-    {
-        Task ConfirmForgetAsync() => ConfirmAsync(L10n.T("settings.relayQ.unpair.confirm.title"),
-            ((QBle?["sync_local_pending"]?.GetValue<int>() ?? -1) > 0
-                ? L10n.Platformize(L10n.T("win.q.v4.unpair.confirm.message")) + "\n"
-                : ((QBle?["sync_local_pending"]?.GetValue<int>() ?? -1) < 0 && Count(QBle, "pending") > 0 ? L10n.T("win.q.repair.confirm.pending") + "\n" : "")) + L10n.T("win.q.platform.v4.bondNote"),
-            L10n.T("settings.relayQ.unpair.confirm.action"), () => address == Text(QBle, "paired_address", "") ? CommandAsync("q_unpair", addr: address) : Task.CompletedTask);
-        Task OpenDeveloperAsync()
-        {
-            ShowQView(QView.Developer);
-            return Task.CompletedTask;
-        }
-    }
     private async Task ForgetAfterCodexPurgeAsync(string consentId)
     {
-        Task ConfirmPurgeAsync() => CommandAsync("q_purge_confirm", addr: consentId);
-    }
-    private async Task RunFirmwareUpdateAsync(string offer, StackPanel body, QUpdateScreen screen, string target)
-    {
-        Task Dismiss()
-        {
-            qFirmwareDismissed = QFirmwareOngoing;
-            ShowQView(QView.Home);
-            return Task.CompletedTask;
-        }
-        void Action(Button main, Button secondary = null)
-        {
-            StackPanel actions = new()
-            {
-                Orientation = Orientation.Horizontal, Spacing = 16,
-                Margin = new(0, 8, 0, 0)
-            };
-            actions.Children.Add(main);
-            if (secondary is not null) actions.Children.Add(secondary);
-            body.Children.Add(actions);
-        }
-        void Header(string text, string lead)
-        {
-            TextBlock title = Label(text, 26);
-            title.Name = "QFirmwareTitle";
-            title.FontWeight = FontWeights.SemiBold;
-            if (screen == QUpdateScreen.Done)
-            {
-                Grid row = new() { ColumnSpacing = 10 };
-                row.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
-                row.ColumnDefinitions.Add(new());
-                row.Children.Add(new FontIcon
-                {
-                    Glyph = "\uE930", FontSize = 20,
-                    Foreground = ThemeBrush("RelaySuccessBrush")
-                });
-                Grid.SetColumn(title, 1); row.Children.Add(title); body.Children.Add(row);
-            }
-            else body.Children.Add(title);
-            if (!string.IsNullOrWhiteSpace(lead)) body.Children.Add(Label(lead, 15, true));
-        }
-        string Title(string key) => target.Length == 0 ? Fw("header")
-            : L10n.F("settings.relayQ.fw." + key, target);
-        async Task Resume() => await CommandAsync("q_firmware_resume");
-        async Task CheckAsync()
-        {
-            await Dismiss();
-            await CommandAsync("q_firmware_check");
-        }
-        async Task DownloadAsync()
-        {
-            qFirmwareExpected = offer;
-            qFirmwareSubmitted = true;
-            qFirmwareFollowed = false;
-            await CommandAsync("q_firmware_download");
-        }
-        void Status(string text)
-        {
-            Grid grid = new()
-            {
-                ColumnSpacing = 8, Margin = new(0, 4, 0, 0)
-            };
-            grid.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
-            grid.ColumnDefinitions.Add(new());
-            ProgressRing spinner = new()
-                { IsActive = true, Width = 16, Height = 16,
-                  Foreground = ThemeBrush("RelayAccentBrush") };
-            grid.Children.Add(spinner);
-            TextBlock note = Label(text, 13, true);
-            note.Name = "QFirmwareStatus";
-            Grid.SetColumn(note, 1); grid.Children.Add(note);
-            body.Children.Add(grid);
-        }
-        async Task PauseAsync() => await CommandAsync("q_firmware_pause");
-        async Task AbortAsync() => await CommandAsync("q_firmware_abort");
-        async Task UserResumeAsync() => await CommandAsync("q_firmware_resume");
+        Task ConfirmPurgeAsync() => CommandAsync("q_purge_confirm", id: consentId);
     }
     private void ApplyWorkbenchLayout(Grid grid, StackPanel body, Grid stage)
     {

@@ -281,7 +281,7 @@ public sealed partial class MainWindow : Window
         {
             // Lets the code after ShowAsync tell whether the dialog ever actually appeared.
             opened = true;
-            OnQCorePairingDialogOpened(expected);
+            qCorePairingPresented.Add(expected);
         };
 
         try

@@ -118,11 +118,12 @@ namespace Relay.Settings
                 core.Settings.AreDefaultContextMenusEnabled = core.Settings.AreDevToolsEnabled = false;
                 core.Settings.IsZoomControlEnabled = false;
                 core.SetVirtualHostNameToFolderMapping("relay-q.local", Path.Combine(AppContext.BaseDirectory, "Assets", "RelayQ", "WebStage"), CoreWebView2HostResourceAccessKind.Deny);
-                WebView2 stageBrowser = browser;
-                core.NavigationStarting += (_, e) => QStageNavigationStarting(e, url);
+                StageBrowser stageBrowser = new() { browser = browser, owner = this };
+                StageNavigation navigation = new() { url = url, stage = stageBrowser };
+                core.NavigationStarting += navigation.OnNavigationStarting;
                 core.NewWindowRequested += (_, e) => e.Handled = true;
-                core.ProcessFailed += (_, e) => QStageProcessFailed(stageBrowser, e);
-                core.WebMessageReceived += (_, e) => QStageMessageReceived(stageBrowser, e);
+                core.ProcessFailed += stageBrowser.OnProcessFailed;
+                core.WebMessageReceived += navigation.OnWebMessageReceived;
                 core.Navigate(url);
                 await Task.Delay(12000);
                 if (browser == qStageBrowser && !qStageReady) CloseQStage();

@@ -24,7 +24,7 @@ namespace Relay.Settings;
 
 public sealed partial class MainWindow : Window
 {
-    private async Task PrepareDeviceLogFeedbackAsync(JsonNode? log, string address, bool upload = false)
+    private async Task QDeliverDeviceLog(JsonNode? log, string address, bool upload = false)
     {
         if (preparingDeviceLog)
             return;

@@ -28,10 +28,11 @@ namespace Relay.Settings;
 
 public partial class MainWindow : Window
 {
-    private async Task ShowFirmwareHistoryAsync()
+    private async Task QFirmwareHistoryAsync()
     {
         string catalog = Text(QBle, "firmware_history_url", "");
         string language = FirmwareNotesLanguage;
+        bool _dark = comfortTheme == "Dark";
         StackPanel panel = new() { Spacing = 12 };
         var entries = panel;
         TextBlock status = Label("", 13, true); StackPanel root = new() { Spacing = 10 };
@@ -41,14 +42,6 @@ public partial class MainWindow : Window
         {
             CancellationToken token = stop.Token;
             int offset = 0;
-            static async Task<(JsonArray entries, bool more)> LoadAsync(string catalog, string language, int offset, string? hash, CancellationToken token)
-            {
-                if (!Uri.TryCreate(catalog, UriKind.Absolute, out Uri? uri) || uri.Scheme != Uri.UriSchemeHttps) throw new InvalidDataException();
-                string url = $"{catalog}&lang={language}&offset={offset.ToString(CultureInfo.InvariantCulture)}" + (hash == null ? "&limit=10" : $"&limit=1&package_sha256={hash}");
-                JsonNode? node = JsonNode.Parse(await FirmwareHistoryClient.GetStringAsync(url, token));
-                if (node == null || node["success"]?.GetValue<bool>() != true || node["data"]?["entries"] is not JsonArray values || node["data"]?["has_more"] is not JsonValue flag || !flag.TryGetValue<bool>(out bool more) || more && values.Count == 0) throw new InvalidDataException();
-                return (values, more);
-            }
             Button more = new() { HorizontalAlignment = HorizontalAlignment.Left };
             void Populate(JsonArray values, bool hasMore)
             {
@@ -57,28 +50,29 @@ public partial class MainWindow : Window
                     JsonObject? entry = item as JsonObject;
                     DateTimeOffset time = DateTimeOffset.Parse((string)entry!["timestamp"]!, CultureInfo.InvariantCulture);
                     Border header = new() { CornerRadius = new(6), Padding = new(8, 6, 8, 6), HorizontalAlignment = HorizontalAlignment.Left };
-                    header.Child = Label($"v{(string)entry["version"]!} — {time.ToLocalTime():yyyy-MM-dd HH:mm}", 13, true, _dark ? BrandOnyx : BrandStandardGrey);
+                    TextBlock title = Label($"v{(string)entry["version"]!} — {time.ToLocalTime():yyyy-MM-dd HH:mm}", 13, true);
+                    title.Foreground = new SolidColorBrush(_dark ? BrandOnyx : BrandStandardGrey); header.Child = title;
                     header.Background = new SolidColorBrush(_dark ? BrandCarbon : BrandPearl); entries.Children.Add(header);
                     entries.Children.Add(new FirmwareNoteMarkdown((string)entry["notes"]!, _dark) { MaxWidth = 9999.0 });
                 }
                 offset += values.Count;
-                more.Content = Strings.Text("firmware.history.more");
+                more.Content = QFirmwareCopy("history.more");
                 more.Visibility = hasMore ? Visibility.Visible : Visibility.Collapsed;
             }
             async void PopulateMore(object _1, RoutedEventArgs _2)
             {
-                more.IsEnabled = false; status.Text = Strings.Text("firmware.history.loading");
-                try { (JsonArray values, bool hasMore) = await LoadAsync(catalog, language, offset, null, token); Populate(values, hasMore); status.Text = ""; }
+                more.IsEnabled = false; status.Text = L10n.T("win.q.firmware.historyLoading");
+                try { (JsonArray values, bool hasMore) = await QFirmwareHistoryPageAsync(catalog, language, offset, null, token); Populate(values, hasMore); status.Text = ""; }
                 catch (OperationCanceledException) when (token.IsCancellationRequested) { }
-                catch { status.Text = Strings.Text("firmware.history.failed"); }
+                catch { status.Text = QFirmwareCopy("history.error"); }
                 more.IsEnabled = true;
             }
             async Task LoadFirstAsync()
             {
-                more.Visibility = Visibility.Collapsed; status.Text = Strings.Text("firmware.history.loading");
-                try { (JsonArray values, bool hasMore) = await LoadAsync(catalog, language, offset, null, token); Populate(values, hasMore); status.Text = ""; }
+                more.Visibility = Visibility.Collapsed; status.Text = L10n.T("win.q.firmware.historyLoading");
+                try { (JsonArray values, bool hasMore) = await QFirmwareHistoryPageAsync(catalog, language, offset, null, token); Populate(values, hasMore); status.Text = ""; }
                 catch (OperationCanceledException) when (token.IsCancellationRequested) { }
-                catch { status.Text = Strings.Text("firmware.history.failed"); }
+                catch { status.Text = QFirmwareCopy("history.error"); }
             }
             more.Click += PopulateMore;
             root.Children.Add(more);
@@ -92,6 +86,17 @@ public partial class MainWindow : Window
             }
         }
         finally { stop.Dispose(); }
+    }
+
+    // One page of the firmware release history from the catalog URL the engine gives; a hash asks
+    // for the one release with that package digest.
+    private static async Task<(JsonArray Versions, bool HasMore)> QFirmwareHistoryPageAsync(string catalog, string language, int offset, string? hash, CancellationToken token)
+    {
+        if (!Uri.TryCreate(catalog, UriKind.Absolute, out Uri? uri) || uri.Scheme != Uri.UriSchemeHttps) throw new InvalidDataException();
+        string url = $"{catalog}&lang={language}&offset={offset.ToString(CultureInfo.InvariantCulture)}" + (hash == null ? "&limit=10" : $"&limit=1&package_sha256={hash}");
+        JsonNode? node = JsonNode.Parse(await FirmwareHistoryClient.GetStringAsync(url, token));
+        if (node == null || node["success"]?.GetValue<bool>() != true || node["data"]?["entries"] is not JsonArray values || node["data"]?["has_more"] is not JsonValue flag || !flag.TryGetValue<bool>(out bool more) || more && values.Count == 0) throw new InvalidDataException();
+        return (values, more);
     }
 
     private async Task SaveWindowSnapshotAsync(string path)

@@ -91,7 +91,7 @@ public sealed partial class MainWindow : Window
             PreviewElement(Page, "QCorePairingRecoveryButton") is Button { IsEnabled: true };
 
         Task<ContentDialog> OpenDialogAsync(QCorePairingContext context) =>
-            ShowQCorePairingDialogAsync(context);
+            StartQCorePairingRecoveryAsync(context);
 
         try
         {

@@ -7,7 +7,7 @@ public partial class MainWindow
 {
     private sealed class LowBatteryCheck
     {
-        public QPower power = null!;
+        public QPower power;
         public MainWindow owner = null!;
 
         internal bool IsLow(int t) =>

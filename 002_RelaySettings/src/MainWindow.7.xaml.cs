@@ -6,7 +6,9 @@ using Microsoft.UI.Xaml.Media;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Windows.System;
+using Automation = Microsoft.UI.Xaml.Automation;
 using Controls = Microsoft.UI.Xaml.Controls;
+using Media = Microsoft.UI.Xaml.Media;
 
 namespace Relay.Settings;
 
@@ -245,7 +247,7 @@ public sealed partial class MainWindow : Window
             ? L10n.F("settings.relayQGuideV2.pair.title.several", devices.Count) : QT(title)));
         if (blocked)
         {
-            panel.Children.Add(Button(QT("settings.relayQ.bluetooth.off.action"), () => Controller.OpenUri(new("ms-settings:bluetooth"))));
+            panel.Children.Add(Button(QT("settings.relayQ.bluetooth.off.action"), async () => await Launcher.LaunchUriAsync(new("ms-settings:bluetooth"))));
         }
         else if (failure.Length > 0)
         {
@@ -269,7 +271,7 @@ public sealed partial class MainWindow : Window
                 var address = Text(device, "address", "");
                 bool repair = Flag(device, "needs_repair");
                 bool directRepair = repair && !NeedsOnboarding && Text(device, "compatibility", "") == "compatible";
-                var button = Button(QT(repair ? "settings.relayQ.repair.connect" : "settings.relayQGuideV2.pair.connect"), () => CommandAsync(repair ? "q_repair_connect" : "q_pair", address: address));
+                var button = Button(QT(repair ? "settings.relayQ.repair.connect" : "settings.relayQGuideV2.pair.connect"), () => CommandAsync(repair ? "q_repair_connect" : "q_pair", id: address));
                 button.IsEnabled = (directRepair || QPairable(device)) && !Flag(state, "busy");
                 var detail = !QPairable(device)
                     ? QT(Flag(device, "needs_repair") ? (NeedsOnboarding ? "onboarding.relayQ.pair.issue.repair.body" : "settings.relayQ.repair.caption")

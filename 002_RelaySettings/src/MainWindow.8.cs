@@ -27,7 +27,7 @@ public partial class MainWindow : Window
         Page.Margin = new(36, 6, 36, AccountCardSpacing); Page.Spacing = 16;
         var back = Button("‹  Relay Q", () => { qFirmwareDismissed = QFirmwareOngoing; ShowQView(QView.Home); return Task.CompletedTask; });
         QQuiet(back); Page.Children.Add(back); Page.Children.Add(QTitle(QT("settings.relayQ.section.developer")));
-        var tabs = new WrappingPanel();
+        var tabs = new MemoryTokenPanel();
         foreach (var tab in Enum.GetValues<QDevTab>())
         {
             var item = Button(QDevTitle(tab), () => { qDevTab = tab; Render(); return Task.CompletedTask; });
@@ -136,7 +136,7 @@ public partial class MainWindow : Window
             var prepareId = Count(QBle, "purge_prepare_id").ToString(System.Globalization.CultureInfo.InvariantCulture);
             rows.Add(QRecorderNotice(phase == "confirmation" ? L10n.F("settings.relayQ.purge.scopeChanged", (long)Count(QBle, "purge_count"))
                 : Flag(QBle, "purge_scope_known") ? L10n.F("win.q.purge.scope", Count(QBle, "purge_count")) : L10n.T("settings.relayQ.purge.scopeUnknown"), true));
-            var confirm = Button(L10n.T("win.q.purge.confirm"), () => CommandAsync("q_purge_confirm", consentId: prepareId));
+            var confirm = Button(L10n.T("win.q.purge.confirm"), () => CommandAsync("q_purge_confirm", id: prepareId));
             confirm.Foreground = ThemeBrush("RelayDangerBrush");
             rows.Add(QRecorderActions(confirm, Button(L10n.T("win.q.purge.cancel"), () => CommandAsync("q_purge_cancel"))));
         }

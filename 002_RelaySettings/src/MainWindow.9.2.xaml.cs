@@ -249,7 +249,7 @@ public partial class MainWindow : Window
             {
                 var consentId = Count(QBle, "purge_prepare_id").ToString(System.Globalization.CultureInfo.InvariantCulture);
                 rows.Add(QRecorderNotice(L10n.F("win.q.purge.scope", [Count(QBle, "purge_count")]), true));
-                var confirm = Button(L10n.T("win.q.purge.confirm"), () => CommandAsync("q_purge_confirm", previous: consentId));
+                var confirm = Button(L10n.T("win.q.purge.confirm"), () => CommandAsync("q_purge_confirm", id: consentId));
                 confirm.Foreground = ThemeBrush("RelayDangerBrush");
                 rows.Add(QRecorderActions(confirm, Button(L10n.T("win.q.purge.cancel"), () => CommandAsync("q_purge_cancel"))));
             }
@@ -399,7 +399,7 @@ public partial class MainWindow : Window
         var status = string.Join(" · ",
             new[] { note, Count(device, "rssi") + " dBm" }.Where(part => part.Length > 0));
         var address = Text(device, "address");
-        var connect = Button(L10n.T("win.q.pair.connect"), () => CommandAsync("q_pair", previous: address));
+        var connect = Button(L10n.T("win.q.pair.connect"), () => CommandAsync("q_pair", id: address));
         connect.IsEnabled = compatible && !busy;
         var device_rows = new StackPanel();
         device_rows.Children.Add(Row(name.Length > 0 ? name : L10n.T("win.q.unknownDevice"),

@@ -187,7 +187,7 @@ public partial class MainWindow
     /// edge and its heading, line and battery stack in the left 30px-padded column.</summary>
     private Border QResidentCard()
     {
-        var title = Label("Relay Q", AccountCardSpacing, bold: false);
+        var title = Label("Relay Q", AccountCardSpacing, false);
         title.FontWeight = Microsoft.UI.Text.FontWeights.SemiBold;
         var copy = new StackPanel();
         copy.Children.Add(title);
@@ -222,7 +222,7 @@ public partial class MainWindow
         var state = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 7, Margin = new Thickness(0, 8, 0, 0) };
         var stateBrush = ThemeBrush(problem ? "RelayDangerBrush" : QBleReady ? "RelayAccentBrush" : "RelayTertiaryTextBrush");
         state.Children.Add(new Microsoft.UI.Xaml.Shapes.Ellipse { Width = 8, Height = 8, Fill = stateBrush, VerticalAlignment = VerticalAlignment.Center });
-        var stateText = Label(line, 14, bold: false);
+        var stateText = Label(line, 14, false);
         stateText.FontWeight = Microsoft.UI.Text.FontWeights.SemiBold;
         if (problem) stateText.Foreground = stateBrush;
         state.Children.Add(stateText);

@@ -65,6 +65,78 @@ public partial class MainWindow
             button.Foreground = ThemeBrush("RelaySecondaryTextBrush");
             return button;
         }
+        Task CloseAccount()
+        {
+            qFirmwareDismissed = QFirmwareOngoing;
+            ShowQView(QView.Home);
+            return Task.CompletedTask;
+        }
+        void AddActions(Button main, Button? secondary = null)
+        {
+            StackPanel actions = new()
+            {
+                Orientation = Orientation.Horizontal, Spacing = 16,
+                Margin = new(0, 8, 0, 0)
+            };
+            actions.Children.Add(main);
+            if (secondary is not null) actions.Children.Add(secondary);
+            body.Children.Add(actions);
+        }
+        void Heading(string text, string lead)
+        {
+            TextBlock title = Label(text, 26);
+            title.Name = "QFirmwareTitle";
+            title.FontWeight = FontWeights.SemiBold;
+            if (screen == QUpdateScreen.Done)
+            {
+                Grid row = new() { ColumnSpacing = 10 };
+                row.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
+                row.ColumnDefinitions.Add(new());
+                row.Children.Add(new FontIcon
+                {
+                    Glyph = "\uE930", FontSize = 20,
+                    Foreground = ThemeBrush("RelaySuccessBrush")
+                });
+                Grid.SetColumn(title, 1); row.Children.Add(title); body.Children.Add(row);
+            }
+            else body.Children.Add(title);
+            if (!string.IsNullOrWhiteSpace(lead)) body.Children.Add(Label(lead, 15, true));
+        }
+        string Title(string key) => target.Length == 0 ? Fw("header")
+            : L10n.F("settings.relayQ.fw." + key, target);
+        async Task Resume() => await CommandAsync("q_firmware_resume");
+        async Task CheckAsync()
+        {
+            await CloseAccount();
+            await CommandAsync("q_firmware_check");
+        }
+        async Task DownloadAsync()
+        {
+            qFirmwareExpected = offer;
+            qFirmwareSubmitted = true;
+            qFirmwareFollowed = false;
+            await CommandAsync("q_firmware_download");
+        }
+        void AccountNotice(string text)
+        {
+            Grid grid = new()
+            {
+                ColumnSpacing = 8, Margin = new(0, 4, 0, 0)
+            };
+            grid.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
+            grid.ColumnDefinitions.Add(new());
+            ProgressRing spinner = new()
+                { IsActive = true, Width = 16, Height = 16,
+                  Foreground = ThemeBrush("RelayAccentBrush") };
+            grid.Children.Add(spinner);
+            TextBlock note = Label(text, 13, true);
+            note.Name = "QFirmwareStatus";
+            Grid.SetColumn(note, 1); grid.Children.Add(note);
+            body.Children.Add(grid);
+        }
+        async Task QFirmwarePause() => await CommandAsync("q_firmware_pause");
+        async Task QFirmwareCancel() => await CommandAsync("q_firmware_abort");
+        async Task QFirmwareResume() => await CommandAsync("q_firmware_resume");
         switch (screen)
         {
             case QUpdateScreen.Ready:
@@ -72,7 +144,7 @@ public partial class MainWindow
                 Border checklist = QFirmwareChecklist(out bool ready);
                 body.Children.Add(checklist);
                 body.Children.Add(Label(Fw("note"), 12, true));
-                Button start = DirectoryPrimaryButton(Fw("start"), () => QFirmwareStart(target));
+                Button start = DirectoryPrimaryButton(Fw("start"), DownloadAsync);
                 start.Name = "QFirmwareStart";
                 start.IsEnabled = ready && canStart && offer.Length > 0;
                 AddActions(start, Quiet("later", CloseAccount));
@@ -110,13 +182,13 @@ public partial class MainWindow
                 Heading(Fw("idle.title"), Fw("idle.lead"));
                 break;
             case QUpdateScreen.Done:
-                Heading(Fw("done.title"), Fw("done.lead"));
+                Heading(Title("done.title"), Fw("done.lead"));
                 AddActions(DirectoryPrimaryButton(Fw("done.action"), CloseAccount));
                 break;
             case QUpdateScreen.Failed:
                 Heading(Fw("failed.title"), policy.PartialSystemUnsupported ? statusText : Fw("failed.lead"));
                 if (QDeveloper && message.Length > 0) body.Children.Add(Label(message, 12, true));
-                Button retry = DirectoryPrimaryButton(Fw("retry"), showResume ? QFirmwareResume : offer.Length > 0 ? () => QFirmwareStart(target) : () => qBle?.Send(new() { ["type"] = "firmware-refresh" }));
+                Button retry = DirectoryPrimaryButton(Fw("retry"), showResume ? QFirmwareResume : offer.Length > 0 ? DownloadAsync : () => CommandAsync("q_firmware_refresh", id: Text(QBle, "paired_address")));
                 retry.IsEnabled = showResume || canStart;
                 AddActions(retry, Quiet("close", CloseAccount));
                 break;
@@ -161,7 +233,7 @@ public partial class MainWindow
         bool ok = true;
         void Model(int icon, string model)
         {
-            panel.Children.Add(new Image { Name = "QFirmwareModel" + icon, Source = QPng(DashboardCurrentTemplateIcon(model)), Width = 20, Height = 20, HorizontalAlignment = HorizontalAlignment.Left, Stretch = Stretch.Uniform });
+            panel.Children.Add(new Image { Name = "QFirmwareModel" + icon, Source = QPng(model), Width = 20, Height = 20, HorizontalAlignment = HorizontalAlignment.Left, Stretch = Stretch.Uniform });
         }
         void Item(string text, bool met)
         {
@@ -200,7 +272,7 @@ public partial class MainWindow
     }
     private Panel QFirmwareSteps(int current)
     {
-        WrappingPanel panel = new() { Name = "QFirmwareSteps", Margin = new(0, 10, 0, 0) };
+        MemoryTokenPanel panel = new() { Name = "QFirmwareSteps", Margin = new(0, 10, 0, 0) };
         string[] steps = ["download", "transfer", "verify", "install", "restart"];
         for (int i = 0; i < steps.Length; i++)
         {

@@ -8,7 +8,7 @@ namespace Relay.Settings;
 public partial class MainWindow
 {
     // The Relay Q page's views; Live is the page's first view.
-    private enum QView { Home, Pair, Talk, Send, Guide, Firmware, Developer, Live }
+    private enum QView { Home, Pair, Talk, Send, Guide, Firmware, Developer, DeveloperFirmware, DeveloperFirmwareHistory, Diagnostics, Live }
 
     // The developer page's tabs, in the order the page lists them.
     private enum QDevTab { Device, Firmware, Sync, Recording, Stand, Diagnostics, Customize }

@@ -186,13 +186,13 @@ public sealed partial class MainWindow
         residentConfigured["firmware_system_version"] = "0.2.6";
         residentConfigured["firmware_system_build_version"] = "20261123.102453";
         residentConfigured["firmware_message"] = L10n.T("settings.relayQ.firmware.catalog.no_compatible_release");
-        state["relayQ"] = residentConfigured; UpdateQBatteryDisplay(animate: true); Render();
+        state["relayQ"] = residentConfigured; UpdateQBatteryDisplay(true); Render();
         await Pause("resident-connected");
         Check(PreviewElement(Page, "QResidentBatteries") is Grid connectedResident && connectedResident.Children.Count == 2
             && PreviewElement(Page, "QResidentFirmwareAction") is Button residentCheck && residentCheck.IsEnabled,
             "connected card shows just the two known devices and can check firmware");
         state["relayQ"] = status;
-        UpdateQBatteryDisplay(animate: true); Render();
+        UpdateQBatteryDisplay(true); Render();
         Grid stageHost = qStageHost;
         if (stageHost is not null)
         {

@@ -38,7 +38,7 @@ public partial class MainWindow : Window
         if (qView == QView.Firmware)
         {
             if (Count(QBle, "firmware_phase") != 9 || (!qFirmwareFollowed && !qFirmwareSubmitted))
-                QFirmwareSection();
+                QFirmwareSection(true);
             else
                 ChangeQView(QView.Home);
             return;
@@ -64,8 +64,17 @@ public partial class MainWindow : Window
         Section(QT("settings.relayQ.section.firmware"), QResidentFirmwareRow(), QFirmwareHistoryButton());
         QHelpSection();
         var address = Text(QBle, "paired_address");
-        var clear = Button(L10n.T("settings.relayQ.unpair.row.action"), async () =>
-            await CommandAsync(Api.Q.Forget, "address", JsonValue.Create(address)));
+        Task ConfirmForgetAsync() => ConfirmAsync(L10n.T("settings.relayQ.unpair.confirm.title"),
+            ((QBle?["sync_local_pending"]?.GetValue<int>() ?? -1) > 0
+                ? L10n.Platformize(L10n.T("win.q.v4.unpair.confirm.message")) + "\n"
+                : ((QBle?["sync_local_pending"]?.GetValue<int>() ?? -1) < 0 && Count(QBle, "pending") > 0 ? L10n.T("win.q.repair.confirm.pending") + "\n" : "")) + L10n.T("win.q.platform.v4.bondNote"),
+            L10n.T("settings.relayQ.unpair.confirm.action"), () => address == Text(QBle, "paired_address", "") ? CommandAsync("q_unpair", id: address) : Task.CompletedTask);
+        Task OpenDeveloperAsync()
+        {
+            ShowQView(QView.Developer);
+            return Task.CompletedTask;
+        }
+        var clear = Button(L10n.T("settings.relayQ.unpair.row.action"), ConfirmForgetAsync);
         clear.Foreground = ThemeBrush("RelayDangerBrush");
         clear.IsEnabled = !Flag(state, "busy") && !QFirmwareOngoing;
         clear.Background = null;
@@ -74,11 +83,11 @@ public partial class MainWindow : Window
         clear.Padding = new Thickness(2, 8, 8, 8);
         var clearLabels = Stack(
             Label(QT("settings.relayQ.unpair.row.action")),
-            Label(QT("settings.relayQ.unpair.row.caption"), 12, dim: true));
+            Label(QT("settings.relayQ.unpair.row.caption"), 12, true));
         ((TextBlock)clearLabels.Children[0]).Foreground = ThemeBrush("RelayDangerBrush");
         clear.Content = clearLabels;
         Page.Children.Add(clear);
-        if (QDeveloper) Page.Children.Add(QDisclosure(QT("settings.relayQ.section.developer"), QDeveloperPage, isBack: false));
+        if (QDeveloper) Page.Children.Add(QDisclosure(QT("settings.relayQ.section.developer"), OpenDeveloperAsync));
     }
 
     /// <summary>Two-choice Q button mode row (toggle vs push-to-talk).</summary>

@@ -34,7 +34,7 @@ public partial class MainWindow : Window
     private const string BrainPathData =
         "M 12,4 C 10,0 5,2 5,5 C 1,5 1,11 4,12 C 1,15 4,19 7,18 C 7,22 12,22 12,18 L 12,4 M 12,4 C 14,0 19,2 19,5 C 23,5 23,11 20,12 C 23,15 20,19 17,18 C 17,22 12,22 12,18 M 5,5 C 5,8 8,7 8,10 M 4,12 C 7,11 8,13 7,15 M 19,5 C 19,8 16,7 16,10 M 20,12 C 17,11 16,13 17,15";
 
-    private static readonly Lazy<string> RelayQSidebarPath = new(() => BuildRelayQSidebarPath());
+    private static readonly Lazy<string> RelayQSidebarPath;
     private ContentDialog? qCorePairingDialog;
     private QCorePairingContext? qCorePairingDialogContext;
     private bool qCorePairingDialogInvalidated;

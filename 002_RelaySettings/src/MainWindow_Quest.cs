@@ -100,7 +100,7 @@ public partial class MainWindow
             _ => "ready",
         };
         var displayPhase = policy.QueryFailed
-            ? Relay.Shared.Locale.L10n.T("win.q.firmware.queryFailed")
+            ? L10n.T("win.q.firmware.queryFailed")
             : policy.QueryWaiting
             ? QFirmwareCopy(coreConnected ? "status.checking" : "connectionRequired")
             : phase == 5 && error == 39
@@ -108,7 +108,7 @@ public partial class MainWindow
             : fetching
             ? QFirmwareCopy("status.preparing")
             : error == 13
-            ? Relay.Shared.Locale.L10n.T("settings.firmware.lowPower")
+            ? L10n.T("settings.firmware.lowPower")
             : !coreConnected && phase is 0 or 1
             ? QFirmwareCopy("connectionRequired")
             : QFirmwareCopy("status." + phaseCode);
@@ -149,7 +149,7 @@ public partial class MainWindow
             !queryWaiting && presentationError != 41 &&
             presentationError != 40)
         {
-            displayPhase = Relay.Shared.Locale.L10n.T(FirmwareViewPolicy.InstallStatusKey(coreConnected,
+            displayPhase = L10n.T(FirmwareViewPolicy.InstallStatusKey(coreConnected,
                 Count(QBle, "firmware_system_active_target"), waitingForStand));
         }
         if (focused)
@@ -243,7 +243,7 @@ public partial class MainWindow
         if (message.Length > 0)
         {
             systemUpdate.Children.Add(QRecorderNotice(message,
-                message != Relay.Shared.Locale.L10n.T("settings.firmware.current")));
+                message != L10n.T("settings.firmware.current")));
         }
         layout.Children.Add(systemUpdate);
         if (QDeveloper)
@@ -259,7 +259,7 @@ public partial class MainWindow
             };
             var needsInfo = policy.NeedsInfo || Text(QBle, "firmware_device_version").Length == 0;
             var checkLabel = policy.QueryFailed
-                ? Relay.Shared.Locale.L10n.T("win.q.firmware.retryInfo")
+                ? L10n.T("win.q.firmware.retryInfo")
                 : QFirmwareCopy(needsInfo ? "action.inspect" : "check");
             Task CheckOrInspect()
             {
@@ -309,17 +309,16 @@ public partial class MainWindow
         {
             layout.Children.Add(operationActions);
         }
-        layout.Children.Add(Label(Relay.Shared.Locale.L10n.T("settings.firmware.powerRequirement"), 11.5, true));
+        layout.Children.Add(Label(L10n.T("settings.firmware.powerRequirement"), 11.5, true));
         var fileActions = new Microsoft.UI.Xaml.Controls.StackPanel { Spacing = 12 };
         var localButton = Button(QFirmwareCopy("open"), async () =>
         {
-            var path = await PickOpenFile(Relay.Shared.Locale.L10n.T("pick.firmware.header"),
-                Relay.Shared.Locale.L10n.T("pick.firmware.title"), ["*.bin", "*.zip"]);
+            var path = await PickOpenFile(L10n.T("pick.firmware.header"),
+                L10n.T("pick.firmware.title"), ["*.bin", "*.zip"]);
             if (path is null)
             {
                 return;
             }
-            SetText("QFirmwarePath", path);
             await CommandAsync("q_firmware_prepare", "path", JsonValue.Create(path)!);
         });
         localButton.Name = "QFirmwareOpen";
@@ -343,7 +342,7 @@ public partial class MainWindow
             if (total > 0)
             {
                 fileActions.Children.Add(Label(
-                    Relay.Shared.Locale.L10n.F("win.q.firmware.progressSaved", Count(QBle, "firmware_received"), total,
+                    L10n.F("win.q.firmware.progressSaved", Count(QBle, "firmware_received"), total,
                         Count(QBle, "firmware_durable")), 11.5, true));
             }
             if (presentationError != 0 &&
