@@ -83,37 +83,6 @@ public partial class MainWindow : Window
         return LoadMoreAsync;
     }
 
-    private (Action<bool, string> Check, Func<JsonObject, string, Task> CaptureAsync, Func<string> Status, Func<int> Checks)
-        QFirmwareUiHarness(string directory)
-    {
-        var checks = 0;
-
-        void Check(bool condition, string description)
-        {
-            if (!condition) throw new InvalidOperationException("Firmware UI: " + description);
-            checks++;
-        }
-
-        async Task CaptureAsync(JsonObject device, string name)
-        {
-            state["relayQ"] = device;
-            selected = "relayQ";
-            UpdateComfortTheme();
-            UpdateSidebar();
-            Page.Margin = new Thickness(36, AccountCardSpacing, 36, 16);
-            Page.Children.Clear();
-            Header("Relay Q", "", null);
-            QFirmwareSection(false);
-            PageScroll.ChangeView(null, 0, null, true);
-            await Task.Delay(140);
-            await SaveLaunchPreviewAsync(directory, name);
-        }
-
-        string Status() => ((TextBlock)PreviewElement(Page, "QFirmwareStatus")).Text;
-
-        return (Check, CaptureAsync, Status, () => checks);
-    }
-
     private static Action<JsonObject> CommandRecorder(List<JsonObject> commands)
         => request => commands.Add(request.DeepClone().AsObject());
 

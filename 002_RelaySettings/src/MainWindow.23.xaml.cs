@@ -27,7 +27,7 @@ public partial class MainWindow : Window
             surface.UpdateLayout();
             Assert(surface.ActualWidth <= Root.XamlRoot.Size.Width - 46 && surface.ActualHeight <= Root.XamlRoot.Size.Height - 46, name + " fits viewport");
             _ = (ScrollViewer?)PreviewElement(surface, "ComfortSheetScroll");
-            foreach (var field in VisualDescendants<TextBox>(surface).Where(field => field.Visibility == Visibility.Visible && field.ActualWidth > 0 && field.ActualHeight > 0))
+            foreach (var field in Descendants<TextBox>(surface).Where(field => field.Visibility == Visibility.Visible && field.ActualWidth > 0 && field.ActualHeight > 0))
             {
                 var origin = field.TransformToVisual(surface).TransformPoint(default);
                 Assert(origin.X >= 19 && origin.X + field.ActualWidth <= surface.ActualWidth - 19, name + " field right and left borders remain inside content padding");
@@ -37,7 +37,7 @@ public partial class MainWindow : Window
                 Assert(border != null && border.BorderThickness == new Thickness(1), name + " uniform focused field border");
             }
             var cancel = (Button)PreviewElement(surface, "ComfortSheetCancel")!;
-            foreach (var button in VisualDescendants<Button>(surface).Where(button => button.Visibility == Visibility.Visible && button.ActualWidth > 0))
+            foreach (var button in Descendants<Button>(surface).Where(button => button.Visibility == Visibility.Visible && button.ActualWidth > 0))
             {
                 var origin = button.TransformToVisual(surface).TransformPoint(default);
                 Assert(origin.X >= 0 && origin.X + button.ActualWidth <= surface.ActualWidth + 1, name + " button fits width: " + button.Content?.ToString());
@@ -76,7 +76,7 @@ public partial class MainWindow : Window
 
     Task ExerciseMemoryFactSheet(Grid surface)
     {
-        var fields = VisualDescendants<TextBox>(surface).Where(field => field.ActualWidth > 0).ToArray();
+        var fields = Descendants<TextBox>(surface).Where(field => field.ActualWidth > 0).ToArray();
         Assert(fields.Length == 2, "memory fact has content and optional note fields");
         Assert(fields[0].AcceptsReturn && !fields[1].AcceptsReturn, "memory fact content is multiline, the note stays one line");
         fields[0].Text = "13000000000";

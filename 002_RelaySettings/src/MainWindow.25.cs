@@ -34,7 +34,7 @@ public sealed partial class MainWindow : Window
     /// Because the method is async void, the rethrow at the end is raised on the UI synchronization
     /// context rather than returned in a task.
     /// </summary>
-    private async void ShowHomeShareReviewAsync(CheckState checks)
+    private async void ShowHomeShareReviewAsync(CheckState checks, string directory)
     {
         // The method overwrites state and Config, so it runs only when preview is set and engine
         // is null.

@@ -30,6 +30,8 @@ using Windows.Graphics.Imaging;
 using Windows.Storage.Streams;
 using Windows.UI.ViewManagement;
 using Microsoft.Web.WebView2.Core;
+using System.Runtime.InteropServices.WindowsRuntime;
+using Path = System.IO.Path;
 
 namespace Relay.Settings;
 
@@ -50,7 +52,7 @@ public sealed partial class MainWindow : Window
             if (Environment.GetCommandLineArgs().Contains("--preview-logo-placement")) { await VerifyLogoPlacementPreviewAsync(directory); return; }
             if (Environment.GetCommandLineArgs().Contains("--preview-core-pairing-recovery")) { await VerifyCorePairingRecoveryPreviewAsync(directory); return; }
             if (Environment.GetCommandLineArgs().Contains("--preview-stand-pairing")) { await VerifyStandPairingPreviewAsync(directory); return; }
-            if (Environment.GetCommandLineArgs().Contains("--preview-relay-q-smoke")) { await QDesignSmokeAsync(directory); return; }
+            if (Environment.GetCommandLineArgs().Contains("--preview-relay-q-smoke")) { await SmokeQViewsAsync(directory); return; }
             if (Environment.GetCommandLineArgs().Contains("--preview-relay-q")) { await VerifyQParityAsync(directory); return; }
             if (Environment.GetCommandLineArgs().Contains("--preview-firmware")) { await VerifyQFirmwarePreviewAsync(directory); return; }
             if (Environment.GetCommandLineArgs().Contains("--preview-bundled-logos")) { await VerifyBundledLogoPreviewAsync(directory); return; }
@@ -82,7 +84,7 @@ public sealed partial class MainWindow : Window
             await VerifyLaunchPreviewAsync(directory);
             if (Environment.GetCommandLineArgs().Contains("--preview-launch")) return;
             await VerifyFeaturePreviewAsync(directory);
-            await VerifyPreviewInteractionsAsync(directory);
+            await VerifyInteractionPreviewAsync(directory);
             await VerifySheetPreviewAsync(directory);
             await VerifyHomeSharePreviewAsync(directory);
             await VerifyPortraitPreviewAsync(directory);
@@ -128,12 +130,12 @@ public sealed partial class MainWindow : Window
                     Page.Children.Clear();
                     if (name.EndsWith("-history"))
                     {
-                        HistoryCard(Copy);
+                        HistoryCard(HomeLabel);
                         // The history actions are shown and made clickable only when the named
                         // element is found and is a Grid.
                         if (PreviewElement(Page, "HistoryActions_demo14") is Grid actions) { actions.Opacity=1; actions.IsHitTestVisible=true; }
                     }
-                    else Page.Children.Add(name.EndsWith("-library") ? LibraryBody(home, Copy) : DetailBody(((JsonArray)home?["plays"])?[1], Copy));
+                    else Page.Children.Add(name.EndsWith("-library") ? LibraryBody(home, HomeLabel, _ => { }) : DetailBody(((JsonArray)home?["plays"])?[1], HomeLabel));
                 }
                 // Waits for layout to settle before scrolling. ScrollableHeight is only right
                 // after layout has finished.

@@ -30,7 +30,7 @@ public sealed partial class MainWindow : Window
         var original = state.DeepClone().AsObject();
         state["account"]!["internal"] = true;
         state["config"]!["lab_relay_q"] = true;
-        int checks = 0;
+        var (Assert, GenerateAsync, _, checks) = QFirmwareUiHarness(directory);
         try
         {
             var languages = new[] { "zh-Hans", "en", "ja" };
@@ -123,7 +123,7 @@ public sealed partial class MainWindow : Window
             await Task.Delay(100);
             await GenerateAsync(QFirmwareState(0, 0, true, false, 0), "firmware-ready-narrow");
             Assert(Grid.GetRow((FrameworkElement)((Grid)PreviewElement(Page, "QFirmwareDevices")!).Children[2]) == 2, "narrow layout stacks device cards");
-            File.WriteAllText(Path.Combine(directory, "firmware-checks.log"), $"PASS {checks} firmware UI checks\n");
+            File.WriteAllText(Path.Combine(directory, "firmware-checks.log"), $"PASS {checks()} firmware UI checks\n");
         }
         finally
         {

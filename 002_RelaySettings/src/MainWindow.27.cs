@@ -28,7 +28,7 @@ namespace Relay.Settings
 {
     public sealed partial class MainWindow : Window
     {
-        private async Task QFirmwareUiVerifyAsync(string directory)
+        private async Task VerifyQFirmwarePreviewAsync(string directory)
         {
             if (!preview || engine != null) throw new InvalidOperationException("Firmware preview must be isolated.");
             var saved = state.DeepClone().AsObject();
@@ -39,7 +39,7 @@ namespace Relay.Settings
             state["config"]!["lab_relay_q"] = true;
             state["config"]!["lab_relay_q_dev"] = true;
             state["config"]!["q_entry_seen"] = true;
-            int checks = 0;
+            var (Check, Refresh, _, checks) = QFirmwareUiHarness(directory);
             var exactDigest = new string('a', 64);
             var releases = new JsonArray(new JsonObject
             {
@@ -363,7 +363,7 @@ namespace Relay.Settings
                 await SaveLaunchPreviewAsync(directory, "focus-narrow");
                 AppWindow.Resize(originalSize);
 
-                File.WriteAllText(Path.Combine(directory, "firmware-checks.log"), "PASS " + checks + " firmware UI checks\n");
+                File.WriteAllText(Path.Combine(directory, "firmware-checks.log"), "PASS " + checks() + " firmware UI checks\n");
             }
             finally
             {

@@ -48,7 +48,7 @@ public sealed partial class MainWindow : Window
     /// Requires preview to be on and engine to be null, and throws before touching any state
     /// otherwise; directory receives the screenshots and both result files.
     /// </summary>
-    private async Task RunCorePairingRecoveryPreviewAsync(string directory)
+    private async Task VerifyCorePairingRecoveryPreviewAsync(string directory)
     {
         if (!preview || engine is not null)
             throw new InvalidOperationException("Core pairing preview must be isolated.");

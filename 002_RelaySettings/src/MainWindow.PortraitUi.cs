@@ -42,7 +42,7 @@ public partial class MainWindow
         {
             foreach (var stage in new[] { "blank", "outline", "word" })
             {
-                state["portrait"] = Pattern(stage);
+                state["portrait"] = PortraitState(stage);
                 NavigateTo("home");
                 // The short waits let layout settle before elements are looked up by name.
                 await Task.Delay(80);
@@ -55,7 +55,7 @@ public partial class MainWindow
             // The steps below mutate the same JsonObject held in state and re-render after each
             // change. The sequence is generating, then validation failure, then storage failure,
             // then clearing the failure.
-            var portrait = Pattern("word"); portrait["unlocked"] = true; portrait["generating"] = true;
+            var portrait = PortraitState("word"); portrait["unlocked"] = true; portrait["generating"] = true;
             state["portrait"] = portrait; Render(); await Task.Delay(60);
             Assert(SharePreviewTexts(Page).Contains(L10n.T("win.portrait.generating")), "generation is visible", ref checks);
             portrait["generating"] = false; portrait["failure"] = "validation"; Render(); await Task.Delay(60);

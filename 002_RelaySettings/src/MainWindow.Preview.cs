@@ -22,7 +22,7 @@ public partial class MainWindow : Window
     /// Precondition: preview mode with no engine, and a directory that can receive the screenshots
     /// and the feature-checks.log file.
     /// </summary>
-    async Task FeaturePreviewChecksAsync(string directory)
+    async Task VerifyFeaturePreviewAsync(string directory)
     {
         // Refuses to run unless preview is on and engine is null, so the fixtures below are only
         // applied while no engine exists.

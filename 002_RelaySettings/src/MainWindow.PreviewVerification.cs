@@ -51,7 +51,7 @@ public partial class MainWindow
         }.ToJsonString();
         Render();
         await Task.Delay(100);
-        Assert(onboardingActive && onboardingStep == OnboardingStep.Partner && Story().PlaceholderText == Onb("partner.composer.idle", "") && ScenePrimary()
+        Assert(onboardingActive && onboardingStep == OnboardingStep.Partner && StoryComposer().PlaceholderText == Onb("partner.composer.idle", "") && ScenePrimary()
             && StoryStatus().Text.Length == 0,
             "partner step opens with the idle composer and no left status", ref checks);
         // Simulates the trigger key being held while the composer has no focus.
@@ -68,7 +68,7 @@ public partial class MainWindow
         ApplyStoryProbe(StoryProbe(false, false));
         // Builds the expected hold hint from the configured trigger key's label; an empty key name
         // is used when trigger_key is absent.
-        var hold = L10n.F("onboarding.composer.hold", KeyFace(Text(Config, "trigger_key", "")).Label);
+        var hold = L10n.F("onboarding.composer.hold", KeyFace(Text(Config, "trigger_key", "")).Item2);
         Assert(HoldHintShown(hold) && ScenePrimary(), "a focused composer shows the hold hint with the example", ref checks);
         ApplyStoryProbe(StoryProbe(true, false));
         Assert(HoldHintShown(hold) && ScenePrimary() && StoryStatus().Text.Length == 0
@@ -121,7 +121,7 @@ public partial class MainWindow
             ["held_ms"] = 200,
             ["onboarding"] = new JsonObject { ["epoch"] = storyEpoch, ["busy"] = false, ["turn"] = 1 }
         });
-        Assert(StoryStatus().Text == L10n.F("onboarding.capture.holdLonger", KeyFace(Text(Config, "trigger_key", "")).Label)
+        Assert(StoryStatus().Text == L10n.F("onboarding.capture.holdLonger", KeyFace(Text(Config, "trigger_key", "")).Item2)
             && StoryStatus().Foreground is SolidColorBrush holdWarning && holdWarning.Color.R == 255 && holdWarning.Color.G == 187 && holdWarning.Color.B == 85
             && waveDots is { Opacity: 0 },
             "a too-short hold uses Mac's hold-longer line in the warning colour", ref checks);
@@ -211,12 +211,12 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Saves name + ".png" in the directory. Preview mode uses SavePreview; otherwise the window is
-    /// captured through SaveReadableWindowPreviewAsync.
+    /// Saves name + ".png" in the directory. Preview mode uses SaveVisualAsync; otherwise the window is
+    /// captured through SaveWindowSnapshotAsync.
     /// </summary>
     private async Task SaveLaunchPreviewAsync(string directory, string name)
     {
-        if (preview) SavePreview(Path.Combine(directory, name + ".png"));
-        else await SaveReadableWindowPreviewAsync(this, Path.Combine(directory, name + ".png"));
+        if (preview) await SaveVisualAsync(Path.Combine(directory, name + ".png"));
+        else await SaveWindowSnapshotAsync(Path.Combine(directory, name + ".png"));
     }
 }

@@ -15,7 +15,8 @@ public partial class MainWindow
     {
         if (!preview || engine != null) throw new InvalidOperationException("Feature preview must be isolated.");
         var original = (JsonObject)state.DeepClone();
-        checks = 0;
+        var checks = 0;
+        void Pass(bool condition, string description) => CheckFeature(condition, description, ref checks);
         try
         {
             // Ordinary consumer state: Lab is hidden and its controls/latency must remain hidden.

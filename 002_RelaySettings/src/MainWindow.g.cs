@@ -9,7 +9,7 @@ namespace Relay.Settings
 {
     public partial class MainWindow : global::Microsoft.UI.Xaml.Window
     {
-        private async global::System.Threading.Tasks.Task RunLaunchPreviewChecksAsync(string directory)
+        private async global::System.Threading.Tasks.Task VerifyLaunchPreviewAsync(string directory)
         {
             if (!preview || engine != null) throw new global::System.InvalidOperationException("Launch preview must be isolated.");
             var original = (global::System.Text.Json.Nodes.JsonObject)state.DeepClone();
@@ -74,11 +74,11 @@ namespace Relay.Settings
                 await global::System.Threading.Tasks.Task.Delay(100);
                 checks++; if (!NeedsOnboarding || !onboardingActive || !(PreviewElement(GateHost, "OnboardingCanvas") is global::Microsoft.UI.Xaml.Controls.Grid stage && stage.ActualWidth == 1100 && stage.ActualHeight == 760)) throw new global::System.InvalidOperationException("onboarding preserves the Mac Pro design canvas");
                 checks++; if ((PreviewElement(GateHost, "OnboardingContinue") as global::Microsoft.UI.Xaml.Controls.Button)?.IsEnabled != false) throw new global::System.InvalidOperationException("continue remains visible and disabled until the key test passes");
-                checks++; if (RecommendedKeys.Length != 1 || RecommendedKeys[0].key != DefaultTriggerKey || PreviewElement(GateHost, "OnboardingKey_right_alt") is not global::Microsoft.UI.Xaml.Controls.Button) throw new global::System.InvalidOperationException("first screen recommends the single right Alt key");
-                checks++; if (KeyFace("ctrl_win").detail != "Ctrl + Win" || string.Join("\n", SharePreviewTexts(GateHost)).Contains("⊞")) throw new global::System.InvalidOperationException("Windows key labels use readable text without a font-dependent symbol");
-                checks++; if (AlternativeKeys.Length != 2 || !AlternativeKeys.Select(k => k.key).SequenceEqual(new[] { "ctrl_win", "right_ctrl" })) throw new global::System.InvalidOperationException("other keys offers Ctrl Win and right Ctrl as alternatives");
+                checks++; if (RecommendedKeys.Length != 1 || RecommendedKeys[0].Id != DefaultTriggerKey || PreviewElement(GateHost, "OnboardingKey_right_alt") is not global::Microsoft.UI.Xaml.Controls.Button) throw new global::System.InvalidOperationException("first screen recommends the single right Alt key");
+                checks++; if (KeyFace("ctrl_win").Item2 != "Ctrl + Win" || string.Join("\n", SharePreviewTexts(GateHost)).Contains("⊞")) throw new global::System.InvalidOperationException("Windows key labels use readable text without a font-dependent symbol");
+                checks++; if (AlternativeKeys.Length != 2 || !AlternativeKeys.Select(k => k.Id).SequenceEqual(new[] { "ctrl_win", "right_ctrl" })) throw new global::System.InvalidOperationException("other keys offers Ctrl Win and right Ctrl as alternatives");
                 checks++; if (!string.Join("\n", SharePreviewTexts(GateHost)).Contains("其他按键")) throw new global::System.InvalidOperationException("first screen keeps access to alternative key recommendations");
-                checks++; if (KeyFace("ctrl_a").detail != "Ctrl + A" || KeyFace("ctrl_f24").detail != "Ctrl + F24") throw new global::System.InvalidOperationException("custom chords retain their labels after loading configuration");
+                checks++; if (KeyFace("ctrl_a").Item2 != "Ctrl + A" || KeyFace("ctrl_f24").Item2 != "Ctrl + F24") throw new global::System.InvalidOperationException("custom chords retain their labels after loading configuration");
                 await SaveLaunchPreviewAsync(directory, "onboarding-choice");
                 foreach (var (key, _, _) in RecommendedKeys)
                 {
@@ -109,9 +109,9 @@ namespace Relay.Settings
                 await global::System.Threading.Tasks.Task.Delay(60);
                 foreach (var alternative in AlternativeKeys)
                 {
-                    Invoke((global::Microsoft.UI.Xaml.Controls.Button)PreviewElement(GateHost, "OnboardingAlternative_" + alternative.key)!);
+                    Invoke((global::Microsoft.UI.Xaml.Controls.Button)PreviewElement(GateHost, "OnboardingAlternative_" + alternative.Id)!);
                     await global::System.Threading.Tasks.Task.Delay(60);
-                    checks++; if (!keyChosen || Text(Config, "trigger_key") != alternative.key || PreviewElement(GateHost, "OnboardingCustomAdvice") is not global::Microsoft.UI.Xaml.Controls.TextBlock) throw new global::System.InvalidOperationException("alternative selects immediately and explains its shortcut conflict: " + alternative.key);
+                    checks++; if (!keyChosen || Text(Config, "trigger_key") != alternative.Id || PreviewElement(GateHost, "OnboardingCustomAdvice") is not global::Microsoft.UI.Xaml.Controls.TextBlock) throw new global::System.InvalidOperationException("alternative selects immediately and explains its shortcut conflict: " + alternative.Id);
                     keyChosen = false;
                     awaitingOtherKey = true;
                     Render();
@@ -124,7 +124,7 @@ namespace Relay.Settings
                     for (int i = 0; i < 4; i++)
                     {
                         global::Microsoft.UI.Xaml.Input.FocusManager.TryMoveFocus(direction, new global::Microsoft.UI.Xaml.Input.FindNextElementOptions { SearchRoot = Root });
-                        checks++; if (!Contains(global::Microsoft.UI.Xaml.Input.FocusManager.GetFocusedElement(Root.XamlRoot) as global::Microsoft.UI.Xaml.DependencyObject, capture)) throw new global::System.InvalidOperationException("Tab navigation stays inside onboarding: " + direction);
+                        checks++; if (!IsWithin(global::Microsoft.UI.Xaml.Input.FocusManager.GetFocusedElement(Root.XamlRoot) as global::Microsoft.UI.Xaml.DependencyObject, capture)) throw new global::System.InvalidOperationException("Tab navigation stays inside onboarding: " + direction);
                     }
                 }
                 var captureCancel = (global::Microsoft.UI.Xaml.Controls.Button)PreviewElement(GateHost, "OnboardingCancelOtherKey")!;
@@ -132,7 +132,7 @@ namespace Relay.Settings
                 await SaveLaunchPreviewAsync(directory, "onboarding-other-key");
                 foreach (var alternative in AlternativeKeys)
                 {
-                    checks++; if (PreviewElement(GateHost, $"OnboardingAlternative_{alternative.key}") is not global::Microsoft.UI.Xaml.Controls.Button) throw new global::System.InvalidOperationException("alternative remains directly clickable after choosing some other key: " + alternative.key);
+                    checks++; if (PreviewElement(GateHost, $"OnboardingAlternative_{alternative.Id}") is not global::Microsoft.UI.Xaml.Controls.Button) throw new global::System.InvalidOperationException("alternative remains directly clickable after choosing some other key: " + alternative.Id);
                 }
                 checks++; if (PreviewElement(GateHost, "OnboardingCustomKey") is not global::Microsoft.UI.Xaml.Controls.Button) throw new global::System.InvalidOperationException("custom key remains directly clickable after choosing some other key");
                 Invoke((global::Microsoft.UI.Xaml.Controls.Button)PreviewElement(GateHost, "OnboardingCustomKey")!);
@@ -175,9 +175,9 @@ namespace Relay.Settings
                 checks++; if (TriggerKeyFor(global::Windows.System.VirtualKey.Shift, new global::Windows.UI.Core.CorePhysicalKeyStatus { ScanCode = 42 }, true) != null) throw new global::System.InvalidOperationException("a real left Shift scan code takes precedence over another held modifier");
                 foreach (var key in AllKeys)
                 {
-                    await ChooseKeyAsync(key.key);
-                    checks++; if (!keyChosen || keyTestPassed || Text(Config, "trigger_key") != key.key || PreviewElement(GateHost, "OnboardingHoldKey") == null) throw new global::System.InvalidOperationException("choosing " + key.key + " updates the hold stage immediately and still requires a microphone test");
-                    checks++; if (PreviewElement(GateHost, "OnboardingKeyConflictHint") != null) throw new global::System.InvalidOperationException("selected key screen has no yellow conflict message: " + key.key);
+                    await ChooseKeyAsync(key.Item1);
+                    checks++; if (!keyChosen || keyTestPassed || Text(Config, "trigger_key") != key.Item1 || PreviewElement(GateHost, "OnboardingHoldKey") == null) throw new global::System.InvalidOperationException("choosing " + key.Item1 + " updates the hold stage immediately and still requires a microphone test");
+                    checks++; if (PreviewElement(GateHost, "OnboardingKeyConflictHint") != null) throw new global::System.InvalidOperationException("selected key screen has no yellow conflict message: " + key.Item1);
                 }
                 await ChooseKeyAsync("caps_lock");
                 ReportProbeConnectionFailure();
@@ -261,12 +261,12 @@ namespace Relay.Settings
                 checks++; if (Enum.GetValues<OnboardingStep>().Length != 7 || !TryResumeStoryStep("Permissions", out var migratedPermission) || migratedPermission != OnboardingStep.Access || !TryResumeStoryStep("ScreenUnderstanding", out var migratedVision) || migratedVision != OnboardingStep.Access) throw new global::System.InvalidOperationException("Windows flow combines microphone and screen understanding and migrates saved stage progress");
                 checks++; if (PreviewElement(GateHost, "OnboardingSkip") is not global::Microsoft.UI.Xaml.Controls.Button || PreviewElement(GateHost, "OnboardingBack") != null || PreviewElement(GateHost, "OnboardingRetry") != null || PreviewElement(GateHost, "OnboardingContinue") is not global::Microsoft.UI.Xaml.Controls.Button { IsEnabled: false } || PreviewElement(GateHost, "OnboardingProfileName") != null) throw new global::System.InvalidOperationException("first words starts with later and dim continue, an empty profile stack, and no retry or editor");
                 await SaveLaunchPreviewAsync(directory, "onboarding-first-words-empty");
-                checks++; if (StoryText(24, activeStoryHeadline).Text.Length != 0) throw new global::System.InvalidOperationException("first words opens with the instruction line only, no standing hint");
+                checks++; if (StoryStatus().Text.Length != 0) throw new global::System.InvalidOperationException("first words opens with the instruction line only, no standing hint");
                 ApplyStoryProbe(FirstWordsProbe(true, false, 0, ""));
-                checks++; if (!captureListening || waveDots == null || waveDots.Opacity != 1 || storyThinkingTimer.IsEnabled || StoryText(24, activeStoryHeadline).Text.Length != 0 || liveLevel <= .5f) throw new global::System.InvalidOperationException("holding the key in first words shows only the live wave, with a mapped level for the halo and no listening text");
+                checks++; if (!captureListening || waveDots == null || waveDots.Opacity != 1 || storyThinkingTimer.IsEnabled || StoryStatus().Text.Length != 0 || liveLevel <= .5f) throw new global::System.InvalidOperationException("holding the key in first words shows only the live wave, with a mapped level for the halo and no listening text");
                 ApplyStoryProbe(FirstWordsProbe(false, true, 0, ""));
                 await global::System.Threading.Tasks.Task.Delay(60);
-                checks++; if (!storyBusy || waveDots == null || waveDots.Opacity != 1 || !storyThinkingTimer.IsEnabled || StoryText(24, activeStoryHeadline).Text.Length != 0) throw new global::System.InvalidOperationException("thinking in first words freezes the wave at the top with no processing text");
+                checks++; if (!storyBusy || waveDots == null || waveDots.Opacity != 1 || !storyThinkingTimer.IsEnabled || StoryStatus().Text.Length != 0) throw new global::System.InvalidOperationException("thinking in first words freezes the wave at the top with no processing text");
                 await SaveLaunchPreviewAsync(directory, "onboarding-first-words-thinking");
                 ApplyStoryProbe(FirstWordsProbe(false, false, 1, @"{""say"":""记下了你正在做的事。"",""heard"":""我是林，正在做网站。"",""move"":""advance"",""artifacts"":{""name"":""林"",""occupation"":""正在做网站"",""contact_name"":""李然"",""reply_incoming"":""明早十点一起看网站吗？""}}"));
                 Render();

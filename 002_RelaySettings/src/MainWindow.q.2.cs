@@ -23,7 +23,7 @@ namespace Relay.Settings;
 
 public sealed partial class MainWindow
 {
-    async Task RunRelayQFixtureAsync(string directory)
+    async Task VerifyQParityAsync(string directory)
     {
         if (!preview || engine is not null) throw new InvalidOperationException("Relay Q fixture needs an isolated window");
         var commands = new List<JsonObject>(); var checks = new List<string>();
@@ -186,13 +186,13 @@ public sealed partial class MainWindow
         residentConfigured["firmware_system_version"] = "0.2.6";
         residentConfigured["firmware_system_build_version"] = "20261123.102453";
         residentConfigured["firmware_message"] = L10n.T("settings.relayQ.firmware.catalog.no_compatible_release");
-        state["relayQ"] = residentConfigured; UpdateQBatteryDisplay(animate: true); Render();
+        state["relayQ"] = residentConfigured; UpdateQBatteryDisplay(sample: true); Render();
         await Pause("resident-connected");
         Check(PreviewElement(Page, "QResidentBatteries") is Grid connectedResident && connectedResident.Children.Count == 2
             && PreviewElement(Page, "QResidentFirmwareAction") is Button residentCheck && residentCheck.IsEnabled,
             "connected card shows just the two known devices and can check firmware");
         state["relayQ"] = status;
-        UpdateQBatteryDisplay(animate: true); Render();
+        UpdateQBatteryDisplay(sample: true); Render();
         Grid stageHost = qStageHost;
         if (stageHost is not null)
         {

@@ -109,7 +109,7 @@ public partial class MainWindow : Window
                 if (!Environment.GetCommandLineArgs().Contains("--preview-launch"))
                 {
                     await VerifyFeaturePreviewAsync(directory);
-                    await VerifyPreviewInteractionsAsync(directory);
+                    await VerifyInteractionPreviewAsync(directory);
                     await VerifySheetPreviewAsync(directory);
                     await VerifyHomeSharePreviewAsync(directory);
                     await VerifyPortraitPreviewAsync(directory);
@@ -119,7 +119,7 @@ public partial class MainWindow : Window
                         selected = shot.StartsWith("scenes-app-logos") ? "scenes" : shot.Replace("-dark", "").Replace("-narrow", "").Replace("-ready", "").Replace("-downloading", "").Replace("-bottom", "").Replace("-library", "").Replace("-detail", "").Replace("-history", "").Replace("-observed", "");
                         if (shot.StartsWith("scenes-app-logos")) sceneSelected = "code";
                         if (selected == "people")
-                            peopleSelected = shot.EndsWith("-observed") ? "observed:sam" : "jordan";
+                            peopleSelected = shot.EndsWith("-observed") ? "observed:lin" : "daniel";
                         historyExpanded.Clear();
                         historySearch = shot.EndsWith("-history");
                         if (historySearch && HistoryRows().FirstOrDefault() is { } row)
@@ -147,7 +147,7 @@ public partial class MainWindow : Window
                                 }
                             }
                             else
-                                Page.Children.Add(shot.EndsWith("-library") ? LibraryBody(home, T) : DetailBody((home?["plays"] as JsonArray)?[1], T));
+                                Page.Children.Add(shot.EndsWith("-library") ? LibraryBody(home, T, _ => { }) : DetailBody((home?["plays"] as JsonArray)?[1], T));
                         }
                         await Task.Delay(400);
                         PageScroll.ChangeView(null, shot.EndsWith("-bottom") ? PageScroll.ScrollableHeight : 0, null, true);

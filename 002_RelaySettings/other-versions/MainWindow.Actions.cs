@@ -1,3 +1,4 @@
+// Code moved out of the build from src/MainWindow.Actions.cs (the whole file), kept here unchanged; the README says why.
 namespace Relay.Settings;
 using System;
 using System.IO;
