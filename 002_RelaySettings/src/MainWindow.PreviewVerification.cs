@@ -211,12 +211,12 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Saves name + ".png" in the directory. Preview mode uses SaveVisualAsync; otherwise the window is
-    /// captured through SaveWindowSnapshotAsync.
+    /// Saves name + ".png" in the directory. Preview mode uses SaveWindowSnapshotAsync, which also takes a
+    /// relative directory; otherwise the window is captured through SaveVisualAsync.
     /// </summary>
     private async Task SaveLaunchPreviewAsync(string directory, string name)
     {
-        if (preview) await SaveVisualAsync(Path.Combine(directory, name + ".png"));
-        else await SaveWindowSnapshotAsync(Path.Combine(directory, name + ".png"));
+        if (preview) await SaveWindowSnapshotAsync(directory, name);
+        else await SaveVisualAsync(Path.Combine(directory, name + ".png"));
     }
 }
