@@ -64,4 +64,22 @@ public class EngineClientTests
         stop.Cancel();
         await serving;
     }
+
+    [Fact]
+    public async Task CommandWaitsLongerThanAStateRequest()
+    {
+        var name = "relay-test-" + Guid.NewGuid().ToString("N");
+        var answer = Encoding.UTF8.GetBytes("{\"ok\":true,\"path\":\"d.zip\"}");
+        var served = Task.Run(async () => { await Task.Delay(TimeSpan.FromSeconds(9)); return await ServeOnce(name, answer.Length, answer); });
+        var reply = await new EngineClient(name).CommandAsync("export_diagnostic_logs", 85000);
+        Assert.Equal("d.zip", (string?)reply["path"]);
+        Assert.Equal("{\"action\":\"export_diagnostic_logs\"}", await served);
+    }
+
+    [Fact]
+    public void OnlyTheAccountRoutesMakeWebsiteAddresses()
+    {
+        Assert.Equal("https://accounts.example/pricing/", EngineClient.SupportedWebsiteUri("pricing/"));
+        Assert.Throws<ArgumentOutOfRangeException>(() => EngineClient.SupportedWebsiteUri("https://evil.example/"));
+    }
 }
