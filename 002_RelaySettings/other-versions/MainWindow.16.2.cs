@@ -156,3 +156,14 @@ partial class MainWindow
         private double libraryOffset;
     }
 }
+
+partial class MainWindow
+{
+
+    private sealed partial class PlaybookSession(
+        MainWindow owner, ContentDialog dialog, JsonNode home,
+        Func<string, string, string> labels,
+        Button backButton, Button closeButton, bool animateDemo) : IDisposable
+    {
+    }
+}

@@ -95,8 +95,11 @@ public sealed partial class MainWindow : Window
             true);
         // The app follows the OS theme; reissue colors on switches.
         Root.ActualThemeChanged += (_, _) => Render();
+        timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
         timer.Tick += async (_, _) => await RefreshAsync();
         timer.Start();
+        // The displayed battery levels are resampled once a minute, not on every state refresh.
+        qBatteryTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(1) };
         qBatteryTimer.Tick += (_, _) => RefreshQBatteryDisplay();
         qBatteryTimer.Start();
         Activated += async (_, _) => await RefreshAsync();
@@ -158,11 +161,11 @@ public sealed partial class MainWindow : Window
             else if (args.Contains("--preview-onboarding-completion")
                 || args.Contains("--preview-onboarding-story"))
             {
-                DispatcherQueue.TryEnqueue(async () => await ExportPreviewAsync(args[previewIndex + 1]));
+                DispatcherQueue.TryEnqueue(async () => await work(args[previewIndex + 1]));
             }
             else
             {
-                Root.Loaded += async (_, _) => await ExportPreviewAsync(args[previewIndex + 1]);
+                Root.Loaded += async (_, _) => await work(args[previewIndex + 1]);
             }
         }
     }

@@ -58,6 +58,7 @@ using Rect = Windows.Foundation.Rect;
 using Point = Windows.Foundation.Point;
 using System.Globalization;
 using System.Threading;
+using Path = System.IO.Path;
 
 namespace Relay.Settings;
 #pragma warning disable

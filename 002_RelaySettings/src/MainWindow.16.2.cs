@@ -39,14 +39,7 @@ public partial class MainWindow : Window,
     Microsoft.UI.Xaml.Markup.IComponentConnector
 {
 
-    private sealed partial class PlaybookSession(
-        MainWindow owner, ContentDialog dialog, JsonNode home,
-        Func<string, string, string> labels,
-        Button backButton, Button closeButton, bool animateDemo) : IDisposable
-    {
-    }
-
-    private sealed class MemoryTokenPanel : Panel
+    private sealed class WrappingPanel : Panel
     {
         protected override Size MeasureOverride(Size size)
         {

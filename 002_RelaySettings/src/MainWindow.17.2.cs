@@ -63,7 +63,7 @@ namespace Relay.Settings
                     Surface.Children.Add(contextCard);
                 }
                 var heard = new StackPanel { Spacing = 4 };
-                heard.Children.Add(ZoneLabel(labels("say.demo.you", global::L10n.T("home.say.demo.you"))));
+                heard.Children.Add(ZoneLabel(labels("say.demo.you", global::Relay.Settings.L10n.T("home.say.demo.you"))));
                 var utterance = new Grid { ColumnSpacing = 10 };
                 utterance.ColumnDefinitions.Add(new() { Width = new GridLength(AccountCardSpacing) });
                 utterance.ColumnDefinitions.Add(new() { Width = new(1, GridUnitType.Star) });
@@ -109,7 +109,7 @@ namespace Relay.Settings
                 Grid resultHeader = new();
                 resultHeader.ColumnDefinitions.Add(new() { Width = new(1, GridUnitType.Star) });
                 resultHeader.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
-                TextBlock resultLabel = ZoneLabel(labels("say.demo.result", global::L10n.T("home.say.demo.result")));
+                TextBlock resultLabel = ZoneLabel(labels("say.demo.result", global::Relay.Settings.L10n.T("home.say.demo.result")));
                 resultLabel.VerticalAlignment = VerticalAlignment.Center;
                 resultHeader.Children.Add(resultLabel);
                 StackPanel replayText = new() { Orientation = Orientation.Horizontal, Spacing = 4 };
@@ -120,7 +120,7 @@ namespace Relay.Settings
                     Foreground = MainWindow.ThemeBrush("RelaySecondaryTextBrush"),
                     VerticalAlignment = VerticalAlignment.Center
                 });
-                replayText.Children.Add(Label(labels("say.demo.replay", global::L10n.T("home.say.demo.replay")), 10.5, true));
+                replayText.Children.Add(Label(labels("say.demo.replay", global::Relay.Settings.L10n.T("home.say.demo.replay")), 10.5, true));
                 ReplayButton = new Button
                 {
                     Name = "PlaybookReplay",
@@ -132,7 +132,7 @@ namespace Relay.Settings
                     BorderThickness = new(0),
                     Height = 20
                 };
-                AutomationProperties.SetName(ReplayButton, labels("say.demo.replay", global::L10n.T("win.settings.playbook.replayDemo")));
+                AutomationProperties.SetName(ReplayButton, labels("say.demo.replay", global::Relay.Settings.L10n.T("win.settings.playbook.replayDemo")));
                 ReplayButton.Click += async (_, _) => await ReplayAsync();
                 Grid.SetColumn(ReplayButton, 1);
                 resultHeader.Children.Add(ReplayButton);
@@ -165,7 +165,7 @@ namespace Relay.Settings
             private UIElement BuildScreen(JsonNode screen, Func<string, string, string> labels)
             {
                 StackPanel wrapper = new() { Spacing = 4 };
-                wrapper.Children.Add(ZoneLabel(labels("say.demo.screen", global::L10n.T("home.say.demo.screen"))));
+                wrapper.Children.Add(ZoneLabel(labels("say.demo.screen", global::Relay.Settings.L10n.T("home.say.demo.screen"))));
                 StackPanel body = new() { Spacing = 7 };
                 string before = MainWindow.Text(screen, "before", "");
                 if (before.Length > 0) body.Children.Add(DemoText(before, 11, MainWindow.PlaybookBrush(119, 121, 130)));

@@ -24,7 +24,7 @@ public partial class MainWindow : Window
         public Button otherKeyButton;
         public float[] beforeLevels;
 
-        internal bool IsOtherKeyButton(UIElement element) => qk(element, otherKeyButton);
+        internal bool IsOtherKeyButton(UIElement element) => IsWithin(element, otherKeyButton);
 
         internal bool LevelChanged(float value, int i) => Math.Abs(value - beforeLevels[i]) > 0.02;
     }

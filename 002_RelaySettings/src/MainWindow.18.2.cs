@@ -180,7 +180,7 @@ public partial class MainWindow : Window
         {
             var row=PreviewElement(session.Surface,"PlaybookPlay_"+id) as Button;
             Check(row!=null,id+" has a basic catalog entry");
-            Preview(row);
+            SelectPreviewButton(row);
             await Task.Delay(100);
             Check(session.SelectedPlayId==id,"catalog row opens "+id+" inside the same popup");
             var demo=session.Demo!;
@@ -188,26 +188,26 @@ public partial class MainWindow : Window
             var expectedPlay=plays.First(p=>Text(p,"id")==id);var expected=Text((expectedPlay?["demo"] as JsonArray)?.LastOrDefault(),"result");
             Check(demo.ReducedMotion && !demo.IsAnimating && demo.DisplayedResult==expected && demo.PlaybackError==null,id+" deterministic reduced-motion result matches the real contract");
             var replayCount=demo.ReplayCount;
-            Preview(demo.ReplayButton);
+            SelectPreviewButton(demo.ReplayButton);
             await Task.Delay(50);
             await demo.CurrentPlayback;
             Check(demo.ReplayCount==replayCount+1 && demo.DisplayedResult==expected,id+" Replay uses the displayed play");
             await SavePlaybookPopupAsync(session,directory,id=="messageSplit"?"messages":id);
-            Preview(session.BackButton);
+            SelectPreviewButton(session.BackButton);
             await Task.Delay(70);
             Check(session.SelectedPlayId.Length==0 && session.Demo==null,"Back returns to the existing library and stops playback");
         }
         Check(session.BackCount==4,"all four Back transitions were retained in one session");
         session.OpenDetail("intentCorrection");
         await Task.Delay(60);
-        Preview(session.CloseButton);
+        SelectPreviewButton(session.CloseButton);
         }
         internal async Task InspectDestinationAsync(PlaybookSession session)
         {
         await Task.Delay(100);
         var destination=PreviewElement(session.Surface,"PlaybookNavigate") as Button;
         Check(destination!=null,"basic destination still exposes its settings button");
-        Preview(destination);
+        SelectPreviewButton(destination);
         }
         internal async Task InspectDarkThemeAsync(PlaybookSession session)
         {

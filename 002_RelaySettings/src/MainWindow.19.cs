@@ -197,7 +197,7 @@ public partial class MainWindow : Window {
         public WorkingMemoryScope() {
         }
         internal Task RemoveAsync() {
-            return memoryScope.window!.SendAsync(new JsonObject {
+            return memoryScope.owner!.SendAsync(new JsonObject {
                 ["action"] = "memory_remove_working",
                 ["id"] = workingId
             });

@@ -286,7 +286,7 @@ public partial class MainWindow : Window
 
     internal bool IsOtherKey(UIElement element)
     {
-      return MainWindow.vn(element, this.otherKeyButton);
+      return MainWindow.IsWithin(element, this.otherKeyButton);
     }
 
     internal bool LevelChanged(float value, int i)

@@ -46,7 +46,7 @@ public sealed partial class MainWindow : Window
         await SendWhenSyncIdleAsync(request, (nextResponse, _) =>
         {
             response = nextResponse;
-            failureKey = IpcKind(nextResponse) == "error" ? "error.checkScreen"
+            failureKey = Text(nextResponse, "type") == "error" ? "error.checkScreen"
                 : Text(nextResponse, "action") != "dataset_preview" ? "error.actionNotCompleted"
                 : !Flag(nextResponse, "ok") && !string.Equals(Text(nextResponse, "error_code"), "confirmation_required", StringComparison.Ordinal) ? "exportTerminal.noChanges"
                 : null;

@@ -5,7 +5,7 @@ namespace Relay.Settings
 {
     public partial class MainWindow : Microsoft.UI.Xaml.Window
     {
-        async System.Threading.Tasks.Task PreviewHistoryPageAsync()
+        async System.Threading.Tasks.Task PreviewHistoryPageAsync(string directory)
         {
             System.Text.Json.Nodes.JsonNode historyCopy = System.Linq.Enumerable.First((state["history"] as System.Text.Json.Nodes.JsonArray)!, row => Text(row, "id", "") == "demo14")!
                 .DeepClone();

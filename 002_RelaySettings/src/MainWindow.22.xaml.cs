@@ -35,7 +35,7 @@ public partial class MainWindow : Window
 {
     private sealed partial class hr
     {
-        internal void bhv(object b, TappedRoutedEventArgs c) { bht.CloseHomeShare(); }
+        internal void bhv(object b, TappedRoutedEventArgs c) { owner.CloseHomeShare(); }
         internal void bhw(object b, RoutedEventArgs c)
         {
             // Returns early if the visual already exists, so a repeated Loaded event does not
@@ -80,7 +80,7 @@ public partial class MainWindow : Window
                 var png = await EncodeHomeSharePngAsync(card!);
                 if (toClipboard)
                 {
-                    await bht.CopySharePngAsync(png);
+                    await owner.CopySharePngAsync(png);
                     status.Text = L10n.T("home.share.copySuccess");
                     if (copy!.Content is FontIcon icon) { icon.Glyph = "\uE73E"; }
                     copy.Background = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 31, 124, 75));
@@ -101,7 +101,7 @@ public partial class MainWindow : Window
                         SuggestedFileName = "relay-time-back"
                     };
                     picker.FileTypeChoices.Add(L10n.T("win.settings.share.pngFileType"), new List<string> { ".png" });
-                    WinRT.Interop.InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle(bht));
+                    WinRT.Interop.InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle(owner));
                     var file = await picker.PickSaveFileAsync();
                     // A null file means the picker was dismissed, so no message is set and the
                     // status stays empty.
@@ -118,9 +118,9 @@ public partial class MainWindow : Window
         internal async Task bhz(int version)
         {
             await Task.Delay(3000);
-            // Skips the reset if bht now holds a different overlay than this instance or a later
+            // Skips the reset if owner now holds a different overlay than this instance or a later
             // copy has increased the counter.
-            if (bht.homeShareOverlay != overlay || version != feedbackVersion) { return; }
+            if (owner.homeShareOverlay != overlay || version != feedbackVersion) { return; }
             if (copy!.Content is FontIcon icon) { icon.Glyph = "\uE8C8"; }
             copy.Background = MainWindow.ThemeBrush("RelayBlueBrush");
             // Clears only the copy-success text, so a different message shown during the delay
@@ -155,7 +155,7 @@ public partial class MainWindow : Window
                 var png = (await EncodeHomeSharePngAsync(card!));
                 // The image goes to the clipboard before the launch, so it is already there when
                 // the site opens.
-                await bht.CopySharePngAsync(png);
+                await owner.CopySharePngAsync(png);
                 // A false result from the launch gives the same fail message as an exception.
                 bool opened = await Windows.System.Launcher.LaunchUriAsync(new Uri(url));
                 status.Text = opened ? ok : fail;
@@ -174,7 +174,7 @@ public partial class MainWindow : Window
         /// The post text is escaped with EscapeDataString, so characters such as spaces, &amp; or #
         /// cannot break the query string.
         /// </summary>
-        internal Task bie() => bid("https://x.com/intent/post?text=" + Uri.EscapeDataString(bht.homeShareXPost),
+        internal Task bie() => bid("https://x.com/intent/post?text=" + Uri.EscapeDataString(owner.homeShareXPost),
             L10n.T("home.share.openedX"),
             L10n.F("win.settings.share.openFailed", "X"));
         internal Task bif() => bid("https://www.instagram.com/", L10n.T("home.share.openedInstagram"),
@@ -194,7 +194,7 @@ public partial class MainWindow : Window
             if (args.Key == VirtualKey.Escape)
             {
                 args.Handled = true;
-                bht.CloseHomeShare();
+                owner.CloseHomeShare();
                 return;
             }
             if (args.Key != VirtualKey.Tab) { return; }
@@ -202,7 +202,7 @@ public partial class MainWindow : Window
             // not handled here.
             var focusable = buttons.Where(button => button.IsEnabled).ToList();
             if (focusable.Count == 0) { return; }
-            var focused = FocusManager.GetFocusedElement(bht.Root.XamlRoot) as Button;
+            var focused = FocusManager.GetFocusedElement(owner.Root.XamlRoot) as Button;
             int index = focused is null ? -1 : focusable.IndexOf(focused);
             bool reverse = (Microsoft.UI.Input.InputKeyboardSource.GetKeyStateForCurrentThread(VirtualKey.Shift)
                 & Windows.UI.Core.CoreVirtualKeyStates.Down) == Windows.UI.Core.CoreVirtualKeyStates.Down;
@@ -249,14 +249,14 @@ public partial class MainWindow : Window
             await bik.FeedbackSheetAsync("");
         }
         /// <summary>
-        /// Both calls pass the same MainWindow.xr value.
+        /// These calls pass the same label lookup, PlaybookLabel, which returns each fallback.
         /// </summary>
-        internal Task biu() => bik.NewSceneAsync(MainWindow.xr);
-        internal Task biv() => bik.AddPersonAsync(MainWindow.xr);
+        internal Task biu() => bik.NewSceneAsync(MainWindow.PlaybookLabel);
+        internal Task biv() => bik.AddPersonAsync(MainWindow.PlaybookLabel);
         internal Task biw() => bik.EditAccountNameAsync();
         internal Task bix() => bik.EditMemoryFactAsync(new[] { new Choice("other", "其他") }, null);
-        internal Task biy() => bik.AddSceneUrlAsync("wechat", MainWindow.xr);
-        internal Task biz() => bik.AddSceneAppAsync("wechat", MainWindow.xr);
+        internal Task biy() => bik.AddSceneUrlAsync("wechat", MainWindow.PlaybookLabel);
+        internal Task biz() => bik.AddSceneAppAsync("wechat", MainWindow.PlaybookLabel);
         internal Task bja() => bik.DirectoryInputAsync("重命名", "编辑名称", "名称", "保存", _ => Task.CompletedTask, "");
     }
     private sealed partial class hv

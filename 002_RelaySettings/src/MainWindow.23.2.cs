@@ -35,6 +35,7 @@ using Windows.UI;
 using Microsoft.Windows.AppLifecycle;
 using Microsoft.Windows.AppNotifications;
 using Microsoft.Win32;
+using Path = System.IO.Path;
 namespace Relay.Settings;
 
 public sealed partial class MainWindow : Window
@@ -142,7 +143,7 @@ public sealed partial class MainWindow : Window
             selected = route;
             Render();
             await Task.Delay(120);
-            var syncSwitches = Descendants(Page).OfType<ToggleSwitch>()
+            var syncSwitches = Descendants<ToggleSwitch>(Page)
                 .Where(t => t.Name.StartsWith("CategorySyncToggle_"))
                 .ToArray();
             Check(syncSwitches.Length == 1 && syncSwitches[0].Name == $"CategorySyncToggle_{category}",
@@ -157,18 +158,18 @@ public sealed partial class MainWindow : Window
             selected = route.Item1;
             Render();
             await Task.Delay(80);
-            var sync = Descendants(Page).OfType<ToggleSwitch>().Single(s => s.Name == $"CategorySyncToggle_{route.Item2}");
+            var sync = Descendants<ToggleSwitch>(Page).Single(s => s.Name == $"CategorySyncToggle_{route.Item2}");
             Check(sync.IsOn == (route.Item2 == "contacts"), $"contacts state does not enable {route.Item2}");
         }
 
         selected = "general";
         Render();
         await Task.Delay(100);
-        var settingsExpanders = Descendants(Page).OfType<Expander>();
+        var settingsExpanders = Descendants<Expander>(Page);
         var categoryExpander = settingsExpanders.Single(e => e.Header?.ToString() == L10n.T("settings.categorySync.options"));
         categoryExpander.IsExpanded = true;
         await Task.Delay(120);
-        var managedPanels = Descendants(categoryExpander).OfType<Expander>().ToArray();
+        var managedPanels = Descendants<Expander>(categoryExpander).ToArray();
         Check(managedPanels.Length == 4, "settings manages all four categories");
         foreach (var category in SyncCategories)
         {
@@ -190,15 +191,15 @@ public sealed partial class MainWindow : Window
                 selected = route.Item1;
                 Render();
                 await Task.Delay(80);
-                Check(!Descendants(Page).OfType<ToggleSwitch>().Any(t => t.Name.StartsWith("CategorySyncToggle_")),
+                Check(!Descendants<ToggleSwitch>(Page).Any(t => t.Name.StartsWith("CategorySyncToggle_")),
                     $"{route.Item1} hides sync outside Lab");
-                Check(!Descendants(Page).OfType<ComboBox>().Any(c => c.Name == "HistoryOriginFilter"),
+                Check(!Descendants<ComboBox>(Page).Any(c => c.Name == "HistoryOriginFilter"),
                     $"{route.Item1} hides device filter outside Lab");
             }
             selected = "general";
             Render();
             await Task.Delay(80);
-            Check(!Descendants(Page).OfType<Expander>().Any(e => e.Header?.ToString() == L10n.T("settings.categorySync.options")),
+            Check(!Descendants<Expander>(Page).Any(e => e.Header?.ToString() == L10n.T("settings.categorySync.options")),
                 "general hides sync management outside Lab");
         }
 

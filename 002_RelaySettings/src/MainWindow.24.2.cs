@@ -92,7 +92,7 @@ public sealed partial class MainWindow
             NavigateTo("home");
             await Task.Delay(50);
 
-            RequireRoute("HomeShareButton");
+            PreviewShareAction("HomeShareButton");
             await Task.Delay(150);
             Require(homeShareOverlay != null
                 && PreviewElement(Root, "HomeShareCopy") is Button
@@ -206,7 +206,7 @@ public sealed partial class MainWindow
                 "closing removes the modal surface");
 
             // Repeated open/close and a fresh read make sure no component is stored across sessions.
-            RequireRoute("HomeShareButton");
+            PreviewShareAction("HomeShareButton");
             await Task.Delay(100);
             Require(homeShareOverlay != null && SharePreviewTexts(
                 PreviewElement(Root, "HomeImpactShareCard")).Contains("99"),
@@ -219,7 +219,7 @@ public sealed partial class MainWindow
             // untouched because the application appearance setting is restored in finally.
             Root.RequestedTheme = ElementTheme.Dark;
             await Task.Delay(80);
-            RequireRoute("HomeShareButton");
+            PreviewShareAction("HomeShareButton");
             await Task.Delay(100);
             var darkShade = (Border)PreviewElement(Root, "HomeShareShade");
             Require(Root.ActualTheme == ElementTheme.Dark

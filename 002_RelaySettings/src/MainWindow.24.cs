@@ -110,7 +110,7 @@ Assert(!sidebarButtons.ContainsKey("sync"), "no standalone sync sidebar");
 foreach (var page in categoryPages)
 {
 selected=page.Section; Render(); await Task.Delay(120);
-var toggles=tw(Page).OfType<ToggleSwitch>().Where(t=>t.Name.StartsWith("CategorySyncToggle_")).ToArray();
+var toggles=Descendants<ToggleSwitch>(Page).Where(t=>t.Name.StartsWith("CategorySyncToggle_")).ToArray();
 Assert(toggles.Length==1 && toggles[0].Name=="CategorySyncToggle_"+page.Category,page.Section+" has exactly its own category switch");
 Assert(!toggles[0].IsOn,page.Category+" defaults off");
 await SaveLaunchPreviewAsync(directory,"category-"+page.Category);
@@ -120,13 +120,13 @@ await SaveLaunchPreviewAsync(directory,"category-"+page.Category);
 foreach (var page in categoryPages)
 {
 selected=page.Section; Render(); await Task.Delay(80);
-var toggle=tw(Page).OfType<ToggleSwitch>().Single(t=>t.Name=="CategorySyncToggle_"+page.Category);
+var toggle=Descendants<ToggleSwitch>(Page).Single(t=>t.Name=="CategorySyncToggle_"+page.Category);
 Assert(toggle.IsOn==(page.Category=="contacts"),"contacts state does not enable "+page.Category);
 }
 selected="general"; Render(); await Task.Delay(100);
-var expander=tw(Page).OfType<Expander>().Single(e=>e.Header?.ToString()==L10n.T("settings.categorySync.options"));
+var expander=Descendants<Expander>(Page).Single(e=>e.Header?.ToString()==L10n.T("settings.categorySync.options"));
 expander.IsExpanded=true; await Task.Delay(120);
-var categoryExpanders = tw(expander).OfType<Expander>().ToArray();
+var categoryExpanders = Descendants<Expander>(expander).ToArray();
 Assert(categoryExpanders.Length==4,"settings manages all four categories");
 foreach(string category in SyncCategories)
 Assert(categoryExpanders.Any(t=>t.Name=="CategorySyncToggle_"+category),"settings includes "+category);
@@ -141,11 +141,11 @@ Config["lab_data_sync"]=!feature;
 foreach(var page in categoryPages)
 {
 selected=page.Section; Render(); await Task.Delay(80);
-Assert(!tw(Page).OfType<ToggleSwitch>().Any(t=>t.Name.StartsWith("CategorySyncToggle_")),page.Section+" hides sync outside Lab");
-Assert(!tw(Page).OfType<ComboBox>().Any(c => c.Name == "HistoryOriginFilter"),page.Section+" hides device filter outside Lab");
+Assert(!Descendants<ToggleSwitch>(Page).Any(t=>t.Name.StartsWith("CategorySyncToggle_")),page.Section+" hides sync outside Lab");
+Assert(!Descendants<ComboBox>(Page).Any(c => c.Name == "HistoryOriginFilter"),page.Section+" hides device filter outside Lab");
 }
 selected="general"; Render(); await Task.Delay(80);
-Assert(!tw(Page).OfType<Expander>().Any(e=>e.Header?.ToString()==L10n.T("settings.categorySync.options")),"general hides sync management outside Lab");
+Assert(!Descendants<Expander>(Page).Any(e=>e.Header?.ToString()==L10n.T("settings.categorySync.options")),"general hides sync management outside Lab");
 }
 File.WriteAllText(Path.Combine(directory,"category-interaction-checks.log"),"PASS "+checks+" isolated category UI checks\n");
 }

@@ -60,14 +60,14 @@ public sealed partial class MainWindow : Window {
         memory["lexicon"] = extraTokens;
         NavigateTo("memory"); await Task.Delay(50);
         Check(PreviewElement(Page, "MemoryEnabled") is ToggleSwitch { IsOn: true }, "memory toggle reflects account state");
-        Check(PreviewElement(Page, "MemoryLexicon") is MemoryTokenPanel primary && primary.Children.Count == 24, "dictionary collapses at 24 terms");
+        Check(PreviewElement(Page, "MemoryLexicon") is WrappingPanel primary && primary.Children.Count == 24, "dictionary collapses at 24 terms");
         ((IInvokeProvider)new ButtonAutomationPeer((Button)PreviewElement(Page, "MemoryLexiconToggle")!).GetPattern(PatternInterface.Invoke)).Invoke();
         await Task.Delay(50);
-        Check(editingLexicon && PreviewElement(Page, "MemoryLexicon") is MemoryTokenPanel expanded && expanded.Children.Count == 28, "dictionary editing reveals all terms");
+        Check(editingLexicon && PreviewElement(Page, "MemoryLexicon") is WrappingPanel expanded && expanded.Children.Count == 28, "dictionary editing reveals all terms");
         editingLexicon = false;
 
         NavigateTo("general"); await Task.Delay(30);
-        Check(CountToggleSwitches(Page) == 1, "General renders exactly one live-caption toggle");
+        Check(CountLiveTextToggles(Page) == 1, "General renders exactly one live-caption toggle");
         var toggle = toggles["duck_media"]; toggle.ApplyTemplate();
         var provider = (IToggleProvider)new ToggleSwitchAutomationPeer(toggle).GetPattern(PatternInterface.Toggle);
         var initial = toggle.IsOn;

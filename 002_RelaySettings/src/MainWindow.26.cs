@@ -115,7 +115,7 @@ public partial class MainWindow
 
         NavigateTo("general");
         await Task.Delay(30);
-        Check(LiveCaptionToggleCount(Page) == 1, "General renders exactly one live-caption toggle");
+        Check(CountLiveTextToggles(Page) == 1, "General renders exactly one live-caption toggle");
         ToggleSwitch duck = toggles["duck_media"];
         // The template is applied so that template parts such as SwitchKnob exist before the peer
         // toggles the switch and before the knob is searched for.

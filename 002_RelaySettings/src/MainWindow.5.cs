@@ -44,11 +44,11 @@ public partial class MainWindow : Window
         // it pressed.
         paintHeldKey(keyHeld);
         // Pointer-down and -up over the cap drive the press.
-        keycap.PointerPressed += (_, _) => { if (!keyHeld) Change(true); };
-        keycap.PointerReleased += (_, _) => { Change(false); };
-        keycap.PointerCaptureLost += (_, _) => { Change(false); };
+        keycap.PointerPressed += async (_, args) => { if (!keyHeld) await KeycapPressedAsync(keycap, args); };
+        keycap.PointerReleased += async (_, args) => { await KeycapReleasedHandledAsync(keycap, args); };
+        keycap.PointerCaptureLost += async (_, _) => { await KeycapReleasedAsync(keycap); };
         // Touch can drop the press without releasing or losing capture.
-        keycap.PointerCanceled += (_, _) => { Change(false); };
+        keycap.PointerCanceled += async (_, _) => { await KeycapReleasedAsync(keycap); };
         column.Children.Add(keycap);
         // The check mark and done text appear only after the key test has passed.
         if (keyTestPassed)

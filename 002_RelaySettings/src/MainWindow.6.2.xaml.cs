@@ -51,17 +51,17 @@ public partial class MainWindow : Window
     }
 
     private async Task LibraryAsync(JsonNode home,Func<string,string,string> L){
-        await ShowPlaybookAsync(home,null,null,true);
+        await ShowPlaybookAsync(home,null,true,null);
     }
 
     private async Task DetailAsync(JsonNode play,Func<string,string,string> L){
-        await ShowPlaybookAsync(state["home"],play,null,true);
+        await ShowPlaybookAsync(state["home"],play,true,null);
     }
 
     private Task<PlaybookResult> PreviewPlaybookAsync(string playId,Func<PlaybookSession,Task> inspect,bool animateDemo=false){
         if(!preview||engine!=null)throw new InvalidOperationException("Playbook preview must not connect to the engine.");
         JsonNode initial=null;
         if(playId!=null)initial=AvailablePlaybookPlays(state["home"]).FirstOrDefault(p=>Text(p,"id","")==playId)??throw new InvalidOperationException("Playbook preview requested an unavailable play: "+playId);
-        return ShowPlaybookAsync(state["home"],initial,inspect,animateDemo);
+        return ShowPlaybookAsync(state["home"],initial,animateDemo,inspect);
     }
 }

@@ -290,7 +290,7 @@ public sealed partial class MainWindow : Window
             async Task AbortPlaybackAsync(PlaybookSession session)
             {
                 closingDemo = session.Demo;
-                closingPlayback = closingDemo.VerifyPlaybackAsync();
+                closingPlayback = closingDemo.ReplayAsync();
                 await Task.Delay(1);
             }
             await PreviewPlaybookAsync("voiceEdit", AbortPlaybackAsync, animateDemo: true);

@@ -26,6 +26,7 @@ using Windows.ApplicationModel.DataTransfer;
 using Windows.Storage.Pickers;
 using Windows.System;
 using WinRT.Interop;
+using Path = Microsoft.UI.Xaml.Shapes.Path;
 
 namespace Relay.Settings;
 

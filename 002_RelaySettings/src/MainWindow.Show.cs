@@ -54,15 +54,15 @@ public sealed partial class MainWindow : Window, IComponentConnector
         };
         foreach (var preset in UrlPresets)
         {
-            var button = Button(L10n.T(preset.K), () =>
+            var button = Button(L10n.T(preset.Name), () =>
             {
-                input.Text = preset.V;
+                input.Text = preset.Pattern;
                 return Task.CompletedTask;
             });
             button.FontSize = 12;
             button.Margin = new Thickness(0, 0, 8, 8);
             button.HorizontalAlignment = HorizontalAlignment.Stretch;
-            ToolTipService.SetToolTip(button, preset.V);
+            ToolTipService.SetToolTip(button, preset.Pattern);
             presets.Children.Add(button);
         }
         var presetsCard = new Border

@@ -38,7 +38,7 @@ public partial class MainWindow : Window
         {
             throw new InvalidOperationException("Account preview must be isolated.");
         }
-        checks = 0;
+        var checks = 0;
         var subscription = JsonNode.Parse("{\"plan\":\"unlimited\",\"plan_status\":\"active\",\"tier_label\":\"Unlimited\",\"entitlement_source\":\"welcome\",\n \"cancel_at_period_end\":true,\"access_expires_at\":1794096000,\"current_period_end\":1794096000}");
         selected = "account";
         L10n.SetLanguage("zh-Hans");
@@ -94,19 +94,19 @@ public partial class MainWindow : Window
             await Task.Delay(450);
             PageScroll.ChangeView(null, 0, null, true);
             await Task.Delay(100);
-            pc(pe("home.promotion.cardTitle") == (mode != "preorder" && mode != "unknown"),
-                $"{mode}: promotion follows subscription");
-            pc(pe("account.plan.status.welcome") == (mode.StartsWith("welcome") || mode == "preorder"),
-                $"{mode}: gift badge");
-            pc(pe("account.plan.freeHint") == (mode == "free"),
-                $"{mode}: upgrade hint only for free");
-            pc(pe("account.support.section") && pe("auth.signOut.title"),
-                $"{mode}: support and sign out");
+            CheckPage(PageShowsText("home.promotion.cardTitle") == (mode != "preorder" && mode != "unknown"),
+                $"{mode}: promotion follows subscription", ref checks);
+            CheckPage(PageShowsText("account.plan.status.welcome") == (mode.StartsWith("welcome") || mode == "preorder"),
+                $"{mode}: gift badge", ref checks);
+            CheckPage(PageShowsText("account.plan.freeHint") == (mode == "free"),
+                $"{mode}: upgrade hint only for free", ref checks);
+            CheckPage(PageShowsText("account.support.section") && PageShowsText("auth.signOut.title"),
+                $"{mode}: support and sign out", ref checks);
             if (mode == "deferred")
             {
-                pc(pe("account.pass.monthlyAutoRenews") &&
-                   pe("account.plan.accessThrough") && pe("account.plan.renewsOn"),
-                    "deferred access retains renewal and pass details");
+                CheckPage(PageShowsText("account.pass.monthlyAutoRenews") &&
+                   PageShowsText("account.plan.accessThrough") && PageShowsText("account.plan.renewsOn"),
+                    "deferred access retains renewal and pass details", ref checks);
             }
 
             var rows = Page.Children.OfType<Grid>().ToArray();
@@ -122,8 +122,8 @@ public partial class MainWindow : Window
                 double gap = Grid.GetRow(right) == 1
                     ? rightPoint.Y - leftPoint.Y - left.ActualHeight
                     : rightPoint.X - leftPoint.X - left.ActualWidth;
-                pc(Math.Abs(gap - AccountCardSpacing) <= 1,
-                    $"{mode}: card gap is 24");
+                CheckPage(Math.Abs(gap - AccountCardSpacing) <= 1,
+                    $"{mode}: card gap is 24", ref checks);
             }
             var sections = Page.Children.OfType<FrameworkElement>()
                 .SkipWhile(c => c.Name != "AccountCards")
@@ -134,8 +134,8 @@ public partial class MainWindow : Window
                 var current = sections[i].TransformToVisual(Page).TransformPoint(default);
                 var prior = previous.TransformToVisual(Page).TransformPoint(default);
                 double gap = current.Y - (prior.Y + previous.ActualHeight);
-                pc(Math.Abs(gap - AccountCardSpacing) <= 1,
-                    $"{mode}: section gap is 24");
+                CheckPage(Math.Abs(gap - AccountCardSpacing) <= 1,
+                    $"{mode}: section gap is 24", ref checks);
             }
             await SaveLaunchPreviewAsync(directory, $"account-{mode}");
             if (mode.EndsWith("narrow"))
