@@ -27,7 +27,7 @@ public partial class MainWindow : Window
         Page.Margin = new(36, 6, 36, AccountCardSpacing); Page.Spacing = 16;
         var back = Button("‹  Relay Q", () => { qFirmwareDismissed = QFirmwareOngoing; ShowQView(QView.Home); return Task.CompletedTask; });
         QQuiet(back); Page.Children.Add(back); Page.Children.Add(QTitle(QT("settings.relayQ.section.developer")));
-        var tabs = new MemoryTokenPanel();
+        var tabs = new WrappingPanel();
         foreach (var tab in Enum.GetValues<QDevTab>())
         {
             var item = Button(QDevTitle(tab), () => { qDevTab = tab; Render(); return Task.CompletedTask; });

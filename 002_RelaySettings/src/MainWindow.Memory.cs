@@ -10,11 +10,6 @@ public partial class MainWindow
     // The dictionary shows this many terms until it is opened for editing.
     private const int CollapsedLexiconTerms = 24;
 
-    // The memory dictionary's wrapping token panel, under the name the other pages use for it.
-    private sealed class WrappingPanel : MemoryTokenPanel
-    {
-    }
-
     /// <summary>
     /// The memory page. An account whose memory has not been upgraded yet still gets the legacy
     /// page. Otherwise the cards are: learning switch, pending questions, the three texts about

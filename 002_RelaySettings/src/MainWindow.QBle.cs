@@ -272,7 +272,7 @@ public partial class MainWindow
     }
     private Panel QFirmwareSteps(int current)
     {
-        MemoryTokenPanel panel = new() { Name = "QFirmwareSteps", Margin = new(0, 10, 0, 0) };
+        WrappingPanel panel = new() { Name = "QFirmwareSteps", Margin = new(0, 10, 0, 0) };
         string[] steps = ["download", "transfer", "verify", "install", "restart"];
         for (int i = 0; i < steps.Length; i++)
         {
