@@ -161,11 +161,11 @@ public sealed partial class MainWindow : Window
             else if (args.Contains("--preview-onboarding-completion")
                 || args.Contains("--preview-onboarding-story"))
             {
-                DispatcherQueue.TryEnqueue(async () => await work(args[previewIndex + 1]));
+                DispatcherQueue.TryEnqueue(async () => await ExportPreviewAsync(args[previewIndex + 1]));
             }
             else
             {
-                Root.Loaded += async (_, _) => await work(args[previewIndex + 1]);
+                Root.Loaded += async (_, _) => await ExportPreviewAsync(args[previewIndex + 1]);
             }
         }
     }

@@ -32,13 +32,13 @@ public partial class MainWindow
 
 	    private sealed partial class gw
 	    {
-	        public MainWindow owner = null!;
+	        public MainWindow bfb = null!;
 	        public string directory = null!;
 
 	        internal async Task CapturePreviewGeometryAsync(string name, bool checkFloor)
 	        {
 	            string data = System.Text.Json.JsonSerializer.Deserialize<string>(
-	                await owner.qStageBrowser!.CoreWebView2.ExecuteScriptAsync("window.relayStage.snapshot()")) ?? "";
+	                await bfb.qStageBrowser!.CoreWebView2.ExecuteScriptAsync("window.relayStage.snapshot()")) ?? "";
 	            if (!data.StartsWith("data:image/png;base64,", StringComparison.Ordinal))
 	                throw new InvalidOperationException("Missing stage frame");
 	            string path = Path.Combine(directory, name + ".png");
