@@ -109,7 +109,7 @@ public partial class MainWindow
 
     static readonly float[] StoryFallbackEnvelope = [0.30f, 0.55f, 0.80f, 0.50f, 0.65f, 0.35f];
 
-    static readonly Microsoft.UI.Xaml.Media.SolidColorBrush StoryComposerBusyInk = White(80);
+    static Microsoft.UI.Xaml.Media.SolidColorBrush StoryComposerBusyInk => White(80);
 
     static readonly Lazy<byte[]> HomeShareBackgroundPixels = new(() =>
     {

@@ -123,7 +123,6 @@ public partial class MainWindow
         ];
         OnboardingContract = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Assets", "onboarding_contract.json")))!.AsObject();
         StoryFallbackEnvelope = [0.3f, 0.55f, 0.8f, 0.5f, 0.65f, 0.35f];
-        StoryComposerBusyInk = White(80);
         QFinishCooldown = TimeSpan.FromSeconds(1.2);
         sceneApps = new Lazy<SceneApp[]>(() =>
         {
