@@ -237,7 +237,7 @@ public sealed partial class MainWindow {
             case "lab": Lab(); break;
             case "recorder": Recorder(); break;
             case "relayQ": QRecorder(); SetQFirmwareShell(QFirmwareFocused); break;
-            case "memory": LegacyMemory(); break;
+            case "memory": Memory(); break;
             case "sync": General(); break;
             case "scenes": Scenes(); break;
             case "people": People(); break;
