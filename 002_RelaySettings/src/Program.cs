@@ -119,7 +119,7 @@ public partial class MainWindow : Window
                         selected = shot.StartsWith("scenes-app-logos") ? "scenes" : shot.Replace("-dark", "").Replace("-narrow", "").Replace("-ready", "").Replace("-downloading", "").Replace("-bottom", "").Replace("-library", "").Replace("-detail", "").Replace("-history", "").Replace("-observed", "");
                         if (shot.StartsWith("scenes-app-logos")) sceneSelected = "code";
                         if (selected == "people")
-                            peopleSelected = shot.EndsWith("-observed") ? "observed:lin" : "daniel";
+                            peopleSelected = shot.EndsWith("-observed") ? "observed:sam" : "jordan";
                         historyExpanded.Clear();
                         historySearch = shot.EndsWith("-history");
                         if (historySearch && HistoryRows().FirstOrDefault() is { } row)
