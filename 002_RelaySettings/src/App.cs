@@ -18,6 +18,8 @@ public partial class App : Application, IXamlMetadataProvider
     [STAThread]
     private static void Main()
     {
+        // Unpackaged: the Windows App SDK runtime (the 1.8 release) is found and loaded before any WinUI call.
+        Microsoft.Windows.ApplicationModel.DynamicDependency.Bootstrap.Initialize(0x00010008);
         WinRT.ComWrappersSupport.InitializeComWrappers();
         Start(_ =>
         {

@@ -295,11 +295,18 @@ namespace Relay.Settings
             }, true, false);
             // The glyph argument is empty because instagramGlyph makes the factory draw the icon
             // from borders instead.
-            HomeShareButton("HomeShareInstagram", "", L10n.T("home.share.shareInstagram"), false, () =>
+            HomeShareButton("HomeShareInstagram", "", L10n.T("home.share.shareInstagram"), false, async () =>
             {
-                try { Clipboard.SetContent(new DataPackage { RequestedOperation = DataPackageOperation.Copy }); }
-                catch { }
-                return Task.CompletedTask;
+                if (busy) return;
+                busy = true;
+                var fail = L10n.F("win.settings.share.openFailed", "Instagram");
+                try
+                {
+                    await CopySharePngAsync(await EncodeHomeSharePngAsync(card));
+                    status.Text = await Launcher.LaunchUriAsync(new Uri("https://www.instagram.com/")) ? L10n.T("home.share.openedInstagram") : fail;
+                }
+                catch { status.Text = fail; }
+                finally { busy = false; }
             }, false, true);
             // The footer height of 122 and the sheet spacing of 30 are also subtracted in
             // FitPreview, so changing either value here without changing it there makes the
@@ -428,11 +435,11 @@ namespace Relay.Settings
             add(Text(L10n.T("home.insights.direct"), 23, primary, semibold: true), 47, 246, 450, 34);
             add(Text(L10n.F("home.insights.directCaption", Count(stats, "direct_sends").ToString("N0"), Count(stats, "confirmed_sends").ToString("N0")), 17, secondary), 47, 280, 450, 27);
             // metric builds one 242.5×90 tile. A null unit means an integer count. Otherwise the
-            // value is read as a double and formatted by DisplayAmount, and the unit is drawn as a
-            // smaller label beside it.
+            // value is read as a double and formatted by DisplayAmount with the unit, and the unit
+            // is also drawn as a smaller label beside it.
             Border metric(string key, string? unit, string label)
             {
-                var text = Text(unit is null ? Count(stats, key).ToString("N0") : DisplayAmount(ReadDouble(stats, key), "one decimal", ""), 34, primary, true);
+                var text = Text(unit is null ? Count(stats, key).ToString("N0") : DisplayAmount(ReadDouble(stats, key), "one decimal", " " + unit), 34, primary, true);
                 var value = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 7, VerticalAlignment = VerticalAlignment.Top, Children = { text } };
                 // The 26-high border with bottom alignment and a fixed line height places the unit
                 // label at the bottom of that box.

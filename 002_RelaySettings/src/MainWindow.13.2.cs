@@ -58,6 +58,7 @@ public partial class MainWindow : Window
             }),
             Row(L10n.T("settings.mic.device.title"), "", microphone),
             Toggle("live_transcript_preview", L10n.T("settings.general.liveText.title"), L10n.T("settings.general.liveText.caption"), false),
+            Toggle("trigger_cue", L10n.T("settings.general.triggerCue.title"), L10n.T("settings.general.triggerCue.caption"), false),
             Toggle("duck_media", Text(state["context"], "mediaDuck.title", L10n.T("settings.general.mediaDuck.title")), Text(state["context"], "mediaDuck.caption", L10n.T("settings.general.mediaDuck.caption")), false),
         });
 
@@ -188,6 +189,14 @@ public partial class MainWindow : Window
         hero.Children.Add(view.title);
         hero.Children.Add(instruction);
         Page.Children.Add(hero);
+        if (QEntryDot && !Flag(Config, "q_entry_dismissed"))
+        {
+            var record = Button(QT("home.relayQ.action"), view.OpenRelayQAsync);
+            var dismiss = Button(QT("home.relayQ.dismiss"), view.DismissEntryAsync);
+            Page.Children.Add(Card(Stack(Label(QT("home.relayQ.title"), 18, false),
+                Label(QT("home.relayQ.body"), 13, true),
+                QRecorderActions(dismiss, record))));
+        }
 
         view.left = new StackPanel { Spacing = 12 };
         view.rail = new StackPanel { Name = "HomeRail", Spacing = 12 };

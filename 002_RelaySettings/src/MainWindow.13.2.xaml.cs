@@ -100,20 +100,10 @@ public sealed partial class MainWindow : Window
         timer.Start();
         // The displayed battery levels are resampled once a minute, not on every state refresh.
         qBatteryTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(1) };
-        qBatteryTimer.Tick += (_, _) => RefreshQBatteryDisplay();
+        qBatteryTimer.Tick += OnQBatteryTimerTick;
         qBatteryTimer.Start();
-        Activated += async (_, _) => await RefreshAsync();
-        Closed += (_, _) =>
-        {
-            if (onboardingActive)
-            {
-                EndOnboarding();
-            }
-            closed = true;
-            CancelQCorePairingDialog();
-            timer.Stop();
-            qBatteryTimer.Stop();
-        };
+        Activated += OnActivated;
+        Closed += OnClosed;
         Render();
         if (preview)
         {

@@ -169,6 +169,7 @@ public sealed partial class MainWindow : Window
             label.VerticalAlignment = VerticalAlignment.Center;
             label.Margin = new Thickness(0, 1, 0, 0);
             content.Children.Add(label);
+            if (id == "relayQ") content.Children.Add(new Microsoft.UI.Xaml.Shapes.Ellipse { Width = 7, Height = 7, Fill = ThemeBrush("RelayAccentBrush"), Visibility = Visibility.Collapsed });
             var b = new Button { Content = content, Tag = id, Style = (Style)Application.Current.Resources["RelaySidebarButtonStyle"] };
             AutomationProperties.SetName(b, title);
             b.Click += (_, _) => NavigateTo(id);
@@ -193,6 +194,12 @@ public sealed partial class MainWindow : Window
             var brush = selectedItem ? new SolidColorBrush(Microsoft.UI.Colors.White) : ThemeBrush("RelayTextBrush")!;
             foreach (var child in ((StackPanel)b.Content).Children)
             {
+                if (id == "relayQ" && child is Microsoft.UI.Xaml.Shapes.Ellipse relayQDot)
+                {
+                    relayQDot.Visibility = QEntryDot || QFirmwareDot ? Visibility.Visible : Visibility.Collapsed;
+                    relayQDot.Fill = selectedItem ? new SolidColorBrush(Microsoft.UI.Colors.White) : ThemeBrush(QFirmwareDot ? "RelayDangerBrush" : "RelayAccentBrush");
+                    AutomationProperties.SetName(relayQDot, L10n.T(QFirmwareDot ? "settings.relayQ.tab.firmwareUpdate" : "settings.relayQ.tab.new"));
+                }
                 if (child is TextBlock text) text.Foreground = brush;
                 if (child is FontIcon icon) icon.Foreground = brush;
                 if (child is Viewbox { Child: Microsoft.UI.Xaml.Shapes.Path path }) path.Stroke = brush;

@@ -28,7 +28,8 @@ namespace Relay.Settings
             Header(L10n.T("Lab"), "");
             Page.Children.Add(LabCaption("settings.lab.intro.caption"));
             LabPanel("LabRelayQPanel", "settings.lab.relayQ.title",
-                LabToggle("lab_relay_q", "settings.lab.relayQ.title", "settings.lab.relayQ.caption", true));
+                LabToggle("lab_relay_q", "settings.lab.relayQ.title", "settings.lab.relayQ.caption", true),
+                LabToggle("lab_relay_q_dev", "settings.lab.relayQDev.title", "settings.lab.relayQDev.caption", true));
             LabPanel("LabBleAccessoryPanel", "settings.lab.bleAccessory.title",
                 LabToggle("lab_ble_accessory", "settings.lab.bleAccessory.title", "settings.lab.bleAccessory.caption", true));
             var transcript = new List<UIElement>

@@ -138,7 +138,7 @@ public sealed partial class MainWindow : Window
         if (qView == next) return;
         qGuideLanding = next == QView.Home && qView is QView.Guide or QView.Pair or QView.Talk;
         if (qView == QView.Pair) EndQPair();
-        if (qView is QView.Pair or QView.Talk && next is not (QView.Pair or QView.Talk)) EndQPractice();
+        if (qView is QView.Pair or QView.Talk or QView.Send && next is not (QView.Pair or QView.Talk)) EndQPractice();
         if (next == QView.Firmware || qView == QView.Firmware)
         {
             qFirmwareCommitted = qFirmwareSubmitted = qFirmwareFollowed = false;

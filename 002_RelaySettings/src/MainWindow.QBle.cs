@@ -102,8 +102,6 @@ public partial class MainWindow
             else body.Children.Add(title);
             if (!string.IsNullOrWhiteSpace(lead)) body.Children.Add(Label(lead, 15, true));
         }
-        string Title(string key) => target.Length == 0 ? Fw("header")
-            : L10n.F("settings.relayQ.fw." + key, target);
         async Task Resume() => await CommandAsync("q_firmware_resume");
         async Task CheckAsync()
         {
@@ -182,7 +180,7 @@ public partial class MainWindow
                 Heading(Fw("idle.title"), Fw("idle.lead"));
                 break;
             case QUpdateScreen.Done:
-                Heading(Title("done.title"), Fw("done.lead"));
+                Heading(Fw("done.title"), Fw("done.lead"));
                 AddActions(DirectoryPrimaryButton(Fw("done.action"), CloseAccount));
                 break;
             case QUpdateScreen.Failed:

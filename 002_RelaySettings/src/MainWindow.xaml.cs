@@ -183,7 +183,7 @@ public partial class MainWindow : Window
     #region Relay-Q page state
 
     private readonly Microsoft.UI.Xaml.DispatcherTimer qBatteryTimer;
-    private readonly string[] qBatteryDisplay = new[] { "", "" };
+    private readonly string[] qBatteryDisplay = new[] { "", "", "" };
     private string qBatteryDisplayIdentity = "";
     private ScrollViewer? qSessionsScroll;
     private double qSessionsOffset;
