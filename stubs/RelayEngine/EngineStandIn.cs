@@ -3,8 +3,11 @@
 // framing back, then a 1-byte ack), keeps a state object shaped as the Settings code reads it, answers
 // every request with a copy of that state, and applies the commands whose effect on the state is plain.
 // It has no microphone, Bluetooth, account service or speech pipeline, so lists such as devices and
-// Bluetooth candidates stay as they are and commands needing those are answered with the state alone.
+// Bluetooth candidates stay as they are and commands needing those are answered with the state alone;
+// the key test's probe reports the hold the Settings app sends, with a fixed level for the missing microphone.
+using System.IO.Compression;
 using System.IO.Pipes;
+using System.Reflection;
 using System.Text;
 using System.Text.Json.Nodes;
 
@@ -17,6 +20,7 @@ public sealed class EngineStandIn
         "lab_latency_display", "lab_trigger_cue_settings", "asr_reference", "pipeline_mode", "scheduling", "fast_effort", "fast_model"];
     private readonly object gate = new();
     private readonly JsonObject state;
+    private DateTimeOffset? heldSince;
 
     public EngineStandIn()
     {
@@ -88,15 +92,20 @@ public sealed class EngineStandIn
     {
         // The next server instance is made before the current connection is answered, so a client
         // never finds the pipe missing between two requests.
+        var server = Listen(pipeName);
         while (!token.IsCancellationRequested)
         {
-            var server = new NamedPipeServerStream(pipeName, PipeDirection.InOut,
-                NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
             try { await server.WaitForConnectionAsync(token); }
-            catch (OperationCanceledException) { await server.DisposeAsync(); return; }
-            _ = AnswerAsync(server, token);
+            catch (OperationCanceledException) { break; }
+            var connected = server;
+            server = Listen(pipeName);
+            _ = AnswerAsync(connected, token);
         }
+        await server.DisposeAsync();
     }
+
+    private static NamedPipeServerStream Listen(string pipeName) => new(pipeName, PipeDirection.InOut,
+        NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
 
     private async Task AnswerAsync(NamedPipeServerStream server, CancellationToken token)
     {
@@ -151,11 +160,23 @@ public sealed class EngineStandIn
                 case "login": account["logged_in"] = true; account["authorizing"] = false; account["login_error"] = ""; break;
                 case "logout": account["logged_in"] = false; break;
                 case "restore_session": account["restoring_session"] = false; break;
-                case "account_name": account["name"] = account["display_name"] = value.Trim(); break;
-                case "history_delete": RemoveById(Items("history"), id); Recount(); break;
+                case "account_name": account["name"] = value.Trim(); account["display_name"] = value.Trim(); break;
+                case "history_delete": RemoveById(Items("history"), id.Length > 0 ? id : Str(request, "habit_id")); Recount(); break;
                 case "memory_name": memory["userName"] = value.Trim(); break;
-                case "memory_text" when Str(request, "field") is "narrative" or "collaborationStyle":
-                    memory[Str(request, "field")] = value.Trim();
+                // The page sends "style" and reads it back as "collaborationStyle".
+                case "memory_text" when Str(request, "field") is "narrative" or "style" or "collaborationStyle":
+                    memory[Str(request, "field") == "narrative" ? "narrative" : "collaborationStyle"] = value.Trim();
+                    break;
+                // A fact's key is its id: an edit sends it back, an add sends none.
+                case "memory_put" when value.Trim().Length > 0:
+                    if (Find(List(memory, "facts"), Str(request, "key")) is not JsonObject fact)
+                    {
+                        var key = NewId();
+                        List(memory, "facts").Add(fact = new JsonObject { ["id"] = key, ["key"] = key, ["sources"] = new JsonArray("manual") });
+                    }
+                    fact["value"] = value.Trim();
+                    fact["category"] = Str(request, "category") is { Length: > 0 } category ? category : "other";
+                    fact["notes"] = Str(request, "notes").Trim();
                     break;
                 case "memory_remove": RemoveById(List(memory, "facts"), id); break;
                 case "memory_answer": RemoveById(List(memory, "questions"), id); break;
@@ -174,7 +195,7 @@ public sealed class EngineStandIn
                 case "memory_clear":
                     foreach (var list in new[] { "facts", "workingContext", "questions", "candidates", "lexicon" })
                         List(memory, list).Clear();
-                    memory["userName"] = memory["narrative"] = memory["collaborationStyle"] = "";
+                    foreach (var text in new[] { "userName", "narrative", "collaborationStyle" }) memory[text] = "";
                     memory["remembered"] = 0;
                     break;
                 case "lexicon_add" when value.Trim().Length > 0 && !List(memory, "lexicon").Any(w => Str(w, "term") == value.Trim()):
@@ -212,7 +233,7 @@ public sealed class EngineStandIn
                     List(Obj("scenes"), "list").Add(new JsonObject
                     {
                         ["id"] = NewId(), ["name"] = value.Trim(), ["icon"] = "", ["instructions"] = "", ["apps"] = new JsonArray(),
-                        ["urls"] = new JsonArray(), ["visual"] = false, ["prompt"] = Str(request, "prompt").Trim(),
+                        ["urls"] = new JsonArray(), ["visual"] = false, ["prompt"] = Str(request, "prompt").Trim(), ["custom"] = true,
                     });
                     break;
                 case "scene_remove": RemoveById(List(Obj("scenes"), "list"), id); break;
@@ -235,17 +256,69 @@ public sealed class EngineStandIn
                     break;
                 case "ble_scan": ble["scanning"] = true; break;
                 case "ble_scan_stop": ble["scanning"] = false; break;
-                case "ble_unpair": ble["paired_address"] = ble["paired_name"] = ""; ble["link"] = "off"; config["ble_paired_address"] = ""; break;
+                case "ble_unpair": ble["paired_address"] = ""; ble["paired_name"] = ""; ble["link"] = "off"; config["ble_paired_address"] = ""; break;
                 case "ble_clear_log": List(ble, "log").Clear(); break;
                 case "ble_button_mode": config["ble_button_mode"] = value; break;
                 case "q_scan": q["scanning"] = true; break;
                 case "q_scan_stop": q["scanning"] = false; break;
-                case "q_unpair": q["paired_address"] = q["paired_name"] = ""; q["link"] = "off"; q["readiness"] = ""; break;
+                case "q_unpair": q["paired_address"] = ""; q["paired_name"] = ""; q["link"] = "off"; q["readiness"] = ""; break;
                 case "q_clear_log": List(q, "log").Clear(); break;
                 case "q_button_mode": config["q_button_mode"] = value; break;
+                case "list_apps": state["apps"] = Apps(); break;
+                case "export_diagnostic_logs":
+                    var path = Path.Combine(Path.GetTempPath(), $"relay-diagnostics-{DateTime.Now:yyyyMMdd-HHmmss}.zip");
+                    using (var zip = new ZipArchive(File.Create(path), ZipArchiveMode.Create))
+                    using (var entry = new StreamWriter(zip.CreateEntry("state.json").Open()))
+                        entry.Write(state.ToJsonString());
+                    return Reply(("path", path));
+                // Recording runs from a probe with hold true to one with hold false; held_ms is the time since the hold began.
+                case "probe":
+                    bool? hold = request["hold"] is JsonValue h && h.TryGetValue(out bool down) ? down : null;
+                    if (hold == true) heldSince ??= DateTimeOffset.UtcNow;
+                    long held = heldSince is DateTimeOffset since ? (long)(DateTimeOffset.UtcNow - since).TotalMilliseconds : 0;
+                    if (hold == false) heldSince = null;
+                    bool recording = heldSince.HasValue;
+                    return Reply(("recording", recording), ("ready", recording), ("level", recording ? 0.05 : 0.0), ("held_ms", held));
             }
-            return state.DeepClone().AsObject();
+            return Reply();
         }
+    }
+
+    private JsonObject Reply(params (string Key, JsonNode? Value)[] fields)
+    {
+        var reply = state.DeepClone().AsObject();
+        foreach (var (key, value) in fields) reply[key] = value;
+        return reply;
+    }
+
+    // This machine's programs as the scene app sheet lists them: the Start menu's shortcuts to an .exe,
+    // read through the Windows shell. Elsewhere there are none.
+    private static JsonArray Apps()
+    {
+        var apps = new SortedDictionary<string, JsonObject>(StringComparer.OrdinalIgnoreCase);
+        var shell = OperatingSystem.IsWindows() && Type.GetTypeFromProgID("WScript.Shell") is Type type ? Activator.CreateInstance(type) : null;
+        foreach (var folder in new[] { Environment.SpecialFolder.CommonStartMenu, Environment.SpecialFolder.StartMenu })
+        {
+            var root = Environment.GetFolderPath(folder);
+            if (shell is null || !Directory.Exists(root)) continue;
+            foreach (var link in Directory.EnumerateFiles(root, "*.lnk", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true }))
+            {
+                try
+                {
+                    var shortcut = shell.GetType().InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, [link]);
+                    var target = shortcut?.GetType().InvokeMember("TargetPath", BindingFlags.GetProperty, null, shortcut, []) as string ?? "";
+                    if (!target.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) continue;
+                    var name = Path.GetFileNameWithoutExtension(link);
+                    var executable = Path.GetFileName(target).ToLowerInvariant();
+                    apps.TryAdd(name + "\0" + executable, new JsonObject { ["executable"] = executable, ["name"] = name, ["path"] = target });
+                }
+                catch (Exception)
+                {
+                    // One unreadable shortcut should not empty the list.
+                }
+            }
+        }
+        return new JsonArray(apps.Values.ToArray<JsonNode>());
     }
 
     private static JsonObject Person(string id, string name, string notes, JsonArray identities) => new()
