@@ -218,6 +218,7 @@ public sealed partial class MainWindow : Window
         var data = id switch
         {
             "memory" => BrainPathData,
+            "relayQ" => RelayQSidebarPath.Value,
             "scenes" => "M 8,3 L 5,3 Q 3,3 3,5 L 3,8 M 16,3 L 19,3 Q 21,3 21,5 L 21,8 M 3,16 L 3,19 Q 3,21 5,21 L 8,21 M 16,21 L 19,21 Q 21,21 21,19 L 21,16",
             "general" => "M 3,5 L 7,5 M 11,5 L 21,5 M 3,12 L 14,12 M 18,12 L 21,12 M 3,19 L 7,19 M 11,19 L 21,19 M 7,3 L 11,3 L 11,7 L 7,7 Z M 14,10 L 18,10 L 18,14 L 14,14 Z M 7,17 L 11,17 L 11,21 L 7,21 Z",
             "lab" => "M 9,3 L 15,3 M 10,3 L 10,9 L 4,18 Q 2,21 6,21 L 18,21 Q 22,21 20,18 L 14,9 L 14,3 M 7,14 L 17,14",

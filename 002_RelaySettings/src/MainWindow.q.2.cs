@@ -35,7 +35,7 @@ public sealed partial class MainWindow
         Config["onboarded"] = true; Config["q_entry_seen"] = false; Config["q_entry_dismissed"] = false;
         Config["q_double_click_send"] = true; Config["q_send_key"] = "enter";
         void CaptureCommand(JsonObject command) => commands.Add(command.DeepClone().AsObject());
-        int Count(string command) => commands.Count(item => Text(item, "command") == command);
+        int Count(string command) => commands.Count(item => Text(item, "action") == command);
         void Check(bool ok, string name) { checks.Add((ok ? "PASS" : "FAIL") + " " + name); if (!ok) throw new InvalidOperationException(name); }
         async Task Pause(string name)
         {
