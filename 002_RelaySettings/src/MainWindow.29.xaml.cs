@@ -88,7 +88,7 @@ public sealed partial class MainWindow : Window
         // Counts as available only when the element exists, is a Button and is enabled; a missing
         // or disabled button both yield false.
         bool HasRecoveryAction() =>
-            PreviewElement(Page, "QCorePairingRecoveryButton") is Button { IsEnabled: true };
+            PreviewElement(Page, "QCorePairingRecover") is Button { IsEnabled: true };
 
         Task<ContentDialog> OpenDialogAsync(QCorePairingContext context) =>
             StartQCorePairingRecoveryAsync(context);
@@ -104,6 +104,9 @@ public sealed partial class MainWindow : Window
             };
             Config["lab_relay_q"] = true;
             Config["onboarded"] = true;
+            // The recovery rows are drawn on the Relay Q home view, which every Apply below renders.
+            selected = "relayQ";
+            ChangeQView(QView.Home);
             // Each command is cloned into both lists, so commands.Clear() never removes entries
             // from the saved request log.
             previewCommandCapture = command =>

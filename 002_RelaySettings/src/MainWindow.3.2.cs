@@ -40,7 +40,7 @@ public partial class MainWindow
 
         internal async Task<ContentDialog> OpenDialogAsync(QCorePairingContext context)
         {
-            owner.ShowQCorePairingRecoveryAsync(context);
+            owner.OfferQCorePairingRecoveryAsync(context);
             await WaitForAsync(() => owner.qCorePairingDialog?.IsLoaded ?? false);
             return owner.qCorePairingDialog;
         }

@@ -15,7 +15,7 @@ public partial class MainWindow
         || key.StartsWith("purge_", StringComparison.Ordinal) || key.StartsWith("debug_", StringComparison.Ordinal);
 
     // Opens the core-pairing recovery prompt for a context and returns the dialog once it shows;
-    // its answer is still sent by ShowQCorePairingRecoveryAsync.
+    // its answer is still sent by OfferQCorePairingRecoveryAsync.
     private Task<ContentDialog> StartQCorePairingRecoveryAsync(QCorePairingContext expected) =>
         new CorePairingRecoveryChecks { owner = this }.OpenDialogAsync(expected);
 
