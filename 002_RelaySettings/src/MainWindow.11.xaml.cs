@@ -256,10 +256,9 @@ public partial class MainWindow : Window
         }
         void ApplyCase(JsonObject scenario)
         {
-            state["selected"] = "devices";
-            state["q_ble"] = scenario;
-            state["notice"] = "";
-            Render();
+            state["relayQ"] = scenario;
+            Page.Children.Clear();
+            QStandPairingSection();
             Root.UpdateLayout();
         }
         bool Enabled(string name) => PreviewDescendants<Button>(Page)
@@ -268,8 +267,7 @@ public partial class MainWindow : Window
             .FirstOrDefault(text => text.Name == "QStandPairingStatus")?.Text ?? "";
         JsonObject Variant(int phase, bool paired, bool connected)
         {
-            var ble = original["q_ble"]!.DeepClone().AsObject();
-            ble["connected"] = true;
+            var ble = new JsonObject { ["link"] = "connected", ["readiness"] = "ready" };
             ble["capturing"] = false;
             ble["streaming"] = false;
             ble["firmware_busy"] = false;
