@@ -145,9 +145,10 @@ public partial class MainWindow : Window
         activeComfortSheet = null;
         var cancel = DirectoryEscapeButton(L10n.T("common.cancel"));
         cancel.Name = "ComfortSheetCancel";
+        primary.Name = "ComfortSheetPrimary";
         var surface = new Grid
         {
-            Name = "ComfortSheetSurface", Width = width, MinWidth = width, MaxWidth = width,
+            Name = "ComfortSheetSurface", Width = width, MinWidth = width, MaxWidth = width, Height = height,
             MaxHeight = double.IsNaN(height) ? 660 : height,
             RowSpacing = 12, Background = ThemeBrush("LayerFillBrush") as Brush,
             BorderBrush = ThemeBrush("DividerStrokeBrush") as Brush, BorderThickness = new Thickness(1),
@@ -181,7 +182,7 @@ public partial class MainWindow : Window
             Grid.SetRow(subtitleText, 1);
             surface.Children.Add(subtitleText);
         }
-        var bodyHost = new Border { Child = body, VerticalAlignment = VerticalAlignment.Stretch };
+        var bodyHost = new ScrollViewer { Name = "ComfortSheetScroll", Content = body, VerticalAlignment = VerticalAlignment.Stretch, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         Grid.SetRow(bodyHost, 2);
         surface.Children.Add(bodyHost);
         var actions = new StackPanel
