@@ -28,7 +28,7 @@ public partial class MainWindow
                 var installed = await Task.Run(() => apps.Where(IsSceneAppInstalled).ToArray());
                 var bindings = await WaitForSceneBindings();
                 var chips = ((StackPanel)bindings.Content).Children.OfType<Border>()
-                    .Select(chip => Descendants<TextBlock>(chip).FirstOrDefault()?.Text ?? "").ToList();
+                    .Select(chip => ((Grid)chip.Child).Children.OfType<TextBlock>().FirstOrDefault()?.Text ?? "").ToList();
                 Check(chips.OrderBy(label => label).SequenceEqual(installed.Select(DirectoryAppName).Concat(urls).OrderBy(label => label)),
                     sceneSelected + " shows one chip per installed app and website", ref checks);
                 Check(bindings.Visibility == (chips.Count > 0 ? Visibility.Visible : Visibility.Collapsed),
