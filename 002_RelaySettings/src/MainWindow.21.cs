@@ -39,6 +39,7 @@ public partial class MainWindow
             ["internal"] = true
         };
         Config["onboarded"] = true;
+        Config["lab_relay_q"] = true;
         Config["lab_relay_q_dev"] = true;
         Config["q_double_click_send"] = true;
         var relayQ = new JsonObject { ["entry_visible"] = true, ["link"] = "off", ["scanning"] = true };
