@@ -60,7 +60,7 @@ public sealed partial class MainWindow : Window
             if (Environment.GetCommandLineArgs().Contains("--preview-scene-app-picker")) { await VerifySceneAppPickerPreviewAsync(directory); return; }
             if (Environment.GetCommandLineArgs().Contains("--preview-sheets")) { await VerifySheetPreviewAsync(directory); return; }
             if (Environment.GetCommandLineArgs().Contains("--preview-scene-bindings")) { await VerifySceneBindingsPreviewAsync(directory); return; }
-            if (Environment.GetCommandLineArgs().Contains("--preview-account")) { await ExportAccountPreviewAsync(directory); return; }
+            if (Environment.GetCommandLineArgs().Contains("--preview-account")) { await PreviewAccountAsync(directory); return; }
             if (Environment.GetCommandLineArgs().Contains("--preview-home")) { await ExportHomePreviewAsync(directory); return; }
             // This flag captures two sets: the home share preview first, then the portrait
             // preview.
@@ -72,8 +72,8 @@ public sealed partial class MainWindow : Window
             }
             if (Environment.GetCommandLineArgs().Contains("--preview-memory-scene-language")) { await VerifyMemorySceneLanguagePreviewAsync(directory); return; }
             if (Environment.GetCommandLineArgs().Contains("--preview-diagnostics")) { await VerifyDiagnosticPreviewAsync(directory); return; }
-            if (Environment.GetCommandLineArgs().Contains("--preview-category-sync")) { await VerifyCategorySyncPreviewAsync(directory); return; }
-            if (Environment.GetCommandLineArgs().Contains("--preview-history")) { await ExportHistoryPreviewAsync(directory); return; }
+            if (Environment.GetCommandLineArgs().Contains("--preview-category-sync")) { await RunCategorySyncInteractionChecksAsync(directory); return; }
+            if (Environment.GetCommandLineArgs().Contains("--preview-history")) { await PreviewHistoryPageAsync(directory); return; }
             if (Environment.GetCommandLineArgs().Contains("--preview-onboarding-completion")) { await VerifyOnboardingCompletionPreviewAsync(directory); return; }
             if (Environment.GetCommandLineArgs().Contains("--preview-hotkeys")) { await VerifyHotkeyPreviewAsync(directory); return; }
             if (Environment.GetCommandLineArgs().Contains("--preview-onboarding-story")) { await VerifyOnboardingStoryPreviewAsync(directory); return; }

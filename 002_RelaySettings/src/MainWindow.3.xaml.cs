@@ -118,7 +118,7 @@ public partial class MainWindow : Microsoft.UI.Xaml.Window
             stack.Children.Add(Button(L10n.T("settings.categorySync.purge"),
                 () => ConfirmAsync(L10n.T("settings.categorySync.purgeTitle"), L10n.T("settings.categorySync.purgeBody"), L10n.T("settings.categorySync.purgeConfirm"),
                     () => CategoryCommand(category, "purge", true, null, ""))));
-            panel.Children.Add(new Expander { Header = CategoryTitle(category), Content = stack });
+            panel.Children.Add(new Expander { Name = "CategorySyncToggle_" + category, Header = CategoryTitle(category), Content = stack });
         }
         Page.Children.Add(new Expander { Header = L10n.T("settings.categorySync.options"), Content = panel });
     }
