@@ -313,7 +313,8 @@ public partial class MainWindow
 
     /// <summary>
     /// Builds a flat tray button from the shared style. It stores idle and active glyph brushes in
-    /// its own resources and refreshes the active brush on load and whenever the content changes.
+    /// its own resources and refreshes the active brush on load and whenever the content changes;
+    /// its glyph takes the active brush while the template's HoverFill shows, the idle one otherwise.
     /// An exception thrown by the click delegate is caught here and goes no further.
     /// </summary>
     private static Button HistoryActionButton(UIElement content,string tooltip,Func<Task> click,bool destructive=false)
@@ -330,6 +331,7 @@ public partial class MainWindow
         button.Resources["HistoryGlyphActiveBrush"]=HistoryActionHighlightBrush(destructive);
         button.Loaded += (_,_)=>button.Resources["HistoryGlyphActiveBrush"]=HistoryActionHighlightBrush(destructive);
         button.RegisterPropertyChangedCallback(ContentControl.ContentProperty, (_,_)=>button.Resources["HistoryGlyphActiveBrush"]=HistoryActionHighlightBrush(destructive));
+        button.Loaded += (_,_)=>{ if(PreviewElement(button,"HoverFill") is Border cue) cue.RegisterPropertyChangedCallback(UIElement.OpacityProperty,(_,_)=>{ if(button.Content is Canvas icon && icon.Children.FirstOrDefault() is Microsoft.UI.Xaml.Shapes.Path glyph) glyph.Stroke=(Brush)button.Resources[cue.Opacity>0 ? "HistoryGlyphActiveBrush" : "HistoryGlyphIdleBrush"]; }); };
         ToolTipService.SetToolTip(button,tooltip);
         AutomationProperties.SetName(button,tooltip);
         button.Click += async(_,_)=>{try{await click();}catch(Exception){}};
