@@ -326,6 +326,7 @@ public partial class MainWindow : Window
                 state["account"]!["internal"] = true;
                 Config["lab_ble_accessory"] = true;
                 Config["lab_relay_q"] = true;
+                Config["lab_relay_q_dev"] = true;
                 state["lab_labels"] = L10n.ContractGroup(sceneContract, "labStrings")?.DeepClone();
                 state["people"]!["labels"] = L10n.ContractGroup(sceneContract, "peopleStrings")?.DeepClone();
                 state["home"]!["labels"] = L10n.ContractGroup(sceneContract, "homeStrings")?.DeepClone();
@@ -340,7 +341,14 @@ public partial class MainWindow : Window
                 q["firmware_size"] = 0;
                 q["firmware_busy"] = false;
                 q["firmware_fetching"] = false;
+                // A paired, connected recorder; its firmware status and part rows (Stand among
+                // them) are on the developer page's firmware tab.
+                q["paired_address"] = "112233445566";
+                q["link"] = "connected";
+                q["readiness"] = "ready";
                 state["relayQ"] = q;
+                qView = QView.Developer;
+                qDevTab = QDevTab.Firmware;
                 SidebarItems.Children.Clear();
                 sidebarButtons.Clear();
                 BuildSidebar();
