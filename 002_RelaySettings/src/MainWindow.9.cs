@@ -210,7 +210,7 @@ public partial class MainWindow : Window
         Check(!Visible(),"bar fades after scrolling stops");
         await SaveLaunchPreviewAsync(directory,"scrollbar-idle");
         File.WriteAllText(Path.Combine(directory,"scrollbar-checks.txt"),$"PASS: {checks} scroll bar checks");
-        bool Visible() => (double)(GetType().GetProperty("ScrollBarOpacity",System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic)!.GetValue(this)!)>0.05;
+        bool Visible() => ScrollBarAutoHide.Bars(PageScroll).Any(bar=>bar.Opacity>0.05 && bar.IsHitTestVisible);
         void Check(bool condition,string label)
         {
             if(!condition)throw new InvalidOperationException("Scroll bar preview failed: "+label);
