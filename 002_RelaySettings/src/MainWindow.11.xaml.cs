@@ -146,10 +146,14 @@ public partial class MainWindow : Window
         var cancel = DirectoryEscapeButton(L10n.T("common.cancel"));
         cancel.Name = "ComfortSheetCancel";
         primary.Name = "ComfortSheetPrimary";
+        // The sheet stays 46 px inside its window each way; a short window scrolls the body.
+        var room = Content.XamlRoot.Size;
+        width = Math.Min(width, room.Width - 46);
+        height = Math.Min(height, room.Height - 46);
         var surface = new Grid
         {
             Name = "ComfortSheetSurface", Width = width, MinWidth = width, MaxWidth = width, Height = height,
-            MaxHeight = double.IsNaN(height) ? 660 : height,
+            MaxHeight = double.IsNaN(height) ? Math.Min(660, room.Height - 46) : height,
             RowSpacing = 12, Background = ThemeBrush("LayerFillBrush") as Brush,
             BorderBrush = ThemeBrush("DividerStrokeBrush") as Brush, BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(10), Padding = new Thickness(24, 22, 24, 22),

@@ -210,7 +210,7 @@ public sealed partial class MainWindow : Window
             ApplyPreview(CorePairingPreviewState("required", "automatic-once", true));
             previewCorePairingPrompt = true;
             RefreshQCorePairingRecoveryPrompt();
-            await WaitForAsync(() => qCorePairingDialog is not null);
+            await WaitForAsync(() => qCorePairingDialog?.IsLoaded == true);
             ContentDialog? automatic = qCorePairingDialog;
             // A second refresh while the dialog is open must leave the same instance in
             // qCorePairingDialog.
@@ -238,7 +238,6 @@ public sealed partial class MainWindow : Window
                 "manual entry after deferral sends the confirmed Core/token");
             commands.Clear();
 
-            ApplyPreview(CorePairingPreviewState("required", "modal-wait", true));
             ContentDialog modal = new()
             {
                 XamlRoot = Root.XamlRoot,
@@ -249,6 +248,7 @@ public sealed partial class MainWindow : Window
             // still open.
             IAsyncOperation<ContentDialogResult> modalShown = modal.ShowAsync();
             await Task.Delay(100);
+            ApplyPreview(CorePairingPreviewState("required", "modal-wait", true));
             RefreshQCorePairingRecoveryPrompt();
             Check(qCorePairingDialog is null && commands.Count == 0,
                 "existing modal defers the automatic recovery prompt");

@@ -79,17 +79,15 @@ public partial class MainWindow : Window
 
         var dots = waveDots;
         lift.Children.Add(dots);
-        // A starting offset, which is replaced on the stage's first SizeChanged.
+        // Floats the wave 52 px above the key; SizeChanged moves only its left edge.
         Canvas.SetTop(dots, -52);
         // Onboarding may resize while the probe is live; the wave must
-        // stay inside the stage's own square.
+        // stay centred over the key.
         stage.SizeChanged += (_, _) =>
         {
-            // Centres the 46 by 40 wave in the stage. For a 300 by 300 stage that gives left 127
-            // and top 130. Math.Max keeps both values at 0 or more when the stage is smaller than
-            // the wave.
+            // Centres the 46 px wide wave across the stage. For a 300 px stage that gives left 127.
+            // Math.Max keeps it at 0 or more when the stage is narrower than the wave.
             Canvas.SetLeft(dots, Math.Max(0, (stage.ActualWidth - dots.Width) / 2));
-            Canvas.SetTop(dots, Math.Max(0, (stage.ActualHeight - dots.Height) / 2));
         };
         stage.Children.Add(lift);
         // Runs only after waveDots and its dots exist; the probe is then started.

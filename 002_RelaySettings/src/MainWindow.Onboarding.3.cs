@@ -73,7 +73,7 @@ public partial class MainWindow
 
         FrameworkElement stage = onboardingStep switch
         {
-            OnboardingStep.KeyTest => BuildKeyTest(),
+            OnboardingStep.KeyTest => qWelcome is QWelcome.Ask or QWelcome.Pair or QWelcome.Test ? QOnboardingWelcome() : BuildKeyTest(),
             OnboardingStep.Access => BuildAccessStage(),
             OnboardingStep.Ending => BuildEnding(),
             _ => BuildStoryStage()

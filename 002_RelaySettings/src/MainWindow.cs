@@ -260,10 +260,10 @@ public partial class MainWindow : Window
         if (phase is "required" or "failed")
         {
             // The handler uses the context captured when the rows were built. If that was null the
-            // click does nothing, and `ShowQCorePairingRecoveryAsync` re-checks the context before
-            // opening anything.
+            // click does nothing, and `OfferQCorePairingRecoveryAsync` re-checks that recovery can
+            // start before opening anything.
             var recover = Button(L10n.T(phase == "failed" ? "win.q.repair.retry" : "win.q.repair.action"),
-                () => expected is null ? System.Threading.Tasks.Task.CompletedTask : ShowQCorePairingRecoveryAsync(expected));
+                () => expected is null ? System.Threading.Tasks.Task.CompletedTask : OfferQCorePairingRecoveryAsync(expected));
             recover.Name = "QCorePairingRecover";
             // Disabled whenever the captured context is gone or recovery cannot start right now.
             recover.IsEnabled = expected is not null && CanRecoverQCorePairing(expected);
@@ -278,8 +278,8 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// The flag is set before `Hide` so that `ShowQCorePairingRecoveryAsync`, when it resumes,
-    /// treats the dialog as declined whatever result it reports.
+    /// The flag is set before `Hide` so that `OfferQCorePairingRecoveryAsync`, when it resumes,
+    /// drops the answer whatever result the dialog reports.
     /// </summary>
     private void CancelQCorePairingDialog()
     {
@@ -302,14 +302,14 @@ public partial class MainWindow : Window
             return;
         }
         // Preview mode presents only after `previewCorePairingPrompt` is set. A context already in
-        // `qCorePairingPresented` was declined before and is not prompted again automatically.
+        // `qCorePairingPresented` was presented before and is not prompted again automatically.
         if ((preview && !previewCorePairingPrompt) ||
             !QRecorderAvailable || Gated || RestoringSession || Root.XamlRoot is null ||
             current is null || !Flag(QCorePairingRecovery, "prompt") ||
             qCorePairingPresented.Contains(current) || !CanRecoverQCorePairing(current)) return;
         // Not awaited, because this runs from synchronous refresh paths. The dialog field set
         // inside the show method keeps a second refresh from opening another dialog.
-        _ = ShowQCorePairingRecoveryAsync(current);
+        _ = OfferQCorePairingRecoveryAsync(current);
     }
 
     /// <summary>

@@ -228,8 +228,8 @@ public partial class MainWindow : Window
     private DateTime qPracticeSentAt;
     internal static readonly TimeSpan QFinishCooldown;
     private readonly List<string> qPracticeMessages = new();
-    private string? qPracticeText;
-    private string? qPracticeError;
+    private string? qPracticeText = "";
+    private string? qPracticeError = "";
     private CancellationTokenSource? qPairRun;
     private CancellationTokenSource? qPracticeRun;
     private readonly HashSet<string> qPairTried = new();
@@ -303,7 +303,7 @@ public partial class MainWindow : Window
     private const double OnboardingHeight = 760;
     private bool refreshingDevices;
     private int historyOrigin;
-    private string? historyQuery;
+    private string? historyQuery = "";
     private int historyVisible;
     private bool historySearch;
     private readonly HashSet<string> historyExpanded = new();
