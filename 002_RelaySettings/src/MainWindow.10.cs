@@ -28,7 +28,7 @@ public sealed partial class MainWindow {
         if (closed) return;
         if (refreshing || preview) return;
         if (enginePid > 0) {
-            try { if (System.Diagnostics.Process.GetProcessById(enginePid).HasExited) { Close(); return; } }
+            try { using var engineProcess = System.Diagnostics.Process.GetProcessById(enginePid); if (engineProcess.HasExited) { Close(); return; } }
             catch (ArgumentException) { Close(); return; }
         }
         if (engine is null) {
