@@ -233,7 +233,7 @@ namespace Relay.Settings
                     // second pause, the label is restored only if no other increment has happened
                     // since, and the catch block also increments the counter.
                     ++feedbackVersion;
-                    copy.Content = new StackPanel();
+                    copy.Content = L10n.T("common.copied");
                     int generation = feedbackVersion;
                     finisher = copy;
                     await System.Threading.Tasks.Task.Delay(1400);
