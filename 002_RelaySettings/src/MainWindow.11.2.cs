@@ -58,7 +58,7 @@ public sealed partial class MainWindow : Window
                 await Task.Delay(80);
                 var rows = ((Panel)menu.Content!).Children.OfType<Button>().ToArray();
                 Check(rows.Length == 4 && rows[^1].Tag is Choice { Id: "__custom__" }, "custom is the fourth and final menu entry", ref checks);
-                var current = rows.Single(row => row.Tag is Choice choice && choice.Id == savedKey);
+                var current = rows.SingleOrDefault(row => row.Tag is Choice choice && choice.Id == savedKey) ?? rows[^1];
                 Check(FocusManager.GetFocusedElement(Root.XamlRoot) == current, $"opening the picker focuses the saved key: {savedKey}", ref checks);
                 Hydrate();
                 Check(FocusManager.GetFocusedElement(Root.XamlRoot) == current && ((Panel)menu.Content).Children.Contains(current), "unchanged engine snapshots preserve menu rows and focus", ref checks);
