@@ -169,7 +169,7 @@ public partial class MainWindow : Window
         if (supportLink.Content is string supportLinkText)
             supportLink.Content = new TextBlock { Text = supportLinkText, FontSize = 12, TextWrapping = TextWrapping.Wrap, Foreground = ThemeBrush("RelaySecondaryTextBrush"), TextDecorations = global::Windows.UI.Text.TextDecorations.Underline };
         var support = Stack(
-            Label(L10n.T("account.support.section"), !showHardwarePromo & lifetime ? HistoryPage : 20, !showHardwarePromo & lifetime),
+            Label(L10n.T("account.support.section"), !showHardwarePromo & lifetime ? 12 : 20, !showHardwarePromo & lifetime),
             AccountDetailRow(L10n.T("account.feedback.row"), null, feedbackActions),
             new Border { Height = 1, Background = ThemeBrush("RelayDividerBrush") },
             AccountDetailRow(L10n.T("account.discord.row"), null, Button(L10n.T("account.discord.action"), OpenDiscord)),
