@@ -173,7 +173,12 @@ public partial class MainWindow : Window
                 if (keyArgs.Key != Windows.System.VirtualKey.Enter) return;
                 keyArgs.Handled = true;
                 if (saveName.IsEnabled) await SendAsync(
-                        new System.Text.Json.Nodes.JsonObject
+                    name.Text.Trim().Length == 0
+                        ? new System.Text.Json.Nodes.JsonObject
+                        {
+                            ["action"] = "clear_user_name"
+                        }
+                        : new System.Text.Json.Nodes.JsonObject
                         {
                             ["action"] = "set_user_name",
                             ["value"] = name.Text.Trim()
@@ -502,7 +507,7 @@ public partial class MainWindow : Window
                 ["account_generation"] =
                     accountGeneration?.DeepClone(),
                 ["key"] =
-                    Text(existing, "key", ""),
+                    Text(existing, "key", Text(existing, "id", "")),
                 ["value"] =
                     value.Text,
                 ["category"] =

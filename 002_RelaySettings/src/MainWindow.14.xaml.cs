@@ -222,7 +222,7 @@ public partial class MainWindow
 
     /// <summary>
     /// With existing null the sheet adds a fact. Otherwise it edits that fact and sends its "key"
-    /// back, so the put targets the same entry.
+    /// back, or its "id" when it has no key, so the put targets the same entry.
     /// </summary>
     async Task EditMemoryFactAsync(Choice[] categories, JsonNode? existing = null)
     {
@@ -257,7 +257,7 @@ public partial class MainWindow
         // When no category is selected, which happens with an empty category list, "other" is
         // sent.
         await SendAsync(new JsonObject { ["action"] = "memory_put", ["account_generation"] = accountGeneration?.DeepClone(),
-            ["key"] = Text(existing, "key"), ["value"] = value.Text,
+            ["key"] = Text(existing, "key", Text(existing, "id")), ["value"] = value.Text,
             ["category"] = category.Selected?.Id ?? "other", ["notes"] = notes.Text });
     }
 
