@@ -151,7 +151,7 @@ public partial class MainWindow : Window, IComponentConnector
             var inside = e.GetCurrentPoint(row).Position.X < row.ActualWidth - actionWidth - 20;
             if (inside != pointerInside) { pointerInside = inside; ApplyHoverState(); }
         };
-        row.PointerPressed += (_, e) => { if (!e.GetCurrentPoint(row).Position.X.Equals(0) || e.GetCurrentPoint(row).Position.X >= row.ActualWidth - actionWidth - 20) suppressHoverUntil = Environment.TickCount64 + 900; ApplyHoverState(); };
+        row.PointerPressed += (_, e) => { if (!e.GetCurrentPoint(row).Position.X.Equals(0) && e.GetCurrentPoint(row).Position.X >= row.ActualWidth - actionWidth - 20) suppressHoverUntil = Environment.TickCount64 + 900; ApplyHoverState(); };
         row.PointerReleased += (_, __) => ApplyHoverState();
         actions.GotFocus += (_, __) => { keyboardActions = true; ApplyHoverState(); };
         actions.LostFocus += (_, __) => { keyboardActions = false; ApplyHoverState(); };
