@@ -74,6 +74,7 @@ public partial class MainWindow : Window
         public Border surface;
         public StackPanel edit;
         public TextBlock editLabel;
+        private double? restingEditOpacity;
         internal void AddPlaceholderLine(string label){ content.Children.Add(owner.StoryText(label,11,97)); content.Children.Add(new Border{Width=148,Height=13,Background=White(18),CornerRadius=new(2),Margin=new(0,6,0,0),HorizontalAlignment=HorizontalAlignment.Left});}
         internal Task BeginEditAsync()
         {
@@ -83,8 +84,8 @@ public partial class MainWindow : Window
         owner.Render();
         return Task.CompletedTask;
         }
-        internal void OnPointerEntered(object b, PointerRoutedEventArgs  c){ surface.BorderBrush=White(61); edit.Opacity=1; editLabel.Foreground=White(242);}
-        internal void OnPointerExited(object b, PointerRoutedEventArgs  c){ surface.BorderBrush=White(36); editLabel.Foreground=White(158);}
+        internal void OnPointerEntered(object b, PointerRoutedEventArgs  c){ surface.BorderBrush=White(61); restingEditOpacity??=edit.Opacity; edit.Opacity=1; editLabel.Foreground=White(242);}
+        internal void OnPointerExited(object b, PointerRoutedEventArgs  c){ surface.BorderBrush=White(36); if(restingEditOpacity is double o){edit.Opacity=o;restingEditOpacity=null;} editLabel.Foreground=White(158);}
     }
     sealed class ProfileEditorState {
         public MainWindow owner;
