@@ -265,7 +265,7 @@ public partial class MainWindow : Window {
 
         internal async void OnNameKeyDown(object b, KeyRoutedEventArgs args) {
             if (args.Key == Windows.System.VirtualKey.Enter)
-                await window.SendAsync(new JsonObject { ["action"] = "memory_focus", ["value"] = name.Text.Trim() });
+                await SaveNameAsync();
         }
 
         internal Task AddFactAsync() {
