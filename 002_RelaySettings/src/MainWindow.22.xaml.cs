@@ -206,6 +206,7 @@ public partial class MainWindow : Window
             int index = focused is null ? -1 : focusable.IndexOf(focused);
             bool reverse = (Microsoft.UI.Input.InputKeyboardSource.GetKeyStateForCurrentThread(VirtualKey.Shift)
                 & Windows.UI.Core.CoreVirtualKeyStates.Down) == Windows.UI.Core.CoreVirtualKeyStates.Down;
+            if (index < 0 && reverse) { index = 0; }
             // Adding Count before the modulo keeps the index non-negative and wraps at both ends.
             // With 4 buttons, forward from index 3 gives (3+1+4)%4=0, and Shift from 0 gives
             // (0−1+4)%4=3.
