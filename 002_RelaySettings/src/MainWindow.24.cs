@@ -45,8 +45,9 @@ async Task VerifyCategoryInteractionPreviewsAsync(string directory)
 int checks = 0;
 void Assert(bool condition, string message)
 {
+checks++;
 if (!condition)
-throw new InvalidOperationException(message + " (check " + (++checks) + ")");
+throw new InvalidOperationException(message + " (check " + checks + ")");
 }
 if (!preview || engine != null)
 throw new InvalidOperationException("Category preview must be isolated.");
