@@ -125,8 +125,8 @@ public partial class MainWindow : Window, IComponentConnector
         action.Margin = new Thickness(20, 0, 20, 0);
         var card = HomeSurface(new StackPanel { Spacing = 20, Children = { artwork, copy, action } }, new Thickness(0, 0, 0, 20));
         card.Visibility = !accountPage && homePromotionDismissed ? Visibility.Collapsed : Visibility.Visible;
-        card.PointerEntered += (_, _) => close.Opacity = 1;
-        card.PointerExited += (_, _) => close.Opacity = 0;
+        card.PointerEntered += (_, _) => { close.Opacity = 1; close.IsHitTestVisible = true; };
+        card.PointerExited += (_, _) => { close.Opacity = 0; close.IsHitTestVisible = false; };
         close.GotFocus += (_, _) => close.Opacity = 1;
         return card;
     }
