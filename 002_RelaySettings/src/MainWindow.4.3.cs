@@ -189,9 +189,13 @@ public partial class MainWindow : Window
                 string location = (child?.GetValue("InstallLocation") as string ?? "").Trim().Trim('"');
                 if (System.IO.Directory.Exists(location))
                 {
-                    var executable = System.IO.Directory.EnumerateFiles(location, "*.exe", System.IO.SearchOption.AllDirectories)
-                        .FirstOrDefault(candidate => wanted.Contains(NormalizeAppIdentifier(System.IO.Path.GetFileNameWithoutExtension(candidate))));
-                    if (executable is not null) return executable;
+                    try
+                    {
+                        var executable = System.IO.Directory.EnumerateFiles(location, "*.exe", System.IO.SearchOption.AllDirectories)
+                            .FirstOrDefault(candidate => wanted.Contains(NormalizeAppIdentifier(System.IO.Path.GetFileNameWithoutExtension(candidate))));
+                        if (executable is not null) return executable;
+                    }
+                    catch (Exception) { }
                 }
             }
         }
