@@ -257,6 +257,8 @@ public partial class MainWindow : Window
             throw new InvalidOperationException("Language preview must be isolated.");
         }
         string originalLanguage = L10n.Language;
+        JsonObject original = (JsonObject)state!.DeepClone();
+        string originalPage = selected;
         int checks = 0;
         try
         {
@@ -404,6 +406,12 @@ public partial class MainWindow : Window
         finally
         {
             L10n.SetLanguage(originalLanguage);
+            state = original;
+            selected = originalPage;
+            SidebarItems.Children.Clear();
+            sidebarButtons.Clear();
+            BuildSidebar();
+            Render();
         }
         File.WriteAllText(Path.Combine(directory, "memory-scene-language-checks.log"), $"PASS {checks} checks\n");
 
