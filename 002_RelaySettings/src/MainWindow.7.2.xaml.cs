@@ -125,7 +125,7 @@ public partial class MainWindow
         finally
         {
             activePlaybook?.Close();
-            if (presenter != null) { if (oldMinimumWidth is { } width) presenter.PreferredMinimumWidth=width; if (oldMinimumHeight is { } height) presenter.PreferredMinimumHeight=height; }
+            if (presenter != null) { presenter.PreferredMinimumWidth=oldMinimumWidth; presenter.PreferredMinimumHeight=oldMinimumHeight; }
             Root.RequestedTheme=oldTheme;
             AppWindow.ResizeClient(new Windows.Graphics.SizeInt32((int)(oldSize.Width*scale),(int)(oldSize.Height*scale)));
             NavigateTo(oldPage!);
