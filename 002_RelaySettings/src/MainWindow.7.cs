@@ -333,14 +333,14 @@ public sealed partial class MainWindow : Window
         }
         finally
         {
-            // Any popup still open is closed first. Minimum sizes are restored only where the
-            // presenter reported values, and the original size is converted back with the same
-            // scale before the original page is reopened.
+            // Any popup still open is closed first. Minimum sizes are restored to the values the
+            // presenter reported, including unset ones, and the original size is converted back
+            // with the same scale before the original page is reopened.
             activePlaybook?.Close();
             if (presenter != null)
             {
-                if (oldMinimumWidth.HasValue) presenter.PreferredMinimumWidth = oldMinimumWidth.Value;
-                if (oldMinimumHeight.HasValue) presenter.PreferredMinimumHeight = oldMinimumHeight.Value;
+                presenter.PreferredMinimumWidth = oldMinimumWidth;
+                presenter.PreferredMinimumHeight = oldMinimumHeight;
             }
             Root.RequestedTheme = oldTheme;
             AppWindow.ResizeClient(new SizeInt32((int)(oldSize.Width * scale), (int)(oldSize.Height * scale)));
