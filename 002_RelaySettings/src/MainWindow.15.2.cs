@@ -33,7 +33,7 @@ public partial class MainWindow : Window, IComponentConnector
         var transcribed = rawText.Length > 0 && !Flag(item, "ble_transcribed");
         var text = rawText.Length > 0 ? rawText : Text(item, "text");
         var error = Text(item, "error");
-        var retrying = Text(state["history_retry"], "active_id") == id;
+        var retrying = id.Length > 0 && Text(state["history_retry"], "active_id") == id;
         var unsuccessful = Text(item, "status") == "failed" || (text.Length == 0 && error.Length > 0);
         var expanded = id.Length > 0 && historyExpanded.Contains(id);
         var at = Count(item, "at");

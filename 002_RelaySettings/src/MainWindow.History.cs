@@ -41,7 +41,7 @@ public partial class MainWindow
         var bleOnly = bleText.Length>0 && !Flag(item,"ble_transcribed");
         var textValue = bleText.Length>0 ? bleText : Text(item,"text","");
         var error = Text(item,"error","");
-        var retrying = Text(state["history_retry"],"active_id","")==id;
+        var retrying = id.Length>0 && Text(state["history_retry"],"active_id","")==id;
         // An entry counts as failed when its status says so, or when it has no text but has an
         // error; the error then replaces the body text.
         var failed = Text(item,"status","")=="failed" || (textValue.Length==0 && error.Length>0);
