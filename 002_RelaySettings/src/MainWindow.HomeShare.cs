@@ -280,7 +280,7 @@ public partial class MainWindow
                 var focused = FocusManager.GetFocusedElement(Root.XamlRoot) as Button;
                 int focusIndex = focused == null ? -1 : order.IndexOf(focused);
                 var shift = (InputKeyboardSource.GetKeyStateForCurrentThread(VirtualKey.Shift) & CoreVirtualKeyStates.Down) != 0;
-                focusIndex = (focusIndex + (shift ? -1 : 1) + order.Count) % order.Count;
+                focusIndex = focusIndex < 0 ? (shift ? order.Count - 1 : 0) : (focusIndex + (shift ? -1 : 1) + order.Count) % order.Count;
                 order[focusIndex].Focus(FocusState.Keyboard);
                 args.Handled = true;
             }
