@@ -94,10 +94,12 @@ public partial class MainWindow
     private async void OnboardingKeyUp(object sender, KeyRoutedEventArgs args)
     {
         onboardingPressedKeys.Remove(args.Key);
-        if (await CompletePendingSingleKeyAsync(args.Key))
+        Task<bool> completion = CompletePendingSingleKeyAsync(args.Key);
+        if (!completion.IsCompleted || completion.Result)
         {
             args.Handled = true;
         }
+        await completion;
     }
 
     private async Task<bool> CompletePendingSingleKeyAsync(VirtualKey key)
