@@ -91,6 +91,7 @@ public sealed partial class MainWindow : Window
             // Each name is a page plus suffixes that pick theme, width, scroll position or a
             // sub-view, and it also becomes the PNG file name.
             string[] names = ["home", "home-dark", "home-narrow", "home-history", "home-library", "home-detail", "general", "memory", "people", "people-observed", "scenes", "scenes-app-logos", "scenes-app-logos-dark", "account", "about", "about-ready", "about-downloading", "general-dark", "people-dark", "scenes-dark", "general-narrow", "people-narrow", "scenes-narrow", "home-narrow-bottom", "people-narrow-bottom", "scenes-narrow-bottom", "account-dark", "about-dark", "memory-dark"];
+            var defaultScene = sceneSelected;
             for (int i = 0; i < names.Length; i++)
             {
                 string name = names[i];
@@ -99,9 +100,9 @@ public sealed partial class MainWindow : Window
                 // leave "scenes-app-logos".
                 selected = name.StartsWith("scenes-app-logos") ? "scenes" :
                     name.Replace("-dark", "").Replace("-narrow", "").Replace("-ready", "").Replace("-downloading", "").Replace("-bottom", "").Replace("-library", "").Replace("-detail", "").Replace("-history", "").Replace("-observed", "");
-                // Only the app-logo variants set sceneSelected; other names keep its current
-                // value.
-                if (name.StartsWith("scenes-app-logos")) sceneSelected = "code";
+                // The app-logo variants select the "code" scene; every other name gets the scene
+                // that was selected before the captures began.
+                sceneSelected = name.StartsWith("scenes-app-logos") ? "code" : defaultScene;
                 // The "-observed" variant selects the "observed:lin" entry, and every other people
                 // variant selects "daniel".
                 if (selected == "people") peopleSelected = name.EndsWith("-observed") ? "observed:lin" : "daniel";

@@ -114,10 +114,11 @@ public partial class MainWindow : Window
                     await VerifyHomeSharePreviewAsync(directory);
                     await VerifyPortraitPreviewAsync(directory);
 
+                    var defaultScene = sceneSelected;
                     foreach (var shot in new[] { "home", "home-dark", "home-narrow", "home-history", "home-library", "home-detail", "general", "memory", "people", "people-observed", "scenes", "scenes-app-logos", "scenes-app-logos-dark", "account", "about", "about-ready", "about-downloading", "general-dark", "people-dark", "scenes-dark", "general-narrow", "people-narrow", "scenes-narrow", "home-narrow-bottom", "people-narrow-bottom", "scenes-narrow-bottom", "account-dark", "about-dark", "memory-dark" })
                     {
                         selected = shot.StartsWith("scenes-app-logos") ? "scenes" : shot.Replace("-dark", "").Replace("-narrow", "").Replace("-ready", "").Replace("-downloading", "").Replace("-bottom", "").Replace("-library", "").Replace("-detail", "").Replace("-history", "").Replace("-observed", "");
-                        if (shot.StartsWith("scenes-app-logos")) sceneSelected = "code";
+                        sceneSelected = shot.StartsWith("scenes-app-logos") ? "code" : defaultScene;
                         if (selected == "people")
                             peopleSelected = shot.EndsWith("-observed") ? "observed:sam" : "jordan";
                         historyExpanded.Clear();
