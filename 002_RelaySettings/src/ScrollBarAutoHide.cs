@@ -117,7 +117,7 @@ public static class ScrollBarAutoHide
             foreach (ScrollBar bar in bars)
             {
                 bar.Opacity = 0;
-                bar.IsHitTestVisible = false;
+                bar.IsHitTestVisible = true;
                 bar.OpacityTransition = new ScalarTransition { Duration = FadeDuration };
                 bar.PointerEntered += BarEntered;
                 bar.PointerExited += BarExited;
@@ -166,6 +166,7 @@ public static class ScrollBarAutoHide
         private void BarEntered(object sender, PointerRoutedEventArgs e)
         {
             overBar = true;
+            Show();
             hideTimer?.Stop();
         }
 
@@ -198,7 +199,7 @@ public static class ScrollBarAutoHide
             foreach (ScrollBar bar in bars)
             {
                 bar.Opacity = 0;
-                bar.IsHitTestVisible = false;
+                bar.IsHitTestVisible = true;
             }
         }
 
