@@ -33,7 +33,7 @@ public partial class MainWindow : Window, IComponentConnector
         var transcribed = rawText.Length > 0 && !Flag(item, "ble_transcribed");
         var text = rawText.Length > 0 ? rawText : Text(item, "text");
         var error = Text(item, "error");
-        var retrying = Text(state["history_retry"], "active_id") == id;
+        var retrying = id.Length > 0 && Text(state["history_retry"], "active_id") == id;
         var unsuccessful = Text(item, "status") == "failed" || (text.Length == 0 && error.Length > 0);
         var expanded = id.Length > 0 && historyExpanded.Contains(id);
         var at = Count(item, "at");
@@ -151,7 +151,7 @@ public partial class MainWindow : Window, IComponentConnector
             var inside = e.GetCurrentPoint(row).Position.X < row.ActualWidth - actionWidth - 20;
             if (inside != pointerInside) { pointerInside = inside; ApplyHoverState(); }
         };
-        row.PointerPressed += (_, e) => { if (!e.GetCurrentPoint(row).Position.X.Equals(0) || e.GetCurrentPoint(row).Position.X >= row.ActualWidth - actionWidth - 20) suppressHoverUntil = Environment.TickCount64 + 900; ApplyHoverState(); };
+        row.PointerPressed += (_, e) => { if (!e.GetCurrentPoint(row).Position.X.Equals(0) && e.GetCurrentPoint(row).Position.X >= row.ActualWidth - actionWidth - 20) suppressHoverUntil = Environment.TickCount64 + 900; ApplyHoverState(); };
         row.PointerReleased += (_, __) => ApplyHoverState();
         actions.GotFocus += (_, __) => { keyboardActions = true; ApplyHoverState(); };
         actions.LostFocus += (_, __) => { keyboardActions = false; ApplyHoverState(); };
