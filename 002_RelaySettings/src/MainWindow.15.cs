@@ -19,19 +19,19 @@ namespace Relay.Settings;
 
 public partial class MainWindow
 {
-    private sealed partial class az
+    private sealed partial class PeopleSectionScope
     {
         internal async void OnPeopleToggled(object sender, RoutedEventArgs e)
         {
             // Returns while the hydrating flag is set or when the switch already equals the stored
             // chat_partner_enabled value, so a save is sent only when the switch differs from the
             // stored value.
-            if (aov.hydrating || peopleToggle.IsOn == Flag(aov.Config, "chat_partner_enabled"))
+            if (window.hydrating || peopleToggle.IsOn == Flag(window.Config, "chat_partner_enabled"))
             {
                 return;
             }
 
-            await aov.CommandAsync(
+            await window.CommandAsync(
                 "save",
                 "chat_partner_enabled",
                 JsonValue.Create(peopleToggle.IsOn));
@@ -42,7 +42,7 @@ public partial class MainWindow
     {
         public string query;
 
-        public az section;
+        public PeopleSectionScope section;
 
         /// <summary>
         /// An empty query matches every entry. Otherwise the query must appear, ignoring case under
@@ -74,14 +74,14 @@ public partial class MainWindow
         internal void Select()
         {
             // Reselecting the current entry returns early, so its in-progress notes draft is kept.
-            if (filter.section.aov.peopleSelected == entryId)
+            if (filter.section.window.peopleSelected == entryId)
             {
                 return;
             }
 
-            filter.section.aov.peopleSelected = entryId;
-            filter.section.aov.peopleNotesDraft = null;
-            filter.section.aov.Render();
+            filter.section.window.peopleSelected = entryId;
+            filter.section.window.peopleNotesDraft = null;
+            filter.section.window.Render();
         }
     }
 
@@ -389,7 +389,7 @@ public partial class MainWindow
         }
     }
 
-    private sealed partial class bf
+    private sealed partial class SceneSectionScope
     {
         public JsonNode scenes;
 

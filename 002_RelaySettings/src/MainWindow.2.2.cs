@@ -30,15 +30,15 @@ public partial class MainWindow
         internal void Record(JsonObject c) => commands.Add(c.DeepClone().AsObject());
     }
 
-	    private sealed partial class gw
+	    private sealed partial class StageCaptureScope
 	    {
-	        public MainWindow bfb = null!;
+	        public MainWindow owner = null!;
 	        public string directory = null!;
 
 	        internal async Task CapturePreviewGeometryAsync(string name, bool checkFloor)
 	        {
 	            string data = System.Text.Json.JsonSerializer.Deserialize<string>(
-	                await bfb.qStageBrowser!.CoreWebView2.ExecuteScriptAsync("window.relayStage.snapshot()")) ?? "";
+	                await owner.qStageBrowser!.CoreWebView2.ExecuteScriptAsync("window.relayStage.snapshot()")) ?? "";
 	            if (!data.StartsWith("data:image/png;base64,", StringComparison.Ordinal))
 	                throw new InvalidOperationException("Missing stage frame");
 	            string path = Path.Combine(directory, name + ".png");

@@ -100,9 +100,9 @@ public partial class MainWindow
     {
         var people = state["people"];
         string L(string key, string fallback = "") => Text(people?["labels"], key, fallback);
-        var section = new az
+        var section = new PeopleSectionScope
         {
-            aov = this,
+            window = this,
             peopleToggle = new ToggleSwitch { Name = "PeopleAutoRecognition", OnContent = "", OffContent = "", HorizontalAlignment = HorizontalAlignment.Right },
         };
         section.peopleToggle.Toggled += section.OnPeopleToggled;
@@ -181,9 +181,9 @@ public partial class MainWindow
     }
 
     // The section scope of the people page: the window and its automatic-recognition switch.
-    private sealed partial class az
+    private sealed partial class PeopleSectionScope
     {
-        public MainWindow aov = null!;
+        public MainWindow window = null!;
         public ToggleSwitch peopleToggle = null!;
     }
 }

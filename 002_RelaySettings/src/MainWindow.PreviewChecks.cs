@@ -46,7 +46,7 @@ public partial class MainWindow
         SaveSheetPreviewAsync(session.Surface, directory, name);
 
     Task SaveQStagePreview(string directory, string name, bool checkFloor) =>
-        new gw { bfb = this, directory = directory }.CapturePreviewGeometryAsync(name, checkFloor);
+        new StageCaptureScope { owner = this, directory = directory }.CapturePreviewGeometryAsync(name, checkFloor);
 
     static JsonObject CorePairingPreviewState(string phase, string token, bool prompt) => PairingRecoveryState(phase, token, prompt);
 

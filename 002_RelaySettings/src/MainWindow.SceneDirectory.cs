@@ -54,7 +54,7 @@ public partial class MainWindow
     private void RenderSceneDirectory()
     {
         var scenes = state["scenes"];
-        var section = new bf { scenes = scenes, window = this };
+        var section = new SceneSectionScope { scenes = scenes, window = this };
         Func<string, string, string> L = section.Label;
         var addScene = DirectoryIconButton("\uE710", L("addScene.help", L10n.T("settings.scenes.addScene.help")), section.CreateSceneAsync);
         if (labTopLayoutPreview)
