@@ -83,7 +83,7 @@ public partial class MainWindow
     static readonly Dictionary<Windows.UI.Color, Microsoft.UI.Xaml.Media.ImageBrush> historyFadeCache = [];
 
     // The --preview DIR self-checks: work (MainWindow.25.xaml.cs) runs the one its flags name.
-    Task ExportPreviewAsync(string directory) => work(directory);
+    Task ExportPreviewAsync(string directory) => RunPreviewFlagsAsync(directory);
 
     static readonly Dictionary<string, string> appIconSourceCache = new(StringComparer.OrdinalIgnoreCase);
     static readonly Dictionary<string, Microsoft.UI.Xaml.Media.ImageSource> appLogoCache = new(StringComparer.OrdinalIgnoreCase);

@@ -41,7 +41,7 @@ public sealed partial class MainWindow : Window
     /// Reads Root.XamlRoot for the rasterization scale, so Root must already be in the live visual
     /// tree when this runs.
     /// </summary>
-    private async Task work(string directory)
+    private async Task RunPreviewFlagsAsync(string directory)
     {
         try
         {
