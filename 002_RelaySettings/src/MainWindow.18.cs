@@ -22,7 +22,7 @@ namespace Relay.Settings;
 
 public partial class MainWindow : Window
 {
-    private sealed partial class hr
+    private sealed partial class HomeShareSheetScope
     {
         public MainWindow owner = null!;
         public SpriteVisual? shadowVisual;

@@ -296,7 +296,7 @@ public partial class MainWindow : Window {
             ApplyLayout(args.NewSize.Width);
         }
     }
-    private sealed partial class jl {
+    private sealed partial class HistoryRowScope {
         /// <summary>
         /// State of one history row: its copy, retry and delete actions, plus the pointer, focus
         /// and text-selection flags that decide when those actions show.
@@ -327,7 +327,7 @@ public partial class MainWindow : Window {
         public TextBlock? content;
         public StackPanel? list;
         public RoutedEventHandler? routedHandler;
-        public jl() {
+        public HistoryRowScope() {
         }
         internal Task RetryAsync() {
             return window.CommandAsync("history_retry", null, null, id);

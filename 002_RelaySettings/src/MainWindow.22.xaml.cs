@@ -1,11 +1,12 @@
 /*
- * Drives a modal share-card preview and a few dialog and check helpers. The nested class hr adds a
- * composition drop shadow when its host loads and removes it on unload. Copy, save, X and
- * Instagram each encode the card to PNG, and they share one busy flag that disables every
- * registered button while an action runs. A version counter lets a delayed reset of the copy
- * button skip when a newer copy has happened. hr also scales the preview to the available size,
- * closes on Escape, and keeps Tab focus cycling among the enabled buttons. hu holds functions that
- * open input dialogs with fixed arguments, and hv counts passed UI checks.
+ * Drives a modal share-card preview and a few dialog and check helpers. The nested class
+ * HomeShareSheetScope adds a composition drop shadow when its host loads and removes it on unload.
+ * Copy, save, X and Instagram each encode the card to PNG, and they share one busy flag that
+ * disables every registered button while an action runs. A version counter lets a delayed reset of
+ * the copy button skip when a newer copy has happened. HomeShareSheetScope also scales the preview
+ * to the available size, closes on Escape, and keeps Tab focus cycling among the enabled buttons.
+ * SheetPreviewOpeners holds functions that open input dialogs with fixed arguments, and
+ * SheetPreviewChecks counts passed UI checks.
  */
 using Microsoft.UI;
 using Microsoft.UI.Input;
@@ -33,10 +34,10 @@ namespace Relay.Settings;
 
 public partial class MainWindow : Window
 {
-    private sealed partial class hr
+    private sealed partial class HomeShareSheetScope
     {
-        internal void bhv(object b, TappedRoutedEventArgs c) { owner.CloseHomeShare(); }
-        internal void bhw(object b, RoutedEventArgs c)
+        internal void OnBackdropTapped(object b, TappedRoutedEventArgs c) { owner.CloseHomeShare(); }
+        internal void OnShadowHostLoaded(object b, RoutedEventArgs c)
         {
             // Returns early if the visual already exists, so a repeated Loaded event does not
             // build a second shadow that replaces the first without disposing it.
@@ -58,18 +59,18 @@ public partial class MainWindow : Window
             shadowHost!.Tag = shadow;
             Microsoft.UI.Xaml.Hosting.ElementCompositionPreview.SetElementChildVisual(shadowHost, shadowVisual);
         }
-        internal void bhx(object b, RoutedEventArgs c)
+        internal void OnShadowHostUnloaded(object b, RoutedEventArgs c)
         {
             // The child visual is detached before disposal, and the fields are set to null so the
-            // guard in bhw lets the next load rebuild the shadow.
+            // guard in OnShadowHostLoaded lets the next load rebuild the shadow.
             Microsoft.UI.Xaml.Hosting.ElementCompositionPreview.SetElementChildVisual(shadowHost!, null);
             shadowHost!.Tag = null;
             shadowVisual?.Dispose(); shadow?.Dispose();
             shadowVisual = null; shadow = null;
         }
-        internal async Task bhy(bool toClipboard)
+        internal async Task CopyOrSavePngAsync(bool toClipboard)
         {
-            // busy is shared with bid, so only one encode, copy, save or launch runs at a time,
+            // busy is shared with CopyAndOpenSiteAsync, so only one encode, copy, save or launch runs at a time,
             // and a click during one has no effect.
             if (busy) { return; }
             busy = true;
@@ -84,14 +85,14 @@ public partial class MainWindow : Window
                     status.Text = L10n.T("home.share.copySuccess");
                     if (copy!.Content is FontIcon icon) { icon.Glyph = "\uE73E"; }
                     copy.Background = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 31, 124, 75));
-                    // Each successful copy increments feedbackVersion, and bhz keeps the number it
+                    // Each successful copy increments feedbackVersion, and ResetCopyFeedbackAsync keeps the number it
                     // was given. Example: a copy at 0s gets version 1 and a copy at 2s gets
                     // version 2, so the reset started at 0s sees 1≠2 at 3s and returns, while the
                     // later reset restores the button at 5s.
                     int version = ++feedbackVersion;
                     // The reset is not awaited, so the finally block enables the buttons at once
                     // instead of 3 seconds later.
-                    _ = bhz(version);
+                    _ = ResetCopyFeedbackAsync(version);
                 }
                 else
                 {
@@ -115,7 +116,7 @@ public partial class MainWindow : Window
             catch (Exception) { status.Text = L10n.T(toClipboard ? "win.settings.share.copyFailed" : "win.settings.share.saveFailed"); }
             finally { busy = false; foreach (var button in buttons) { button.IsEnabled = true; } }
         }
-        internal async Task bhz(int version)
+        internal async Task ResetCopyFeedbackAsync(int version)
         {
             await Task.Delay(3000);
             // Skips the reset if owner now holds a different overlay than this instance or a later
@@ -127,7 +128,7 @@ public partial class MainWindow : Window
             // stays visible.
             if (status.Text == L10n.T("home.share.copySuccess")) { status.Text = ""; }
         }
-        internal Button bia(string name, string glyph, string caption, bool primary, Func<Task> action, bool textIcon = false, bool instagram = false)
+        internal Button AddActionButton(string name, string glyph, string caption, bool primary, Func<Task> action, bool textIcon = false, bool instagram = false)
         {
             // An empty glyph falls back to a default icon glyph.
             var button = IconButton(glyph.Length > 0 ? glyph : "\uE8B9", caption, action);
@@ -143,9 +144,9 @@ public partial class MainWindow : Window
             buttons.Add(button); controls!.Children.Add(button);
             return button;
         }
-        internal Task bib() => bhy(true);
-        internal Task bic() => bhy(false);
-        internal async Task bid(string url, string ok, string fail)
+        internal Task CopyAsync() => CopyOrSavePngAsync(true);
+        internal Task SaveAsync() => CopyOrSavePngAsync(false);
+        internal async Task CopyAndOpenSiteAsync(string url, string ok, string fail)
         {
             if (busy) { return; }
             busy = true;
@@ -174,12 +175,12 @@ public partial class MainWindow : Window
         /// The post text is escaped with EscapeDataString, so characters such as spaces, &amp; or #
         /// cannot break the query string.
         /// </summary>
-        internal Task bie() => bid("https://x.com/intent/post?text=" + Uri.EscapeDataString(owner.homeShareXPost),
+        internal Task ShareToXAsync() => CopyAndOpenSiteAsync("https://x.com/intent/post?text=" + Uri.EscapeDataString(owner.homeShareXPost),
             L10n.T("home.share.openedX"),
             L10n.F("win.settings.share.openFailed", "X"));
-        internal Task bif() => bid("https://www.instagram.com/", L10n.T("home.share.openedInstagram"),
+        internal Task ShareToInstagramAsync() => CopyAndOpenSiteAsync("https://www.instagram.com/", L10n.T("home.share.openedInstagram"),
             L10n.F("win.settings.share.openFailed", "Instagram"));
-        internal void big(double width, double height)
+        internal void ScalePreview(double width, double height)
         {
             // The card's fixed size is multiplied by one scale, and the chrome and shadow mask
             // copy the result. The corner radius scales too: a scale of 0.5 gives a 13.5 radius.
@@ -188,8 +189,8 @@ public partial class MainWindow : Window
             previewChrome.Width = shadowMask!.Width = previewBox.Width;
             previewChrome.Height = shadowMask.Height = previewBox.Height; shadowMask.RadiusX = shadowMask.RadiusY = 27 * scale;
         }
-        internal void bih(object b, SizeChangedEventArgs args) { big(args.NewSize.Width, args.NewSize.Height); }
-        internal void bii(object b, KeyRoutedEventArgs args)
+        internal void OnOverlaySizeChanged(object b, SizeChangedEventArgs args) { ScalePreview(args.NewSize.Width, args.NewSize.Height); }
+        internal void OnOverlayKeyDown(object b, KeyRoutedEventArgs args)
         {
             if (args.Key == VirtualKey.Escape)
             {
@@ -216,64 +217,64 @@ public partial class MainWindow : Window
             // sheet.
             args.Handled = true;
         }
-        internal void bij(object b, RoutedEventArgs c)
+        internal void OnOverlayLoaded(object b, RoutedEventArgs c)
         {
             // The copy button takes initial focus, so keyboard users start on it.
             copy.Focus(FocusState.Programmatic);
         }
     }
     /// <summary>
-    /// Each function opens one bik dialog with fixed arguments. bik starts as null! and must be
-    /// assigned before any of them is called.
+    /// Each function opens one of the owner window's dialogs with fixed arguments. owner starts as
+    /// null! and must be assigned before any of them is called.
     /// </summary>
-    private sealed class hu
+    private sealed class SheetPreviewOpeners
     {
-        internal MainWindow bik = null!;
+        internal MainWindow owner = null!;
         internal string directory = null!;
         internal Func<Task> bil = null!;
         internal Func<Task> bim = null!;
         internal Func<Task> bin = null!;
         internal Func<Task> bio = null!;
-        internal async Task bip()
+        internal async Task OpenFeedbackAsync()
         {
-            await bik.FeedbackSheetAsync("");
+            await owner.FeedbackSheetAsync("");
         }
         /// <summary>
         /// The two writing-preference variants differ only in their description and prefilled
         /// value. The save callback returns a completed task without reading the text.
         /// </summary>
-        internal Task biq() => bik.DirectoryInputAsync("写法", "记录你稳定的写法偏好，比如短消息不加句号、正式文档保留完整标点。", "输入写法偏好", "保存", _ => Task.CompletedTask, "句末一般不加句号");
-        internal Task bir() => bik.DirectoryInputAsync("写法", "记录你稳定的写法偏好。", "输入写法偏好", "保存", _ => Task.CompletedTask, "");
-        internal Task bis() => bik.EditMemoryFactAsync(new[] { new Choice("phone", "电话") }, null);
-        internal async Task bit()
+        internal Task OpenWritingStyleAsync() => owner.DirectoryInputAsync("写法", "记录你稳定的写法偏好，比如短消息不加句号、正式文档保留完整标点。", "输入写法偏好", "保存", _ => Task.CompletedTask, "句末一般不加句号");
+        internal Task OpenEmptyWritingStyleAsync() => owner.DirectoryInputAsync("写法", "记录你稳定的写法偏好。", "输入写法偏好", "保存", _ => Task.CompletedTask, "");
+        internal Task OpenPhoneFactAsync() => owner.EditMemoryFactAsync(new[] { new Choice("phone", "电话") }, null);
+        internal async Task OpenFeedbackShortWindowAsync()
         {
-            await bik.FeedbackSheetAsync("");
+            await owner.FeedbackSheetAsync("");
         }
         /// <summary>
         /// These calls pass the same label lookup, PlaybookLabel, which returns each fallback.
         /// </summary>
-        internal Task biu() => bik.NewSceneAsync(MainWindow.PlaybookLabel);
-        internal Task biv() => bik.AddPersonAsync(MainWindow.PlaybookLabel);
-        internal Task biw() => bik.EditAccountNameAsync();
-        internal Task bix() => bik.EditMemoryFactAsync(new[] { new Choice("other", "其他") }, null);
-        internal Task biy() => bik.AddSceneUrlAsync("wechat", MainWindow.PlaybookLabel);
-        internal Task biz() => bik.AddSceneAppAsync("wechat", MainWindow.PlaybookLabel);
-        internal Task bja() => bik.DirectoryInputAsync("重命名", "编辑名称", "名称", "保存", _ => Task.CompletedTask, "");
+        internal Task OpenNewSceneAsync() => owner.NewSceneAsync(MainWindow.PlaybookLabel);
+        internal Task OpenAddPersonAsync() => owner.AddPersonAsync(MainWindow.PlaybookLabel);
+        internal Task OpenAccountRenameAsync() => owner.EditAccountNameAsync();
+        internal Task OpenOtherFactAsync() => owner.EditMemoryFactAsync(new[] { new Choice("other", "其他") }, null);
+        internal Task OpenSceneUrlAsync() => owner.AddSceneUrlAsync("wechat", MainWindow.PlaybookLabel);
+        internal Task OpenSceneAppAsync() => owner.AddSceneAppAsync("wechat", MainWindow.PlaybookLabel);
+        internal Task OpenRenameAsync() => owner.DirectoryInputAsync("重命名", "编辑名称", "名称", "保存", _ => Task.CompletedTask, "");
     }
-    private sealed partial class hv
+    private sealed partial class SheetPreviewChecks
     {
         /// <summary>
-        /// Counts the conditions bje has accepted.
+        /// Counts the conditions Check has accepted.
         /// </summary>
         internal int checks;
-        internal hu bjb = null!;
+        internal SheetPreviewOpeners openers = null!;
         internal Func<Grid, Task> bjc = null!;
         internal Func<Grid, Task> bjd = null!;
         /// <summary>
         /// Throws on the first false condition with a "Sheet UI: " prefix, and counts only when the
         /// condition passes, so checks equals the number of checks that passed before any failure.
         /// </summary>
-        internal void bje(bool condition, string message)
+        internal void Check(bool condition, string message)
         {
             if (!condition) { throw new InvalidOperationException("Sheet UI: " + message); }
             checks++;
