@@ -95,7 +95,7 @@ public partial class MainWindow
     }
 
     // Saved contacts, then the people Relay has only seen in chats, on the left; the selected
-    // person's editor on the right. The list closures live in the scopes of MainWindow.15.cs.
+    // person's editor on the right. The list closures live in the scopes of MainWindow.PeopleScopes.cs.
     private void RenderPeopleDirectory()
     {
         var people = state["people"];

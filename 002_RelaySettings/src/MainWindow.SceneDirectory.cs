@@ -9,7 +9,7 @@ public partial class MainWindow
 {
     // Cleared by each scene detail build, set once its chip strip has been filled (LoadSceneBindings).
     private bool sceneBindingsLoaded;
-    // The WeChat scene's message-split switch, which Split (MainWindow.20.2.cs) reads.
+    // The WeChat scene's message-split switch, which Split (MainWindow.MessageSplitToggle.cs) reads.
     private ToggleSwitch splitToggle = null!;
 
     private static string SceneSymbol(JsonNode scene)

@@ -82,7 +82,7 @@ public partial class MainWindow
 
     static readonly Dictionary<Windows.UI.Color, Microsoft.UI.Xaml.Media.ImageBrush> historyFadeCache = [];
 
-    // The --preview DIR self-checks: work (MainWindow.25.xaml.cs) runs the one its flags name.
+    // The --preview DIR self-checks: RunPreviewFlagsAsync (MainWindow.PreviewFlagDispatcher.cs) runs the one its flags name.
     Task ExportPreviewAsync(string directory) => RunPreviewFlagsAsync(directory);
 
     static readonly Dictionary<string, string> appIconSourceCache = new(StringComparer.OrdinalIgnoreCase);

@@ -606,7 +606,7 @@ namespace Relay.Settings
             encoder.SetPixelData(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Premultiplied, (uint)target.PixelWidth, (uint)target.PixelHeight, 96, 96, pixels.ToArray());
             await encoder.FlushAsync();
         }
-        // The sheet self-check opens each real sheet: RunSheetPreviewAsync (MainWindow.19.2.cs).
+        // The sheet self-check opens each real sheet: RunSheetPreviewAsync (MainWindow.SheetPreviewCheck.cs).
         Task VerifySheetPreviewAsync(string directory) => RunSheetPreviewAsync(directory);
     }
 }

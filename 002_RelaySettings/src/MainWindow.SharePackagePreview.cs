@@ -1,5 +1,0 @@
-namespace Relay.Settings;
-
-public partial class MainWindow
-{
-}
