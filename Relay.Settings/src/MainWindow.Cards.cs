@@ -247,7 +247,7 @@ public sealed partial class MainWindow : Window, IComponentConnector
         {
             Spacing = 10,
             MaxWidth = 300,
-            Margin = new Thickness(18, 64, 18, AccountCardSpacing),
+            Margin = new Thickness(18, 64, 18, 24),
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
             Children =

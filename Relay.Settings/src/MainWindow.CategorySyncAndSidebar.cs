@@ -211,7 +211,7 @@ public sealed partial class MainWindow : Window
     private static Viewbox StrokeIcon(string data, double height, double strokeThickness = 1.5) => new()
     {
         Child = (Microsoft.UI.Xaml.Shapes.Path)XamlReader.Load($"<Path xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' Width='24' Height='24' Data='{data}' Stroke='Black' StrokeThickness='{strokeThickness.ToString(CultureInfo.InvariantCulture)}' StrokeStartLineCap='Round' StrokeEndLineCap='Round' StrokeLineJoin='Round' />"),
-        Width = AccountCardSpacing, Height = height, Stretch = Stretch.Uniform
+        Width = 24, Height = height, Stretch = Stretch.Uniform
     };
     private static FrameworkElement SidebarIcon(string id, string glyph)
     {
@@ -224,7 +224,7 @@ public sealed partial class MainWindow : Window
             "lab" => "M 9,3 L 15,3 M 10,3 L 10,9 L 4,18 Q 2,21 6,21 L 18,21 Q 22,21 20,18 L 14,9 L 14,3 M 7,14 L 17,14",
             _ => ""
         };
-        if (data.Length == 0) return new FontIcon { Glyph = glyph, FontSize = 16, Width = AccountCardSpacing, Height = 22 };
+        if (data.Length == 0) return new FontIcon { Glyph = glyph, FontSize = 16, Width = 24, Height = 22 };
         var stroke = StrokeIcon(data, 16); stroke.Margin = new Thickness(0, 3, 0, 3); return stroke;
     }
 }

@@ -55,7 +55,7 @@ public partial class MainWindow : Microsoft.UI.Xaml.Window
                 BorderThickness = new(0),
                 Padding = new(2),
                 MinWidth = 20,
-                MinHeight = AccountCardSpacing
+                MinHeight = 24
             };
             // The flyout holds the status text, then the scope text for this category, then a
             // versions button that is added only when conflicts exist.

@@ -33,7 +33,7 @@ public partial class MainWindow : Window
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            var logo = AppLogo(executable, AccountCardSpacing);
+            var logo = AppLogo(executable, 24);
             row.Children.Add(logo);
             var name = Label(Text(item, "name") is { Length: > 0 } displayName ? displayName : executable);
             name.VerticalAlignment = VerticalAlignment.Center;

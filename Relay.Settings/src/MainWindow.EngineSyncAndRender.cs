@@ -215,7 +215,7 @@ public sealed partial class MainWindow {
         if (selected == "recorder" && !RecorderAvailable) selected = "general";
         if (selected == "relayQ" && !QRecorderAvailable) selected = "general";
         UpdateComfortTheme();
-        Page.Margin = selected == "home" ? new(22, labTopLayoutPreview ? 8 : HistoryPage, 22, AccountCardSpacing) : new(36, labTopLayoutPreview ? 8 : 24, 36, 16);
+        Page.Margin = selected == "home" ? new(22, labTopLayoutPreview ? 8 : 12, 22, 24) : new(36, labTopLayoutPreview ? 8 : 24, 36, 16);
         Page.Spacing = selected == "home" ? 22 : 20;
         Page.IsHitTestVisible = !labTopLayoutPreview || !InternalFeatures || selected == "lab";
         LabLayoutPreviewHint.Visibility = labTopLayoutPreview && InternalFeatures && selected != "lab" && !Gated ? Visibility.Visible : Visibility.Collapsed;

@@ -25,7 +25,7 @@ public partial class MainWindow
             selected = "relayQ";
             UpdateComfortTheme();
             UpdateSidebar();
-            Page.Margin = new Thickness(36, AccountCardSpacing, 36, 16);
+            Page.Margin = new Thickness(36, 24, 36, 16);
             Page.Children.Clear();
             Header("Relay Q", "", null);
             QFirmwareSection(false);

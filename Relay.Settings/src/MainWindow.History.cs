@@ -272,7 +272,7 @@ public partial class MainWindow
     /// </summary>
     private static Border HistorySourceMark(string app, string processPath, Func<string,string,string> L)
     {
-        var slot=new Border{Width=AccountCardSpacing,Height=28};
+        var slot=new Border{Width=24,Height=28};
         slot.Child=AppLogo(File.Exists(processPath) ? processPath : app, 20);
         slot.HorizontalAlignment=HorizontalAlignment.Center;
         slot.VerticalAlignment=VerticalAlignment.Center;
@@ -302,7 +302,7 @@ public partial class MainWindow
             Width=16,Height=16,CornerRadius=new(8),Background=new SolidColorBrush(Color.FromArgb(30,tone.R,tone.G,tone.B)),
             Child=new TextBlock{Text=HistoryInitials(partner),FontSize=7.5,FontWeight=FontWeights.SemiBold,Foreground=new SolidColorBrush(tone),HorizontalAlignment=HorizontalAlignment.Center,VerticalAlignment=VerticalAlignment.Center},
         };
-        var wrap=new Border{Width=AccountCardSpacing,Height=28,Child=mark};
+        var wrap=new Border{Width=24,Height=28,Child=mark};
         var label=Format2(L("history.icon.contact",""),partner);
         ToolTipService.SetToolTip(wrap,label);
         AutomationProperties.SetName(wrap,label);

@@ -66,7 +66,7 @@ namespace Relay.Settings
                         if (!Microsoft.UI.Xaml.VisualStateManager.GoToState(delete, chromeState, false)) throw new System.InvalidOperationException("Missing history button state: " + chromeState);
                         await System.Threading.Tasks.Task.Delay(100);
                         var face = PreviewElement(delete, "Face"); var faceFill = (Microsoft.UI.Xaml.Controls.Border)PreviewElement(delete, "HoverFill");
-                        if (face.ActualWidth != AccountCardSpacing || face.ActualHeight != AccountCardSpacing || Math.Abs(faceFill.Opacity - (chromeState == "Pressed" ? .24 : chromeState == "PointerOver" ? .14 : 0)) > .0001)
+                        if (face.ActualWidth != 24 || face.ActualHeight != 24 || Math.Abs(faceFill.Opacity - (chromeState == "Pressed" ? .24 : chromeState == "PointerOver" ? .14 : 0)) > .0001)
                             throw new System.InvalidOperationException("History button face differs from Mac.");
                         foreach (var button in actionButtons) if (!Microsoft.UI.Xaml.VisualStateManager.GoToState(button, chromeState, false)) throw new System.InvalidOperationException("Missing action state.");
                         await System.Threading.Tasks.Task.Delay(50);

@@ -165,7 +165,7 @@ public partial class MainWindow : Window
                     var hover = (Border)PreviewElement(delete, "HoverFill");
                     // Hover fill opacity must be 0.24 when pressed, 0.14 under the pointer and 0
                     // in Normal.
-                    if (face.ActualWidth != AccountCardSpacing || face.ActualHeight != AccountCardSpacing ||
+                    if (face.ActualWidth != 24 || face.ActualHeight != 24 ||
                         Math.Abs(hover.Opacity - (historyPreviewState == "Pressed" ? .24 : historyPreviewState == "PointerOver" ? .14 : 0)) > .0001)
                         throw new InvalidOperationException("History button face differs from Mac.");
                     foreach (var action in actionButtons)

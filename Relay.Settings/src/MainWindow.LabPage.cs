@@ -219,7 +219,7 @@ namespace Relay.Settings
             var overlay = new Grid { Name = "LabPreviewOverlay", Background = ThemeBrush("RelayCanvasBrush") };
             Grid.SetColumnSpan(overlay, 2);
             Canvas.SetZIndex(overlay, 1100);
-            var page = new Grid { Margin = new Thickness(AccountCardSpacing) };
+            var page = new Grid { Margin = new Thickness(24) };
             page.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             page.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
             var header = new Grid { Margin = new Thickness(0, 0, 0, 20) };

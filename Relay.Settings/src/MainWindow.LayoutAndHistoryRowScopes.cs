@@ -67,12 +67,12 @@ public partial class MainWindow : Window {
             bool narrow = args.NewSize.Width < 410.0;
             // Collapsing column 1 to zero width, rather than removing it, lets the same grid serve
             // both layouts; a wide row gives the control a fixed 200-pixel column.
-            row!.ColumnDefinitions[1].Width = new GridLength((double)(narrow ? 0 : 200));
+            row!.ColumnDefinitions[1].Width = new GridLength(narrow ? 0 : 200);
             Grid.SetColumn(control, !narrow ? 1 : 0);
             Grid.SetRow(control, narrow == true ? 1 : 0);
             // The control goes to row 1, column 0 when narrow, so the top and bottom margins only
             // apply in the stacked layout.
-            control!.Margin = new Thickness(0.0, narrow ? 10.0 : 0.0, 0.0, (double)(narrow ? Relay.Settings.MainWindow.HistoryPage : 0));
+            control!.Margin = new Thickness(0.0, narrow ? 10.0 : 0.0, 0.0, narrow ? 12.0 : 0.0);
         }
     }
     /// <summary>
@@ -125,7 +125,7 @@ public partial class MainWindow : Window {
             left!.CornerRadius = people ? (narrow ? new CornerRadius(8.0, 8.0, 0.0, 0.0) : new CornerRadius(8.0, 0.0, 0.0, 8.0)) : new CornerRadius(8.0);
             // Only the wide people layout may shrink below 430, because its height is fitted to
             // the viewport instead.
-            grid.MinHeight = (double)(people && !narrow ? 0 : 430);
+            grid.MinHeight = people && !narrow ? 0 : 430;
             if (narrow) {
                 grid.Height = double.NaN;
             }
@@ -143,7 +143,7 @@ public partial class MainWindow : Window {
             grid.ColumnDefinitions[0].Width = narrow ? new GridLength(1.0, GridUnitType.Star) : new GridLength(Math.Clamp(grid.ActualWidth * (people ? 0.32 : 0.31), (double)(people ? 220 : 216), (double)(people ? 280 : 260)));
             // In wide mode column 1 holds the divider: 1 pixel for people and a 24-pixel gap
             // otherwise.
-            grid.ColumnDefinitions[1].Width = new GridLength((double)(narrow ? 0 : people ? 1 : 24));
+            grid.ColumnDefinitions[1].Width = new GridLength(narrow ? 0 : people ? 1 : 24);
             grid.ColumnDefinitions[2].Width = narrow ? new GridLength(0.0) : new GridLength(1.0, GridUnitType.Star);
             // When stacked, the list row gets a fixed 230 pixels and the detail pane flows below
             // it in row 1.
@@ -156,7 +156,7 @@ public partial class MainWindow : Window {
             // Scrolling is turned off in the narrow layout, so the stacked detail pane grows to
             // its content.
             detailScroll!.VerticalScrollBarVisibility = narrow ? ScrollBarVisibility.Disabled : ScrollBarVisibility.Auto;
-            detailScroll.Margin = new Thickness(0.0, (double)(narrow && !people ? Relay.Settings.MainWindow.HistoryPage : 0), 0.0, 0.0);
+            detailScroll.Margin = new Thickness(0.0, narrow && !people ? 12.0 : 0.0, 0.0, 0.0);
             divider!.Visibility = narrow ? Visibility.Collapsed : Visibility.Visible;
         }
         internal void OnPageScrollSizeChanged(object? sender, SizeChangedEventArgs args) {
@@ -239,8 +239,8 @@ public partial class MainWindow : Window {
         }
         internal void ApplyLayout(double width) {
             bool wide = width >= 760.0;
-            title!.FontSize = (double)(wide ? 28 : 25);
-            window!.Page.Spacing = (double)(wide ? 22 : 20);
+            title!.FontSize = wide ? 28 : 25;
+            window!.Page.Spacing = wide ? 22 : 20;
             // When narrow, the artwork scales with the width: at 400 pixels it is 400 × 0.46 =
             // 184, and from about 479 pixels on it is capped at 220. Math.Max keeps a zero width
             // from producing a zero height.
@@ -255,8 +255,8 @@ public partial class MainWindow : Window {
             // only one parent.
             left!.Children.Clear();
             rail!.Children.Clear();
-            dashboard!.ColumnSpacing = (double)(wide ? 14 : 0);
-            dashboard.ColumnDefinitions[1].Width = new GridLength((double)(wide ? 272 : 0));
+            dashboard!.ColumnSpacing = wide ? 14 : 0;
+            dashboard.ColumnDefinitions[1].Width = new GridLength(wide ? 272 : 0);
             rail.Visibility = wide ? Visibility.Visible : Visibility.Collapsed;
             if (say != null) {
                 left.Children.Add(say);

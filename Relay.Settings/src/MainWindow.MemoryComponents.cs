@@ -204,8 +204,8 @@ public partial class MainWindow : Window
             Foreground = ThemeBrush(danger ? "RelayDangerBrush" : "RelaySecondaryTextBrush"),
             FontSize = 14,
         };
-        b.Width = AccountCardSpacing;
-        b.Height = AccountCardSpacing;
+        b.Width = 24;
+        b.Height = 24;
         b.MinWidth = 0;
         b.MinHeight = 0;
         b.Padding = new Thickness(0);

@@ -93,7 +93,7 @@ public partial class MainWindow : Window
         var surface = new Border
         {
             Name = "OnboardingProfileCard", MaxWidth = 460, HorizontalAlignment = HorizontalAlignment.Stretch,
-            Padding = new Thickness(AccountCardSpacing, 22, AccountCardSpacing, 22), Background = StoryWindowBrush,
+            Padding = new Thickness(24, 22, 24, 22), Background = StoryWindowBrush,
             BorderBrush = White(36), BorderThickness = new(1), CornerRadius = new(12), Child = content,
         };
         if (!filled) return surface;

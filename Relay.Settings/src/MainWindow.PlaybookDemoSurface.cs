@@ -65,13 +65,13 @@ namespace Relay.Settings
                 var heard = new StackPanel { Spacing = 4 };
                 heard.Children.Add(ZoneLabel(labels("say.demo.you", global::Relay.Settings.L10n.T("home.say.demo.you"))));
                 var utterance = new Grid { ColumnSpacing = 10 };
-                utterance.ColumnDefinitions.Add(new() { Width = new GridLength(AccountCardSpacing) });
+                utterance.ColumnDefinitions.Add(new() { Width = new GridLength(24) });
                 utterance.ColumnDefinitions.Add(new() { Width = new(1, GridUnitType.Star) });
                 var wave = new StackPanel
                 {
                     Orientation = Orientation.Horizontal,
                     Spacing = 2.5,
-                    Width = AccountCardSpacing,
+                    Width = 24,
                     Height = 18,
                     VerticalAlignment = VerticalAlignment.Center
                 };

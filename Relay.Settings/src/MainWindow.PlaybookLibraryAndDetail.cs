@@ -100,7 +100,7 @@ public sealed partial class MainWindow : Window
         var stack = new StackPanel
         {
             Spacing = 0,
-            Margin = new Thickness(AccountCardSpacing, 16, AccountCardSpacing, 28),
+            Margin = new Thickness(24, 16, 24, 28),
         };
         var title = Label(Text(play, "title", ""), 21, false);
         title.FontWeight = FontWeights.SemiBold;

@@ -24,7 +24,7 @@ public partial class MainWindow : Window
 {
     void QDeveloperPage()
     {
-        Page.Margin = new(36, 6, 36, AccountCardSpacing); Page.Spacing = 16;
+        Page.Margin = new(36, 6, 36, 24); Page.Spacing = 16;
         var back = Button("‹  Relay Q", () => { qFirmwareDismissed = QFirmwareOngoing; ShowQView(QView.Home); return Task.CompletedTask; });
         QQuiet(back); Page.Children.Add(back); Page.Children.Add(QTitle(QT("settings.relayQ.section.developer")));
         var tabs = new WrappingPanel();

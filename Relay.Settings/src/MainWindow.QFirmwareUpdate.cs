@@ -297,7 +297,7 @@ public partial class MainWindow
     }
     private void QGuideColumns(string name, FrameworkElement header, StackPanel body, FrameworkElement footer, Grid stage)
     {
-        Page.Margin = new(36, 8, 36, AccountCardSpacing);
+        Page.Margin = new(36, 8, 36, 24);
         Grid grid = new() { Name = name, ColumnSpacing = 32 };
         grid.ColumnDefinitions.Add(new ColumnDefinition());
         grid.ColumnDefinitions.Add(new ColumnDefinition());

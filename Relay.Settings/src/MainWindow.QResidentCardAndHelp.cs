@@ -187,7 +187,7 @@ public partial class MainWindow
     /// edge and its heading, line and battery stack in the left 30px-padded column.</summary>
     private Border QResidentCard()
     {
-        var title = Label("Relay Q", AccountCardSpacing);
+        var title = Label("Relay Q", 24);
         title.FontWeight = Microsoft.UI.Text.FontWeights.SemiBold;
         var copy = new StackPanel();
         copy.Children.Add(title);

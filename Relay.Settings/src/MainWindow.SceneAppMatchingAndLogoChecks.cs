@@ -109,7 +109,7 @@ public partial class MainWindow : Window
                 foreach (SceneApp app in apps)
                 {
                     StackPanel chip=new(){Orientation=Orientation.Horizontal,Spacing=8,Margin=new Thickness(6)};
-                    chip.Children.Add(AppLogo(app.Processes[0],AccountCardSpacing));
+                    chip.Children.Add(AppLogo(app.Processes[0],24));
                     TextBlock label=Label(app.DisplayName,12,false);label.VerticalAlignment=VerticalAlignment.Center;chip.Children.Add(label);
                     grid.Children.Add(chip);
                 }
