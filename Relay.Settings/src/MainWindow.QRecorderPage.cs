@@ -124,25 +124,25 @@ public partial class MainWindow : Window
     private QPower QChargingState()
     {
         if (!QBleReady) return default;
-        var stand = QOnlineAccessory(1);
+        var grip = QOnlineAccessory(1);
         var gripFlags = Count(QBle, "grip_power_flags");
         var attachedPhysicalGrip = Flag(QBle, "physical_grip_attached");
         var docked = Flag(QBle, "docked") || (gripFlags & 8) != 0;
         var gripCharging = (gripFlags & 0x0c) != 0;
-        var standCharging = stand != null &&
-            (Flag(stand, "charging") || (gripCharging && QBatteryPercent(stand) is not 100));
+        var gripAccessoryCharging = grip != null &&
+            (Flag(grip, "charging") || (gripCharging && QBatteryPercent(grip) is not 100));
         // Confirmed Q 1.1.1 diagnostics keep the online grip's local
         // charge-driver cause whenever the firmware battery already reads 100%.
         // Those cases are not active charging; genuine active causes retain
         // their non-100% battery guard via the corresponding live flag.
         var gripGroundCharging = attachedPhysicalGrip && (gripFlags & 0x01) != 0 &&
             Count(QBle, "grip_charge_cause") != 0x04;
-        var main = Flag(QBle, "charging") ||
+        var coreCharging = Flag(QBle, "charging") ||
             ((Flag(QBle, "external_power") || gripGroundCharging) && QBatteryPercent(QBle) is not 100);
-        var anyCharging = docked || gripCharging || standCharging;
-        var other = main && !anyCharging && attachedPhysicalGrip && ((gripFlags & 0x02) != 0 || stand != null);
-        return new QPower(main, standCharging, Flag(QOnlineAccessory(2), "charging"),
-            docked, anyCharging || (main && !other), other);
+        var anyCharging = docked || gripCharging || gripAccessoryCharging;
+        var gripToCore = coreCharging && !anyCharging && attachedPhysicalGrip && ((gripFlags & 0x02) != 0 || grip != null);
+        return new QPower(coreCharging, gripAccessoryCharging, Flag(QOnlineAccessory(2), "charging"),
+            docked, anyCharging || (coreCharging && !gripToCore), gripToCore);
     }
 
     private JsonNode? QOnlineAccessory(int remoteType)
