@@ -36,8 +36,8 @@ public partial class MainWindow : Window
 {
     private sealed partial class HomeShareSheetScope
     {
-        internal void OnBackdropTapped(object b, TappedRoutedEventArgs c) { owner.CloseHomeShare(); }
-        internal void OnShadowHostLoaded(object b, RoutedEventArgs c)
+        internal void OnBackdropTapped(object sender, TappedRoutedEventArgs args) { owner.CloseHomeShare(); }
+        internal void OnShadowHostLoaded(object sender, RoutedEventArgs args)
         {
             // Returns early if the visual already exists, so a repeated Loaded event does not
             // build a second shadow that replaces the first without disposing it.
@@ -59,7 +59,7 @@ public partial class MainWindow : Window
             shadowHost!.Tag = shadow;
             Microsoft.UI.Xaml.Hosting.ElementCompositionPreview.SetElementChildVisual(shadowHost, shadowVisual);
         }
-        internal void OnShadowHostUnloaded(object b, RoutedEventArgs c)
+        internal void OnShadowHostUnloaded(object sender, RoutedEventArgs args)
         {
             // The child visual is detached before disposal, and the fields are set to null so the
             // guard in OnShadowHostLoaded lets the next load rebuild the shadow.
@@ -189,8 +189,8 @@ public partial class MainWindow : Window
             previewChrome.Width = shadowMask!.Width = previewBox.Width;
             previewChrome.Height = shadowMask.Height = previewBox.Height; shadowMask.RadiusX = shadowMask.RadiusY = 27 * scale;
         }
-        internal void OnOverlaySizeChanged(object b, SizeChangedEventArgs args) { ScalePreview(args.NewSize.Width, args.NewSize.Height); }
-        internal void OnOverlayKeyDown(object b, KeyRoutedEventArgs args)
+        internal void OnOverlaySizeChanged(object sender, SizeChangedEventArgs args) { ScalePreview(args.NewSize.Width, args.NewSize.Height); }
+        internal void OnOverlayKeyDown(object sender, KeyRoutedEventArgs args)
         {
             if (args.Key == VirtualKey.Escape)
             {
@@ -217,7 +217,7 @@ public partial class MainWindow : Window
             // sheet.
             args.Handled = true;
         }
-        internal void OnOverlayLoaded(object b, RoutedEventArgs c)
+        internal void OnOverlayLoaded(object sender, RoutedEventArgs args)
         {
             // The copy button takes initial focus, so keyboard users start on it.
             copy.Focus(FocusState.Programmatic);

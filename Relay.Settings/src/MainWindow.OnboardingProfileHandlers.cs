@@ -39,7 +39,7 @@ public partial class MainWindow : Window
         public StackPanel dots;
         public Grid stage;
         internal void Paint(bool down) => MainWindow.PaintKeycaps(keycap,down);
-        internal async void OnPointerPressed(object b, PointerRoutedEventArgs  args)
+        internal async void OnPointerPressed(object sender, PointerRoutedEventArgs  args)
         {
         if(owner.onboardingDemo || owner.keyboardOnlyPreview||owner.pointerHeld || !args.GetCurrentPoint(keycap).Properties.IsLeftButtonPressed)return;
         args.Handled=true;
@@ -59,14 +59,14 @@ public partial class MainWindow : Window
         if(resolved!=null)owner.ApplyOnboardingProbe(resolved);
         if(!owner.closed)keycap.ReleasePointerCaptures();
         }
-        internal async void OnPointerReleased(object b, PointerRoutedEventArgs args)
+        internal async void OnPointerReleased(object sender, PointerRoutedEventArgs args)
         {
         args.Handled=true;
         await ReleaseAsync();
         }
-        internal async void OnPointerCanceled(object b, PointerRoutedEventArgs  c)=>await ReleaseAsync();
-        internal async void OnPointerCaptureLost(object b, PointerRoutedEventArgs  c)=>await ReleaseAsync();
-        internal void OnStageSizeChanged(object b, SizeChangedEventArgs  c)=>Canvas.SetLeft(dots,(stage.ActualWidth-46)/2);
+        internal async void OnPointerCanceled(object sender, PointerRoutedEventArgs  args)=>await ReleaseAsync();
+        internal async void OnPointerCaptureLost(object sender, PointerRoutedEventArgs  args)=>await ReleaseAsync();
+        internal void OnStageSizeChanged(object sender, SizeChangedEventArgs  args)=>Canvas.SetLeft(dots,(stage.ActualWidth-46)/2);
     }
     sealed class ProfileCardState {
         public StackPanel content;
@@ -84,8 +84,8 @@ public partial class MainWindow : Window
         owner.Render();
         return Task.CompletedTask;
         }
-        internal void OnPointerEntered(object b, PointerRoutedEventArgs  c){ surface.BorderBrush=White(61); restingEditOpacity??=edit.Opacity; edit.Opacity=1; editLabel.Foreground=White(242);}
-        internal void OnPointerExited(object b, PointerRoutedEventArgs  c){ surface.BorderBrush=White(36); if(restingEditOpacity is double o){edit.Opacity=o;restingEditOpacity=null;} editLabel.Foreground=White(158);}
+        internal void OnPointerEntered(object sender, PointerRoutedEventArgs  args){ surface.BorderBrush=White(61); restingEditOpacity??=edit.Opacity; edit.Opacity=1; editLabel.Foreground=White(242);}
+        internal void OnPointerExited(object sender, PointerRoutedEventArgs  args){ surface.BorderBrush=White(36); if(restingEditOpacity is double o){edit.Opacity=o;restingEditOpacity=null;} editLabel.Foreground=White(158);}
     }
     sealed class ProfileEditorState {
         public MainWindow owner;
@@ -121,7 +121,7 @@ public partial class MainWindow : Window
     sealed class FieldChangeState {
         public Action<string> update;
         public TextBox input;
-        internal void OnTextChanged(object b, TextChangedEventArgs  c) => update(input.Text);
+        internal void OnTextChanged(object sender, TextChangedEventArgs  args) => update(input.Text);
     }
     sealed class VisionToggleState {
         public MainWindow owner;
@@ -130,7 +130,7 @@ public partial class MainWindow : Window
         {
         if(!owner.preview)await Launcher.LaunchUriAsync(new("ms-settings:privacy-microphone"));
         }
-        internal async void OnToggled(object b, RoutedEventArgs  c)
+        internal async void OnToggled(object sender, RoutedEventArgs  args)
         {
         if(toggle.IsOn != Flag(owner.Config,"vision_enabled"))
             {
@@ -152,7 +152,7 @@ public partial class MainWindow : Window
         var text=owner.StoryText(value,12,235);text.TextTrimming=TextTrimming.CharacterEllipsis;text.TextWrapping=TextWrapping.NoWrap;
         Grid.SetColumn(text,1);row.Children.Add(text);
         email.Children.Add(row);email.Children.Add(new Border{Height=1,Background=White(28),Margin=new(12,0,12,0)});}
-        internal void OnEditorLoaded(object b, RoutedEventArgs  c)
+        internal void OnEditorLoaded(object sender, RoutedEventArgs  args)
         {
         if(owner.storyEditAutoSelectPending && Text(owner.StoryResult,"rewritten").Length == 0){
             editor.Focus(FocusState.Programmatic);editor.SelectAll();owner.storyEditAutoSelectPending=false;}

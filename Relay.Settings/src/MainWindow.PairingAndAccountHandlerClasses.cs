@@ -98,7 +98,7 @@ public partial class MainWindow : Window {
                 await Windows.System.Launcher.LaunchUriAsync(new Uri("https://discord.gg/EXAMPLE"));
         }
 
-        internal void OnSizeChanged(object b, SizeChangedEventArgs args) {
+        internal void OnSizeChanged(object sender, SizeChangedEventArgs args) {
             bool narrow = args.NewSize.Width < 650;
             columns.ColumnDefinitions[1].Width = narrow
                 ? new GridLength(0)
@@ -211,7 +211,7 @@ public partial class MainWindow : Window {
             await window.ExportPreviewAsync(args[previewIndex + 1]);
         }
 
-        internal async void OnExportClick(object b, RoutedEventArgs c) {
+        internal async void OnExportClick(object sender, RoutedEventArgs e) {
             await window.ExportPreviewAsync(args[previewIndex + 1]);
         }
     }
@@ -220,7 +220,7 @@ public partial class MainWindow : Window {
         public string keyboardLog;
         public KeyboardLogger() {
         }
-        internal void OnKeyDown(object b, KeyRoutedEventArgs key) {
+        internal void OnKeyDown(object sender, KeyRoutedEventArgs key) {
             var rightShift = InputKeyboardSource.GetKeyStateForCurrentThread(VirtualKey.RightShift);
             File.AppendAllText(keyboardLog,
                 $"key={key.Key} original={key.OriginalKey} scan={key.KeyStatus.ScanCode:X} extended={key.KeyStatus.IsExtendedKey} repeat={key.KeyStatus.WasKeyDown} rightShift={rightShift}\n");
@@ -232,7 +232,7 @@ public partial class MainWindow : Window {
         public FrameworkElement control;
         public ResponsiveRow() {
         }
-        internal void OnSizeChanged(object b, SizeChangedEventArgs args) {
+        internal void OnSizeChanged(object sender, SizeChangedEventArgs args) {
             bool narrow = args.NewSize.Width < 410;
             row.ColumnDefinitions[1].Width = new GridLength(narrow ? 0 : 200);
             Grid.SetColumn(control, narrow ? 0 : 1);
@@ -259,11 +259,11 @@ public partial class MainWindow : Window {
             return window.SendAsync(new JsonObject { ["action"] = "memory_name", ["value"] = name.Text.Trim() });
         }
 
-        internal void OnNameChanged(object b, TextChangedEventArgs c) {
+        internal void OnNameChanged(object sender, TextChangedEventArgs args) {
             saveName.IsEnabled = name.Text.Trim() != Text(memory, "userName", "");
         }
 
-        internal async void OnNameKeyDown(object b, KeyRoutedEventArgs args) {
+        internal async void OnNameKeyDown(object sender, KeyRoutedEventArgs args) {
             if (args.Key == Windows.System.VirtualKey.Enter)
                 await SaveNameAsync();
         }
