@@ -80,35 +80,35 @@ public partial class MainWindow : Window
     string HomeLabel(string key, string fallback) =>
         Text(state["home"]?["labels"], key, fallback);
 
-    static bool KeysCoveredBy(string[] other, ref HotkeyScope b) =>
-        b.keys.All(key => key is "left_ctrl" or "right_ctrl" || other.Contains(key));
+    static bool KeysCoveredBy(string[] other, ref HotkeyScope scope) =>
+        scope.keys.All(key => key is "left_ctrl" or "right_ctrl" || other.Contains(key));
 
-    static void CompletionCheck(bool condition, string description, ref CompletionScope b)
+    static void CompletionCheck(bool condition, string description, ref CompletionScope scope)
     {
         if (!condition) throw new InvalidOperationException(
             "Onboarding completion: " + description);
-        b.checks.Add("PASS " + description);
+        scope.checks.Add("PASS " + description);
     }
 
-    void StoryCheck(bool condition, string description, ref StoryScope b)
+    void StoryCheck(bool condition, string description, ref StoryScope scope)
     {
         if (!condition) throw new InvalidOperationException(
             "Onboarding story: " + description);
-        b.checks.Add("PASS " + description);
+        scope.checks.Add("PASS " + description);
     }
-    Microsoft.UI.Xaml.Controls.TextBox StoryComposer(ref StoryScope b)
+    Microsoft.UI.Xaml.Controls.TextBox StoryComposer(ref StoryScope scope)
     {
         return (Microsoft.UI.Xaml.Controls.TextBox)PreviewElement(
             GateHost,
             "OnboardingStoryComposer");
     }
-    Microsoft.UI.Xaml.Controls.TextBlock StoryStatus(ref StoryScope b)
+    Microsoft.UI.Xaml.Controls.TextBlock StoryStatus(ref StoryScope scope)
     {
         return (Microsoft.UI.Xaml.Controls.TextBlock)PreviewElement(
             GateHost,
             "OnboardingStoryStatus");
     }
-    JsonObject StoryState(bool recording, bool busy, ref StoryScope b)
+    JsonObject StoryState(bool recording, bool busy, ref StoryScope scope)
     {
         return new JsonObject
         {
@@ -121,24 +121,24 @@ public partial class MainWindow : Window
             }
         };
     }
-    bool StoryComposerBusy(ref StoryScope b)
+    bool StoryComposerBusy(ref StoryScope scope)
     {
-        var foreground = StoryComposer(ref b).PlaceholderForeground;
+        var foreground = StoryComposer(ref scope).PlaceholderForeground;
         return foreground is Microsoft.UI.Xaml.Media.SolidColorBrush snapshot
                && snapshot.Color.A == StoryComposerBusyInk.Color.A;
     }
-    bool StoryComposerInkCleared(ref StoryScope b)
+    bool StoryComposerInkCleared(ref StoryScope scope)
     {
-        return StoryComposer(ref b).ReadLocalValue(
+        return StoryComposer(ref scope).ReadLocalValue(
                    Microsoft.UI.Xaml.Controls.TextBox.PlaceholderForegroundProperty)
                == Microsoft.UI.Xaml.DependencyProperty.UnsetValue;
     }
-    bool StoryComposerShowsHold(ref StoryScope b)
+    bool StoryComposerShowsHold(ref StoryScope scope)
     {
-        return StoryComposer(ref b).PlaceholderText.StartsWith(b.hold)
-               && StoryComposer(ref b).PlaceholderText.Contains(Onb("partner.composer.example", ""));
+        return StoryComposer(ref scope).PlaceholderText.StartsWith(scope.hold)
+               && StoryComposer(ref scope).PlaceholderText.Contains(Onb("partner.composer.example", ""));
     }
-    double[] WaveDotOpacities(ref StoryScope b)
+    double[] WaveDotOpacities(ref StoryScope scope)
     {
         return waveDots.Children.Select(child => child.Opacity).ToArray();
     }
@@ -156,10 +156,10 @@ public partial class MainWindow : Window
         return false;
     }
 
-    static void LanguageCheck(bool condition, string message, ref LanguageScope b)
+    static void LanguageCheck(bool condition, string message, ref LanguageScope scope)
     {
         if (!condition) throw new InvalidOperationException("Language preview: " + message);
-        b.checks++;
+        scope.checks++;
     }
 
     internal static void InvokePortraitButton(Microsoft.UI.Xaml.Controls.Button button)
@@ -167,10 +167,10 @@ public partial class MainWindow : Window
         ((IInvokeProvider)new ButtonAutomationPeer(button).GetPattern(
             PatternInterface.Invoke)).Invoke();
     }
-    static void PortraitCheck(bool ok, string message, ref PortraitScope b)
+    static void PortraitCheck(bool ok, string message, ref PortraitScope scope)
     {
         if (!ok) throw new InvalidOperationException("Portrait preview: " + message);
-        b.checks++;
+        scope.checks++;
     }
 
     internal static JsonObject PortraitState(string stage = "blank") => new()
@@ -190,10 +190,10 @@ public partial class MainWindow : Window
         return count;
     }
 
-    static void HotkeyCheck(bool condition, string description, ref HotkeyPreviewScope b)
+    static void HotkeyCheck(bool condition, string description, ref HotkeyPreviewScope scope)
     {
         if (!condition) throw new InvalidOperationException("Hotkey preview: " + description);
-        b.checks++;
+        scope.checks++;
     }
     internal static void InvokeHotkeyButton(Microsoft.UI.Xaml.Controls.Button button)
     {
@@ -201,10 +201,10 @@ public partial class MainWindow : Window
             PatternInterface.Invoke)).Invoke();
     }
 
-    static void DiagnosticCheck(bool condition, string description, ref DiagnosticScope b)
+    static void DiagnosticCheck(bool condition, string description, ref DiagnosticScope scope)
     {
         if (!condition) throw new InvalidOperationException("Diagnostic UI: " + description);
-        b.checks++;
+        scope.checks++;
     }
     async Task<ScrollViewer> WaitForSceneBindings()
     {
@@ -243,9 +243,9 @@ public partial class MainWindow : Window
 
     internal static JsonObject ScannedDevice(string address) => new() { ["address"] = address, ["compatibility"] = "compatible", ["name"] = "Relay Q", ["rssi"] = -42 };
 
-    void AddRequirement(string text, bool met, ref RequirementScope b)
+    void AddRequirement(string text, bool met, ref RequirementScope scope)
     {
-        b.allMet &= met;
+        scope.allMet &= met;
         var row = new Grid { ColumnSpacing = 9 };
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         row.ColumnDefinitions.Add(new ColumnDefinition());
@@ -254,14 +254,14 @@ public partial class MainWindow : Window
         if (!met) label.Foreground = ThemeBrush("RelayDangerBrush");
         Grid.SetColumn(label, 1);
         row.Children.Add(label);
-        b.items.Children.Add(row);
+        scope.items.Children.Add(row);
     }
 
-    void AddBatteryRequirement(int target, string component, ref RequirementScope b)
+    void AddBatteryRequirement(int target, string component, ref RequirementScope scope)
     {
         var known = int.TryParse(QBatteryReadingText(target).TrimEnd('%'), out var level);
         var key = "settings.relayQ.fw.req." + component + ".";
-        AddRequirement(known ? L10n.F(key + (level >= 20 ? "ok" : "low"), level) : QT(key + "unknown"), known && level >= 20, ref b);
+        AddRequirement(known ? L10n.F(key + (level >= 20 ? "ok" : "low"), level) : QT(key + "unknown"), known && level >= 20, ref scope);
     }
 
     internal static void InvokeTestButton(Microsoft.UI.Xaml.Controls.Button button)
@@ -281,21 +281,21 @@ public partial class MainWindow : Window
     internal static string GradientText(IEnumerable<GradientStop> stops) =>
         string.Join(",", stops.Select(s => FormattableString.Invariant($"{Hex(s.Color)} {s.Offset * 100:0.###}%")));
 
-    void ScrollCheck(bool value, string message, ref ScrollScope b)
+    void ScrollCheck(bool value, string message, ref ScrollScope scope)
     {
         if (!value) throw new InvalidOperationException(message);
-        b.checks++;
+        scope.checks++;
     }
-    bool ScrollBarsShown(ref ScrollScope b) =>
+    bool ScrollBarsShown(ref ScrollScope scope) =>
         ScrollBarAutoHide.Bars(PageScroll).Any(bar => bar.Opacity > 0 && bar.IsHitTestVisible);
 
-    static void Place(FrameworkElement child, double x, double y, double width, double height, ref StatsScope b)
+    static void Place(FrameworkElement child, double x, double y, double width, double height, ref StatsScope scope)
     {
         child.Width = width;
         child.Height = height;
         Canvas.SetLeft(child, x);
         Canvas.SetTop(child, y);
-        b.canvas.Children.Add(child);
+        scope.canvas.Children.Add(child);
     }
 
     internal static TextBlock StatsText(
@@ -314,17 +314,17 @@ public partial class MainWindow : Window
         return text;
     }
 
-    static Border StatTile(string field, string? unit, string label, ref StatsScope b)
+    static Border StatTile(string field, string? unit, string label, ref StatsScope scope)
     {
         var numberLine = new StackPanel
         {
             Orientation = Orientation.Horizontal,
             Spacing = 7,
         };
-        numberLine.Children.Add(StatsText(Count(b.stats, field).ToString("N0"), 41, b.blue, display: true));
+        numberLine.Children.Add(StatsText(Count(scope.stats, field).ToString("N0"), 41, scope.blue, display: true));
         if (unit is not null)
         {
-            var suffix = StatsText(unit, 15, b.secondary, bodyMedium: true);
+            var suffix = StatsText(unit, 15, scope.secondary, bodyMedium: true);
             suffix.VerticalAlignment = VerticalAlignment.Bottom;
             suffix.Margin = new Thickness(0, 0, 0, 9);
             numberLine.Children.Add(suffix);
@@ -344,7 +344,7 @@ public partial class MainWindow : Window
             VerticalAlignment = VerticalAlignment.Top,
             MaxHeight = 50
         });
-        var caption = StatsText(label, 17, b.secondary);
+        var caption = StatsText(label, 17, scope.secondary);
         caption.Margin = new Thickness(7, 0, 0, 0);
         caption.VerticalAlignment = VerticalAlignment.Bottom;
         Grid.SetRow(caption, 1);
@@ -352,16 +352,16 @@ public partial class MainWindow : Window
         return new Border
         {
             Child = inner,
-            BorderBrush = b.line,
+            BorderBrush = scope.line,
             BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(12),
         };
     }
 
-    static void ShareCheck(bool condition, string description, ref ShareScope b)
+    static void ShareCheck(bool condition, string description, ref ShareScope scope)
     {
         if (!condition) throw new InvalidOperationException("Share smoke test: " + description);
-        b.checks++;
+        scope.checks++;
     }
 
     void InvokeShareControl(string name)
