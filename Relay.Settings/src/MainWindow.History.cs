@@ -276,7 +276,7 @@ public partial class MainWindow
         slot.Child=AppLogo(File.Exists(processPath) ? processPath : app, 20);
         slot.HorizontalAlignment=HorizontalAlignment.Center;
         slot.VerticalAlignment=VerticalAlignment.Center;
-        var label=Format2(L("history.icon.source",""),app);
+        var label=FormatText(L("history.icon.source",""),app);
         ToolTipService.SetToolTip(slot,label);
         AutomationProperties.SetName(slot,label);
         return slot;
@@ -303,7 +303,7 @@ public partial class MainWindow
             Child=new TextBlock{Text=HistoryInitials(partner),FontSize=7.5,FontWeight=FontWeights.SemiBold,Foreground=new SolidColorBrush(tone),HorizontalAlignment=HorizontalAlignment.Center,VerticalAlignment=VerticalAlignment.Center},
         };
         var wrap=new Border{Width=24,Height=28,Child=mark};
-        var label=Format2(L("history.icon.contact",""),partner);
+        var label=FormatText(L("history.icon.contact",""),partner);
         ToolTipService.SetToolTip(wrap,label);
         AutomationProperties.SetName(wrap,label);
         return wrap;

@@ -75,7 +75,7 @@ public partial class MainWindow
         return button;
     }
     // Mac-style formatter: only "%@" is substituted, other percent signs stay literal.
-    static string Format2(string pattern, string value) => pattern.Length == 0 ? value : pattern.Replace("%@", value);
+    static string FormatText(string pattern, string value) => pattern.Length == 0 ? value : pattern.Replace("%@", value);
     void Account() => RenderAccountPage();
 
     void About() => RenderAboutPage();
