@@ -101,7 +101,8 @@ public sealed partial class MainWindow : Window
             var dialog = new ContentDialog { RequestedTheme = ElementTheme.Dark, Content = new ScrollViewer { MinHeight = 260, MaxHeight = 480, VerticalScrollMode = ScrollMode.Auto, HorizontalScrollMode = ScrollMode.Disabled, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = new TextBlock { Text = body, TextWrapping = TextWrapping.Wrap } }, PrimaryButtonText = L10n.T("settings.categorySync.useRemote"), SecondaryButtonText = L10n.T("settings.categorySync.useLocal"), CloseButtonText = L10n.T("settings.categorySync.close"), XamlRoot = Content.XamlRoot };
             var result = await dialog.ShowAsync();
             var choice = result == ContentDialogResult.Primary ? "remote" : result == ContentDialogResult.Secondary ? "local" : null;
-            if (choice is not null) await CategoryCommand(category, "resolve", row: row, choice: choice);
+            if (choice is null) return;
+            await CategoryCommand(category, "resolve", row: row, choice: choice);
             if (state?["category_sync"]?[category]?["status"] is null) return;
             var next = state["category_sync"]![category]!["conflicts"]?.AsArray().FirstOrDefault(candidate => Text(candidate, "id") == Text(row, "id"));
             if (next is not null) await ShowRow(next.AsObject());
