@@ -180,6 +180,7 @@ public partial class MainWindow : Window
             }
         };
         dialog.Opened += (_, _) => capture.Focus(FocusState.Programmatic);
+        dialog.PrimaryButtonClick += async (_, _) => await CommandAsync("save", "trigger_key", JsonValue.Create(recorder.Candidate), null);
         dialog.Content = new StackPanel {
             Spacing = 12,
             Width = 372,
