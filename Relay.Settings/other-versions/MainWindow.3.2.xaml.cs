@@ -1,4 +1,4 @@
-// Code moved out of the build from src/MainWindow.3.2.xaml.cs, kept here unchanged; the README says why.
+// Code moved out of the build from src/MainWindow.3.2.xaml.cs, kept here (with the fault mends the README lists); the README says why.
 namespace Relay.Settings;
 
 partial class MainWindow
@@ -42,10 +42,11 @@ partial class MainWindow
     }
     devices.SizeChanged += (_, e) => {
       var stacked = e.NewSize.Width < 560;
-      devices.ColumnDefinitions[1].Width = stacked
+      for (var i = 1; i < 3; i++) devices.ColumnDefinitions[i].Width = stacked
         ? new GridLength(0)
-        : GridLength.Auto;
+        : new GridLength(1, GridUnitType.Star);
       for (var i = 0; i < 3; i++) Grid.SetColumn((FrameworkElement)devices.Children[i], stacked ? 0 : i);
+      for (var i = 0; i < 3; i++) Grid.SetRow((FrameworkElement)devices.Children[i], stacked ? i : 0);
       for (var i = 1; i < 3; i++) Grid.SetRowSpan((FrameworkElement)devices.Children[i], stacked ? 1 : 2);
     };
     content.Children.Add(devices);
