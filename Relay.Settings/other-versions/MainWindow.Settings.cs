@@ -1,4 +1,4 @@
-// Code moved out of the build from src/MainWindow.Settings.cs, kept here unchanged; the README says why.
+// Code moved out of the build from src/MainWindow.Settings.cs, kept here (with the fault mends the README lists); the README says why.
 namespace Relay.Settings;
 
 partial class MainWindow
@@ -93,9 +93,9 @@ partial class MainWindow
                 await Task.Delay(80);
                 Button[] rows = [.. ((Panel)menu.Content).Children.OfType<Button>()];
                 Check(rows.Length == 4 && rows[^1].Tag is Choice choice && choice.Id == "__custom__", "custom is the fourth and final menu entry");
-                // `Single` throws if no row, or more than one row, carries the saved id, which
-                // stops the run like a failed check.
-                Button current = rows.Single(button => (button.Tag as Choice)?.Id == savedKey);
+                // A saved key that no preset row carries, such as `ctrl_a` or `f12`, is shown on
+                // the custom row, the last one.
+                Button current = rows.SingleOrDefault(button => (button.Tag as Choice)?.Id == savedKey) ?? rows[^1];
                 Check(FocusManager.GetFocusedElement(this.Root.XamlRoot) == current, "opening the picker focuses the saved key: " + savedKey);
                 // Re-hydrating while the menu is open must keep the same button instances and keep
                 // focus. Rebuilt rows would fail the reference comparison.
