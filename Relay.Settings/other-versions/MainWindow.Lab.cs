@@ -1,4 +1,4 @@
-// Code moved out of the build from src/MainWindow.Lab.cs, kept here unchanged; the README says why.
+// Code moved out of the build from src/MainWindow.Lab.cs, kept here (with the fault mends the README lists); the README says why.
 namespace Relay.Settings;
 
 partial class MainWindow
@@ -203,7 +203,10 @@ partial class MainWindow
             try
             {
                 await browser.EnsureCoreWebView2Async();
+                var navigated = new TaskCompletionSource();
+                browser.CoreWebView2.NavigationCompleted += (_, _) => navigated.TrySetResult();
                 browser.CoreWebView2.NavigateToString(WebSettings.HtmlDocument);
+                await navigated.Task;
                 // The current UTC year, padded to four digits with invariant culture, joined to a
                 // fixed month and day; every made-up timestamp below lands on that day, so the
                 // preview data always falls in the current year.
@@ -328,7 +331,10 @@ partial class MainWindow
             try
             {
                 await browser.EnsureCoreWebView2Async();
+                var navigated = new TaskCompletionSource();
+                browser.CoreWebView2.NavigationCompleted += (_, _) => navigated.TrySetResult();
                 browser.CoreWebView2.NavigateToString(WebSettings.HtmlDocument);
+                await navigated.Task;
                 // Adds home-hero, correspondence and impact sections the document lacks, and hides
                 // main, the error banner and the observation window. The home-hero check makes
                 // repeat runs do nothing. Because it runs before the snapshot is pushed, the new
