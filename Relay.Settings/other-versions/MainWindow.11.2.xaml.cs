@@ -1,4 +1,4 @@
-// Code moved out of the build from src/MainWindow.11.2.xaml.cs, kept here unchanged; the README says why.
+// Code moved out of the build from src/MainWindow.11.2.xaml.cs, kept here (with the fault mends the README lists); the README says why.
 namespace Relay.Settings;
 
 partial class MainWindow
@@ -47,7 +47,7 @@ partial class MainWindow
 
     private async Task CopySharePngAsync(byte[] png) {
         var package = new DataPackage();
-        using var memory = new MemoryStream(png);
+        var memory = new MemoryStream(png);
         package.SetBitmap(RandomAccessStreamReference.CreateFromStream(memory.AsRandomAccessStream()));
         Clipboard.SetContent(package);
         await ShowComfortMessageAsync("win.copied");
@@ -72,7 +72,7 @@ partial class MainWindow
         IBuffer pixels = await bitmap.GetPixelsAsync();
         InMemoryRandomAccessStream stream = new();
         BitmapEncoder encoder = await BitmapEncoder.CreateAsync(BitmapEncoder.PngEncoderId, stream);
-        encoder.SetPixelData(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Ignore, (uint)bitmap.PixelWidth,
+        encoder.SetPixelData(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Premultiplied, (uint)bitmap.PixelWidth,
             (uint)bitmap.PixelHeight, 96, 96, pixels.ToArray());
         await encoder.FlushAsync();
         byte[] png = new byte[stream.Size];

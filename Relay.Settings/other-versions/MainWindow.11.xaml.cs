@@ -1,4 +1,4 @@
-// Code moved out of the build from src/MainWindow.11.xaml.cs, kept here unchanged; the README says why.
+// Code moved out of the build from src/MainWindow.11.xaml.cs, kept here (with the fault mends the README lists); the README says why.
 namespace Relay.Settings;
 
 partial class MainWindow
@@ -18,7 +18,7 @@ partial class MainWindow
         using var stream = await file.OpenAsync(FileAccessMode.ReadWrite);
         var encoder = await BitmapEncoder.CreateAsync(
             BitmapEncoder.PngEncoderId, stream);
-        encoder.SetPixelData(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Ignore,
+        encoder.SetPixelData(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Premultiplied,
             (uint)target.PixelWidth, (uint)target.PixelHeight, 96, 96,
             pixels.ToArray());
         await encoder.FlushAsync();
